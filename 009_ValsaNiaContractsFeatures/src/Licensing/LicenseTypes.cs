@@ -1,0 +1,15 @@
+namespace ValsaNia.Contracts.Features.Licensing;
+
+public enum LicenseTypes
+{
+    /// <summary>
+    /// Only the first two values are pinned, so Standard through Essentials are 2 to 5. Insert new
+    /// types at the end to keep those numbers stable.
+    /// </summary>
+    BetaEvaluation = 0,
+    Free = 1,
+    Standard,
+    Premium,
+    Perpetual,
+    Essentials
+}

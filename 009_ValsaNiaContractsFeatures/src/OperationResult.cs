@@ -1,0 +1,18 @@
+namespace ValsaNia.Contracts.Features;
+
+using Infrastructure.Services;
+
+/// <summary>
+/// FailureReason is null on success and holds the reason given to Failure otherwise.
+/// </summary>
+public sealed record OperationResult(
+    bool IsSuccess,
+    string? FailureReason = null)
+: IOperationResult
+{
+    public static OperationResult Success()
+        => new(true);
+
+    public static OperationResult Failure(string reason)
+        => new(false, reason);
+}

@@ -1,0 +1,52 @@
+using System;
+using System.Windows.Input;
+using ValsaNia.Controls;
+using ValsaNia.Controls.Commands;
+
+namespace ValsaNia.SystemOverviewPlugin.Features.SystemOverview.ViewModels
+{
+    /// <summary>
+    /// First-run prompt; only an accepted prompt raises AutoDetectRequested, a dismissed one closes
+    /// silently.
+    /// </summary>
+    public sealed class WelcomeViewModel : BaseViewModel
+    {
+        private bool _isOpen;
+
+        public bool IsOpen
+        {
+            get => _isOpen;
+            set => SetField(ref _isOpen, value);
+        }
+
+        public ICommand AcceptCommand { get; }
+        public ICommand DismissCommand { get; }
+
+        public event EventHandler? AutoDetectRequested;
+
+        public WelcomeViewModel()
+        {
+            AcceptCommand = new RelayCommand(_ => Accept());
+            DismissCommand = new RelayCommand(_ => Dismiss());
+        }
+
+        public void Open()
+        {
+            IsOpen = true;
+        }
+
+        private void Accept()
+        {
+            // Closed before the event fires, so a handler that reopens the prompt is not
+            // overridden.
+            IsOpen = false;
+
+            AutoDetectRequested?.Invoke(this, EventArgs.Empty);
+        }
+
+        private void Dismiss()
+        {
+            IsOpen = false;
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using ValsaNia.Contracts.Features;
+using ValsaNia.Contracts.Features.AudioComponents;
+
+namespace ValsaNia.Controls.AudioComponents.MultiComponent;
+
+/// <summary>
+/// Marker interface for features that provide multi-component panel controls.
+/// Implement this interface in your feature class to provide controls for the multi-component panel.
+/// </summary>
+public interface IProvideMultiComponentPanelControls : IFeature
+{
+    /// <summary>
+    /// Creates multi-component panel controls for the specified audio components.
+    /// </summary>
+    /// <param name="audioComponents">List of audio components to provide controls for</param>
+    /// <returns>Array of multi-component panel control entries</returns>
+    MultiComponentPanelControlEntry[] CreateControlsForComponents(IReadOnlyList<IAudioComponent> audioComponents);
+}

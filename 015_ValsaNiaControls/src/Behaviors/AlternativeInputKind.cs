@@ -1,0 +1,12 @@
+namespace ValsaNia.Controls.Behaviors
+{
+    /// <summary>
+    /// Input kind used as an alternative to the primary one.
+    /// </summary>
+    public enum AlternativeInputKind
+    {
+        Mouse,
+        Keyboard
+    }
+
+}

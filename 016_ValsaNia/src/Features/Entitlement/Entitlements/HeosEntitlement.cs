@@ -1,0 +1,8 @@
+namespace ValsaNia.Features.Entitlement.Entitlements;
+
+/// <summary>
+/// HEOS support access; IsEntitledTo grants it only when Value is true.
+/// </summary>
+internal class HeosEntitlement(bool value) : Entitlement<bool>(value)
+{
+}

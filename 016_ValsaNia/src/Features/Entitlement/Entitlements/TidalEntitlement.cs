@@ -1,0 +1,8 @@
+namespace ValsaNia.Features.Entitlement.Entitlements;
+
+/// <summary>
+/// Tidal access; IsEntitledTo grants it only when Value is true.
+/// </summary>
+internal class TidalEntitlement(bool value) : Entitlement<bool>(value)
+{
+}

@@ -1,0 +1,13 @@
+namespace ValsaNia.Features.LicenseManagement;
+
+internal enum LicenseSource
+{
+    /// <summary>
+    /// Identifies where the current license came from.
+    /// </summary>
+    DevelopmentCommandLine,
+    BetaEvaluation,
+    Free,
+    LemonSqueezy,
+    Trial
+}

@@ -1,0 +1,9 @@
+namespace ValsaNia.Features.LicenseManagement.Services.LemonSqueezy
+{
+    internal enum LemonSqueezyCatalogueMode
+    {
+        Test,
+
+        Live,
+    }
+}

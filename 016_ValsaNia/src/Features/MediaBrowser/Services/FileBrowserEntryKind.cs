@@ -1,0 +1,11 @@
+namespace ValsaNia.Features.MediaBrowser.Services
+{
+    internal enum FileBrowserEntryKind
+    {
+        FileSystem,
+        ThisPc,
+        Network,
+        NetworkComputer,
+        NetworkDevice,
+    }
+}

@@ -1,0 +1,14 @@
+namespace ValsaNia.Features.MediaBrowser.UI
+{
+    internal enum MediaBrowserNavNodeKind
+    {
+        Device,
+        FileBrowserRoot,
+        FileBrowserFolder,
+        Category,
+        Container,
+        Item,
+        Placeholder,
+        Error,
+    }
+}

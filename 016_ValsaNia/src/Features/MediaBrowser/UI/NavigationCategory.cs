@@ -1,0 +1,9 @@
+namespace ValsaNia.Features.MediaBrowser.UI
+{
+    internal enum NavigationCategory
+    {
+        Browse,
+        Services,
+        Search
+    }
+}

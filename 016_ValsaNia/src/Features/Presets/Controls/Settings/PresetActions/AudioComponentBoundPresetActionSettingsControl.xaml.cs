@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace ValsaNia.Features.Presets.Controls.Settings.PresetActions;
+
+public partial class AudioComponentBoundPresetActionSettingsControl : UserControl
+{
+    /// <summary>
+    /// Only loads the XAML; the panel adds no behavior in code.
+    /// </summary>
+    public AudioComponentBoundPresetActionSettingsControl()
+    {
+        InitializeComponent();
+    }
+}

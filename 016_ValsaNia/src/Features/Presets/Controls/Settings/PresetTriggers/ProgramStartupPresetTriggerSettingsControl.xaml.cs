@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace ValsaNia.Features.Presets.Controls.Settings.PresetTriggers;
+
+public partial class ProgramStartupPresetTriggerSettingsControl : UserControl
+{
+    /// <summary>
+    /// Only loads the XAML. The DataContext is supplied by PresetTriggerItem.
+    /// </summary>
+    public ProgramStartupPresetTriggerSettingsControl()
+    {
+        InitializeComponent();
+    }
+}

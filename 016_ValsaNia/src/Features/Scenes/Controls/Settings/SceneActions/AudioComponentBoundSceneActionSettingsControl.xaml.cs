@@ -1,0 +1,17 @@
+using System.Windows.Controls;
+
+namespace ValsaNia.Features.Scenes.Controls.Settings.SceneActions;
+
+/// <summary>
+/// Interaction logic for AudioComponentBoundSceneActionSettingsControl.xaml
+/// </summary>
+public partial class AudioComponentBoundSceneActionSettingsControl : UserControl
+{
+    /// <summary>
+    /// InitializeComponent loads the paired XAML. This class adds no behaviour of its own.
+    /// </summary>
+    public AudioComponentBoundSceneActionSettingsControl()
+    {
+        InitializeComponent();
+    }
+}

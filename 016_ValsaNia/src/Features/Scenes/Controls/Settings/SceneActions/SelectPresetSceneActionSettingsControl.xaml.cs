@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace ValsaNia.Features.Scenes.Controls.Settings.SceneActions;
+
+public partial class SelectPresetSceneActionSettingsControl : UserControl
+{
+    /// <summary>
+    /// The view model is expected to be supplied as DataContext from outside.
+    /// </summary>
+    public SelectPresetSceneActionSettingsControl()
+    {
+        InitializeComponent();
+    }
+}

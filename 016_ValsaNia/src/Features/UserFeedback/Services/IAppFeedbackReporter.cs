@@ -1,0 +1,7 @@
+namespace ValsaNia.Features.UserFeedback.Services
+{
+    internal interface IAppFeedbackReporter
+    {
+        void ReportImprovement(string feedbackText);
+    }
+}

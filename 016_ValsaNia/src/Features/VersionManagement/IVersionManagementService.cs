@@ -1,0 +1,13 @@
+using System.Threading.Tasks;
+
+namespace ValsaNia.Features.VersionManagement;
+
+public interface IVersionManagementService
+{
+    string GetCurrentVersion();
+    /// <summary>
+    /// Formats a version string for display; presumably the current version when none is given.
+    /// </summary>
+    string GetDisplayVersion(string version = null);
+    Task<UpdateCheckResult> CheckForUpdatesAsync();
+}

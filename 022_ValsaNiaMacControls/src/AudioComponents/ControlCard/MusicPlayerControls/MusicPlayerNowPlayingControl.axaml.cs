@@ -1,0 +1,18 @@
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Markup.Xaml;
+using ValsaNia.Presentation.PresentationModels.Cards.MusicPlayer;
+
+namespace ValsaNia.Mac.Controls.AudioComponents.ControlCard.MusicPlayerControls;
+
+public partial class MusicPlayerNowPlayingControl : UserControl
+{
+    /// <summary>
+    /// Sets no DataContext; every binding in the markup resolves against the inherited one.
+    /// </summary>
+    public MusicPlayerNowPlayingControl()
+    {
+        // Loads the markup, so named elements stay null until this runs.
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,10 @@
+namespace ValsaNia.Features.MediaBrowser.Services;
+
+internal enum FileBrowserEntryKind
+{
+    FileSystem,
+    ThisPc,
+    Network,
+    NetworkComputer,
+    NetworkDevice,
+}
