@@ -1,6 +1,5 @@
 namespace ValsaNia.Contracts.Features;
 
-using Infrastructure.Services;
 
 /// <summary>
 /// FailureReason is null on success and holds the reason given to Failure otherwise.

@@ -9,12 +9,12 @@ public sealed record VolumeAdjustmentResult(
     string? Reason = null) : IOperationResult
 {
     /// <summary>
-    /// Counts as success for Absolute, Relative, Clamped and NoOp; any other outcome is a failure,
+    /// Counts as success for Applied, Coalesced, Clamped and NoOp; any other outcome is a failure,
     /// so a new success outcome must be added here too.
     /// </summary>
     public bool IsSuccess => Outcome is
-        VolumeAdjustmentOutcome.Absolute or
-        VolumeAdjustmentOutcome.Relative or
+        VolumeAdjustmentOutcome.Applied or
+        VolumeAdjustmentOutcome.Coalesced or
         VolumeAdjustmentOutcome.Clamped or
         VolumeAdjustmentOutcome.NoOp;
 

@@ -1,5 +1,4 @@
 using System;
-using ValsaNia.Contracts.Infrastructure.Features;
 
 namespace ValsaNia.Contracts.Features.AudioComponents.ControlCards;
 

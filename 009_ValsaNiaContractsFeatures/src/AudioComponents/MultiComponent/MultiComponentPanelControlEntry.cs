@@ -1,6 +1,5 @@
 using System;
 using ValsaNia.Contracts.Features.AudioComponents.ControlCards;
-using ValsaNia.Contracts.Infrastructure.Features;
 
 namespace ValsaNia.Contracts.Features.AudioComponents.MultiComponent;
 

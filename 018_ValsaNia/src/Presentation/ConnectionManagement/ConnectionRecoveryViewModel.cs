@@ -31,9 +31,9 @@ public sealed class ConnectionRecoveryViewModel : BaseViewModel {
 	/// <summary>
 	/// Searching is offered only when the device is unreachable or a previous search found nothing.
 	/// </summary>
-	public bool CanSearch => State.Phase is ConnectionRecoveryPhase.Unavailable or ConnectionRecoveryPhase.NotFound;
+	public bool CanSearch => State.Phase is ConnectionRecoveryPhase.Unreachable or ConnectionRecoveryPhase.NotFound;
 
-	public bool IsError => State.Phase is ConnectionRecoveryPhase.Failed or ConnectionRecoveryPhase.Unavailable;
+	public bool IsError => State.Phase is ConnectionRecoveryPhase.Failed or ConnectionRecoveryPhase.Unreachable;
 
 	public bool IsBusy => IsConnecting || IsReconnecting || IsSearching;
 
@@ -49,7 +49,7 @@ public sealed class ConnectionRecoveryViewModel : BaseViewModel {
 	public string Title => State.Phase switch {
 		ConnectionRecoveryPhase.Connecting => "Connecting",
 		ConnectionRecoveryPhase.Reconnecting => "Connection Lost",
-		ConnectionRecoveryPhase.Unavailable => "Device Not Reachable",
+		ConnectionRecoveryPhase.Unreachable => "Device Not Reachable",
 		ConnectionRecoveryPhase.Failed => "Connection Failed",
 		ConnectionRecoveryPhase.Searching => "Searching for device on the network...",
 		ConnectionRecoveryPhase.Found => "Device Found!",
@@ -61,7 +61,7 @@ public sealed class ConnectionRecoveryViewModel : BaseViewModel {
 	/// </summary>
 	public string Description => State.Phase switch {
 		ConnectionRecoveryPhase.Reconnecting => "The connection to your device was lost. Attempting to reconnect...",
-		ConnectionRecoveryPhase.Unavailable => "The device's IP address may have changed. Search for it on the network?",
+		ConnectionRecoveryPhase.Unreachable => "The device's IP address may have changed. Search for it on the network?",
 		ConnectionRecoveryPhase.Failed => "Unable to connect to your device",
 		ConnectionRecoveryPhase.Searching => $"Looking for {State.DeviceName}...",
 		ConnectionRecoveryPhase.NotFound => "The device could not be found on the network. Please ensure it is powered on and connected.",

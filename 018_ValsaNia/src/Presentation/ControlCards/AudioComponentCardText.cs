@@ -13,8 +13,8 @@ public sealed record AudioComponentCardText(string Message, string Guidance)
         "Add a music player in the Favorite Devices settings.\nSpotify and other music services can also be configured in the settings.");
 
     /// <summary>
-    /// Preamplifier gets the amplifier text; every other role gets the player text.
+    /// Amplifier gets the amplifier text; every other role gets the player text.
     /// </summary>
     public static AudioComponentCardText For(AudioComponentType role) =>
-        role == AudioComponentType.Preamplifier ? Amplifier : Player;
+        role == AudioComponentType.Amplifier ? Amplifier : Player;
 }

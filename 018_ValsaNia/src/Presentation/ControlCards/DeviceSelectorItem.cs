@@ -2,7 +2,7 @@ namespace ValsaNia.Presentation.ControlCards;
 
 public sealed record DeviceSelectorItem(string Id, string Name, string ImageData, string Details, DeviceSelectorStatus Status, bool IsSelected)
 {
-    public string StatusText => Status == DeviceSelectorStatus.NotConnected ? "Not connected" : Status.ToString();
+    public string StatusText => Status == DeviceSelectorStatus.Disconnected ? "Not connected" : Status.ToString();
     public string AccessibleName => $"{Name}, {StatusText}, {Details}";
     public bool Connected => Status == DeviceSelectorStatus.Connected;
     /// <summary>

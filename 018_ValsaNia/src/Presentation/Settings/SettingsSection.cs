@@ -28,7 +28,7 @@ public sealed record SettingsSection(
     string Title,
     string IconUri,
     int Order,
-    IconColorType IconColorType = IconColorType.Accent,
+    IconColorType IconColorType = IconColorType.Color,
     double IconRotation = 0) : SettingsNavigationItem
 {
     /// <summary>

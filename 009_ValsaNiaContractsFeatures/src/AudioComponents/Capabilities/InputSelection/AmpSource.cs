@@ -1,4 +1,3 @@
-using ValsaNia.Contracts.Infrastructure.Ui;
 
 namespace ValsaNia.Contracts.Features.AudioComponents.Capabilities.InputSelection;
 

@@ -26,7 +26,7 @@ public sealed class DeviceIpAddressChangedDialogViewModel
             changes.Select(change => new DeviceIpAddressChangedItem(
                 change,
                 activeComponents.FirstOrDefault(component => component.Id == change.Device.Id)?.Status
-                    ?? AudioComponentStatus.Disconnected)));
+                    ?? AudioComponentStatus.NotConnected)));
 
         SummaryText = changes.Count == 1
             ? "A device received a new IP address. Its saved favorite was updated automatically, and any in-progress connection was restarted."
@@ -34,7 +34,7 @@ public sealed class DeviceIpAddressChangedDialogViewModel
 
         // The listener is registered before re-reading statuses, so a change in between is caught
         // either by the loop or by the notification.
-        _notificationService.RegisterListener(this, autoUnregisterAfterNotification: true);
+        _notificationService.RegisterListener(this, distpatchOnMainThread: true);
 
         // Re-reads ActiveComponents to pick up status that changed after the snapshot above.
         foreach (IAudioComponent component in audioComponentManager.ActiveComponents)
@@ -54,8 +54,7 @@ public sealed class DeviceIpAddressChangedDialogViewModel
     }
 
     /// <summary>
-    /// Unregisters in case the dialog closes before any notification triggered the automatic
-    /// removal.
+    /// Unregisters when the dialog closes.
     /// </summary>
     public void Dispose()
     {
