@@ -11,6 +11,9 @@ namespace ValsaNia.MediaBrowserPlugin.Avalonia;
 
 public partial class MediaBrowserView : UserControl, IDisposable
 {
+#if MEDIA_BROWSER_VIEW_MODEL
+    // Another version of the view, built on a MediaBrowserViewModel
+    // that no file holds; the constructor and Dispose in MediaBrowserView.axaml.cs are built.
     /// <summary>
     /// Hooks DataContextChanged so each view model assigned to this view is started as soon as it
     /// arrives.
@@ -37,6 +40,7 @@ public partial class MediaBrowserView : UserControl, IDisposable
     /// </summary>
     public void Dispose()
         => (DataContext as IDisposable)?.Dispose();
+#endif
 
     private partial class ViewBuilders
     {
@@ -114,7 +118,7 @@ public partial class MediaBrowserView : UserControl, IDisposable
             var itemsControl = new ItemsControl
             {
                 [!ItemsControl.ItemsSourceProperty] = new ReflectionBinding("Items"),
-                ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)BuildItemTemplate(serviceProvider)),
+                ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)BuildLayoutTree(serviceProvider)),
             };
 
             var panel = new StackPanel

@@ -8,14 +8,13 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Styling;
-using ValsaNia.MediaBrowser.Shared;
 using System;
 
 namespace ValsaNia.MediaBrowserPlugin.Avalonia;
 
 public partial class MediaBrowserView : UserControl, IDisposable
 {
-	private static class ViewBuilders
+	private partial class ViewBuilders
 	{
 		public static object BuildLayoutTree(IServiceProvider serviceProvider)
 		{

@@ -4,7 +4,6 @@ using ValsaNia.Contracts.Features.AudioComponents;
 using ValsaNia.Contracts.Features.Commands;
 using ValsaNia.Contracts.Features.FavoriteDevices;
 using ValsaNia.Contracts.Features.Settings;
-using ValsaNia.Contracts.Features.Volume;
 using ValsaNia.Contracts.Infrastructure.Notifications;
 using ValsaNia.MusicCastPlugin.Features.MusicCastSupport.AudioComponent;
 using ValsaNia.MusicCastPlugin.Features.MusicCastSupport.Services;
@@ -76,8 +75,8 @@ internal class MusicCastSupport(
         }
         return new MusicCastAudioComponent(
             id: intoEntity.Id,
-            brandName: intoEntity.BrandName,
-            modelName: intoEntity.ModelName,
+            brand: intoEntity.BrandName,
+            model: intoEntity.ModelName,
             hostname: intoEntity.HostName,
             notificationService: notificationService,
             commandService: commandService,

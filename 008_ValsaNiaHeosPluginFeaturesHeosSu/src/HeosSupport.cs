@@ -5,11 +5,16 @@ using ValsaNia.Contracts.Features.Commands;
 using ValsaNia.Contracts.Infrastructure.Notifications;
 using ValsaNia.HeosPlugin.Features.HeosSupport.AudioComponent;
 using ValsaNia.HeosPlugin.Features.HeosSupport.Services;
+#if WINDOWS
+using ValsaNia.HeosPlugin.Features.HeosSupport.Models.Utilities;
 using ValsaNia.HeosPlugin.Features.HeosSupport.Controls.Settings;
 using ValsaNia.Features.Settings.Services;
-using ValsaNia.Contracts.Features.Entitlement;
 using System.Windows.Media.Imaging;
 using ValsaNia.Features.Settings;
+#endif
+using ValsaNia.Contracts.Features.Entitlement;
+using ValsaNia.Contracts.Features.Ecosystems;
+using ValsaNia.Contracts.Presentation;
 using Microsoft.Extensions.DependencyInjection;
 using ValsaNia.Contracts.Utilities;
 using Microsoft.Extensions.Logging;
@@ -23,7 +28,8 @@ namespace ValsaNia.HeosPlugin.Features.HeosSupport
     /// </summary>
     internal class HeosSupport
         : IHeosSupport, IFeature, IEntitlementGatedFeature, IProvideAudioComponents,
-          IProvideAudioComponentUtilities, IProvideDiscoveryServices, IProvideAudioComponentCapabilities
+          IProvideAudioComponentUtilities, IProvideDiscoveryServices, IProvideAudioComponentCapabilities,
+          IHeosAccountSettings
     {
         public const string HeosProviderId = "HeosFeature";
         /// <summary>
@@ -40,7 +46,10 @@ namespace ValsaNia.HeosPlugin.Features.HeosSupport
         private readonly ICommandService _commandService;
         private readonly HeosDiscoveryService _discoveryService;
         private readonly HeosAccountService _accountService;
+#if WINDOWS
         private readonly ISettingsTabRegistry _settingsTabRegistry;
+#endif
+        private readonly IHeosSignInCoordinator _signInCoordinator;
         private readonly IServiceProvider _serviceProvider;
         private readonly ValsaNia.Contracts.Features.AudioComponents.IAudioComponentManager _audioComponentManager;
 
@@ -51,9 +60,12 @@ namespace ValsaNia.HeosPlugin.Features.HeosSupport
             ICommandService commandService,
             HeosDiscoveryService discoveryService,
             HeosAccountService accountService,
+#if WINDOWS
             ISettingsTabRegistry settingsTabRegistry,
+#endif
             IServiceProvider serviceProvider,
-            ValsaNia.Contracts.Features.AudioComponents.IAudioComponentManager audioComponentManager)
+            ValsaNia.Contracts.Features.AudioComponents.IAudioComponentManager audioComponentManager,
+            IHeosSignInCoordinator signInCoordinator)
         {
             _heosPlayerRegistrar = heosPlayerRegistrar;
             _notificationService = notificationService;
@@ -61,7 +73,10 @@ namespace ValsaNia.HeosPlugin.Features.HeosSupport
             _commandService = commandService;
             _discoveryService = discoveryService;
             _accountService = accountService;
+#if WINDOWS
             _settingsTabRegistry = settingsTabRegistry;
+#endif
+            _signInCoordinator = signInCoordinator;
             _serviceProvider = serviceProvider;
             _audioComponentManager = audioComponentManager;
         }
@@ -71,6 +86,7 @@ namespace ValsaNia.HeosPlugin.Features.HeosSupport
             // Refreshes player registrations before the settings tab is registered.
             _heosPlayerRegistrar.UpdateRegistrations();
 
+#if WINDOWS
             // Register settings tab
             var settingsCard = _serviceProvider.GetRequiredService<HeosSettingsCard>();
 
@@ -80,13 +96,16 @@ namespace ValsaNia.HeosPlugin.Features.HeosSupport
                 SettingTabId,
                 110,
                 settingsCard);
+#endif
 
             return Task.CompletedTask;
         }
 
         public Task DeactivateAsync()
         {
+#if WINDOWS
             _settingsTabRegistry.UnregisterTab(SettingTabId);
+#endif
 
             return Task.CompletedTask;
         }
@@ -119,7 +138,7 @@ namespace ValsaNia.HeosPlugin.Features.HeosSupport
                 hostname: hostname,
                 macAddress: macAddress,
                 displayName: favorite.DisplayName + " (" + favorite.HostName + ")",
-                icon: ImageHelper.CreateBitmapImageFromBase64(favorite.ProductImageData)); 
+                icon: new ImageData(favorite.ProductImageData));
         }
         
         public IAudioComponent CreateFrom(AudioComponentRegistration registration)
@@ -136,8 +155,8 @@ namespace ValsaNia.HeosPlugin.Features.HeosSupport
 
             return new AudioComponent.HeosAudioComponent(
                 id: heosRegistration.Id,
-                brandName: heosRegistration.BrandName,
-                modelName: heosRegistration.ModelName,
+                brand: heosRegistration.BrandName,
+                model: heosRegistration.ModelName,
                 hostname: heosRegistration.HostName,
                 _notificationService,
                 _commandService,
@@ -152,17 +171,49 @@ namespace ValsaNia.HeosPlugin.Features.HeosSupport
         {
             // Iterator method: nothing runs until the result is enumerated. Non-HEOS components
             // yield no utilities.
+#if WINDOWS
             if (audioComponent is AudioComponent.HeosAudioComponent heosAudioComponent)
             {
                 yield return new OpenDeviceWebPageUtility(
                     heosAudioComponent.Hostname);
             }
+#else
+            yield break;
+#endif
         }
 
         public Contracts.Features.AudioComponents.IAudioComponentDiscoveryService[] GetAllAudioComponentDiscoveryServices()
         {
             // Always returns the single discovery instance injected at construction.
             return [_discoveryService];
+        }
+
+        public string AccountName => _accountService.GetCredentials()?.Username ?? "";
+
+        /// <summary>
+        /// The desktop's HEOS account page (IHeosAccountSettings), with the same outcomes as the
+        /// WPF HeosSettingsCard: saved when no device is reachable, saved on acceptance, not saved
+        /// when rejected.
+        /// </summary>
+        public async Task<string> SignInAsync(string username, string password, CancellationToken token)
+        {
+            var result = await _signInCoordinator.SignInAsync(username, password, token);
+            if (!result.NoDevicesAvailable && !result.AnySucceeded)
+                throw new InvalidOperationException("Sign-in failed: HEOS rejected the email or password. Credentials were not saved.");
+            _accountService.SaveCredentials(username, password);
+            return username;
+        }
+
+        public async Task SignOutAsync(CancellationToken token)
+        {
+            try
+            {
+                await _signInCoordinator.SignOutAllConnectedAsync(token);
+            }
+            finally
+            {
+                _accountService.ClearCredentials();
+            }
         }
 
         public ICapability[] GetCapabilitiesFor(IAudioComponent audioComponent)

@@ -207,9 +207,9 @@ public sealed class AutoDetectViewModel : OverviewViewModel, IDisposable
             // OnComponentFound and the others marshal again, so the work runs as a nested
             // dispatcher call.
             await _service.ScanOnlyAsync(
-                onFound:       component => OnScanMarshal(version, () => OnComponentFound(component)),
-                onManualFound:    node => OnScanMarshal(version, () => OnNetworkNodeFound(node)),
-                token:         cancellation.Token,
+                onComponentFound: component => OnScanMarshal(version, () => OnComponentFound(component)),
+                onNetworkNodeFound: node => OnScanMarshal(version, () => OnNetworkNodeFound(node)),
+                ct:            cancellation.Token,
                 onDetectorStarted:   detector => OnScanMarshal(version, () => OnDetectorStarted(detector)),
                 onDetectorCompleted: detector  => OnScanMarshal(version, () => OnDetectorCompleted(detector)));
 

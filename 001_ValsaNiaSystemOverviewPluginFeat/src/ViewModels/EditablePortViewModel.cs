@@ -73,14 +73,14 @@ namespace ValsaNia.SystemOverviewPlugin.Features.SystemOverview.ViewModels
 
         /// <summary>
         /// A blank label becomes "OUT" or "IN" and other labels are trimmed, so "  Tape " is stored
-        /// as "Tape". Outputs always sit on the right side and inputs on the left.
+        /// as "Tape". Outputs always sit on the bottom edge and inputs on the top.
         /// </summary>
         public PortDefinition ToPortDefinition(int portIndex)
         {
             return new PortDefinition(
                 Id,
                 string.IsNullOrWhiteSpace(Label) ? IsOutput ? "OUT" : "IN" : Label.Trim(),
-                IsOutput ? PortSide.Right : PortSide.Left,
+                IsOutput ? PortSide.Bottom : PortSide.Top,
                 IsOutput,
                 SelectedConnectionType.Value,
                 portIndex);

@@ -9,7 +9,6 @@ using ValsaNia.Contracts.Features.ApplicationFeatures;
 using ValsaNia.Contracts.Features.Licensing;
 using ValsaNia.Contracts.Features.Settings;
 using ValsaNia.Contracts.Features.Telemetry;
-using ValsaNia.Presentation.ViewModels;
 using ValsaNia.SystemOverviewPlugin.Features.SystemOverview.Services;
 
 namespace ValsaNia.SystemOverviewPlugin.Features.SystemOverview.ViewModels;

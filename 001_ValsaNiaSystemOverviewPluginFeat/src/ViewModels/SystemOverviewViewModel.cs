@@ -10,7 +10,6 @@ using ValsaNia.Contracts.Features.AudioComponents.Capabilities.PlaybackDeviceSel
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.VolumeControl;
 using ValsaNia.Contracts.Features.AudioComponents.MultiComponent;
 using ValsaNia.Contracts.Features.AudioComponents.Notifications;
-using ValsaNia.Contracts.Features.AudioComponents.ViewModels;
 using ValsaNia.Contracts.Features.ApplicationFeatures;
 using ValsaNia.Contracts.Features.Ecosystems;
 using ValsaNia.Contracts.Features.Entitlement.Notifications;
@@ -22,7 +21,6 @@ using ValsaNia.Contracts.Features.Settings;
 using ValsaNia.Contracts.Features.Telemetry;
 using ValsaNia.Contracts.Infrastructure.Notifications;
 using ValsaNia.Contracts.Presentation;
-using ValsaNia.Contracts.Services;
 using ValsaNia.Contracts;
 using ValsaNia.SystemOverviewPlugin.Features.SystemOverview.Components.Custom;
 using ValsaNia.SystemOverviewPlugin.Features.SystemOverview.Components.Computers;
@@ -30,7 +28,6 @@ using ValsaNia.SystemOverviewPlugin.Features.SystemOverview.Components.Networkin
 using ValsaNia.SystemOverviewPlugin.Features.SystemOverview.Models;
 using ValsaNia.SystemOverviewPlugin.Features.SystemOverview.Services;
 using ValsaNia.SystemOverviewPlugin.Features.SystemOverview.Services.Detection;
-using ValsaNia.Presentation.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ValsaNia.SystemOverviewPlugin.Features.SystemOverview.ViewModels;
@@ -581,7 +578,7 @@ public sealed class SystemOverviewViewModel<TControl> : OverviewViewModel,
         node.IsPlaybackSourceRouted = isRoutedPlayback;
         // The stream-target set is what makes flow highlighting use the path from the local PC
         // instead of the upstream walk.
-        if (info.IsPlaying && info.PlaybackOrigin == PlaybackOrigin.ValsaNia)
+        if (info.IsPlaying && info.PlaybackOrigin == PlaybackOrigin.ValsaNiaStream)
         {
             _valsaNiaStreamTargetIds.Add(node.DeviceId);
         }
@@ -967,7 +964,7 @@ public sealed class SystemOverviewViewModel<TControl> : OverviewViewModel,
                 // are themselves playing.
                 bool lightThis = matchDeviceSource
                     ? device != null && ConnectionActivitySourceMatcher.MatchesPlayingSource(conn.Type, device)
-                    : conn.Type is ConnectionType.Wired or ConnectionType.Wireless;
+                    : conn.Type is ConnectionType.Network or ConnectionType.Wireless;
 
                 if (lightThis)
                 {
@@ -1038,7 +1035,7 @@ public sealed class SystemOverviewViewModel<TControl> : OverviewViewModel,
                 }
 
                 var connectedEdges = connections.Where(connection =>
-                    connection.Type is ConnectionType.Wired or ConnectionType.Wireless &&
+                    connection.Type is ConnectionType.Network or ConnectionType.Wireless &&
                     (connection.SourceDeviceId.Equals(currentId, StringComparison.OrdinalIgnoreCase) ||
                      connection.TargetDeviceId.Equals(currentId, StringComparison.OrdinalIgnoreCase)));
 
@@ -1281,7 +1278,7 @@ public sealed class SystemOverviewViewModel<TControl> : OverviewViewModel,
 
     // MARK: - Selection
 
-    public void SelectNode(DeviceNodeViewModel node, bool addToSelection)
+    public void SelectNode(DeviceNodeViewModel node, bool addToSelection = false)
     {
         if (!addToSelection)
         {
@@ -1985,7 +1982,7 @@ public sealed class SystemOverviewViewModel<TControl> : OverviewViewModel,
         {
             if (!_controlEntitlement.CanStoreAdditionalDevice)
             {
-                _usageTelemetry?.Track("system-overview", "view-only-device-stored", outcome: "license-limit");
+                _usageTelemetry?.Track("system-overview", "view-only-device-stored", result: "license-limit");
                 SelectionPanel.ReportStoreDeviceFailure(
                     "Your license's device limit has been reached. Remove a stored device first or upgrade your license.");
                 return;
@@ -1994,7 +1991,7 @@ public sealed class SystemOverviewViewModel<TControl> : OverviewViewModel,
             var registration = _registry.FindRegistrationById(node.DeviceId);
             if (registration is null)
             {
-                _usageTelemetry?.Track("system-overview", "view-only-device-stored", outcome: "unavailable");
+                _usageTelemetry?.Track("system-overview", "view-only-device-stored", result: "unavailable");
                 SelectionPanel.ReportStoreDeviceFailure("The device is no longer available.");
                 return;
             }
@@ -2015,19 +2012,19 @@ public sealed class SystemOverviewViewModel<TControl> : OverviewViewModel,
             // reporting a failure to the panel.
             foreach (var interceptor in _favoriteAddInterceptors.GetInterceptors())
             {
-                if (!await interceptor.BeforeAddAsync(favorite))
+                if (!await interceptor.BeforeAddAsync(favorite, CancellationToken.None))
                 {
-                    _usageTelemetry?.Track("system-overview", "view-only-device-stored", outcome: "cancelled");
+                    _usageTelemetry?.Track("system-overview", "view-only-device-stored", result: "cancelled");
                     return;
                 }
             }
 
             await _favoriteDevicesService.AddFavoriteDevice(favorite);
-            _usageTelemetry?.Track("system-overview", "view-only-device-stored", outcome: "succeeded");
+            _usageTelemetry?.Track("system-overview", "view-only-device-stored", result: "succeeded");
         }
         catch (Exception ex)
         {
-            _usageTelemetry?.Track("system-overview", "view-only-device-stored", outcome: "failed");
+            _usageTelemetry?.Track("system-overview", "view-only-device-stored", result: "failed");
             SelectionPanel.ReportStoreDeviceFailure(ex.Message);
         }
         finally
@@ -2457,7 +2454,7 @@ public sealed class SystemOverviewViewModel<TControl> : OverviewViewModel,
         UpdateRoomMembership();
     }
 
-    public void SelectRoom(RoomViewModel room, bool addToSelection)
+    public void SelectRoom(RoomViewModel room, bool addToSelection = false)
     {
         if (!addToSelection)
         {

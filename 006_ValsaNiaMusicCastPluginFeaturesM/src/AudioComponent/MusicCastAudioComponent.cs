@@ -42,7 +42,7 @@ public class MusicCastAudioComponent : INetworkedAudioComponent
     public string Model { get; }
     public string Hostname { get; set; }
 
-    public AudioComponentStatus Status { get; private set; } = AudioComponentStatus.Disconnected;
+    public AudioComponentStatus Status { get; private set; } = AudioComponentStatus.NotConnected;
     public ICapability[] Capabilities { get; }
     public bool HasSettings => true;
 
@@ -52,7 +52,7 @@ public class MusicCastAudioComponent : INetworkedAudioComponent
         Brand = brand;
         Model = model;
         Hostname = hostname;
-        Status = AudioComponentStatus.Disconnected;
+        Status = AudioComponentStatus.NotConnected;
         _notificationService = notificationService;
         _commandService = commandService;
         _logger = loggerFactory.CreateLogger<MusicCastAudioComponent>();
@@ -66,8 +66,8 @@ public class MusicCastAudioComponent : INetworkedAudioComponent
             new MusicCastInputSelectionCapability(this, notificationService),
             new MusicCastNowPlayingUpdatesCapability(this, notificationService),
             new MusicCastPlaybackControlCapability(this),
-            new MusicCastPresetCapability(this) { ComponentType = AudioComponentType.Receiver },
-            new MusicCastPresetCapability(this) { ComponentType = AudioComponentType.Sender },
+            new MusicCastPresetCapability(this) { ComponentType = AudioComponentType.Amplifier },
+            new MusicCastPresetCapability(this) { ComponentType = AudioComponentType.MusicPlayer },
             new MusicCastDeviceLinkCapability(this, audioComponentManager)
         ];
     }
@@ -134,7 +134,7 @@ public class MusicCastAudioComponent : INetworkedAudioComponent
                 if (connectionCts.IsCancellationRequested)
                 {
                     InvalidateAndDisconnect();
-                    ChangeStatus(AudioComponentStatus.Disconnected);
+                    ChangeStatus(AudioComponentStatus.NotConnected);
                     return;
                 }
 
@@ -178,7 +178,7 @@ public class MusicCastAudioComponent : INetworkedAudioComponent
                     if (!ownsThisCancellation)
                         connectionCts?.Dispose();
 
-                    ChangeStatus(AudioComponentStatus.Disconnected, isCancellationException ? null : ex);
+                    ChangeStatus(AudioComponentStatus.NotConnected, isCancellationException ? null : ex);
                 }
             }
 
@@ -281,7 +281,7 @@ public class MusicCastAudioComponent : INetworkedAudioComponent
             // Safe to call when already disconnected: every step checks for null, but a
             // Disconnected notification is still raised.
             InvalidateAndDisconnect();
-            ChangeStatus(AudioComponentStatus.Disconnected);
+            ChangeStatus(AudioComponentStatus.NotConnected);
         }
     }
 }

@@ -111,7 +111,7 @@ public class MusicCastVolumeControlCapability
 
     public string AudioComponentId => dr.Id;
 
-    public AudioComponentType ComponentType => AudioComponentType.Main;
+    public AudioComponentType ComponentType => AudioComponentType.Amplifier;
 
     public double MinDecibel => -80;
 

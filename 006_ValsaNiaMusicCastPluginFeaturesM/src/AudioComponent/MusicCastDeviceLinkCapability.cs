@@ -19,7 +19,7 @@ namespace ValsaNia.MusicCastPlugin.Features.MusicCastSupport.AudioComponent;
 internal sealed class MusicCastDeviceLinkCapability(MusicCastAudioComponent component, IAudioComponentManager audioComponentManager) : IDeviceLinkCapability, IDeviceGroupStatusCapability
 {
     public string AudioComponentId => component.Id;
-    public AudioComponentType ComponentType => AudioComponentType.Receiver;
+    public AudioComponentType ComponentType => AudioComponentType.Amplifier;
     public string LinkTechnologyName => "MusicCast Link";
 
     /// <summary>
@@ -67,7 +67,7 @@ internal sealed class MusicCastDeviceLinkCapability(MusicCastAudioComponent comp
             // client entries back to component ids.
             var members = new List<DeviceLinkMember>
             {
-                new(component.Id, Role: DeviceLinkRole.CoordinatorGroupLeader)
+                new(component.Id, Role: DeviceLinkRole.Leader)
             };
             foreach (var client2 in info.ClientList)
             {
@@ -75,7 +75,7 @@ internal sealed class MusicCastDeviceLinkCapability(MusicCastAudioComponent comp
                 // A client whose address matches no active component still becomes a member with a
                 // null id.
                 var id = ResolveComponentIdByHost(client2.IpAddress);
-                members.Add(new DeviceLinkMember(id, Role: DeviceLinkRole.GroupMember));
+                members.Add(new DeviceLinkMember(id, Role: DeviceLinkRole.Member));
             }
 
             // Only the leader itself means no resolvable clients, so the device is reported as

@@ -33,7 +33,7 @@ internal sealed class MusicCastDeviceSettingsCapability : IDeviceSettingsCapabil
     }
 
     public string AudioComponentId => _owner.Id;
-    public AudioComponentType ComponentType => AudioComponentType.Sender;
+    public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
     public bool CapabilityEnabled => _owner.Status == AudioComponentStatus.Connected;
 
     public async Task<IReadOnlyList<DeviceSettingsGroup>> GetSettings(CancellationToken token = default)

@@ -38,7 +38,7 @@ internal sealed class MusicCastDeviceSettingsClient(MusicCast client)
         var general = new List<DeviceSetting>();
         foreach (var (id, name) in Switches)
             if (functions.Contains(id) && Has(status, id))
-                general.Add(new(id, name, DeviceSettingKind.Bool, Text(status, id)));
+                general.Add(new(id, name, DeviceSettingKind.Toggle, Text(status, id)));
         if (functions.Contains("dimmer") && Has(status, "dimmer") && features.TryGetProperty("range_step", out var ranges))
         {
             var range = ranges.EnumerateArray().FirstOrDefault(r => Text(r, "id") == "dimmer");
@@ -89,7 +89,7 @@ internal sealed class MusicCastDeviceSettingsClient(MusicCast client)
                 var fields = new List<DeviceSetting>
                 {
                     new("connection", "Connection", DeviceSettingKind.Choice, "keep", choices),
-                    new("dhcp", "Use DHCP", DeviceSettingKind.Bool, Text(network, "dhcp"))
+                    new("dhcp", "Use DHCP", DeviceSettingKind.Toggle, Text(network, "dhcp"))
                 };
                 fields.AddRange(Addresses.Select(a => new DeviceSetting(a.Id, a.Name, DeviceSettingKind.Text, Text(network, a.Id), Conditions: [new("dhcp", "false")])));
                 if (functions.Contains("wireless_lan"))
@@ -112,9 +112,9 @@ internal sealed class MusicCastDeviceSettingsClient(MusicCast client)
         var system = await _client.GetSystemInfoAsync(token).ConfigureAwait(false);
         var information = new List<DeviceSetting>();
         foreach (var (name, label) in new[] { ("model_name", "Model"), ("system_version", "Firmware"), ("api_version", "API version") })
-            if (Has(system, name)) information.Add(new(name, label, DeviceSettingKind.Readonly, Text(system, name)));
+            if (Has(system, name)) information.Add(new(name, label, DeviceSettingKind.Information, Text(system, name)));
         foreach (var (name, label) in new[] { ("connection", "Connection") })
-            if (Has(network, name)) information.Add(new(name, label, DeviceSettingKind.Readonly, Text(network, name)));
+            if (Has(network, name)) information.Add(new(name, label, DeviceSettingKind.Information, Text(network, name)));
         if (information.Count > 0) groups.Add(new("information", "Device information", information));
         return groups;
     }
@@ -124,7 +124,7 @@ internal sealed class MusicCastDeviceSettingsClient(MusicCast client)
         // Reads the groups again rather than trusting what the caller saw, so options and
         // editability match the device's current features.
         var group = (await Read(token).ConfigureAwait(false)).SingleOrDefault(g => g.Id == groupId) ?? throw new InvalidOperationException("These settings are no longer available.");
-        var editable = group.Settings.Where(s => s.Kind != DeviceSettingKind.Readonly).ToArray();
+        var editable = group.Settings.Where(s => s.Kind != DeviceSettingKind.Information).ToArray();
         // The value set must equal the editable fields exactly: each present, none extra. A group
         // with no editable fields cannot be applied.
         if (editable.Length == 0 || values.Count != editable.Length || editable.Any(s => !values.ContainsKey(s.Id)))
@@ -137,7 +137,7 @@ internal sealed class MusicCastDeviceSettingsClient(MusicCast client)
             // connection may hold anything.
             if (setting.Conditions?.Any(c => !values.TryGetValue(c.FieldId, out var actual) || actual != c.Value) != true)
             {
-                if (setting.Kind == DeviceSettingKind.Bool && value is not ("true" or "false")) throw new ArgumentException($"Invalid value for {setting.Name}.");
+                if (setting.Kind == DeviceSettingKind.Toggle && value is not ("true" or "false")) throw new ArgumentException($"Invalid value for {setting.Name}.");
                 // Exactly one option must match; with no options, Count yields null, which also
                 // fails.
                 if (setting.Kind == DeviceSettingKind.Choice && setting.Options?.Count(o => o.Id == value) != 1) throw new ArgumentException($"Invalid value for {setting.Name}.");

@@ -150,7 +150,7 @@ public class MusicCastInputSelectionCapability(MusicCastAudioComponent musicCast
         if (normalizedInputId.StartsWith("optical", StringComparison.Ordinal)
             || normalizedInputId.StartsWith("coax", StringComparison.Ordinal))
         {
-            return AudioSourceTransport.Digital;
+            return AudioSourceTransport.Optical;
         }
 
         if (normalizedInputId.StartsWith("usb", StringComparison.Ordinal))

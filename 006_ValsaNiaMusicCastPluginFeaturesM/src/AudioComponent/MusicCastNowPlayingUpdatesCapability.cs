@@ -42,7 +42,7 @@ public class MusicCastNowPlayingUpdatesCapability(
 
     public string AudioComponentId => _musicCastAudioComponent.Id;
 
-    public AudioComponentType ComponentType => AudioComponentType.MediaStreamer;
+    public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
 
     /// <summary>
     /// Fetches current play information from the device.

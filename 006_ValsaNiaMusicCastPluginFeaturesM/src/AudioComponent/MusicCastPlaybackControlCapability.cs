@@ -16,7 +16,7 @@ public class MusicCastPlaybackControlCapability(
 
     public string AudioComponentId => _musicCastAudioComponent.Id;
 
-    public AudioComponentType ComponentType => AudioComponentType.MediaStreamer;
+    public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
 
     public async Task Play()
     {

@@ -49,7 +49,7 @@ public class MusicCastPowerControlCapability(
 
     public Task<OperationResult> PowerOn()
     {
-        return SetPower("on", PowerState.PoweredOn);
+        return SetPower("on", PowerState.On);
     }
 
     public Task<OperationResult> Standby()
@@ -62,7 +62,7 @@ public class MusicCastPowerControlCapability(
     /// </summary>
     public async Task<OperationResult> TogglePower()
     {
-        return await GetPowerState().ConfigureAwait(false) == PowerState.PoweredOn
+        return await GetPowerState().ConfigureAwait(false) == PowerState.On
             ? await Standby().ConfigureAwait(false)
             : await PowerOn().ConfigureAwait(false);
     }
@@ -96,7 +96,7 @@ public class MusicCastPowerControlCapability(
 
     private static PowerState MapPowerState(string? power) => power?.ToLowerInvariant() switch
     {
-        "on" => PowerState.PoweredOn,
+        "on" => PowerState.On,
         "standby" => PowerState.Standby,
         _ => PowerState.Unknown,
     };

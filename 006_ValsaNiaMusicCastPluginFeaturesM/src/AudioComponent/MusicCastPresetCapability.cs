@@ -16,7 +16,7 @@ internal class MusicCastPresetCapability : IPresetCapability
     public MusicCastPresetCapability(MusicCastAudioComponent musicCastAudioComponent)
     {
         dm = musicCastAudioComponent;
-        ComponentType = AudioComponentType.Secondary;
+        ComponentType = AudioComponentType.MusicPlayer;
     }
 
     public string AudioComponentId => dm.Id;

@@ -53,7 +53,7 @@ public sealed class MusicCastSoundControlCapability : ISoundControlCapability, I
     }
 
     public string AudioComponentId => _component.Id;
-    public AudioComponentType ComponentType => AudioComponentType.Primary;
+    public AudioComponentType ComponentType => AudioComponentType.Amplifier;
     /// <summary>
     /// Enabled only while the current connection's latest read returned at least one control.
     /// </summary>

@@ -25,7 +25,7 @@ internal class MusicCastAudioComponentRegistration : AudioComponentRegistration
             modelName: modelName,
             displayName: displayName,
             icon: icon,
-            types: [AudioComponentType.Player, AudioComponentType.RemoteControl],
+            componentTypes: [AudioComponentType.MusicPlayer, AudioComponentType.Amplifier],
             ecosystemLabel: "MusicCast")
     {
         HostName = hostname;

@@ -283,7 +283,7 @@ public class HeosAudioComponent : INetworkedAudioComponent, IDisposable
         Logger = logger;
         _initializationFailureLogger = new HeosInitializationFailureLogger(id, model, logger);
 
-        Status = AudioComponentStatus.Disconnected;
+        Status = AudioComponentStatus.NotConnected;
 
         _allCapabilities =
         [
@@ -294,8 +294,8 @@ public class HeosAudioComponent : INetworkedAudioComponent, IDisposable
             new HeosInputSelectionCapability(this, notificationService),
             new HeosNowPlayingUpdatesCapability(this, notificationService, streamPlaybackRegistry),
             new HeosPlaybackControlCapability(this, streamPlaybackRegistry),
-            new HeosPresetCapability(this) { ComponentType = AudioComponentType.Player },
-            new HeosPresetCapability(this) { ComponentType = AudioComponentType.AvReceiver },
+            new HeosPresetCapability(this) { ComponentType = AudioComponentType.MusicPlayer },
+            new HeosPresetCapability(this) { ComponentType = AudioComponentType.Amplifier },
             new HeosQueueCapability(this, notificationService, streamPlaybackRegistry),
             new HeosSearchCapability(this),
             new HeosBrowseCapability(this),
@@ -335,7 +335,7 @@ public class HeosAudioComponent : INetworkedAudioComponent, IDisposable
             if (token.IsCancellationRequested)
             {
                 Disconnect();
-                ChangeStatus(AudioComponentStatus.Disconnected);
+                ChangeStatus(AudioComponentStatus.NotConnected);
                 return;
             }
 
@@ -405,7 +405,7 @@ public class HeosAudioComponent : INetworkedAudioComponent, IDisposable
                 "Cancelled HEOS initialization for component {ComponentId} at {Hostname} during {InitializationStage}",
                 Id, Hostname, initializationStage);
             Disconnect();
-            ChangeStatus(AudioComponentStatus.Disconnected);
+            ChangeStatus(AudioComponentStatus.NotConnected);
         }
         catch (Exception e)
         {
@@ -415,7 +415,7 @@ public class HeosAudioComponent : INetworkedAudioComponent, IDisposable
                 Stopwatch.GetElapsedTime(connectionStartedAt),
                 e);
             Disconnect();
-            ChangeStatus(AudioComponentStatus.Disconnected, e);
+            ChangeStatus(AudioComponentStatus.NotConnected, e);
         }
     }
 
@@ -436,7 +436,7 @@ public class HeosAudioComponent : INetworkedAudioComponent, IDisposable
             Disconnect();
             // A fallback exception is supplied so status listeners always receive an error for an
             // unexpected loss.
-            ChangeStatus(AudioComponentStatus.Disconnected,
+            ChangeStatus(AudioComponentStatus.NotConnected,
                 e.Error ?? new AudioComponentConnectionLostException("Device is no longer reachable."));
         }
     }
@@ -583,6 +583,6 @@ public class HeosAudioComponent : INetworkedAudioComponent, IDisposable
     public void Dispose()
     {
         Disconnect();
-        ChangeStatus(AudioComponentStatus.Disconnected);
+        ChangeStatus(AudioComponentStatus.NotConnected);
     }
 }

@@ -36,7 +36,7 @@ internal class HeosBrowseCapability : IHeosAudioComponentCapability, IBrowseCapa
     }
 
     public string AudioComponentId => gm.Id;
-    public AudioComponentType ComponentType => AudioComponentType.Network;
+    public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
 
     public async Task<IReadOnlyList<BrowseCategory>> GetRootCategoriesAsync(CancellationToken cancellationToken)
     {
@@ -184,7 +184,7 @@ internal class HeosBrowseCapability : IHeosAudioComponentCapability, IBrowseCapa
 
         switch (action)
         {
-            case PlaybackAction.Play:
+            case PlaybackAction.PlayNow:
                 // PlayNow mapping
                 if (isStation)
                 {
@@ -214,7 +214,7 @@ internal class HeosBrowseCapability : IHeosAudioComponentCapability, IBrowseCapa
 
                 break;
 
-            case PlaybackAction.Insert:
+            case PlaybackAction.PlayNext:
                 // Stations cannot be inserted and are skipped
                 // For songs/containers: use add_to_queue with PlayNext
                 if (!isStation)
@@ -236,7 +236,7 @@ internal class HeosBrowseCapability : IHeosAudioComponentCapability, IBrowseCapa
 
                 break;
 
-            case PlaybackAction.Append:
+            case PlaybackAction.AddToQueue:
                 // Stations cannot be appended and are skipped
                 // For songs/containers: use add_to_queue with AddToEnd
                 if (!isStation)
@@ -302,21 +302,19 @@ internal class HeosBrowseCapability : IHeosAudioComponentCapability, IBrowseCapa
             SourceDeviceName = deviceName, // "Brand Model" string
             AudioComponentId = AudioComponentId,
             Artist = item.Artist,
-            Album = item.Album
+            Album = item.Album,
+            // Populate native reference with all HEOS-specific data
+            NativeReference = new HeosBrowsePlatformData
+            {
+                SourceId = sourceId,
+                ContainerId = item.ContainerId,
+                MediaId = item.MediaId,
+                Playable = item.Playable,
+                IsContainer = isContainer,
+                ItemType = item.Type,
+            }
         };
 
-        // Populate native reference with all HEOS-specific data
-        var nativeData = new HeosBrowsePlatformData
-        {
-            SourceId = sourceId,
-            ContainerId = item.ContainerId,
-            MediaId = item.MediaId,
-            Playable = item.Playable,
-            IsContainer = isContainer,
-            ItemType = item.Type,
-        };
-
-        browseItem.NativeReference = nativeData;
         return browseItem;
     }
 
@@ -395,30 +393,30 @@ internal class HeosBrowseCapability : IHeosAudioComponentCapability, IBrowseCapa
 
         // Known HEOS source IDs (most reliable)
         if (source.SourceId == HeosFavoritesSourceId)
-            return BrowseCategoryTag.BrowseSources; // Favorites — user preferences
+            return BrowseCategoryTag.None; // Favorites — user preferences
         if (source.SourceId == HeosPlaylistsSourceId)
-            return BrowseCategoryTag.BrowseSources; // My Library > Playlists
+            return BrowseCategoryTag.None; // My Library > Playlists
         if (source.SourceId == HeosHistorySourceId)
-            return BrowseCategoryTag.BrowseSources; // History — user preferences
+            return BrowseCategoryTag.None; // History — user preferences
 
         // Source type check for local media servers (dlna_server = local NAS / DLNA)
         var typeLower = source.Type.ToLowerInvariant();
         // The type check comes before the name checks, so a local server named "radio" is still
         // tagged Local.
         if (typeLower.Contains("dlna") || typeLower.Contains("server") || typeLower.Contains("usb"))
-            return BrowseCategoryTag.Local;
+            return BrowseCategoryTag.Folders;
 
         // Fallback: name-based detection for streaming services
         if (name.Contains("tunein") || name.Contains("radio") || name.Contains("iheartradio"))
-            return BrowseCategoryTag.Trending; // Radio services
+            return BrowseCategoryTag.Radio; // Radio services
         if (name.Contains("podcast"))
-            return BrowseCategoryTag.Trending; // Podcast services
+            return BrowseCategoryTag.Radio; // Podcast services
         if (name.Contains("favorite"))
-            return BrowseCategoryTag.BrowseSources; // User favorites
+            return BrowseCategoryTag.None; // User favorites
         if (name.Contains("playlist") || name.Contains("history"))
-            return BrowseCategoryTag.BrowseSources; // User playlists/history
+            return BrowseCategoryTag.None; // User playlists/history
 
-        return BrowseCategoryTag.Streaming; // Default: streaming service
+        return BrowseCategoryTag.None; // Default: streaming service
     }
 
     /// <summary>

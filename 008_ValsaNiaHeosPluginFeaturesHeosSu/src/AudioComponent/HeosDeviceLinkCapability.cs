@@ -2,8 +2,8 @@ using ValsaNia.Contracts.Features;
 using ValsaNia.Contracts.Features.AudioComponents;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.DeviceLinking;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.DeviceSettings;
-using ValsaNia.Contracts.Features.AudioComponents.Capabilities.Playback;
-using ValsaNia.Contracts.Features.AudioComponents.Capabilities.Preamp;
+
+
 using ValsaNia.HeosClient.Models;
 
 namespace ValsaNia.HeosPlugin.Features.HeosSupport.AudioComponent;
@@ -24,7 +24,7 @@ internal sealed class HeosDeviceLinkCapability : IDeviceLinkCapability, IDeviceG
 
     public string AudioComponentId => _component.Id;
 
-    public AudioComponentType ComponentType => AudioComponentType.Speaker;
+    public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
 
     public string LinkTechnologyName => "HEOS Group";
 

@@ -2,7 +2,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.DeviceLinking;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.DeviceSettings;
-using ValsaNia.Contracts.Features.AudioComponents.Capabilities.Preamp;
+
 using ValsaNia.Diagnostics;
 using ValsaNia.HeosClient.Avr;
 using ValsaNia.HeosClient.Models;
@@ -27,7 +27,7 @@ internal sealed class HeosDeviceSettingsCapability : ContractsDeviceSettingsCapa
     public HeosDeviceSettingsCapability(HeosAudioComponent owner) { _owner = owner; _gate = new SemaphoreSlim(1, 1); }
     public string AudioComponentId => _owner.Id;
     public Contracts.Features.AudioComponents.AudioComponentType ComponentType => Contracts.Features.AudioComponents.AudioComponentType.Amplifier;
-    public bool CapabilityEnabled => _owner.Status == Contracts.Features.AudioComponents.AudioComponentStatus.Online;
+    public bool CapabilityEnabled => _owner.Status == Contracts.Features.AudioComponents.AudioComponentStatus.Connected;
 
     private HeosDeviceSettingsClient Client()
     {
@@ -64,7 +64,7 @@ internal sealed class HeosDeviceSettingsCapability : ContractsDeviceSettingsCapa
                     // appears only when at least one answer came back.
                     if (value is not null)
                     {
-                        fields.Add(new DeviceSetting(setting.Id, setting.Name, DeviceSettingKind.OptionSelector, value, setting.Options.Select(o => new DeviceSettingOption(o.Key, o.Value)).ToArray(), "", null, true));
+                        fields.Add(new DeviceSetting(setting.Id, setting.Name, DeviceSettingKind.Choice, value, setting.Options.Select(o => new DeviceSettingOption(o.Key, o.Value)).ToArray(), "", null, true));
                     }
                 }
                 if (fields.Count > 0)

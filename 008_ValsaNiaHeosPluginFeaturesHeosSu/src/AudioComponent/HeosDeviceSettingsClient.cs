@@ -43,7 +43,7 @@ internal sealed class HeosDeviceSettingsClient : HeosUpnpClient
                 "These settings are no longer available. Reload the device settings.");
         // Labels are display-only, so the submitted keys must match exactly the editable fields;
         // missing or extra keys mean the view is stale.
-        var fields = group.View.Settings.Where(field => field.Kind != DeviceSettingKind.Label).ToArray();
+        var fields = group.View.Settings.Where(field => field.Kind != DeviceSettingKind.Information).ToArray();
         if (!fields.Select(field => field.Id).ToHashSet().SetEquals(values.Keys))
         {
             throw new ArgumentException("Reload the settings before saving.");
@@ -53,7 +53,7 @@ internal sealed class HeosDeviceSettingsClient : HeosUpnpClient
             var value = values[field.Id];
             var valid = field.Kind switch
             {
-                DeviceSettingKind.Boolean => value is "true" or "false",
+                DeviceSettingKind.Toggle => value is "true" or "false",
                 DeviceSettingKind.Choice => field.Options?.Any(option => option.Id == value) == true,
                 DeviceSettingKind.Text => value.Length <= 255
                     && !value.Any(char.IsControl),
@@ -197,7 +197,7 @@ internal sealed class HeosDeviceSettingsClient : HeosUpnpClient
             // The device stores "0"/"1" while the settings view uses "true"/"false"; both
             // directions convert here.
             clock.Add(new Edit(new DeviceSetting("daylight-saving", "Daylight saving time",
-                DeviceSettingKind.Boolean, dst == "1" ? "true" : "false"),
+                DeviceSettingKind.Toggle, dst == "1" ? "true" : "false"),
                 (value, ct) => Set("SetDaylightSaving", "daylightSaving", value == "true" ? "1" : "0", ct)));
         }
         AddEdits(groups, "clock", "Clock", clock);
@@ -259,7 +259,7 @@ internal sealed class HeosDeviceSettingsClient : HeosUpnpClient
                     fields.Add(new DeviceSetting(id,
                         node.Name.LocalName == "enable"
                             ? label : "Touch feedback sound",
-                        DeviceSettingKind.Boolean,
+                        DeviceSettingKind.Toggle,
                         node.Value == "1" ? "true" : "false"));
                 }
                 else
@@ -292,7 +292,7 @@ internal sealed class HeosDeviceSettingsClient : HeosUpnpClient
                         changed.Add(match);
                     }
                     match.Add(new XElement(nodes[field.Id].Name,
-                        field.Kind == DeviceSettingKind.Boolean
+                        field.Kind == DeviceSettingKind.Toggle
                             ? values[field.Id] == "true" ? "1" : "0" : values[field.Id]));
                 }
                 await Set("SetLEDConfig", "LEDConfig",
@@ -341,7 +341,7 @@ internal sealed class HeosDeviceSettingsClient : HeosUpnpClient
             {
                 var fields = new[]
                 {
-                    new DeviceSetting("enabled", "Low-latency audio", DeviceSettingKind.Boolean,
+                    new DeviceSetting("enabled", "Low-latency audio", DeviceSettingKind.Toggle,
                         config.Element("enabled")!.Value == "1" ? "true" : "false"),
                     Choice("delay", "Audio delay", delay.ToString(), Numbers(0, 500, "ms"))
                 };
@@ -389,7 +389,7 @@ internal sealed class HeosDeviceSettingsClient : HeosUpnpClient
         {
             if (config.Element(toggle.Name)?.Value is "0" or "1")
             {
-                fields.Add(new DeviceSetting(toggle.Name, toggle.Label, DeviceSettingKind.Boolean,
+                fields.Add(new DeviceSetting(toggle.Name, toggle.Label, DeviceSettingKind.Toggle,
                     config.Element(toggle.Name)!.Value == "1" ? "true" : "false"));
             }
         }
@@ -405,7 +405,7 @@ internal sealed class HeosDeviceSettingsClient : HeosUpnpClient
                 var changed = new XElement(config.Name);
                 foreach (var field in fields.Where(f => values[f.Id] != f.Value))
                 {
-                    changed.Add(new XElement(field.Id, field.Kind == DeviceSettingKind.Boolean
+                    changed.Add(new XElement(field.Id, field.Kind == DeviceSettingKind.Toggle
                         ? values[field.Id] == "true" ? "1" : "0" : values[field.Id]));
                 }
                 await Set("Set" + suffix, suffix,
@@ -442,12 +442,12 @@ internal sealed class HeosDeviceSettingsClient : HeosUpnpClient
                 && (string?)config.Attribute("dhcpOn") is "0" or "1";
             var fields = new List<DeviceSetting>
             {
-                new("interface", "Interface", DeviceSettingKind.Label, type == "LAN" ? "Ethernet" : "Wi-Fi"),
+                new("interface", "Interface", DeviceSettingKind.Information, type == "LAN" ? "Ethernet" : "Wi-Fi"),
             };
             if (canEdit)
             {
                 fields.Add(new DeviceSetting("dhcp", "Obtain IP address automatically",
-                    DeviceSettingKind.Boolean,
+                    DeviceSettingKind.Toggle,
                     (string?)config.Attribute("dhcpOn") == "1" ? "true" : "false"));
             }
             foreach (var (name, label) in new[]
@@ -461,7 +461,7 @@ internal sealed class HeosDeviceSettingsClient : HeosUpnpClient
                     // Address fields depend on the "dhcp" field being false, so they apply only
                     // when automatic addressing is off.
                     fields.Add(new DeviceSetting(name, label,
-                        canEdit ? DeviceSettingKind.Text : DeviceSettingKind.Label, node.Value, null,
+                        canEdit ? DeviceSettingKind.Text : DeviceSettingKind.Information, node.Value, null,
                         "", canEdit ? [new DeviceSettingCondition("dhcp", "false")] : null));
                 }
             }
@@ -510,8 +510,8 @@ internal sealed class HeosDeviceSettingsClient : HeosUpnpClient
 
     private async Task<bool> Discover(CancellationToken token)
     {
-        var document = await Download(_descriptionUri, token).ConfigureAwait(false);
-        var query = document.DescendantsAndSelf();
+        var document = await ReadXml(_descriptionUri, token).ConfigureAwait(false);
+        var query = document.Root!.DescendantsAndSelf();
         // A relative control URL resolves against URLBase when present, otherwise against the
         // description address.
         var parsedBase = Uri.TryCreate(
@@ -523,15 +523,16 @@ internal sealed class HeosDeviceSettingsClient : HeosUpnpClient
             .Select(e => new
             {
                 Type = Value(e, "serviceType"),
-                Control = new Uri(parsedBase ? root! : _descriptionUri, Value(e, "controlURL"))
+                Control = new Uri(parsedBase ? root! : _descriptionUri, Value(e, "controlURL")),
+                Description = new Uri(parsedBase ? root! : _descriptionUri, Value(e, "SCPDURL"))
             })
             .Where(e => e.Control.Scheme == Uri.UriSchemeHttp && e.Control.Port == 60006)
             .OrderByDescending(e => e.Type)
             .FirstOrDefault()
             ?? throw new HeosUpnpClient.SoapFaultException(
-                0, "The device did not expose its settings service.");
+                "The device did not expose its settings service.");
         _service = new Service(found.Type, found.Control);
-        var serviceDocument = await Download(_service.DescriptionUri, token).ConfigureAwait(false)!;
+        var serviceDocument = await ReadXml(found.Description, token).ConfigureAwait(false)!;
         foreach (var action in serviceDocument.Descendants().Where(e => e.Name.LocalName == "action"))
         {
             _actions[Value(action, "name")] = action;

@@ -61,7 +61,7 @@ public class HeosInputSelectionCapability : IInputSelectionCapability, IHeosAudi
 
     public string AudioComponentId => _heosAudioComponent.Id;
 
-    public AudioComponentType ComponentType => AudioComponentType.Heos;
+    public AudioComponentType ComponentType => AudioComponentType.Amplifier;
 
     public HeosInputSelectionCapability(HeosAudioComponent heosAudioComponent, INotificationService notificationService)
     {
@@ -109,7 +109,7 @@ public class HeosInputSelectionCapability : IInputSelectionCapability, IHeosAudi
         if (controlAvailable)
         {
             var denonSources = DenonAvrInputCatalog.Entries
-                .Select(entry => new AmpSource(entry.Token, entry.Label, null, AudioSourceTransport.LocalInput))
+                .Select(entry => new AmpSource(entry.SourceId, entry.Label, null, AudioSourceTransport.Unknown))
                 .ToArray();
             lock (_stateLock)
             {
@@ -389,7 +389,7 @@ public class HeosInputSelectionCapability : IInputSelectionCapability, IHeosAudi
             .Where(item => item.Playable && !string.IsNullOrWhiteSpace(item.MediaId))
             .GroupBy(item => item.MediaId, StringComparer.OrdinalIgnoreCase)
             .Select(group => group.First())
-            .Select(item => new AmpSource(item.MediaId, item.Name))
+            .Select(item => new AmpSource(item.MediaId, item.Name, null))
             .ToArray();
     }
 

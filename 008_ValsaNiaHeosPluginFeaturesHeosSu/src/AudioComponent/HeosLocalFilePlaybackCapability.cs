@@ -25,7 +25,7 @@ internal sealed class HeosLocalFilePlaybackCapability : ILocalFilePlaybackCapabi
 
     public string AudioComponentId => _audioComponent.Id;
 
-    public AudioComponentType ComponentType => AudioComponentType.NetworkStreamer;
+    public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
 
     public bool SupportsFileExtension(string fileExtension) => SupportedExtensions.Contains(NormalizeExtension(fileExtension));
 

@@ -32,7 +32,7 @@ public class HeosNowPlayingUpdatesCapability : INowPlayingUpdatesCapability, IHe
 
     public string AudioComponentId => _heosAudioComponent.Id;
 
-    public AudioComponentType ComponentType => AudioComponentType.NetworkStreamer;
+    public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
 
     public async Task<CurrentTrackInfo?> GetWhatsNowPlaying()
     {
@@ -61,7 +61,7 @@ public class HeosNowPlayingUpdatesCapability : INowPlayingUpdatesCapability, IHe
             var trackInfo = new CurrentTrackInfo(
                 trackName: trackName,
                 artists: artists,
-                isCdPlaying: false,
+                isLiked: false,
                 isPlaying: isPlaying)
             {
                 AlbumArtUrl = primaryImageUri?.ToString(),
@@ -102,10 +102,10 @@ public class HeosNowPlayingUpdatesCapability : INowPlayingUpdatesCapability, IHe
         // Both MediaId and Station are offered, so the registry can match the app's stream by
         // either.
         return new ValsaNiaStreamPlaybackObservation(
-            Locators: [nowPlaying.MediaId, nowPlaying.Station],
-            TrackName: trackName,
+            ResourceIdentifiers: [nowPlaying.MediaId, nowPlaying.Station],
+            TrackTitle: trackName,
             IsPlaying: isPlaying,
-            AllowsRangeUnlock: !isUrlStream && (nowPlaying.SourceId.HasValue || !string.IsNullOrWhiteSpace(nowPlaying.MediaId)),
+            IsConclusive: !isUrlStream && (nowPlaying.SourceId.HasValue || !string.IsNullOrWhiteSpace(nowPlaying.MediaId)),
             IsUrlStream: isUrlStream);
     }
 

@@ -24,7 +24,7 @@ public class HeosPlaybackControlCapability : IPlaybackControlCapability, IHeosAu
 
     public string AudioComponentId => _heosAudioComponent.Id;
 
-    public AudioComponentType ComponentType => AudioComponentType.NetworkStreamer;
+    public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
 
     public async Task Play()
     {
@@ -77,7 +77,7 @@ public class HeosPlaybackControlCapability : IPlaybackControlCapability, IHeosAu
         {
             // The app's own streams are stepped by the registry. Only when it declines does the
             // device's queue skip.
-            if (await TryNavigateValsaNiaStreamAsync(ValsaNiaStreamNavigationDirection.Forward).ConfigureAwait(false))
+            if (await TryNavigateValsaNiaStreamAsync(ValsaNiaStreamNavigationDirection.Next).ConfigureAwait(false))
             {
                 return;
             }
@@ -96,7 +96,7 @@ public class HeosPlaybackControlCapability : IPlaybackControlCapability, IHeosAu
 
         try
         {
-            if (await TryNavigateValsaNiaStreamAsync(ValsaNiaStreamNavigationDirection.Backward).ConfigureAwait(false))
+            if (await TryNavigateValsaNiaStreamAsync(ValsaNiaStreamNavigationDirection.Previous).ConfigureAwait(false))
             {
                 return;
             }
@@ -139,7 +139,7 @@ public class HeosPlaybackControlCapability : IPlaybackControlCapability, IHeosAu
             _heosAudioComponent).ConfigureAwait(false);
         LogRejected(
             succeeded,
-            direction == ValsaNiaStreamNavigationDirection.Forward
+            direction == ValsaNiaStreamNavigationDirection.Next
                 ? "HiFi Control stream next"
                 : "HiFi Control stream previous");
 

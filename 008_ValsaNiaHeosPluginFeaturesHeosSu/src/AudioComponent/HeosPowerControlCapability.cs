@@ -29,7 +29,7 @@ public class HeosPowerControlCapability(HeosAudioComponent heosAudioComponent, I
 
     public string AudioComponentId => heosAudioComponent.Id;
 
-    public AudioComponentType ComponentType => AudioComponentType.Input;
+    public AudioComponentType ComponentType => AudioComponentType.Amplifier;
 
     public async Task<PowerState> GetPowerState()
     {

@@ -19,7 +19,7 @@ internal partial class HeosPresetCapability(HeosAudioComponent heosAudioComponen
     private static partial Regex TuneInStationGuideIdPattern();
 
     public string AudioComponentId => heosAudioComponent.Id;
-    public AudioComponentType ComponentType { get; init; } = AudioComponentType.Preset;
+    public AudioComponentType ComponentType { get; init; } = AudioComponentType.MusicPlayer;
 
     public async Task<IReadOnlyCollection<Preset>> GetPresets()
     {

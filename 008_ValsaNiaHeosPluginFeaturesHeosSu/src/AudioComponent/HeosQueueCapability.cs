@@ -31,7 +31,7 @@ internal class HeosQueueCapability : IQueueCapability, IHeosAudioComponentCapabi
    }
 
    public string AudioComponentId => _component.Id;
-   public AudioComponentType ComponentType => AudioComponentType.Network;
+   public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
    public bool SupportsQueueEditing => true;
 
    public async Task<QueueState?> GetQueueStateAsync()
@@ -123,7 +123,7 @@ internal class HeosQueueCapability : IQueueCapability, IHeosAudioComponentCapabi
    {
       var streamQueueOverride = _streamPlaybackRegistry?.GetQueueStateOverride(
          AudioComponentId,
-         includeAllTracks: true);
+         fullQueue: true);
       if (streamQueueOverride != null)
       {
          return streamQueueOverride;
@@ -235,9 +235,9 @@ internal class HeosQueueCapability : IQueueCapability, IHeosAudioComponentCapabi
          // The cycle runs Off, On, OnOne and back to Off. Any other value restarts at Off.
          var nextMode = playMode.Repeat switch
          {
-            ValsaNia.HeosClient.Models.RepeatMode.Off => ValsaNia.HeosClient.Models.RepeatMode.On,
-            ValsaNia.HeosClient.Models.RepeatMode.On => ValsaNia.HeosClient.Models.RepeatMode.OnOne,
-            ValsaNia.HeosClient.Models.RepeatMode.OnOne => ValsaNia.HeosClient.Models.RepeatMode.Off,
+            ValsaNia.HeosClient.Models.RepeatMode.Off => ValsaNia.HeosClient.Models.RepeatMode.All,
+            ValsaNia.HeosClient.Models.RepeatMode.All => ValsaNia.HeosClient.Models.RepeatMode.One,
+            ValsaNia.HeosClient.Models.RepeatMode.One => ValsaNia.HeosClient.Models.RepeatMode.Off,
             _ => ValsaNia.HeosClient.Models.RepeatMode.Off
          };
 
@@ -302,7 +302,7 @@ internal class HeosQueueCapability : IQueueCapability, IHeosAudioComponentCapabi
       _playModeChangedSubscription = _component.HeosClient.Events
                                                .OfType<PlayerPlayModeChangedEvent>()
                                                .Where(e => e.PlayerId == _component.PlayerId)
-                                               .Subscribe(_ =>
+                                               .Subscribe(e =>
                                                {
                                                   // The refresh runs on the thread pool so the event
                                                   // stream is not blocked by the network round trips.
@@ -313,7 +313,7 @@ internal class HeosQueueCapability : IQueueCapability, IHeosAudioComponentCapabi
       _queueChangedSubscription = _component.HeosClient.Events
                                             .OfType<PlayerQueueChangedEvent>()
                                             .Where(e => e.PlayerId == _component.PlayerId)
-                                            .Subscribe(_ =>
+                                            .Subscribe(e =>
                                             {
                                                _ = Task.Run(async () => { await NotifyQueueChanged(); });
                                             });
@@ -321,7 +321,7 @@ internal class HeosQueueCapability : IQueueCapability, IHeosAudioComponentCapabi
       _nowPlayingChangedSubscription = _component.HeosClient.Events
                                                  .OfType<PlayerNowPlayingChangedEvent>()
                                                  .Where(e => e.PlayerId == _component.PlayerId)
-                                                 .Subscribe(_ =>
+                                                 .Subscribe(e =>
                                                  {
                                                     _ = Task.Run(async () => { await NotifyQueueChanged(); });
                                                  });
@@ -367,8 +367,8 @@ internal class HeosQueueCapability : IQueueCapability, IHeosAudioComponentCapabi
    {
       return mode switch
       {
-         ValsaNia.HeosClient.Models.RepeatMode.On => QueueRepeatMode.All,
-         ValsaNia.HeosClient.Models.RepeatMode.OnOne => QueueRepeatMode.One,
+         ValsaNia.HeosClient.Models.RepeatMode.All => QueueRepeatMode.All,
+         ValsaNia.HeosClient.Models.RepeatMode.One => QueueRepeatMode.One,
          ValsaNia.HeosClient.Models.RepeatMode.Off => QueueRepeatMode.Off,
          _ => QueueRepeatMode.Off
       };

@@ -64,7 +64,7 @@ internal class HeosSearchCapability : ISearchCapability, IHeosAudioComponentCapa
     public string AudioComponentId => _component.Id;
 
     /// <inheritdoc/>
-    public AudioComponentType ComponentType => AudioComponentType.Secondary;
+    public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
 
     /// <inheritdoc/>
     public async Task<SearchResults> SearchAsync(
@@ -119,7 +119,7 @@ internal class HeosSearchCapability : ISearchCapability, IHeosAudioComponentCapa
                     }
 
                     // Search for tracks
-                    if ((filter & SearchResultTypeFilter.Track) != 0)
+                    if ((filter & SearchResultTypeFilter.Tracks) != 0)
                     {
                         // The search criteria are checked first so that no request is sent for a
                         // criterion this source does not offer.
@@ -134,7 +134,7 @@ internal class HeosSearchCapability : ISearchCapability, IHeosAudioComponentCapa
                     }
 
                     // Search for albums
-                    if ((filter & SearchResultTypeFilter.Album) != 0)
+                    if ((filter & SearchResultTypeFilter.Albums) != 0)
                     {
                         if (criteriaList.Any(c => c.CriteriaId == AlbumCriteriaId))
                         {
@@ -145,7 +145,7 @@ internal class HeosSearchCapability : ISearchCapability, IHeosAudioComponentCapa
                     }
 
                     // Search for artists
-                    if ((filter & SearchResultTypeFilter.Artist) != 0)
+                    if ((filter & SearchResultTypeFilter.Artists) != 0)
                     {
                         if (criteriaList.Any(c => c.CriteriaId == ArtistCriteriaId))
                         {
@@ -235,7 +235,7 @@ internal class HeosSearchCapability : ISearchCapability, IHeosAudioComponentCapa
                         playerId,
                         data.SourceId,
                         data.ContainerId,
-                        ValsaNia.HeosClient.Commands.Browse.AddToQueueOption.Replace,
+                        ValsaNia.HeosClient.Commands.Browse.AddToQueueOption.ReplaceAndPlay,
                         cancellationToken
                     ).ConfigureAwait(false);
                 }
@@ -261,7 +261,7 @@ internal class HeosSearchCapability : ISearchCapability, IHeosAudioComponentCapa
                 }
                 break;
 
-            case PlaybackAction.AddToEnd:
+            case PlaybackAction.AddToQueue:
                 if (!string.IsNullOrEmpty(data.ContainerId))
                 {
                     await client.AddToQueueAsync(

@@ -53,7 +53,7 @@ public sealed class HeosSoundControlCapability : ISoundControlCapability, IHeosA
     }
 
     public string AudioComponentId => _component.Id;
-    public AudioComponentType ComponentType => AudioComponentType.Primary;
+    public AudioComponentType ComponentType => AudioComponentType.Amplifier;
     /// <summary>
     /// Enabled only while the current connection's last read returned at least one control; a
     /// failed or empty read clears this.

@@ -59,7 +59,7 @@ internal sealed class HeosSoundControlClient(HttpClient http, Uri descriptionUri
                 var output = RequiredValue(await Invoke(binding.Service, binding.GetAction,
                     binding.ReadArguments(), token).ConfigureAwait(false), binding.OutputArgument);
                 double value;
-                if (binding.Control.Kind == SoundControlKind.Boolean)
+                if (binding.Control.Kind == SoundControlKind.Toggle)
                 {
                     // Orientation values other than hor and ver are dropped instead of being
                     // mapped. A vertical placement maps to 1.
@@ -90,7 +90,7 @@ internal sealed class HeosSoundControlClient(HttpClient http, Uri descriptionUri
         // Nothing is sent when the value already matches, so the read-back check is also skipped.
         if (value == target.Value) return current;
         var binding = _bindings!.Single(b => b.Control.Id == id);
-        var text = target.Kind == SoundControlKind.Boolean ?
+        var text = target.Kind == SoundControlKind.Toggle ?
             value == 1 ? "ver" : "hor" : (value + binding.Offset).ToString("0.########", CultureInfo.InvariantCulture);
         var arguments = binding.ReadArguments().Append(new XElement(binding.InputArgument, text));
         await Invoke(binding.Service, binding.SetAction, arguments, token).ConfigureAwait(false);
@@ -147,7 +147,7 @@ internal sealed class HeosSoundControlClient(HttpClient http, Uri descriptionUri
                     // 4, so the control shows -10..10.
                     var offset = minimum < 0 ? (minimum + maximum) / 2 : 0;
                     var control = new SoundControl(specification.Id, specification.Name,
-                        SoundControlKind.Number, 0, minimum - offset, maximum - offset, step, "", true,
+                        SoundControlKind.Range, 0, minimum - offset, maximum - offset, step, "", true,
                         specification.CommonType);
                     specs.Add(new Binding(hostedService, getActionName, setActionName,
                         specification.Output, specification.Input, control, offset, true));
@@ -171,7 +171,7 @@ internal sealed class HeosSoundControlClient(HttpClient http, Uri descriptionUri
                         .SetEquals(["hor", "ver"]))
                 {
                     var orientation = new SoundControl("vertical-placement", "Vertical placement",
-                        SoundControlKind.Boolean, 0, 0, 1, 1, "", true);
+                        SoundControlKind.Toggle, 0, 0, 1, 1, "", true);
                     specs.Add(new Binding(hostedService, "GetDeviceOrientation", "SetDeviceOrientation",
                         "deviceOrientation", "deviceOrientation", orientation, 0, false));
                 }

@@ -29,7 +29,7 @@ internal static class HeosSourceMetadata
     public static AudioSourceTransport GetTransport(long? sourceId)
     {
         return GetDisplayName(sourceId) is null
-            ? AudioSourceTransport.None
-            : AudioSourceTransport.Service;
+            ? AudioSourceTransport.Unknown
+            : AudioSourceTransport.Network;
     }
 }

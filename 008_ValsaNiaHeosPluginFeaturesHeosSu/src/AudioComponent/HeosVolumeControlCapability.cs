@@ -60,7 +60,7 @@ public class HeosVolumeControlCapability : IVolumeControlCapability, IHeosAudioC
 
     public string AudioComponentId => _heosAudioComponent.Id;
 
-    public AudioComponentType ComponentType => AudioComponentType.DigitalResolutionProcessor;
+    public AudioComponentType ComponentType => AudioComponentType.Amplifier;
 
     public double MinDecibel => -80.0;
 

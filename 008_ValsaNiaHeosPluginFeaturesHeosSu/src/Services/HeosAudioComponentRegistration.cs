@@ -1,5 +1,5 @@
 using ValsaNia.Contracts.Features.AudioComponents;
-using System.Windows.Media.Imaging;
+using ValsaNia.Contracts.Presentation;
 
 namespace ValsaNia.HeosPlugin.Features.HeosSupport.Services
 {
@@ -16,7 +16,7 @@ namespace ValsaNia.HeosPlugin.Features.HeosSupport.Services
             string hostname,
             string macAddress,
             string displayName,
-            BitmapImage? icon)
+            ImageData? icon = null)
             : base(
                 id,
                 provider,
@@ -24,7 +24,7 @@ namespace ValsaNia.HeosPlugin.Features.HeosSupport.Services
                 modelName,
                 displayName,
                 icon,
-                new[] { AudioComponentType.Amplifier, AudioComponentType.Streamer },
+                new[] { AudioComponentType.Amplifier, AudioComponentType.MusicPlayer },
                 "HEOS")
         {
             // CreateFrom reads HostName from this registration to build the component, so it must

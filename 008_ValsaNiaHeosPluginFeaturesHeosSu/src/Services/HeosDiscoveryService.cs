@@ -101,7 +101,7 @@ internal class HeosDiscoveryService : IAudioComponentDiscoveryService
 
                 var registration = new HeosAudioComponentRegistration(
                     id: componentId,
-                    supportProvider: heosSupport,
+                    provider: heosSupport,
                     brandName: manufacturer,
                     modelName: modelName,
                     hostname: device.IpAddress,

@@ -1,6 +1,7 @@
 using ValsaNia.Contracts.Features.AudioComponents;
 using ValsaNia.Contracts.Features.FavoriteDevices;
 using ValsaNia.Contracts.Utilities;
+using ValsaNia.Contracts.Presentation;
 using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Collections.Generic;
@@ -58,7 +59,7 @@ class HeosPlayerRegistrar : IHeosPlayerRegistrar
                 hostname,
                 macAddress,
                 device.DisplayName,
-                ImageHelper.CreateBitmapImageFromBase64(device.ProductImageData));
+                new ImageData(device.ProductImageData));
             _registrationsPerFavoriteId[device.Id] = registration;
             _audioComponentRegistry.Register(registration);
         }

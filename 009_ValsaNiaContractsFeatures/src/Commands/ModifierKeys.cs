@@ -15,5 +15,7 @@ public enum ModifierKeys
     /// </summary>
     Control = 1 << 1,
     Alt = 1 << 0,
-    Shift = 1 << 2
+    Shift = 1 << 2,
+    /// <summary>The platform key: the Windows logo key, Command on a Mac.</summary>
+    Windows = 1 << 3
 }

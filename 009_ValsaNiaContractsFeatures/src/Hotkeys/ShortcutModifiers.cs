@@ -7,8 +7,8 @@ public enum ShortcutModifiers
 {
     None = 0,
     /// <summary>
-    /// Control is bit 0 and Alt is bit 1, the opposite of ModifierKeys. Command (8) has no
-    /// counterpart there.
+    /// Control is bit 0 and Alt is bit 1, the opposite of ModifierKeys. Command (8) is
+    /// ModifierKeys.Windows there.
     /// </summary>
     Control = 1 << 0,
     Alt = 1 << 1,

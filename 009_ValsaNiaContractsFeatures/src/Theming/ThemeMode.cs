@@ -9,5 +9,9 @@ public enum ThemeMode
     /// Dark is value 0, so it is default(ThemeMode).
     /// </summary>
     Dark,
-    Light
+    Light,
+    /// <summary>
+    /// Follows the operating system's appearance.
+    /// </summary>
+    System
 }

@@ -53,7 +53,7 @@ namespace ValsaNia.BluOSPlugin.Features.BluOSSupport.AudioComponent
             Model = model;
             Hostname = hostname;
 
-            Status = AudioComponentStatus.Disconnected;
+            Status = AudioComponentStatus.NotConnected;
 
             Capabilities =
             [
@@ -64,8 +64,8 @@ namespace ValsaNia.BluOSPlugin.Features.BluOSSupport.AudioComponent
                 new BluOSNowPlayingUpdatesCapability(this, serviceProvider),
                 new BluOSPlaybackControlCapability(this, serviceProvider),
                 new BluOSPlaybackPositionControlCapability(this),
-                new BluOSPresetCapability(this) { ComponentType = AudioComponentType.Player },
-                new BluOSPresetCapability(this) { ComponentType = AudioComponentType.Speaker },
+                new BluOSPresetCapability(this) { ComponentType = AudioComponentType.MusicPlayer },
+                new BluOSPresetCapability(this) { ComponentType = AudioComponentType.Amplifier },
                 new BluOSQueueCapability(this, serviceProvider),
                 new BluOSSearchCapability(this),
                 new BluOSBrowseCapability(this),
@@ -133,7 +133,7 @@ namespace ValsaNia.BluOSPlugin.Features.BluOSSupport.AudioComponent
                 // Any failure, including cancellation, resets capabilities and the health monitor
                 // before reporting Disconnected with the cause.
                 Disconnect();
-                ChangeStatus(AudioComponentStatus.Disconnected, e);
+                ChangeStatus(AudioComponentStatus.NotConnected, e);
             }
         }
 
@@ -222,7 +222,7 @@ namespace ValsaNia.BluOSPlugin.Features.BluOSSupport.AudioComponent
                         // Unlike HandleConnectionError, this path does not take _connectionGate.
                         Disconnect();
                         ChangeStatus(
-                            AudioComponentStatus.Disconnected,
+                            AudioComponentStatus.NotConnected,
                             new AudioComponentConnectionLostException("Device is no longer reachable."));
                         return;
                     }
@@ -266,7 +266,7 @@ namespace ValsaNia.BluOSPlugin.Features.BluOSSupport.AudioComponent
                     return;
                 }
                 Disconnect();
-                ChangeStatus(AudioComponentStatus.Disconnected, exception);
+                ChangeStatus(AudioComponentStatus.NotConnected, exception);
             }
         }
 
@@ -284,7 +284,7 @@ namespace ValsaNia.BluOSPlugin.Features.BluOSSupport.AudioComponent
                 // StartConnecting calls return at once.
                 _disposedCancellation.Cancel();
                 Disconnect();
-                ChangeStatus(AudioComponentStatus.Disconnected);
+                ChangeStatus(AudioComponentStatus.NotConnected);
             }
         }
     }

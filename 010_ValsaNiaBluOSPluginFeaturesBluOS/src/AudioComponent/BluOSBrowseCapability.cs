@@ -21,7 +21,7 @@ internal class BluOSBrowseCapability : IBrowseCapability, IBluOSAudioComponentCa
     private const string Ecosystem = "BluOS";
 
     public string AudioComponentId => _bluOSAudioComponent.Id;
-    public AudioComponentType ComponentType => AudioComponentType.Player;
+    public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
 
     public BluOSBrowseCapability(BluOSAudioComponent bluOSAudioComponent)
     {
@@ -244,7 +244,7 @@ internal class BluOSBrowseCapability : IBrowseCapability, IBluOSAudioComponentCa
         // without a playURL is a container, and a playURL without being resolvable is a track.
         if (entry.IsResolvable && string.IsNullOrEmpty(entry.PlayURL))
         {
-            return BrowseItemType.Container;
+            return BrowseItemType.Folder;
         }
 
         if (!string.IsNullOrEmpty(entry.PlayURL) && !entry.IsResolvable)
@@ -252,14 +252,14 @@ internal class BluOSBrowseCapability : IBrowseCapability, IBluOSAudioComponentCa
             return BrowseItemType.Track;
         }
 
-        return BrowseItemType.Container;
+        return BrowseItemType.Folder;
     }
 
     private static BrowseCategoryTag InferTagsForService(string? name)
     {
         if (string.IsNullOrEmpty(name))
         {
-            return BrowseCategoryTag.Generic;
+            return BrowseCategoryTag.None;
         }
 
         var n = name.ToLowerInvariant();
@@ -276,14 +276,14 @@ internal class BluOSBrowseCapability : IBrowseCapability, IBluOSAudioComponentCa
         }
         if (n.Contains("local") || n.Contains("nas") || n.Contains("usb") || n.Contains("server") || n.Contains("library"))
         {
-            return BrowseCategoryTag.Personal;
+            return BrowseCategoryTag.Folders;
         }
         if (n.Contains("preset"))
         {
-            return BrowseCategoryTag.Offline;
+            return BrowseCategoryTag.None;
         }
 
-        return BrowseCategoryTag.Streaming;
+        return BrowseCategoryTag.None;
     }
 
     private static string InferIconForService(string? name)

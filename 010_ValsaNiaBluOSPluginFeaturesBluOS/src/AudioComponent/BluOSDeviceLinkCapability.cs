@@ -29,7 +29,7 @@ namespace ValsaNia.BluOSPlugin.Features.BluOSSupport.AudioComponent
 
         public string AudioComponentId => _component.Id;
 
-        public AudioComponentType ComponentType => AudioComponentType.Source;
+        public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
 
         public string LinkTechnologyName => "BluOS Grouping";
 
@@ -83,14 +83,14 @@ namespace ValsaNia.BluOSPlugin.Features.BluOSSupport.AudioComponent
                 // slave.
                 var members = new List<DeviceLinkMember>
                 {
-                    new(_component.Id, state.Role == GroupingRole.Slave ? DeviceLinkRole.Member : DeviceLinkRole.Host)
+                    new(_component.Id, state.Role == GroupingRole.Slave ? DeviceLinkRole.Member : DeviceLinkRole.Leader)
                 };
 
                 foreach (var node in state.GroupNodes)
                 {
                     members.Add(new DeviceLinkMember(
-                        ResolveComponentIdByHost(node.Endpoint.Host),
-                        node.Role == GroupingRole.Slave ? DeviceLinkRole.Member : DeviceLinkRole.Host));
+                        ResolveComponentIdByHost(Services.BluOSAddress.ToSavedAddress(node.Endpoint)),
+                        node.Role == GroupingRole.Slave ? DeviceLinkRole.Member : DeviceLinkRole.Leader));
                 }
 
                 return new DeviceLinkState(members);

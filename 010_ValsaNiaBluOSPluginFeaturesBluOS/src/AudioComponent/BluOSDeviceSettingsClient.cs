@@ -41,7 +41,7 @@ sealed class BluOSDeviceSettingsClient(HttpClient http, Uri endpoint) {
             // Dual ranges are sent as "min,max" (for example "-60,-10"), booleans as ON or OFF,
             // and every other kind as the raw value.
             string encoded = next.Fields.Length == 2 ? string.Join(',', next.Fields.Select(f => values[f.Id]))
-                : next.Fields[0].Kind == DeviceSettingKind.Boolean ? values[next.Fields[0].Id] == "true" ? "ON" : "OFF"
+                : next.Fields[0].Kind == DeviceSettingKind.Toggle ? values[next.Fields[0].Id] == "true" ? "ON" : "OFF"
                 : values[next.Fields[0].Id];
             var uri = new UriBuilder(baseUri) { Path = next.Path, Query = $"{Uri.EscapeDataString(next.Parameter)}={Uri.EscapeDataString(encoded)}" }.Uri;
             using HttpResponseMessage response = await httpClient.GetAsync(uri, token).ConfigureAwait(false);
@@ -59,7 +59,7 @@ sealed class BluOSDeviceSettingsClient(HttpClient http, Uri endpoint) {
     static void Validate(Binding binding, IReadOnlyDictionary<string, string> values) {
         foreach (DeviceSetting field in binding.Fields) {
             string value = values[field.Id];
-            if (field.Kind == DeviceSettingKind.Boolean ? value is not ("true" or "false")
+            if (field.Kind == DeviceSettingKind.Toggle ? value is not ("true" or "false")
                 : field.Kind == DeviceSettingKind.Choice && field.Options?.Any(o => o.Id == value) != true)
                 throw new ArgumentException($"Choose a valid value for {field.Name}.");
             // Unchanged text is not checked, so a value the player already holds is never rejected
@@ -133,7 +133,7 @@ sealed class BluOSDeviceSettingsClient(HttpClient http, Uri endpoint) {
                 DeviceSetting Field(string key, string text, DeviceSettingKind kind, string current, DeviceSettingOption[]? choices = null)
                     => new(key, text, kind, current, choices, Attr(setting, "explanation"), conditions, enabled);
                 DeviceSetting[] fields;
-                if (type == "boolean" && raw is "ON" or "OFF") fields = [Field(id, label, DeviceSettingKind.Boolean, raw == "ON" ? "true" : "false")];
+                if (type == "boolean" && raw is "ON" or "OFF") fields = [Field(id, label, DeviceSettingKind.Toggle, raw == "ON" ? "true" : "false")];
                 else if (type == "text") fields = [Field(id, label, DeviceSettingKind.Text, raw)];
                 else if (type is "list" or "iconlist") {
                     var options = setting.Elements("value").Select(v => { string value = Attr(v, "name"), display = Attr(v, "displayName"); return new DeviceSettingOption(value, display is { Length: > 0 } ? display : IconName(Attr(v, "name"))); })

@@ -21,7 +21,7 @@ internal sealed class BluOSLocalFilePlaybackCapability(BluOSAudioComponent audio
 	};
 
 	public string AudioComponentId => audioComponent.Id;
-	public AudioComponentType ComponentType => AudioComponentType.Streamer;
+	public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
 
 	public bool SupportsFileExtension(string fileExtension) =>
 		SupportedExtensions.Contains(NormalizeExtension(fileExtension));

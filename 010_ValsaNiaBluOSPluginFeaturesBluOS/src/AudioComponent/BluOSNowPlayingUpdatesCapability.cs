@@ -1,6 +1,5 @@
 using Blu4Net;
 using ValsaNia.BluOSPlugin.Features.BluOSSupport.Services;
-using ValsaNia.Contracts.Common;
 using ValsaNia.Contracts.Features.AudioComponents;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.LocalFilePlayback;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.NowPlayingUpdates;
@@ -33,7 +32,7 @@ public class BluOSNowPlayingUpdatesCapability : INowPlayingUpdatesCapability, IB
 
     public string AudioComponentId => _bluOSAudioComponent.Id;
 
-    public AudioComponentType ComponentType => AudioComponentType.Device;
+    public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
 
     public async Task<CurrentTrackInfo?> GetWhatsNowPlaying()
     {
@@ -121,8 +120,8 @@ public class BluOSNowPlayingUpdatesCapability : INowPlayingUpdatesCapability, IB
             [media.StreamUrl, media.SongID, media.TrackstationID],
             trackName,
             IsActivelyPlaying(media.PlayerState),
-            HasDirectStreamUrl: !string.IsNullOrWhiteSpace(media.StreamUrl) || !string.IsNullOrWhiteSpace(media.ServiceName),
-            SuppressNavigation: !string.IsNullOrWhiteSpace(media.StreamUrl) || string.Equals(media.ServiceName, "URL", StringComparison.OrdinalIgnoreCase));
+            IsConclusive: !string.IsNullOrWhiteSpace(media.StreamUrl) || !string.IsNullOrWhiteSpace(media.ServiceName),
+            IsUrlStream: !string.IsNullOrWhiteSpace(media.StreamUrl) || string.Equals(media.ServiceName, "URL", StringComparison.OrdinalIgnoreCase));
     }
 
     private static bool IsLosslessQuality(string quality)

@@ -23,7 +23,7 @@ internal class BluOSPlaybackControlCapability : IPlaybackControlCapability
 
     public string AudioComponentId => _bluOSAudioComponent.Id;
 
-    public AudioComponentType ComponentType => AudioComponentType.Device;
+    public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
 
     public async Task Play()
     {

@@ -16,7 +16,7 @@ public class BluOSPlaybackPositionControlCapability : IPlaybackPositionControlCa
 
     public string AudioComponentId => _bluOSAudioComponent.Id;
 
-    public AudioComponentType ComponentType => AudioComponentType.Device;
+    public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
 
     /// <summary>
     /// Returns null when there is no player or the state is Unknown, so "not known" stays distinct

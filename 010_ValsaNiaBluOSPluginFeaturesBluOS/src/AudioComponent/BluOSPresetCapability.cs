@@ -15,7 +15,7 @@ internal class BluOSPresetCapability : IPresetCapability
     public BluOSPresetCapability(BluOSAudioComponent bluOSAudioComponent)
     {
         _bluOSAudioComponent = bluOSAudioComponent;
-        ComponentType = AudioComponentType.Device;
+        ComponentType = AudioComponentType.MusicPlayer;
     }
 
     public string AudioComponentId => _bluOSAudioComponent.Id;

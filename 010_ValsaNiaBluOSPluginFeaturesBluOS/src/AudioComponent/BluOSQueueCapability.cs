@@ -32,7 +32,7 @@ internal class BluOSQueueCapability : IQueueCapability, IBluOSAudioComponentCapa
     }
 
     public string AudioComponentId => _audioComponent.Id;
-    public AudioComponentType ComponentType => AudioComponentType.BluOSPlayer;
+    public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
     public bool SupportsQueueEditing => true; // BluOS supports queue editing
 
     public async Task<QueueState?> GetQueueStateAsync()
@@ -127,8 +127,8 @@ internal class BluOSQueueCapability : IQueueCapability, IBluOSAudioComponentCapa
 
     public async Task<QueueState?> GetFullQueueStateAsync()
     {
-        // includeAll asks the override for the whole queue rather than the short preview.
-        if (_streamPlaybackRegistry.Value?.GetQueueStateOverride(AudioComponentId, includeAll: true) is { } streamQueueState)
+        // fullQueue asks the override for the whole queue rather than the short preview.
+        if (_streamPlaybackRegistry.Value?.GetQueueStateOverride(AudioComponentId, fullQueue: true) is { } streamQueueState)
         {
             return streamQueueState;
         }

@@ -18,7 +18,7 @@ internal class BluOSSearchCapability(BluOSAudioComponent bluOSAudioComponent) : 
 
     public string AudioComponentId => _bluOSAudioComponent.Id;
 
-    public ValsaNia.Contracts.Features.AudioComponents.AudioComponentType ComponentType => ValsaNia.Contracts.Features.AudioComponents.AudioComponentType.Input;
+    public ValsaNia.Contracts.Features.AudioComponents.AudioComponentType ComponentType => ValsaNia.Contracts.Features.AudioComponents.AudioComponentType.MusicPlayer;
 
     private const int MaxItemsPerCategory = 25;
 
@@ -241,10 +241,10 @@ internal class BluOSSearchCapability(BluOSAudioComponent bluOSAudioComponent) : 
         // Unknown result types are always accepted regardless of the filter.
         return type switch
         {
-            SearchResultType.Track => filter.HasFlag(SearchResultTypeFilter.Track),
-            SearchResultType.Album => filter.HasFlag(SearchResultTypeFilter.Album),
-            SearchResultType.Artist => filter.HasFlag(SearchResultTypeFilter.Artist),
-            SearchResultType.Playlist => filter.HasFlag(SearchResultTypeFilter.Playlist),
+            SearchResultType.Track => filter.HasFlag(SearchResultTypeFilter.Tracks),
+            SearchResultType.Album => filter.HasFlag(SearchResultTypeFilter.Albums),
+            SearchResultType.Artist => filter.HasFlag(SearchResultTypeFilter.Artists),
+            SearchResultType.Playlist => filter.HasFlag(SearchResultTypeFilter.Playlists),
             _ => true
         };
     }

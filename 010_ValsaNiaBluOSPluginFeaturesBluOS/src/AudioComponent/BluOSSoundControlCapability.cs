@@ -55,7 +55,7 @@ public sealed class BluOSSoundControlCapability : ISoundControlCapability, IBluO
 
     public string AudioComponentId => _component.Id;
 
-    public AudioComponentType ComponentType => AudioComponentType.LeafNode;
+    public AudioComponentType ComponentType => AudioComponentType.Amplifier;
 
     /// <summary>
     /// Enabled only while the current connection has returned at least one control; a reconnect or

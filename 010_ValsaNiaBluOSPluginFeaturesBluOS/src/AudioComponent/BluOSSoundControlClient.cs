@@ -138,7 +138,7 @@ internal sealed class BluOSSoundControlClient
             {
                 CommonType = id switch
                 {
-                    "eq-switch" => SoundControlCommonType.LoudnessFilter,
+                    "eq-switch" => SoundControlCommonType.ToneControls,
                     "eq-bass" => SoundControlCommonType.Bass,
                     "eq-treble" => SoundControlCommonType.Treble,
                     "balance" => SoundControlCommonType.Balance,

@@ -25,7 +25,7 @@ internal static class BluOSTaskExtensions
         }
         catch (Exception ex)
         {
-            audioComponent.ChangeStatus(AudioComponentStatus.Error, ex);
+            audioComponent.ChangeStatus(AudioComponentStatus.NotConnected, ex);
         }
     }
 
@@ -50,7 +50,7 @@ internal static class BluOSTaskExtensions
             // Only exact type matches are ignored; a subclass of a listed type still sets Error
             // status.
             if (!exceptionTypesToIgnore.Contains(ex.GetType()))
-                audioComponent.ChangeStatus(AudioComponentStatus.Error, ex);
+                audioComponent.ChangeStatus(AudioComponentStatus.NotConnected, ex);
         }
         return default!;
     }
@@ -73,7 +73,7 @@ internal static class BluOSTaskExtensions
         }
         catch (Exception ex)
         {
-            audioComponent.ChangeStatus(AudioComponentStatus.Error, ex);
+            audioComponent.ChangeStatus(AudioComponentStatus.NotConnected, ex);
             return false;
         }
     }
@@ -95,7 +95,7 @@ internal static class BluOSTaskExtensions
         }
         catch (Exception ex)
         {
-            audioComponent.ChangeStatus(AudioComponentStatus.Error, ex);
+            audioComponent.ChangeStatus(AudioComponentStatus.NotConnected, ex);
             return defaultValue;
         }
     }

@@ -27,7 +27,7 @@ public class BluOSVolumeControlCapability : IVolumeControlCapability, IBluOSAudi
 
     public string AudioComponentId => _bluOSAudioComponent.Id;
 
-    public ValsaNia.Contracts.Features.AudioComponents.AudioComponentType ComponentType => ValsaNia.Contracts.Features.AudioComponents.AudioComponentType.Speaker;
+    public ValsaNia.Contracts.Features.AudioComponents.AudioComponentType ComponentType => ValsaNia.Contracts.Features.AudioComponents.AudioComponentType.Amplifier;
 
     public double MinDecibel => -80.0;
     public double MaxDecibel => 0;
@@ -128,7 +128,7 @@ public class BluOSVolumeControlCapability : IVolumeControlCapability, IBluOSAudi
         return new Volume(
             decibel: bluVolume.Decibel,
             isMuted: bluVolume.IsMuted,
-            display: $"{bluVolume.Percentage}% {bluVolume.Decibel} dB"
+            nativeVolume: $"{bluVolume.Percentage}% {bluVolume.Decibel} dB"
         );
     }
 }

@@ -31,20 +31,20 @@ namespace ValsaNia.BluOSPlugin.Features.BluOSSupport.Services
             playUrl = inputSourceItem.Id;
 
          return new AmpSource(
-             Url: playUrl,
-             Name: inputSourceItem.Name,
-             ImageUri: inputSourceItem.Image,
-             Type: ClassifySource(inputSourceItem.Name, inputSourceItem.PlayUrl, inputSourceItem.Id)
+             id: playUrl,
+             name: inputSourceItem.Name,
+             image: inputSourceItem.Image,
+             transport: ClassifySource(inputSourceItem.Name, inputSourceItem.PlayUrl, inputSourceItem.Id)
          );
       }
 
       public static AmpSource From(Blu4Net.MusicContentEntry entry)
       {
          return new AmpSource(
-             Url: CleanPlayUrl(entry.PlayURL) ?? entry.Name,
-             Name: entry.Name,
-             ImageUri: entry.ImageUri,
-             Type: ClassifySource(entry.Name, entry.PlayURL)
+             id: CleanPlayUrl(entry.PlayURL) ?? entry.Name,
+             name: entry.Name,
+             image: entry.ImageUri,
+             transport: ClassifySource(entry.Name, entry.PlayURL)
          );
       }
 
@@ -63,17 +63,17 @@ namespace ValsaNia.BluOSPlugin.Features.BluOSSupport.Services
 
             var value = candidate.ToUpperInvariant();
             if (ContainsAny(value, "HDMI", "EARC", "DISPLAYPORT"))
-               return global::ValsaNia.Contracts.Features.AudioComponents.AudioSourceTransport.MainElectronicHdmi;
+               return global::ValsaNia.Contracts.Features.AudioComponents.AudioSourceTransport.Hdmi;
 
             // "DIGITAL" matches here before USB is checked, so "USB DIGITAL" counts as digital.
             if (ContainsAny(value, "OPTICAL", "TOSLINK", "S/PDIF", "SPDIF", "COAX", "DIGITAL"))
-               return global::ValsaNia.Contracts.Features.AudioComponents.AudioSourceTransport.MainElectronicDigital;
+               return global::ValsaNia.Contracts.Features.AudioComponents.AudioSourceTransport.Optical;
 
             if (ContainsAny(value, "RCA", "ANALOG", "ANALOGUE", "AUX", "LINE IN", "PHONO"))
-               return global::ValsaNia.Contracts.Features.AudioComponents.AudioSourceTransport.MainElectronicAnalog;
+               return global::ValsaNia.Contracts.Features.AudioComponents.AudioSourceTransport.Analog;
 
             if (value.Contains("USB", StringComparison.Ordinal))
-               return global::ValsaNia.Contracts.Features.AudioComponents.AudioSourceTransport.MainElectronicUsb;
+               return global::ValsaNia.Contracts.Features.AudioComponents.AudioSourceTransport.Usb;
 
             if (NetworkSourceKeywords.Any(keyword => value.Contains(keyword, StringComparison.Ordinal)))
                return global::ValsaNia.Contracts.Features.AudioComponents.AudioSourceTransport.Network;

@@ -8,7 +8,7 @@ namespace ValsaNia.BluOSPlugin.Features.BluOSSupport.Services
       /// <summary>
       /// Every BluOS device is registered as both a loudspeaker and an amplifier.
       /// </summary>
-      public BluOSAudioComponentRegistration(string id, BluOSSupport provider, string brandName, string modelName, string hostname, string macAddress, string displayName, ImageData? icon) : base(id, provider, brandName, modelName, displayName, icon, [AudioComponentType.Loudspeaker, AudioComponentType.Amplifier], "BluOS")
+      public BluOSAudioComponentRegistration(string id, BluOSSupport provider, string brandName, string modelName, string hostname, string macAddress, string displayName, ImageData? icon) : base(id, provider, brandName, modelName, displayName, icon, [AudioComponentType.MusicPlayer, AudioComponentType.Amplifier], "BluOS")
       {
          HostName = hostname;
          MacAddress = macAddress;

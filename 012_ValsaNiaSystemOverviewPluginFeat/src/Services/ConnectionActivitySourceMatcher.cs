@@ -31,9 +31,8 @@ internal static class ConnectionActivitySourceMatcher
         // Sources with no matching case (including Unknown) never match any connection type.
         return source switch
         {
-            // Wireless sources also match connections whose type is not known.
-            AudioSourceTransport.Wireless =>
-                connectionType is ConnectionType.Unknown or ConnectionType.Wireless,
+            AudioSourceTransport.Network =>
+                connectionType is ConnectionType.Wireless,
 
             AudioSourceTransport.Optical =>
                 connectionType == ConnectionType.Optical,
@@ -41,7 +40,7 @@ internal static class ConnectionActivitySourceMatcher
             AudioSourceTransport.Hdmi =>
                 connectionType == ConnectionType.HDMI,
 
-            AudioSourceTransport.Rca =>
+            AudioSourceTransport.Analog =>
                 connectionType == ConnectionType.RCA,
 
             AudioSourceTransport.Usb =>

@@ -83,9 +83,9 @@ internal sealed class DeviceLinkService : IDeviceLinkService
 
             foreach (var member in state.Members)
             {
-                // Members with no role or id are skipped; the leader may appear in its own member
+                // Members with no id are skipped; the leader may appear in its own member
                 // list and is not filtered here.
-                if (member.Role == DeviceLinkRole.None || member.ComponentId is null)
+                if (member.ComponentId is null)
                 {
                     continue;
                 }

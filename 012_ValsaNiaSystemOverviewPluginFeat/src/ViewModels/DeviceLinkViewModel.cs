@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using ValsaNia.Controls;
+using ValsaNia.Presentation;
 
 namespace ValsaNia.SystemOverviewPlugin.Features.SystemOverview.ViewModels;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Input;
-using ValsaNia.Controls;
-using ValsaNia.Controls.Commands;
+using ValsaNia.Presentation;
 
 namespace ValsaNia.SystemOverviewPlugin.Features.SystemOverview.ViewModels
 {
@@ -26,8 +25,8 @@ namespace ValsaNia.SystemOverviewPlugin.Features.SystemOverview.ViewModels
 
         public WelcomeViewModel()
         {
-            AcceptCommand = new RelayCommand(_ => Accept());
-            DismissCommand = new RelayCommand(_ => Dismiss());
+            AcceptCommand = new ActionCommand(Accept);
+            DismissCommand = new ActionCommand(Dismiss);
         }
 
         public void Open()

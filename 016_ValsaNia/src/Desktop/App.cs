@@ -146,7 +146,7 @@ namespace ValsaNia.Desktop
 
                 // Services are built off the UI thread. The window may start closing meanwhile, so
                 // a provider finished after exit is disposed here rather than kept.
-                var services = await Task.Run(() => DesktopServices.CreateAsync(Program.Paths, new AvaloniaDispatcherService(), failureTracker: _failures));
+                var services = await Task.Run(() => DesktopServices.CreateAsync(Program.Paths, new AvaloniaDispatcherService(), failures: _failures));
                 if (_exiting)
                 {
                     DisposeServices(services);

@@ -123,7 +123,7 @@ public partial class MainWindow {
                 window.DataContext = setup;
                 var logger = _setupServices.GetRequiredService<ILoggerFactory>().CreateLogger("Setup");
                 logger.LogInformation(accessOnly ? "Opening licence recovery." : "Opening setup wizard.");
-                bool completed = await window.RunAsync(this, setup.Flow);
+                bool completed = await window.ShowAsync(setup.Flow, this);
                 logger.LogInformation("Setup dialog closed. Completed={Completed}", completed);
                 return completed;
             } finally {
@@ -196,7 +196,7 @@ public partial class MainWindow {
                 workspace,
                 settingsShell);
         } else {
-            workspace.Register(new SettingsSection("general", "General", "avares://ValsaNia.Mac.Controls/Assets/Settings/settings.png"), General);
+            workspace.Register(new SettingsSection("general", "General", "avares://ValsaNia.Mac.Controls/Assets/Settings/settings.png", 0), General);
             settingsShell.DataTemplates.Add(new FuncDataTemplate<GeneralSettingsViewModel>(
                 (_, _) => new GeneralSettingsView { DataContext = General },
                 false));

@@ -3,6 +3,7 @@ namespace ValsaNia.Mac.Controls.AudioComponents;
 using ValsaNia.Contracts.Features.AudioComponents;
 using Avalonia.Media;
 using Avalonia;
+using Avalonia.Controls;
 using General;
 
 /// <summary>

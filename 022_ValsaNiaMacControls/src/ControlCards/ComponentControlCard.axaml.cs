@@ -75,4 +75,24 @@ public sealed class ComponentControlCard : HeaderedContentControl
     /// <summary>Defines the <see cref="OpenFavoritesCommand"/> property.</summary>
     public static readonly StyledProperty<ICommand?> OpenFavoritesCommandProperty =
         AvaloniaProperty.Register<ComponentControlCard, ICommand?>(nameof(OpenFavoritesCommand));
+
+    private ComboBox? _deviceSelector;
+
+    protected override void OnApplyTemplate(TemplateAppliedEventArgs e)
+    {
+        if (_deviceSelector is not null)
+            _deviceSelector.SelectionChanged -= OnDeviceChosen;
+        base.OnApplyTemplate(e);
+        _deviceSelector = e.NameScope.Find<ComboBox>("PART_DeviceSelector");
+        if (_deviceSelector is not null)
+            _deviceSelector.SelectionChanged += OnDeviceChosen;
+    }
+
+    // A device chosen in the template's selector is confirmed through the selector model, which
+    // ignores the current device, a busy selector and ids it does not offer.
+    private void OnDeviceChosen(object? sender, SelectionChangedEventArgs e)
+    {
+        if (_deviceSelector?.SelectedItem is DeviceSelectorItem item && Selector is { } selector)
+            _ = selector.ConfirmAsync(item.Id);
+    }
 }

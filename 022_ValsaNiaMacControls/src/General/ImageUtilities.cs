@@ -33,7 +33,7 @@ public static class ImageUtilities
         }
     }
 
-    public static IImage Invert(IImage image)
+    public static IImage Invert(this IImage image)
     {
         // Non-bitmap images such as drawings are first rendered at their own size, rounded up to
         // whole pixels; bitmaps are used as they are.

@@ -19,6 +19,19 @@ public partial class ProductImage : UserControl
     public static readonly StyledProperty<string> FallbackIconProperty =
         AvaloniaProperty.Register<ProductImage, string>(nameof(FallbackIcon), "\uE7F4");
 
+    /// <summary>
+    /// Base64 image data as the device view models hold it; a change decodes it into Source
+    /// (blank or undecodable data leaves no image, so the fallback icon shows).
+    /// </summary>
+    public static readonly StyledProperty<string?> ImageDataProperty =
+        AvaloniaProperty.Register<ProductImage, string?>(nameof(ImageData));
+
+    public string? ImageData
+    {
+        get => GetValue(ImageDataProperty);
+        set => SetValue(ImageDataProperty, value);
+    }
+
     public IImage? Source
     {
         get => GetValue(SourceProperty);
@@ -55,6 +68,9 @@ public partial class ProductImage : UserControl
     protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
     {
         base.OnPropertyChanged(change);
+
+        if (change.Property == ImageDataProperty)
+            Source = ImageUtilities.DecodeBase64(ImageData ?? string.Empty);
 
         if (change.Property == SourceProperty)
             UpdateImage();

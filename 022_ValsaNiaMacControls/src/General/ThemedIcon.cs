@@ -5,7 +5,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Styling;
 using ValsaNia.Features.Settings;
-using ValsaNia.Presentation.General.Settings;
 using System;
 
 namespace ValsaNia.Mac.Controls.General
@@ -94,7 +93,7 @@ namespace ValsaNia.Mac.Controls.General
 				return;
 			}
 
-			using var stream = AssetLoader.Open(new Uri(IconUri), relativeTo: null);
+			using var stream = AssetLoader.Open(new Uri(IconUri), baseUri: null);
 			original = DecodePixelWidth > 0
 				? Bitmap.DecodeToWidth(stream, DecodePixelWidth, BitmapInterpolationMode.HighQuality)
 				: new Bitmap(stream);
@@ -112,7 +111,7 @@ namespace ValsaNia.Mac.Controls.General
 			var dark = ActualThemeVariant == ThemeVariant.Dark;
 			// The original is shown when its colour type differs from the active theme, meaning
 			// light on light or dark on dark needs inverting.
-			var darkThemedIcon = IconColorType == IconColorType.Light && !dark || IconColorType == IconColorType.Dark && dark;
+			var darkThemedIcon = IconColorType == IconColorType.White && !dark || IconColorType == IconColorType.Black && dark;
 			// The inverted copy is made once and cached until the next release.
 			Source = darkThemedIcon ? original : inverted ??= ImageUtilities.Invert(original);
 		}

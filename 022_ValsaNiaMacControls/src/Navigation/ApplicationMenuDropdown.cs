@@ -43,7 +43,7 @@ public sealed class ApplicationMenuDropdown : RadioButton
 	{
 		label = new TextBlock { FontSize = 12 };
 		icon = new Avalonia.Controls.Shapes.Path();
-		image = new ValsaNia.Mac.Controls.General.ThemedIcon { Width = 20, Height = 20, Margin = new Thickness(0, -2, 0, -2), IconColorType = ValsaNia.Features.Settings.IconColorType.Round, DecodePixelWidth = 128, IsVisible = false };
+		image = new ValsaNia.Mac.Controls.General.ThemedIcon { Width = 20, Height = 20, Margin = new Thickness(0, -2, 0, -2), IconColorType = ValsaNia.Features.Settings.IconColorType.Color, DecodePixelWidth = 128, IsVisible = false };
 		chevron = new Avalonia.Controls.Shapes.Path { Data = Geometry.Parse("M0,0 L4,4 L8,0") };
 		chevron.Classes.Add("navigationChevron");
 		Classes.Add("navigation");

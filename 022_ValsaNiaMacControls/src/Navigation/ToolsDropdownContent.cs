@@ -47,7 +47,7 @@ public sealed class ToolsDropdownContent : UserControl
 				iconElement = new ThemedIcon
 				{
 					IconUri = item.IconUri,
-					IconColorType = IconColorType.TextOnPlay,
+					IconColorType = IconColorType.Color,
 					DecodePixelWidth = 128,
 					Width = 20,
 					Height = 20,

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using ValsaNia.Contracts.Setup;
 using ValsaNia.Presentation.Setup;
 
 namespace ValsaNia.Mac.Controls.Setup;

@@ -59,7 +59,7 @@ internal sealed class LocalFilePlaybackService(
                 sessionId,
                 audioComponentId,
                 [new ValsaNiaStreamTrackRegistration(resource.FilePath, resource.StreamUri, null)],
-                playbackUri: null);
+                playlistUri: null);
 
             try
             {

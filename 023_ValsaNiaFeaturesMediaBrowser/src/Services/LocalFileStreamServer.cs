@@ -202,6 +202,7 @@ internal sealed class LocalFileStreamServer : IDisposable
                         return;
                     }
                     playbackLease = resourceLease;
+                    _playbackRegistry!.ReportTrackRequested(sessionId, streamed.FilePath);
                 }
 
                 try
@@ -227,6 +228,7 @@ internal sealed class LocalFileStreamServer : IDisposable
                         return;
                     }
                     playbackLease = resourceLease;
+                    _playbackRegistry!.ReportPlaylistRequested(sessionId, startTrackIndex);
                 }
 
                 try

@@ -52,8 +52,8 @@ internal class BrowseItemViewModel<TImage, TBrush> : MediaBrowserContentItemView
         BrowseItemType.Track => "\uE8D6",
         BrowseItemType.Playlist => "\uE8FD",
         BrowseItemType.Genre => "\uEC4F",
-        BrowseItemType.FavoriteTarget => "\uEC05",
-        BrowseItemType.RadioStation => "\uEC05",
+        BrowseItemType.Preset => "\uEC05",
+        BrowseItemType.Station => "\uEC05",
         BrowseItemType.Folder => "\uF12B",
         _ => "\uE8D6"
     };

@@ -111,7 +111,7 @@ internal class BrowsingSessionDeviceViewModel<TImage, TBrush> : BaseViewModel
     {
         AudioComponentStatus.Connected => _ui.CreateBrush(46, 204, 113),
         AudioComponentStatus.Connecting => _ui.CreateBrush(243, 156, 18),
-        AudioComponentStatus.Disconnected => _ui.CreateBrush(231, 76, 60),
+        AudioComponentStatus.NotConnected => _ui.CreateBrush(231, 76, 60),
         _ => _ui.CreateBrush(149, 165, 166)
     };
 
@@ -128,7 +128,7 @@ internal class BrowsingSessionDeviceViewModel<TImage, TBrush> : BaseViewModel
             {
                 AudioComponentStatus.Connected => "Connected",
                 AudioComponentStatus.Connecting => "Connecting…",
-                AudioComponentStatus.Disconnected => "Disconnected",
+                AudioComponentStatus.NotConnected => "Disconnected",
                 _ => "Unknown"
             };
         }
@@ -137,5 +137,5 @@ internal class BrowsingSessionDeviceViewModel<TImage, TBrush> : BaseViewModel
     /// <summary>
     /// Only a disconnected device offers reconnect; Connecting and unknown states do not.
     /// </summary>
-    public bool IsReconnectable => Status == AudioComponentStatus.Disconnected;
+    public bool IsReconnectable => Status == AudioComponentStatus.NotConnected;
 }

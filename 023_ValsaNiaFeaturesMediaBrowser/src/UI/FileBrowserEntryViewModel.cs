@@ -23,7 +23,7 @@ internal sealed class FileBrowserEntryViewModel<TImage, TBrush>(
     public required string TypeDescription { get; init; }
     public required bool IsFavoriteShortcut { get; init; }
     public required FileBrowserEntryKind Kind { get; init; }
-    public TImage? ShellIcon { get; init; }
+    public TImage? ShellIcon { get; set; }
     public TImage? RegistrationIcon
     {
         get => _registrationIcon;
@@ -66,14 +66,14 @@ internal sealed class FileBrowserEntryViewModel<TImage, TBrush>(
     {
         AudioComponentStatus.Connected => ui.CreateBrush(46, 204, 113),
         AudioComponentStatus.Connecting => ui.CreateBrush(243, 156, 18),
-        AudioComponentStatus.Disconnected => ui.CreateBrush(231, 76, 60),
+        AudioComponentStatus.NotConnected => ui.CreateBrush(231, 76, 60),
         _ => null
     };
     public override string? ContentStatusText => ConnectionStatus switch
     {
         AudioComponentStatus.Connected => "Connected to HiFi Control",
         AudioComponentStatus.Connecting => "Connecting to HiFi Control…",
-        AudioComponentStatus.Disconnected => "Not connected to HiFi Control",
+        AudioComponentStatus.NotConnected => "Not connected to HiFi Control",
         _ => null
     };
     /// <summary>

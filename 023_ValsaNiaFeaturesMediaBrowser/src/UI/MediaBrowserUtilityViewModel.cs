@@ -28,15 +28,15 @@ namespace ValsaNia.Features.MediaBrowser.UI
 		private static TImage? GetThemedIcon(IAudioComponentUtility<TImage> utility, ThemeMode theme, MediaBrowserUiServices<TImage, TBrush> ui)
 		{
 			// Icons marked None are returned as they are, whatever the theme.
-			if (utility.IconColorType == IconColorType.None)
+			if (utility.IconColorType == IconColorType.Color)
 				return utility.Icon;
 
 			// An icon drawn for light backgrounds is inverted on the dark theme and the reverse;
 			// any other pairing, including an unknown color type, keeps the original.
 			var shouldInvert = utility.IconColorType switch
 			{
-				IconColorType.Light => theme == ThemeMode.Dark,
-				IconColorType.Dark => theme == ThemeMode.Light,
+				IconColorType.Black => theme == ThemeMode.Dark,
+				IconColorType.White => theme == ThemeMode.Light,
 				_ => false,
 			};
 

@@ -155,7 +155,7 @@ where TBrush : class
             param => param is BrowseItemViewModel<TImage, TBrush> item
                      && item.IsPlayable && item.SupportsQueueActions);
         AddContentItemToQueueCommand = _ui.CreateCommand(
-            param => PlayContentItem(param, PlaybackAction.AddToEnd),
+            param => PlayContentItem(param, PlaybackAction.AddToQueue),
             param => param is BrowseItemViewModel<TImage, TBrush> item
                      && item.IsPlayable && item.SupportsQueueActions);
         RefreshContentCommand = _ui.CreateCommand(
@@ -173,7 +173,7 @@ where TBrush : class
         ToggleFavoriteCommand = _ui.CreateCommand(ToggleFavorite, CanToggleFavorite);
         SearchPlayNowCommand = _ui.CreateCommand(param => OnSearchPlayAction(param as SearchResultItemViewModel, PlaybackAction.PlayNow));
         SearchPlayNextCommand = _ui.CreateCommand(param => OnSearchPlayAction(param as SearchResultItemViewModel, PlaybackAction.PlayNext));
-        SearchAddToQueueCommand = _ui.CreateCommand(param => OnSearchPlayAction(param as SearchResultItemViewModel, PlaybackAction.AddToEnd));
+        SearchAddToQueueCommand = _ui.CreateCommand(param => OnSearchPlayAction(param as SearchResultItemViewModel, PlaybackAction.AddToQueue));
 
         // Typing restarts a 300 ms timer, so a search runs only after input pauses and not on each
         // keystroke.
@@ -205,7 +205,7 @@ where TBrush : class
             DisplayName = "File browser",
             SubTitle = "Local and network files",
             IconGlyph = "\uF12B",
-            ShellIcon = _ui.GetFileIcon("folder", isDirectory: true, isMultiple: false, allowGenericIcon: false),
+            ShellIcon = _ui.GetFileIcon("folder", isDirectory: true, isDrive: false, usePathIcon: false),
             Kind = MediaBrowserNavNodeKind.FileBrowserRoot,
             IsExpandable = true,
             IsExpanded = false
@@ -228,7 +228,7 @@ where TBrush : class
             {
                 Name = entry.Name,
                 Detail = entry.FullPath,
-                ShellIcon = _ui.GetFileIcon(entry.FullPath, isDirectory: true, isMultiple: false, allowGenericIcon: false),
+                ShellIcon = _ui.GetFileIcon(entry.FullPath, isDirectory: true, isDrive: false, usePathIcon: false),
                 IconGlyph = "\uF12B",
                 NavigateCommand = _ui.CreateCommand(_ => NavigateToFileFavoriteAsync(entry.FullPath)),
                 RemoveCommand = _ui.CreateCommand(_ => RemoveFileFavorite(entry.FullPath))
@@ -254,7 +254,7 @@ where TBrush : class
 
     private async Task NavigateToFileFavoriteAsync(string path)
     {
-        await NavigateFileBrowserAsync(new FileBrowserLocation(path), addToHistory: true).ConfigureAwait(true);
+        await NavigateFileBrowserAsync(new FileBrowserLocation(path), addHistory: true).ConfigureAwait(true);
         MediaBrowserNavNodeViewModel<TImage, TBrush>? node = SelectedNavNode;
         // The tree node is brought into view only if navigation actually selected the matching
         // folder node. The paths are compared with PathsEqual rather than plain string equality.
@@ -456,7 +456,7 @@ where TBrush : class
                         DisplayName = item.Name,
                         IconGlyph = GetIconGlyphForType(item.Type),
                         ImageUrl = item.ImageUrl,
-                        Kind = item.IsContainer ? MediaBrowserNavNodeKind.Container : MediaBrowserNavNodeKind.Track,
+                        Kind = item.IsContainer ? MediaBrowserNavNodeKind.Container : MediaBrowserNavNodeKind.Item,
                         IsExpandable = item.IsContainer,
                         CanFavorite = item.IsContainer,
                         IsFavorite = item.IsContainer && _browseSourceFavoritesService.IsFavorite(node.AudioComponentId!, item.Id),

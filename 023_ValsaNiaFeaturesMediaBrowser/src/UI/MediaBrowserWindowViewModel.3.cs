@@ -39,7 +39,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
 
         // Message and placeholder rows are informational; they become the selection but never
         // switch panels, record history or trigger a load.
-        if (node.Kind is MediaBrowserNavNodeKind.Message or MediaBrowserNavNodeKind.Placeholder)
+        if (node.Kind is MediaBrowserNavNodeKind.Error or MediaBrowserNavNodeKind.Placeholder)
             return;
 
         IsSearchPanelVisible = false;
@@ -244,7 +244,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
     {
         AudioComponentStatus.Connected => _ui.CreateBrush(46, 204, 113),      // Green
         AudioComponentStatus.Connecting => _ui.CreateBrush(243, 156, 18),     // Orange
-        AudioComponentStatus.Disconnected => _ui.CreateBrush(231, 76, 60),    // Red/Crimson
+        AudioComponentStatus.NotConnected => _ui.CreateBrush(231, 76, 60),    // Red/Crimson
         _ => _ui.CreateBrush(149, 165, 166),
     };
 
@@ -264,7 +264,6 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
         BrowseItemType.Folder => "\uEC4F",
         BrowseItemType.Radio => "\uEC05",
         BrowseItemType.Genre => "\uEC05",
-        BrowseItemType.Provider => "\uF12B",
         _ => "\uE8D6",
     };
 
@@ -344,8 +343,8 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
             return null;
 
         // Only categories whose tag overlaps the preferred flags are expanded, in tree order, and
-        // the search stops at the first match. A Provider favorite, for example, searches both
-        // Track and Genre categories.
+        // the search stops at the first match. A Folder favorite, for example, searches both
+        // Folders and Genres categories.
         foreach (MediaBrowserNavNodeViewModel<TImage, TBrush> categoryNode in root.Children.Where(node =>
             node.Kind == MediaBrowserNavNodeKind.Category &&
             node.Category is not null &&
@@ -382,11 +381,11 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
 
     internal static BrowseCategoryTag GetPreferredCategoryTags(BrowseItemType itemType) => itemType switch
     {
-        BrowseItemType.Track => BrowseCategoryTag.Track,
-        BrowseItemType.Album => BrowseCategoryTag.Album,
-        BrowseItemType.Playlist => BrowseCategoryTag.Playlist,
-        BrowseItemType.Artist => BrowseCategoryTag.Artist,
-        BrowseItemType.Provider => BrowseCategoryTag.Track | BrowseCategoryTag.Genre,
+        BrowseItemType.Track => BrowseCategoryTag.Folders,
+        BrowseItemType.Album => BrowseCategoryTag.Albums,
+        BrowseItemType.Playlist => BrowseCategoryTag.Playlists,
+        BrowseItemType.Artist => BrowseCategoryTag.Artists,
+        BrowseItemType.Folder => BrowseCategoryTag.Folders | BrowseCategoryTag.Genres,
         BrowseItemType.Radio => BrowseCategoryTag.Radio,
         BrowseItemType.Genre => BrowseCategoryTag.Radio,
         _ => BrowseCategoryTag.None,
@@ -410,7 +409,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
         // as its own browse finishes. pendingDeviceIds tracks the devices not yet cleared so the
         // finally block can release any left over after a failure or cancellation.
         HashSet<string> busyDeviceIds = GetIncludedDeviceIdsWithBrowseCapability();
-        SetDevicesBusyState(busyDeviceIds, busy: true);
+        SetDevicesBusyState(busyDeviceIds, isBusy: true);
 
         _dispatcherService.Invoke(() => BrowseResults.Clear());
 
@@ -422,7 +421,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
             await EnsureIncludedDevicesConnectedAsync(token).ConfigureAwait(false);
 
             HashSet<string> excluded = GetExcludedDeviceIds();
-            var categories = await _browseAggregator.GetRootCategoriesAsync(token, excludedIds: excluded).ConfigureAwait(false);
+            var categories = await _browseAggregator.GetRootCategoriesAsync(token, excludedDeviceIds: excluded).ConfigureAwait(false);
             if (token.IsCancellationRequested) return;
 
             // categoryId is matched three ways: as a flag tag name, then as a category id, then as
@@ -441,7 +440,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
                     try
                     {
                         BrowseResult result = await _browseAggregator.BrowseAsync(
-                            category.AudioComponentId, category.Id, startIndex: 0, pageSize: 50, cancellationToken: token).ConfigureAwait(false);
+                            category.AudioComponentId, category.Id, page: 0, pageSize: 50, cancellationToken: token).ConfigureAwait(false);
                         if (token.IsCancellationRequested) return;
 
                         List<BrowseItemViewModel<TImage, TBrush>> items = result.Items.Select(MapToBrowseItemViewModel).ToList();
@@ -465,7 +464,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
                         // Runs even when the browse fails, so one device's error does not leave
                         // its busy indicator on; the error then reaches WhenAll and the outer
                         // catch.
-                        SetDevicesBusyState([category.AudioComponentId], busy: false);
+                        SetDevicesBusyState(new HashSet<string> { category.AudioComponentId }, isBusy: false);
                         pendingDeviceIds.Remove(category.AudioComponentId);
                     }
                 })
@@ -500,7 +499,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
         {
             if (pendingDeviceIds.Count > 0)
             {
-                SetDevicesBusyState(pendingDeviceIds, busy: false);
+                SetDevicesBusyState(pendingDeviceIds, isBusy: false);
             }
         }
     }
@@ -524,7 +523,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
         BrowseStatusText = "Loading…";
 
         var busyDeviceIds = new HashSet<string> { container.AudioComponentId };
-        SetDevicesBusyState(busyDeviceIds, busy: true);
+        SetDevicesBusyState(busyDeviceIds, isBusy: true);
 
         // Only the new crumb is marked last; earlier crumbs stay clickable.
         foreach (BreadcrumbItemViewModel<TImage, TBrush> crumb in BreadcrumbItems)
@@ -536,7 +535,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
             await EnsureDeviceConnectedAsync(container.AudioComponentId, token).ConfigureAwait(false);
 
             BrowseResult result = await _browseAggregator.BrowseAsync(
-                container.AudioComponentId, container.Id, startIndex: 0, pageSize: 50, cancellationToken: token).ConfigureAwait(false);
+                container.AudioComponentId, container.Id, page: 0, pageSize: 50, cancellationToken: token).ConfigureAwait(false);
 
             if (token.IsCancellationRequested) return;
 
@@ -570,7 +569,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
         {
             // The busy state is always cleared, including on cancellation; a newer browse on the
             // same device will already have set busy again.
-            SetDevicesBusyState(busyDeviceIds, busy: false);
+            SetDevicesBusyState(busyDeviceIds, isBusy: false);
         }
     }
 

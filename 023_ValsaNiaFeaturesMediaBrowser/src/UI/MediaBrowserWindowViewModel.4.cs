@@ -178,7 +178,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush>
             // For local files, only the Play action is handled. Other actions on a file entry do
             // nothing.
             case FileBrowserEntryViewModel<TImage, TBrush> fileEntry
-                when action == PlaybackAction.Play:
+                when action == PlaybackAction.PlayNow:
                 SelectedFileBrowserEntry = fileEntry;
                 _ = PlayFileBrowserSelectionAsync();
                 break;
@@ -213,7 +213,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush>
         else if (item.IsPlayable)
         {
             // Play the item directly
-            OnBrowsePlayAction(item, PlaybackAction.Play);
+            OnBrowsePlayAction(item, PlaybackAction.PlayNow);
         }
     }
 
@@ -444,11 +444,11 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush>
                 $"network-device:{favoriteWithoutLoadedComponent.Id}",
                 favoriteWithoutLoadedComponent.DisplayName,
                 IsDirectory: false,
-                IsShortcut: false,
-                ModifiedAt: null,
-                SizeBytes: null,
+                IsDrive: false,
+                DateModified: null,
+                Size: null,
                 GetFavoriteNetworkDeviceDescription(favoriteWithoutLoadedComponent),
-                CanPlay: false,
+                IsFavoriteShortcut: false,
                 FileBrowserEntryKind.NetworkDevice,
                 AudioComponentId: favoriteWithoutLoadedComponent.Id));
         }
@@ -471,11 +471,11 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush>
                 $"network-device:{registration.Id}",
                 registration.DisplayName,
                 IsDirectory: false,
-                IsShortcut: false,
-                ModifiedAt: null,
-                SizeBytes: null,
+                IsDrive: false,
+                DateModified: null,
+                Size: null,
                 "Audio device",
-                CanPlay: false,
+                IsFavoriteShortcut: false,
                 FileBrowserEntryKind.NetworkDevice,
                 null));
         }

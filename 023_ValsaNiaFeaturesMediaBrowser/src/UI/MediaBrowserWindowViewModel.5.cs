@@ -5,7 +5,6 @@ using ValsaNia.Contracts.Features.AudioComponents;
 using ValsaNia.Contracts.Features.AudioComponents.Notifications;
 using ValsaNia.Contracts.Features.FavoriteDevices;
 using ValsaNia.Contracts.Features.FavoriteDevices.Notifications;
-using ValsaNia.Contracts.Features.FavoriteSources;
 using ValsaNia.Contracts.Features.Theming;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.Browse;
 using ValsaNia.Contracts.Infrastructure.Notifications;
@@ -530,7 +529,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
         // false so history moves do not act like a fresh navigation.
         var target = _fileBrowserBackStack.Pop();
         _fileBrowserForwardStack.Push(_fileBrowserLocation);
-        await NavigateFileBrowserAsync(target, restoreHome: false).ConfigureAwait(true);
+        await NavigateFileBrowserAsync(target, addHistory: false).ConfigureAwait(true);
         NotifyFileBrowserNavigationStateChanged();
     }
 
@@ -543,7 +542,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
 
         var target = _fileBrowserForwardStack.Pop();
         _fileBrowserBackStack.Push(_fileBrowserLocation);
-        await NavigateFileBrowserAsync(target, restoreHome: false).ConfigureAwait(true);
+        await NavigateFileBrowserAsync(target, addHistory: false).ConfigureAwait(true);
         NotifyFileBrowserNavigationStateChanged();
     }
 

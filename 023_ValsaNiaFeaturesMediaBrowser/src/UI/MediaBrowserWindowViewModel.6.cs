@@ -1,19 +1,10 @@
-using ValsaNia.Contracts.Authentication;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.Browse;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.Search;
 using ValsaNia.Contracts.Features.AudioComponents.Notifications;
-using ValsaNia.Contracts.Features.AudioComponents.Services;
 using ValsaNia.Contracts.Features.FavoriteDevices.Notifications;
-using ValsaNia.Contracts.Features.FavoriteDevices.Services;
-using ValsaNia.Contracts.Features.MediaBrowser;
-using ValsaNia.Contracts.Infrastructure.Navigation;
 using ValsaNia.Contracts.Infrastructure.Notifications;
-using ValsaNia.Contracts.Infrastructure.Persistence;
-using ValsaNia.Contracts.Infrastructure.Playback;
-using ValsaNia.Contracts.Infrastructure.UI;
 using ValsaNia.Features.MediaBrowser.Services;
-using ValsaNia.Features.MediaBrowser.Services.Queue;
 using ValsaNia.Presentation;
 
 
@@ -82,13 +73,13 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
 
         if (node.Kind == MediaBrowserNavNodeKind.FileBrowserRoot)
         {
-            await NavigateFileBrowserAsync(FileBrowserLocation.Home, setCurrentTreeNode: false).ConfigureAwait(true);
+            await NavigateFileBrowserAsync(FileBrowserLocation.Home, addHistory: false).ConfigureAwait(true);
             return;
         }
 
         if (node.Kind == MediaBrowserNavNodeKind.FileBrowserFolder && !string.IsNullOrWhiteSpace(node.ContainerId))
         {
-            await NavigateFileBrowserAsync(new FileBrowserLocation(node.ContainerId), setCurrentTreeNode: false).ConfigureAwait(true);
+            await NavigateFileBrowserAsync(new FileBrowserLocation(node.ContainerId), addHistory: false).ConfigureAwait(true);
             return;
         }
 
@@ -101,7 +92,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
         await ExpandNavNodeAsync(node).ConfigureAwait(true);
     }
 
-    private static bool CanFavoriteFolder(FileBrowserEntry entry) => entry.IsDirectory && entry.Kind == FileBrowserEntryKind.FileSystemFolder
+    private static bool CanFavoriteFolder(FileBrowserEntry entry) => entry.IsDirectory && entry.Kind == FileBrowserEntryKind.FileSystem
                                                                     && CanFavoriteFolder(entry.FullPath);
 
     private static bool CanFavoriteFolder(string path)
@@ -167,11 +158,11 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
         LocalPlaybackStatusText = $"Starting stream from HiFi Control to {target.DisplayName}…";
         try
         {
-            int fileCount = await _localFilePlaybackService.PlayAsync(target.Id, path).ConfigureAwait(false);
+            int fileCount = await _localFilePlaybackService.PlayAsync(target.Id, path, CancellationToken.None).ConfigureAwait(false);
             // Only the file count bucket is recorded here. The path itself never goes to
             // telemetry.
             _usageTelemetry.Track("media-browser", "local-stream-started",
-                $"selection:{(Directory.Exists(path) ? "folder" : "file")};files:{CountBucket(fileCount)}", status: "succeeded");
+                $"selection:{(Directory.Exists(path) ? "folder" : "file")};files:{CountBucket(fileCount)}", result: "succeeded");
             // Status updates go through the dispatcher because the stream call is awaited without
             // resuming on the UI context.
             _dispatcherService.Invoke(() => LocalPlaybackStatusText = fileCount == 1
@@ -181,7 +172,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
         catch (Exception ex)
         {
             _usageTelemetry.Track("media-browser", "local-stream-started",
-                $"selection:{(Directory.Exists(path) ? "folder" : "file")}", status: "failed");
+                $"selection:{(Directory.Exists(path) ? "folder" : "file")}", result: "failed");
             _dispatcherService.Invoke(() => LocalPlaybackStatusText = ex.Message);
         }
         finally
@@ -240,7 +231,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
         // The longest matching root wins, so a mounted folder inside a drive is preferred over the
         // drive itself.
         FileBrowserEntry? rootDrive = _fileBrowserService.GetThisPcEntries()
-            .Where(entry => entry.Kind == FileBrowserEntryKind.FileSystemFolder && IsSameOrDescendant(entry.FullPath, location.Path))
+            .Where(entry => entry.Kind == FileBrowserEntryKind.FileSystem && IsSameOrDescendant(entry.FullPath, location.Path))
             .OrderByDescending(entry => entry.FullPath.Length)
             .FirstOrDefault();
         if (rootDrive is not null)
@@ -519,7 +510,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
 
             if (busyDeviceIds.Count == 0)
             {
-                _usageTelemetry.Track("media-browser", "search-completed", "sources:0", status: "no-sources");
+                _usageTelemetry.Track("media-browser", "search-completed", "sources:0", result: "no-sources");
                 _dispatcherService.Invoke(() =>
                 {
                     IsSearching = false;
@@ -533,7 +524,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
             SearchResultTypeFilter filter = BuildSearchFilter();
             if (filter == SearchResultTypeFilter.None)
             {
-                _usageTelemetry.Track("media-browser", "search-completed", "sources:" + CountBucket(busyDeviceIds.Count) + ";filters:none", status: "no-filters");
+                _usageTelemetry.Track("media-browser", "search-completed", "sources:" + CountBucket(busyDeviceIds.Count) + ";filters:none", result: "no-filters");
                 _dispatcherService.Invoke(() =>
                 {
                     IsSearching = false;
@@ -560,7 +551,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
             {
                 int total = SearchResultGroups.Sum(g => g.Items.Count);
                 _usageTelemetry.Track("media-browser", "search-completed",
-                    $"results:{CountBucket(total)};sources:{CountBucket(busyDeviceIds.Count)};filters:{FilterName(filter)}", status: "succeeded");
+                    $"results:{CountBucket(total)};sources:{CountBucket(busyDeviceIds.Count)};filters:{FilterName(filter)}", result: "succeeded");
                 HasSearchResults = total > 0;
                 IsSearchEmpty = total == 0;
                 IsSearching = false;
@@ -570,7 +561,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
         catch (OperationCanceledException) { }
         catch
         {
-            _usageTelemetry.Track("media-browser", "search-completed", status: "failed");
+            _usageTelemetry.Track("media-browser", "search-completed", result: "failed");
             _dispatcherService.Invoke(() =>
             {
                 IsSearching = false;

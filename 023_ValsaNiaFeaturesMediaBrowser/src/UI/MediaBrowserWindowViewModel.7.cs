@@ -311,7 +311,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
 
                 // Only offline devices are connected, and they connect in parallel. Devices that
                 // are already connecting or online are left alone.
-                if (component.Status == AudioComponentStatus.Offline)
+                if (component.Status == AudioComponentStatus.NotConnected)
                     connectTasks.Add(ConnectComponentAsync(component, token));
             }
 
@@ -430,7 +430,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
 
         // Only an offline component gets a connect. A connecting or online one is left to finish
         // on its own.
-        if (component.Status != AudioComponentStatus.Offline)
+        if (component.Status != AudioComponentStatus.NotConnected)
             return;
 
         // Disconnected &#x2014; show the connecting indicator and drive connection
@@ -484,7 +484,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
         if (device.IsIncluded)
             _ = ReacquireDeviceAsync(device);
         else if (_deviceSession.Release(device.Id))
-            device.Status = AudioComponentStatus.Offline;
+            device.Status = AudioComponentStatus.NotConnected;
 
         // Only the visible panel is refreshed. A search is re-run only if the user has already
         // searched.
@@ -552,7 +552,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
                 net.Hostname = saved.HostName;
 
             device.Status = component.Status;
-            if (component.Status == AudioComponentStatus.Offline)
+            if (component.Status == AudioComponentStatus.NotConnected)
                 await ConnectComponentAsync(component, _sessionCts?.Token ?? CancellationToken.None).ConfigureAwait(false);
         }
         catch (Exception)

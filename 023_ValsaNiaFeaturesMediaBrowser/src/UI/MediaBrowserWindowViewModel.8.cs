@@ -56,7 +56,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> :
             return;
         }
 
-        _ = _dispatcherService.Invoke(() =>
+        _dispatcherService.Invoke(() =>
         {
             foreach (var d in SessionDevices)
             {
@@ -84,6 +84,10 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> :
 
         return Task.CompletedTask;
     }
+
+    // The same rule the session uses when it lists devices.
+    private bool RegistrationIsVisible(AudioComponentRegistration registration) =>
+        _deviceControlEntitlementService.CanControl(registration.Id);
 
     /// <summary>
     /// Keeps the window's device lists in line with the registry: drops devices no longer visible,
@@ -132,7 +136,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> :
     {
         // ToDictionary throws on a duplicate Id, so each registration id must appear only once.
         var registrationsById = registrations.ToDictionary(registration => registration.Id);
-        _ = _dispatcherService.Invoke(() =>
+        _dispatcherService.Invoke(() =>
         {
             foreach (var device in SessionDevices.Concat(LocalPlaybackDevices))
             {
@@ -201,7 +205,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> :
         // Browse devices go into the session list and the nav tree. Local playback devices go into
         // the playback list. A device with both capabilities shares one view model across the two
         // lists.
-        _ = _dispatcherService.Invoke(() =>
+        _dispatcherService.Invoke(() =>
         {
             if (browseCapability is not null)
             {
@@ -218,7 +222,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> :
         // Connecting starts only after the view model is listed, so status changes from the
         // connect reach it through the status notification. If the session token is gone, the
         // connect cannot be cancelled.
-        if (component.Status == AudioComponentStatus.Disconnected)
+        if (component.Status == AudioComponentStatus.NotConnected)
         {
             await ConnectComponentAsync(component, _sessionCts?.Token ?? CancellationToken.None).ConfigureAwait(false);
         }
@@ -237,7 +241,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> :
             return;
         }
 
-        _ = _dispatcherService.Invoke(() =>
+        _dispatcherService.Invoke(() =>
         {
             SessionDevices.Remove(deviceVm);
             LocalPlaybackDevices.Remove(deviceVm);
@@ -317,7 +321,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> :
         deviceVm.Status = component.Status;
         WireDevice(deviceVm);
 
-        _ = _dispatcherService.Invoke(() =>
+        _dispatcherService.Invoke(() =>
         {
             if (browseCapability is not null)
             {
@@ -331,7 +335,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> :
             HasSessionDevices = SessionDevices.Count > 0;
         });
 
-        if (component.Status == AudioComponentStatus.Disconnected)
+        if (component.Status == AudioComponentStatus.NotConnected)
         {
             // A favorite's stored host name is applied before connecting, so a networked device is
             // reached at the saved address. An empty host name leaves the component's own value in
@@ -353,7 +357,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> :
             return Task.CompletedTask;
         }
 
-        _ = _dispatcherService.Invoke(() =>
+        _dispatcherService.Invoke(() =>
         {
             SessionDevices.Remove(deviceVm);
             LocalPlaybackDevices.Remove(deviceVm);

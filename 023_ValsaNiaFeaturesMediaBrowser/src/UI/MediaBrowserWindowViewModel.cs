@@ -7,7 +7,6 @@ using ValsaNia.Contracts.Features.Settings;
 using ValsaNia.Contracts.Features.Telemetry;
 using ValsaNia.Contracts.Features.Theming;
 using ValsaNia.Contracts.Features.ApplicationFeatures;
-using ValsaNia.Contracts.Infrastructure.Http;
 using ValsaNia.Contracts.Infrastructure.Notifications;
 using ValsaNia.Features.MediaBrowser.Services;
 using ValsaNia.Presentation;
@@ -76,8 +75,14 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
     /// Settings paths under which the search filter and source inclusion choices are persisted.
     /// </summary>
     private const string SearchFilterSettingsPath = "MediaBrowser/SearchFilter";
-    private bool _isSearchPanelVisible;
     private bool _isBrowsePanelVisible;
+    private string fi = string.Empty;
+    private string fn = string.Empty;
+    private string fp = string.Empty;
+    private string fr = string.Empty;
+    private bool fs;
+    private string fw = string.Empty;
+    private string gb = string.Empty;
     private const string SourceInclusionSettingsPath = "MediaBrowser/SourceInclusion";
 
     public bool HasSessionDevices

@@ -25,6 +25,12 @@ internal sealed class ComputerDetector : INetworkNodeDetector
     /// </summary>
     private const int MaxConcurrentProbes = 32;
     private const string LocalMachineNodeId = "computer-local";
+    private readonly IOverviewEnvironment _environment;
+
+    public ComputerDetector(IOverviewEnvironment environment)
+    {
+        _environment = environment;
+    }
 
     public string DisplayName => "Computers";
     public TimeSpan EstimatedDuration => TimeSpan.FromSeconds(4);
@@ -58,8 +64,8 @@ internal sealed class ComputerDetector : INetworkNodeDetector
             new ComputerNodeType { IsLocalMachine = true },
             Environment.MachineName));
 
-        // 2. Read ARP cache (Windows kernel — instant, no network traffic)
-        var arpEntries = ReadArpCache().ToList();
+        // 2. Read the ARP cache through the platform environment (no network traffic)
+        var arpEntries = _environment.ReadArpCache().Select(e => (e.IpAddress, Mac: e.MacAddress)).ToList();
         // With an empty ARP cache, only the local machine node is reported.
         if (arpEntries.Count == 0)
             return;

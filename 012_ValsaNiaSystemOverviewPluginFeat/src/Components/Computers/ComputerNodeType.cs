@@ -29,22 +29,22 @@ public sealed class ComputerNodeType : NodeType
             "in-0",
             "NET",
             PortSide.Top,
-            isOutput: false,
+            IsOutput: false,
             ConnectionType.Network,
-            index: 0),
+            PortIndex: 0),
         new(
             "out-0",
             "USB",
             PortSide.Bottom,
-            isOutput: true,
+            IsOutput: true,
             ConnectionType.USB,
-            index: 0),
+            PortIndex: 0),
         new(
             "out-1",
             "OPT",
             PortSide.Bottom,
-            isOutput: true,
+            IsOutput: true,
             ConnectionType.Optical,
-            index: 1),
+            PortIndex: 1),
     };
 }

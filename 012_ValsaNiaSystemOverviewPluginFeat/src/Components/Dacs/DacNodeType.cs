@@ -28,22 +28,22 @@ public sealed class DacNodeType : NodeType
             "in-usb",
             "USB",
             PortSide.Top,
-            isOutput: false,
+            IsOutput: false,
             ConnectionType.USB,
-            index: 0),
+            PortIndex: 0),
         new PortDefinition(
             "in-opt",
             "OPT",
             PortSide.Top,
-            isOutput: false,
+            IsOutput: false,
             ConnectionType.Optical,
-            index: 1),
+            PortIndex: 1),
         new PortDefinition(
             "out-0",
             "RCA",
             PortSide.Bottom,
-            isOutput: true,
+            IsOutput: true,
             ConnectionType.RCA,
-            index: 0)
+            PortIndex: 0)
     };
 }

@@ -20,7 +20,7 @@ internal sealed class MusicPlayerDetector : INodeDetector
     private readonly IFavoriteDevicesService _favorites;
     private readonly IAudioComponentRegistry _registry;
 
-    public AudioComponentType[] SupportedTypes => [AudioComponentType.Source];
+    public AudioComponentType[] SupportedTypes => [AudioComponentType.MusicPlayer];
 
     public string DisplayName => "Music players & streamers";
     public TimeSpan EstimatedDuration => TimeSpan.FromSeconds(6);
@@ -55,7 +55,7 @@ internal sealed class MusicPlayerDetector : INodeDetector
                 {
                     // Only components declaring the Source type are reported; other types are
                     // dropped before touching the seen set.
-                    if (!reg.ComponentTypes.Contains(AudioComponentType.Source)) return;
+                    if (!reg.ComponentTypes.Contains(AudioComponentType.MusicPlayer)) return;
                     if (!seen.Add(reg.Id)) return;
                     // Live results that already have a stored registration are skipped here; the
                     // registry pass below reports them instead.
@@ -67,7 +67,7 @@ internal sealed class MusicPlayerDetector : INodeDetector
         }
 
         // Audio (source) component registrations are the immediate fallback population.
-        foreach (var reg in _registry.GetAllRegistrations(AudioComponentType.Source))
+        foreach (var reg in _registry.GetAllRegistrations(AudioComponentType.MusicPlayer))
         {
             // Cancellation stops the fallback loops early, but whatever was already reported stays
             // reported.
@@ -86,7 +86,7 @@ internal sealed class MusicPlayerDetector : INodeDetector
         foreach (var device in _favorites.GetFavoriteDevices())
         {
             if (ct.IsCancellationRequested) break;
-            if (!device.ComponentTypes.Contains(AudioComponentType.Source)) continue;
+            if (!device.ComponentTypes.Contains(AudioComponentType.MusicPlayer)) continue;
             if (seen.Contains(device.Id)) continue;
             if (_registry.FindRegistrationById(device.Id) is not null) continue;
 

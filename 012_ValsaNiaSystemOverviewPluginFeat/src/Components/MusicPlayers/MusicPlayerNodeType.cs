@@ -22,22 +22,22 @@ public sealed class MusicPlayerNodeType : NodeType
             "in-0",
             "NET",
             PortSide.Top,
-            isOutput: false,
+            IsOutput: false,
             ConnectionType.Network,
-            index: 0),
+            PortIndex: 0),
         new PortDefinition(
             "out-0",
             "RCA",
             PortSide.Bottom,
-            isOutput: true,
+            IsOutput: true,
             ConnectionType.RCA,
-            index: 0),
+            PortIndex: 0),
         new PortDefinition(
             "out-1",
             "OPT",
             PortSide.Bottom,
-            isOutput: true,
+            IsOutput: true,
             ConnectionType.Optical,
-            index: 1)
+            PortIndex: 1)
     };
 }

@@ -16,13 +16,16 @@ internal sealed class ConnectionInferenceService : IConnectionInferenceService
 
     private readonly IAudioComponentManager _audioComponentManager;
     private readonly IAudioComponentCapabilitiesResolver _capabilities;
+    private readonly IOverviewEnvironment _environment;
 
     public ConnectionInferenceService(
         IAudioComponentManager audioComponentManager,
-        IAudioComponentCapabilitiesResolver capabilities)
+        IAudioComponentCapabilitiesResolver capabilities,
+        IOverviewEnvironment environment)
     {
         _audioComponentManager = audioComponentManager;
         _capabilities = capabilities;
+        _environment = environment;
     }
 
     public async Task<IReadOnlyList<ConnectionModel>> InferConnectionsAsync(
@@ -43,7 +46,7 @@ internal sealed class ConnectionInferenceService : IConnectionInferenceService
         return result;
     }
 
-    private static void InferNetworkConnections(
+    private void InferNetworkConnections(
         IReadOnlyList<AudioComponentRegistration> audioComponents,
         IReadOnlyList<ManualNodeModel> manualNodes,
         List<ConnectionModel> result,
@@ -66,17 +69,17 @@ internal sealed class ConnectionInferenceService : IConnectionInferenceService
         if (routerNode is not null) infrastructureIds.Add(routerNode.Id);
         if (switchNode is not null) infrastructureIds.Add(switchNode.Id);
 
-        // Only Ethernet and Wireless links count as an uplink. The router and switch ids are left
+        // Only Network and Wireless links count as an uplink. The router and switch ids are left
         // out so that infrastructure nodes are never skipped as devices.
         var nodesWithUplink = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var c in existingConnections)
         {
-            if (c.Type is not (ConnectionType.Ethernet or ConnectionType.Wireless)) continue;
+            if (c.Type is not (ConnectionType.Network or ConnectionType.Wireless)) continue;
             if (!infrastructureIds.Contains(c.SourceDeviceId)) nodesWithUplink.Add(c.SourceDeviceId);
             if (!infrastructureIds.Contains(c.TargetDeviceId)) nodesWithUplink.Add(c.TargetDeviceId);
         }
 
-        var arpEntries = NetworkProbe.ReadArpCache();
+        var arpEntries = _environment.ReadArpCache();
         // More than one ARP entry can carry the same MAC or IP, and the first entry wins. MAC keys
         // use the same uppercase, separator-free form as the lookups, so "aa-bb-…" and "AA:BB:…"
         // match.
@@ -131,9 +134,9 @@ internal sealed class ConnectionInferenceService : IConnectionInferenceService
                 SourceDeviceId: routerNode.Id,
                 TargetDeviceId: switchNode.Id,
                 Type: ConnectionType.Network,
-                IsManual: false,
-                SourceJack: null,
-                TargetJack: null));
+                IsPassiveTarget: false,
+                SourcePortId: null,
+                TargetPortId: null));
         }
     }
 
@@ -166,13 +169,13 @@ internal sealed class ConnectionInferenceService : IConnectionInferenceService
                 SourceDeviceId: localPc.Id,
                 TargetDeviceId: active.Id,
                 Type: connectionType,
-                IsManual: false,
-                SourceJack: null,
-                TargetJack: null));
+                IsPassiveTarget: false,
+                SourcePortId: null,
+                TargetPortId: null));
             return;
         }
 
-        var endpoint = AudioEndpointProbe.GetDefaultRenderEndpoint();
+        var endpoint = _environment.GetDefaultRenderEndpoint();
         if (endpoint is null || !endpoint.Value.IsDigital) return;
 
         // Without a recognisable active input, the default output is used only when it is digital
@@ -189,9 +192,9 @@ internal sealed class ConnectionInferenceService : IConnectionInferenceService
             SourceDeviceId: localPc.Id,
             TargetDeviceId: fallback.Id,
             Type: type,
-            IsManual: false,
-            SourceJack: null,
-            TargetJack: null));
+            IsPassiveTarget: false,
+            SourcePortId: null,
+            TargetPortId: null));
     }
 
     private async Task<(AudioComponentRegistration? amp, ConnectionType type)> FindAmpWithActiveDigitalInputAsync(
@@ -330,9 +333,9 @@ internal sealed class ConnectionInferenceService : IConnectionInferenceService
             SourceDeviceId: infra.Id,
             TargetDeviceId: deviceId,
             Type: type,
-            IsManual: false,
-            SourceJack: null,
-            TargetJack: null));
+            IsPassiveTarget: false,
+            SourcePortId: null,
+            TargetPortId: null));
     }
 
     private static ManualNodeModel? PickInfraFor(

@@ -1,4 +1,6 @@
+#if WINDOWS
 using System.Windows;
+#endif
 
 namespace ValsaNia.SystemOverviewPlugin.Features.SystemOverview.Services.Sharing;
 
@@ -16,6 +18,7 @@ public enum SocialMediaPlatform
     Reddit
 }
 
+#if WINDOWS
 /// <summary>
 /// Copies, saves and shares the rendered system overview image.
 /// </summary>
@@ -34,3 +37,4 @@ internal interface ISystemOverviewShareService
     /// </summary>
     void OpenSocialMedia(SocialMediaPlatform platform);
 }
+#endif

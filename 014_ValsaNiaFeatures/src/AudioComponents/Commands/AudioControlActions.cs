@@ -27,7 +27,7 @@ internal static class AudioControlActions
             AudioControlAction.Stop or
             AudioControlAction.Previous or
             AudioControlAction.Next or
-            AudioControlAction.Like => AudioComponentType.MusicServer,
+            AudioControlAction.Like => AudioComponentType.MusicPlayer,
 
             _ => throw new ArgumentOutOfRangeException(nameof(action)),
         };

@@ -15,7 +15,7 @@ internal class TurnAmpVolumeDownCommand : IHotkeyCommand
     /// volume-up default so the two never collide.
     /// </summary>
     public Hotkey? DefaultHotkey => new(
-        ModifierKeys.Command | ModifierKeys.Alt | ModifierKeys.Control,
+        ModifierKeys.Windows | ModifierKeys.Alt | ModifierKeys.Control,
         189
     );
     public string CategoryDisplayName => "Amplifier controls";

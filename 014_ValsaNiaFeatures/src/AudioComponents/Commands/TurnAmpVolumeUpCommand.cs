@@ -15,7 +15,7 @@ internal class TurnAmpVolumeUpCommand : IHotkeyCommand
     /// volume-down default so the two never collide.
     /// </summary>
     public Hotkey? DefaultHotkey => new(
-        ModifierKeys.Command | ModifierKeys.Alt | ModifierKeys.Control,
+        ModifierKeys.Windows | ModifierKeys.Alt | ModifierKeys.Control,
         187
     );
     public string CategoryDisplayName => "Amplifier controls";

@@ -70,7 +70,7 @@ internal sealed class AudioComponentCommandExecutor(
         // Compares by reference against the live list, so a component that has been removed and
         // re-added does not pass.
         bool IsCurrent() => component is not null &&
-            component.Status == AudioComponentStatus.Active &&
+            component.Status == AudioComponentStatus.Connected &&
             access.CanControl(component.Id) &&
             manager.ActiveComponents.Any(item => item == component);
     }
@@ -84,7 +84,7 @@ internal sealed class AudioComponentCommandExecutor(
     /// for the given role.
     /// </summary>
     private bool IsCurrent(IAudioComponent component, AudioComponentType role)
-        => component.Status == AudioComponentStatus.Active &&
+        => component.Status == AudioComponentStatus.Connected &&
             access.CanControl(component.Id) &&
             active.FindControlledAudioComponent(role) == component &&
             manager.ActiveComponents.Any(item => item == component);

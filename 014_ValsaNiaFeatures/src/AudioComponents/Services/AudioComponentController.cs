@@ -164,7 +164,7 @@ internal class AudioComponentController : IAudioComponentController
         // Playback switching is prepared only for user-initiated player selections; restorations
         // never resume playback.
         var prepared = userSelection
-            && ComponentType == AudioComponentType.Player
+            && ComponentType == AudioComponentType.MusicPlayer
             && _playbackSwitch is not null
             && await _playbackSwitch.PrepareAsync(
                 previous, componentId, () => !_disposed && _selectionRequest == request);
@@ -504,9 +504,9 @@ internal class AudioComponentController : IAudioComponentController
             return;
         }
 
-        // An unavailable component is left in Connecting; a later status notification moves it to
-        // Connected or Disconnected.
-        if (activeComponent.Status == AudioComponentStatus.Unavailable)
+        // A component that is already connecting is left in Connecting; a later status
+        // notification moves it to Connected or Disconnected.
+        if (activeComponent.Status == AudioComponentStatus.Connecting)
         {
             ChangeState(deviceRegistration.Id, AudioComponentControlState.Connecting);
             return;

@@ -36,11 +36,11 @@ internal class ControlledAudioComponentResolver : IControlledAudioComponentResol
     {
         // Playback is checked before output, so a component active in both is reported with the
         // playback controller.
-        var playbackController = _serviceProvider.GetRequiredKeyedService<IAudioComponentController>(AudioComponentType.Playback);
+        var playbackController = _serviceProvider.GetRequiredKeyedService<IAudioComponentController>(AudioComponentType.MusicPlayer);
         if (playbackController.ActiveComponent?.Id == componentId)
             return playbackController;
         
-        var outputController = _serviceProvider.GetRequiredKeyedService<IAudioComponentController>(AudioComponentType.Output);
+        var outputController = _serviceProvider.GetRequiredKeyedService<IAudioComponentController>(AudioComponentType.Amplifier);
         if (outputController.ActiveComponent?.Id == componentId)
             return outputController;
 

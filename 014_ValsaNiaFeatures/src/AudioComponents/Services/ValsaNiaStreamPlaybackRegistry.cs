@@ -59,6 +59,13 @@ internal sealed class ValsaNiaStreamPlaybackRegistry(INotificationService notifi
         }
     }
 
+    /// <summary>A cancelled or replaced session gets no lease, so its links stop being served.</summary>
+    public LocalFileStreamLease? AcquireLease(Guid sessionId)
+    {
+        lock (_sync)
+            return _sessionsById.ContainsKey(sessionId) ? new LocalFileStreamLease() : null;
+    }
+
     public void ReportPlaylistRequested(Guid sessionId, int startTrackIndex = 0)
     {
         StreamSession session;
@@ -359,8 +366,8 @@ internal sealed class ValsaNiaStreamPlaybackRegistry(INotificationService notifi
             session.IsPlaying)
         {
             Source = "HiFi Control",
-            SourceTransport = AudioSourceTransport.Local,
-            PlaybackOrigin = PlaybackOrigin.SourceTransport,
+            SourceTransport = AudioSourceTransport.Network,
+            PlaybackOrigin = PlaybackOrigin.ValsaNiaStream,
             Codec = Path.GetExtension(track.FilePath).TrimStart('.').ToUpperInvariant()
         };
     }

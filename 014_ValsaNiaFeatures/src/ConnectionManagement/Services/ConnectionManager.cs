@@ -82,8 +82,8 @@ internal sealed class ConnectionManager : IConnectionManager, INotificationListn
                 string? selected = controller.SelectedComponentId;
                 // Fabricated as a transition from Connecting, so a Disconnected controller takes
                 // the non-retry branch unless a retry is already running.
-                if (!string.IsNullOrEmpty(selected) && controller.State != AudioComponentControlState.Idle)
-                    _ = HandleNotification(new(selected, AudioComponentControlState.Connecting, controller.State, null));
+                if (!string.IsNullOrEmpty(selected) && controller.State != AudioComponentControlState.NotConfigured)
+                    _ = HandleNotification(new AudioComponentControllerStateChangedNotification(selected, AudioComponentControlState.Connecting, controller.State, null));
             }
         }
 
@@ -152,9 +152,9 @@ internal sealed class ConnectionManager : IConnectionManager, INotificationListn
         // handled above.
         if (_searches.ContainsKey(id)) return Task.CompletedTask;
 
-        if (notification.NewState == AudioComponentControlState.Idle)
+        if (notification.NewState == AudioComponentControlState.NotConfigured)
         {
-            if (!Controllers(id).Any(controller => controller.State is not AudioComponentControlState.Idle)) Clear(id);
+            if (!Controllers(id).Any(controller => controller.State is not AudioComponentControlState.NotConfigured)) Clear(id);
             return Task.CompletedTask;
         }
 
@@ -188,7 +188,7 @@ internal sealed class ConnectionManager : IConnectionManager, INotificationListn
             {
                 StopRetry(id);
                 Show(id, string.IsNullOrWhiteSpace(favorite?.MacAddress)
-                    ? ConnectionRecoveryPhase.Unavailable : ConnectionRecoveryPhase.AddressSearchRequired);
+                    ? ConnectionRecoveryPhase.Unreachable : ConnectionRecoveryPhase.Searching);
             }
         }
 
@@ -198,13 +198,13 @@ internal sealed class ConnectionManager : IConnectionManager, INotificationListn
     public Task HandleNotification(AudioComponentControllerSelectedComponentChangedNotification notification)
     {
         string? previous = notification.PreviousAudioComponentId;
-        if (previous is not null && !Controllers(previous).Any(controller => controller.State is not AudioComponentControlState.Idle))
+        if (previous is not null && !Controllers(previous).Any(controller => controller.State is not AudioComponentControlState.NotConfigured))
             Clear(previous);
         return Task.CompletedTask;
     }
 
     public Task ReportConnectionFailureAsync(string componentId, Exception error, bool wasConnected) =>
-        HandleNotification(new(componentId, wasConnected
+        HandleNotification(new AudioComponentControllerStateChangedNotification(componentId, wasConnected
             ? AudioComponentControlState.Connected : AudioComponentControlState.Connecting,
             AudioComponentControlState.Disconnected, error));
 
@@ -268,7 +268,7 @@ internal sealed class ConnectionManager : IConnectionManager, INotificationListn
         {
             IAudioComponentController[] controllers = Controllers(componentId);
             IAudioComponent? current = Component(componentId);
-            bool restart = current?.Status == AudioComponentStatus.Activating
+            bool restart = current?.Status == AudioComponentStatus.Connecting
                 || controllers.Any(controller => controller.State == AudioComponentControlState.Connecting);
             await Task.WhenAll(controllers.Select(controller => controller.CancelActivationAsync()));
             bool success = await _components.UpdateNetworkAddressAsync(componentId, newIpAddress, restart);
@@ -284,13 +284,13 @@ internal sealed class ConnectionManager : IConnectionManager, INotificationListn
             _addressUpdates.TryRemove(componentId, out _);
             // Runs even on failure, so a component that ended up active never keeps a stale
             // recovery state.
-            if (Component(componentId)?.Status == AudioComponentStatus.Active) Clear(componentId);
+            if (Component(componentId)?.Status == AudioComponentStatus.Connected) Clear(componentId);
         }
     }
 
     public async Task StartDiscoveryAsync(string componentId)
     {
-        if (!_active || Controllers(componentId).Length == 0 || Component(componentId)?.Status == AudioComponentStatus.Active)
+        if (!_active || Controllers(componentId).Length == 0 || Component(componentId)?.Status == AudioComponentStatus.Connected)
             return;
         // The search and its final address update together get 10 seconds. The source is disposed
         // only after it has been removed from _searches, so CancelSearch may race with disposal.
@@ -361,7 +361,7 @@ internal sealed class ConnectionManager : IConnectionManager, INotificationListn
                 // ignored and Clear does not cancel a finished search.
                 _searches.TryRemove(new KeyValuePair<string, CancellationTokenSource>(componentId, cancellation));
                 await ConnectAsync(componentId);
-                if (Component(componentId)?.Status == AudioComponentStatus.Active) Clear(componentId);
+                if (Component(componentId)?.Status == AudioComponentStatus.Connected) Clear(componentId);
             });
         }
         catch (OperationCanceledException) when (cancellation.IsCancellationRequested)

@@ -14,7 +14,7 @@ using Microsoft.Extensions.DependencyInjection;
 /// Builds entitlements from the current licence plus registered plugins and rebuilds them when the
 /// licence or plugins change.
 /// </summary>
-internal class InternalEntitlementService : IInternalEntitlementService, INotificationListner<LicenseUpdatedNotification>
+internal class InternalEntitlementService : IInternalEntitlementService, IEntitlementService, INotificationListner<LicenseUpdatedNotification>
 {
     private Lazy<ICurrentLicenseProvider> _licenseManagementService;
     private readonly INotificationService _notificationService;

@@ -53,17 +53,17 @@ internal class FavoriteDevicesService : IFavoriteDevicesService, INotificationLi
         var settingsIds = userSettings.GetKeys("FavoriteDevices");
         return [.. settingsIds.Select(id => new FavoriteDevice
         (
-            Id: id,
-            Provider: GetFavUserSetting(id, "Provider"),
-            DisplayName: GetFavUserSetting(id, "DisplayName"),
-            ComponentTypes: [.. GetFavUserSetting(id, "DeviceCapabilities").Split(',').Select(Enum.Parse<AudioComponentType>)],
-            Brand: GetFavUserSetting(id, "Brand"),
-            ProductName: GetFavUserSetting(id, "Model"),
-            ProductImageData: GetFavUserSetting(id, "ProductImageData"),
-            MacAddress: GetFavUserSetting(id, "MacAddress"),
-            HostName: GetFavUserSetting(id, "Hostname"),
-            VolumeStepDb: Convert.ToDouble(GetFavUserSetting(id, "VolumeStepDb"), CultureInfo.InvariantCulture),
-            MaxVolume: ParseNullableDouble(GetFavUserSettingOrDefault(id, "MaxVolume"))
+            id: id,
+            provider: GetFavUserSetting(id, "Provider"),
+            displayName: GetFavUserSetting(id, "DisplayName"),
+            componentTypes: [.. GetFavUserSetting(id, "DeviceCapabilities").Split(',').Select(Enum.Parse<AudioComponentType>)],
+            brand: GetFavUserSetting(id, "Brand"),
+            productName: GetFavUserSetting(id, "Model"),
+            productImageData: GetFavUserSetting(id, "ProductImageData"),
+            macAddress: GetFavUserSetting(id, "MacAddress"),
+            hostName: GetFavUserSetting(id, "Hostname"),
+            volumeStepDb: Convert.ToDouble(GetFavUserSetting(id, "VolumeStepDb"), CultureInfo.InvariantCulture),
+            maxVolume: ParseNullableDouble(GetFavUserSettingOrDefault(id, "MaxVolume"))
         ))];
     }
 

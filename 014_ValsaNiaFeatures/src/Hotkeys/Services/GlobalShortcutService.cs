@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using ValsaNia.Contracts.Features.Hotkeys;
 using ValsaNia.Contracts.Features.Settings;
+using ValsaNia.Features.Settings;
 
 namespace ValsaNia.Features.Hotkeys.Services;
 
@@ -30,7 +31,7 @@ public sealed class GlobalShortcutService : IDisposable
     /// Only the exact stored string "False" disables hotkeys; a missing or any other value counts
     /// as enabled.
     /// </summary>
-    public bool Enabled => settings.GetValue(nameof(SettingsKeys.EnableHotkeys)) is not "False";
+    public bool Enabled => settings.GetValue(nameof(InternalUserSettingKeys.EnableHotkeys)) is not "False";
 
     public IReadOnlyList<GlobalShortcutAction> Actions => actions;
 
@@ -72,7 +73,7 @@ public sealed class GlobalShortcutService : IDisposable
 
     public void SetEnabled(bool enabled)
     {
-        settings.SetValue(nameof(SettingsKeys.EnableHotkeys), enabled.ToString());
+        settings.SetValue(nameof(InternalUserSettingKeys.EnableHotkeys), enabled.ToString());
         Refresh();
     }
 

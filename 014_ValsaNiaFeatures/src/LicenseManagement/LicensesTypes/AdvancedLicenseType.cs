@@ -9,7 +9,7 @@ namespace ValsaNia.Features.LicenseManagement.LicensesTypes
     /// </summary>
     internal class AdvancedLicenseType(LegacyFreeLicenseType legacyFreeLicenseType) : PaidLicenseType
     {
-        public override Contracts.Features.Licensing.LicenseTypes Type => ValsaNia.Contracts.Features.Licensing.LicenseTypes.Advanced;
+        public override Contracts.Features.Licensing.LicenseTypes Type => ValsaNia.Contracts.Features.Licensing.LicenseTypes.Standard;
 
         public override string DisplayName => "Advanced";
 

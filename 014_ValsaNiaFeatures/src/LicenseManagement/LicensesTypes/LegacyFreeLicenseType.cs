@@ -9,7 +9,7 @@ namespace ValsaNia.Features.LicenseManagement.LicensesTypes
     /// </summary>
     internal class LegacyFreeLicenseType : LicenseType
     {
-        public override Contracts.Features.Licensing.LicenseTypes Type => ValsaNia.Contracts.Features.Licensing.LicenseTypes.LegacyFree;
+        public override Contracts.Features.Licensing.LicenseTypes Type => ValsaNia.Contracts.Features.Licensing.LicenseTypes.Free;
 
         public override string DisplayName => "Legacy Free";
 

@@ -9,7 +9,7 @@ namespace ValsaNia.Features.LicenseManagement.LicensesTypes
     /// </summary>
     internal class PerpetualLicenseType(AdvancedLicenseType advancedLicenseType) : PaidLicenseType
     {
-        public override Contracts.Features.Licensing.LicenseTypes Type => Contracts.Features.Licensing.LicenseTypes.AdvancedLifetime;
+        public override Contracts.Features.Licensing.LicenseTypes Type => Contracts.Features.Licensing.LicenseTypes.Perpetual;
 
         public override string DisplayName => "Advanced Lifetime";
 

@@ -194,11 +194,11 @@ namespace ValsaNia.Features.LicenseManagement.Services
         {
             var now = _clock.GetUtcNow().UtcDateTime;
             return new License(
-                LicenseType: GetLicenseTypeByName("LegacyFreeLicenseType"),
-                Source: LicenseSource.Free,
-                StartDateUtc: now,
-                EndDateUtc: _options.LegacyFreeExpirationUtc,
-                LicensedTo: Environment.UserName);
+                licenseType: GetLicenseTypeByName("LegacyFreeLicenseType"),
+                source: LicenseSource.Free,
+                startDateUtc: now,
+                endDateUtc: _options.LegacyFreeExpirationUtc,
+                licensedTo: Environment.UserName);
         }
 
         /// <summary>
@@ -215,11 +215,11 @@ namespace ValsaNia.Features.LicenseManagement.Services
             PricingTelemetry.TrackBaseline(_usageTelemetry, "trial_started", "application", LicenseTypes.Essentials.ToString());
 
             return new License(
-                LicenseType: licenseType,
-                Source: LicenseSource.Trial,
-                StartDateUtc: start,
-                EndDateUtc: end,
-                LicensedTo: Environment.UserName);
+                licenseType: licenseType,
+                source: LicenseSource.Trial,
+                startDateUtc: start,
+                endDateUtc: end,
+                licensedTo: Environment.UserName);
         }
         public bool HasTrialEverBeenStarted()
             => _trialIntegrityService.HasTrialEverBeenStarted();
@@ -363,7 +363,7 @@ namespace ValsaNia.Features.LicenseManagement.Services
 
         private LicenseType GetLicenseTypeByName(string name) => _licenseStore.ResolveType(name);
 
-        public string KeyHint => LemonSqueezy.LemonSqueezy.BuildCatalogueMode == LemonSqueezyCatalogueMode.Production
+        public string KeyHint => LemonSqueezy.LemonSqueezy.BuildCatalogueMode == LemonSqueezyCatalogueMode.Live
             ? "This preview accepts Live licence keys. Test Mode keys need a development build."
             : "This development preview accepts Lemon Squeezy Test Mode keys.";
 
@@ -476,7 +476,7 @@ namespace ValsaNia.Features.LicenseManagement.Services
                 _validationDeadlineUtc = end;
                 // The start date is rebuilt from the end date, for example an end of the 20th
                 // gives a start on the 6th, matching the 14-day length.
-                _current = new(LicenseType: _licenseStore.ResolveType("EssentialsLicenseType"), Source: LicenseSource.Trial, StartDateUtc: end.AddDays(-14), EndDateUtc: end, LicensedTo: Environment.UserName);
+                _current = new(licenseType: _licenseStore.ResolveType("EssentialsLicenseType"), source: LicenseSource.Trial, startDateUtc: end.AddDays(-14), endDateUtc: end, licensedTo: Environment.UserName);
                 Status = "Essentials trial";
                 Message = $"Your trial ends on {end.ToLocalTime():d}.";
                 return;

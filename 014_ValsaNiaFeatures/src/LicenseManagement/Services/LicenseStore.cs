@@ -49,7 +49,7 @@ internal sealed class LicenseStore
 
         // ResolveType throws if the stored name matches no registered type or more than one.
         return new License(
-            type: ResolveType(dto.LicenseTypeName),
+            licenseType: ResolveType(dto.LicenseTypeName),
             source: dto.Source.Value,
             startDateUtc: dto.StartDateUtc.Value,
             endDateUtc: dto.EndDateUtc,

@@ -1,4 +1,3 @@
-using ValsaNia.Infrastructure.Configuration;
 using System.Collections.Concurrent;
 using System.Reflection;
 using System.Runtime.Versioning;

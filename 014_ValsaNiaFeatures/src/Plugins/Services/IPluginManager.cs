@@ -1,8 +1,4 @@
-using ValsaNia.Infrastructure.Configuration;
-using ValsaNia.Infrastructure.Plugins.Services;
-using ValsaNia.Infrastructure.Services;
 using ValsaNia.Features.Entitlement.Services;
-using ValsaNia.Features.Plugins.StandardPlugins;
 using ValsaNia.Contracts.Infrastructure.Plugins;
 using ValsaNia.Features.AudioComponents.Services;
 

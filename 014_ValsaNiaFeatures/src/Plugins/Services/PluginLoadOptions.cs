@@ -12,7 +12,7 @@ public sealed class PluginLoadOptions
 	public string PluginsDirectory { get; }
 
 	public ApplicationPlatform Platform { get; init; } =
-		OperatingSystem.IsMacOS() ? ApplicationPlatform.MacOS : ApplicationPlatform.Windows;
+		OperatingSystem.IsMacOS() ? ApplicationPlatform.Mac : ApplicationPlatform.Windows;
 
 	public PluginLoadOptions(string pluginsDirectory,
 		IEnumerable<string>? supportedDirectories = null)

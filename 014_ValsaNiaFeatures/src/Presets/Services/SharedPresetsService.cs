@@ -311,7 +311,7 @@ class SharedPresetsService : IPresetsService
 					{
 						var acquiredComponent = await _audioComponentManager.AcquireAsync(registration, "PresetsService");
 						audioComponents.Add(acquiredComponent);
-						if (acquiredComponent.Status != AudioComponentStatus.Available)
+						if (acquiredComponent.Status != AudioComponentStatus.Connected)
 						{
 							// Only starts connecting; actions may run before the component is
 							// available.
@@ -356,13 +356,13 @@ class SharedPresetsService : IPresetsService
 					: new PresetExecutionResult(errors);
 				_usageTelemetry.Track("presets", "executed",
 					ActionCountBucket(actions.Count),
-					outcome: result.HasErrors ? "partial-failure" : "succeeded");
+					result: result.HasErrors ? "partial-failure" : "succeeded");
 				return result;
 			}
 			catch
 			{
 				_usageTelemetry.Track("presets", "executed",
-					ActionCountBucket(actions.Count), outcome: "failed");
+					ActionCountBucket(actions.Count), result: "failed");
 				throw;
 			}
 			finally

@@ -5,6 +5,8 @@ namespace ValsaNia.Features.Presets.StandardPresetActions;
 
 internal sealed partial class DelayPresetAction(TimeProvider? timeProvider = null) : IPresetAction
 {
+    public const string DurationSecondsParameterName = "DurationSeconds";
+    public const int MaximumSeconds = 300;
     public string Id => "DelayPresetAction";
     public string DisplayName => "Delay";
     public string Description => "Wait for a fixed number of seconds before the next action.";

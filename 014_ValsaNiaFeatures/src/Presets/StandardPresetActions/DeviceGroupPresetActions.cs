@@ -1,3 +1,4 @@
+using ValsaNia.Contracts.Features;
 using ValsaNia.Contracts.Features.AudioComponents;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.DeviceLinking;
 using ValsaNia.Contracts.Features.Presets;
@@ -31,6 +32,10 @@ internal sealed class UngroupDevicesPresetAction(IAudioComponentCapabilitiesReso
 internal abstract partial class DeviceGroupPresetAction(IAudioComponentCapabilitiesResolver resolver)
     : IMultiComponentPresetAction
 {
+    public const string PeerComponentIdParameterName = "PeerComponentId";
+    public abstract string Id { get; }
+    public abstract string DisplayName { get; }
+    public abstract string Description { get; }
     public string Category => "Music Player";
     public bool AllowMultipleInstances => true;
     public string GetAudioComponentId(PresetActionSettings settings) =>

@@ -77,11 +77,11 @@ public static class AudioComponentServices
 		services.AddKeyedSingleton<
 			IAudioComponentController,
 			AudioComponentController>(
-				AudioComponentType.Source);
+				AudioComponentType.MusicPlayer);
 		services.AddKeyedSingleton<
 			IAudioComponentController,
 			AudioComponentController>(
-				AudioComponentType.Receiver);
+				AudioComponentType.Amplifier);
 
 		services.AddSingletonWithPluginForwarding<
 			IControlledAudioComponentSelectionService,

@@ -2,7 +2,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using ValsaNia.Contracts.Infrastructure.Notifications;
 using ValsaNia.Features.AudioComponents.Services;
-using ValsaNia.Features.Commands.Infrastructure;
 using ValsaNia.Features.Commands.Services;
 using ValsaNia.Features.Plugins.Services;
 using ValsaNia.Features.Ecosystems;

@@ -28,11 +28,11 @@ internal sealed record DeviceControls
 
     public PowerState? Power { get; init; }
 
-    public VolumeCardState VolumeCard { get; init; } = VolumeCardState.Create(volume: null, defaultVolumeDb: 0, defaultVolumeStepDb: 0);
+    public VolumeCardState VolumeCard { get; init; } = VolumeCardState.Create(volume: null, minDb: 0, maxDb: 0, maxVolumeDb: null, canControl: false);
 
-    public InputCardState InputCard { get; init; } = InputCardState.Create([], selectedId: null, canSelect: false, customizedIds: null, unassignedIds: null);
+    public InputCardState InputCard { get; init; } = InputCardState.Create([], activeId: null, canControl: false, savedOrder: null, hiddenIds: null);
 
-    public PlaybackCardState PlaybackCard { get; init; } = PlaybackCardState.Create();
+    public PlaybackCardState PlaybackCard { get; init; } = PlaybackCardState.Create(isPlaying: null, supported: false, canControl: false);
 
     /// <summary>
     /// The pass-through properties below read only from the three cards, so replacing a card with a
@@ -100,20 +100,20 @@ internal sealed class DesktopControlService(
             .FirstOrDefault(item => item.CapabilityEnabled);
         // Power is read first because both the volume card and the input card depend on it. Input
         // selection stays allowed when power is null (unknown) and is blocked only when power is
-        // explicitly Off.
-        PowerState? powerState = power is null ? null : await ReadCapabilityAsync(power.GetPower, token);
+        // explicitly Standby.
+        PowerState? powerState = power is null ? null : await ReadCapabilityAsync(power.GetPowerState, token);
         var currentVolume = volume is null
             ? null
             : await ReadCapabilityAsync(volume.GetVolume, token);
         var sources = inputs is null
             ? []
-            : await ReadCapabilityAsync(inputs.GetInputsAsync, token);
+            : await ReadCapabilityAsync(inputs.GetInputSources, token);
         var selectedInput = inputs is null
             ? null
-            : await ReadCapabilityAsync(inputs.GetCurrentInputAsync, token);
-        var isPlaying = playback is null
+            : await ReadCapabilityAsync(inputs.GetActiveInputSourceId, token);
+        var isPlaying = playbackPosition is null
             ? null
-            : await ReadCapabilityAsync(playback.IsPlaying, token);
+            : await ReadCapabilityAsync(playbackPosition.IsPlaying, token);
         // Allowed is set to true with no access check, so callers are expected to check CanControl
         // before calling this.
         return new DeviceControls
@@ -123,13 +123,14 @@ internal sealed class DesktopControlService(
             Power = powerState,
             VolumeCard = VolumeCardState.Create(
                 currentVolume,
-                volume?.DefaultVolumeDb ?? 0,
-                volume?.DefaultVolumeStepDb ?? 0,
-                powerState),
+                volume?.MinDecibel ?? 0,
+                volume?.MaxDecibel ?? 0,
+                favorites.FindFavoriteDeviceById(component.Id)?.MaxVolume,
+                powerState != PowerState.Standby),
             InputCard = InputCardState.Create(
                 sources.Select(item => new InputCardItem(item.Id, item.Name)),
                 selectedInput,
-                inputs is not null && powerState != PowerState.Off),
+                inputs is not null && powerState != PowerState.Standby),
             PlaybackCard = PlaybackCardState.Create(isPlaying, playback is not null, playbackPosition is not null)
         };
     }

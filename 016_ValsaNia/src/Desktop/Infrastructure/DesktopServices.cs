@@ -26,7 +26,7 @@ using ValsaNia.Contracts.Infrastructure.Network.Discovery;
 using ValsaNia.Contracts.Features.Hotkeys;
 using ValsaNia.Core;
 using ValsaNia.Desktop.Devices;
-using ValsaNia.Desktop.Features;
+using ValsaNia.Features.AudioComponents;
 using ValsaNia.Desktop.Platform;
 using ValsaNia.Desktop.Presentation;
 using ValsaNia.Desktop.Settings;
@@ -186,7 +186,6 @@ internal static class DesktopServices
         // Resolves through the concrete registration so both share one instance.
         services.AddSingleton<IConnectionRecoveryPresentation>(serviceProvider =>
             serviceProvider.GetRequiredService<DesktopConnectionRecoveryPresentation>());
-        services.AddSingleton<DesktopAudioCardReader>();
         services.AddSingletonWithPluginForwarding<IAudioComponentControlGuard, DesktopDeviceControlGuard>();
         services.AddSingleton(TimeProvider.System);
         services.AddSingleton<PresetExecutionActivity>();
@@ -238,8 +237,8 @@ internal static class DesktopServices
             services.AddSingleton(typeof(IFeature), type);
         // Plugins are published alongside the application.
         services.AddSingleton(new PluginLoadOptions(
-            pluginDirectory: Path.Combine(AppContext.BaseDirectory, "Plugins"))
-        { Platform = ApplicationPlatform.MacOS });
+            pluginsDirectory: Path.Combine(AppContext.BaseDirectory, "Plugins"))
+        { Platform = ApplicationPlatform.Mac });
         services.AddSingleton<IPluginAssemblyLoader, DefaultPluginAssemblyLoader>();
         services.AddSingleton<IPluginManager, PluginManager>();
 

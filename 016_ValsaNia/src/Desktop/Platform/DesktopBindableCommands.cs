@@ -28,9 +28,9 @@ internal sealed class DesktopBindableCommands(ICommandRegistry registry, GlobalS
         if (gesture is null) return "";
         // Modifier glyphs are emitted in a fixed order, control, option, shift, command, then the
         // key, e.g. Shift plus primary on K gives "⇧⌘K".
-        return (gesture.Modifiers.HasFlag(ShortcutModifiers.OperatingSystem) ? "⌃" : "") +
-               (gesture.Modifiers.HasFlag(ShortcutModifiers.Alternate) ? "⌥" : "") +
+        return (gesture.Modifiers.HasFlag(ShortcutModifiers.Control) ? "⌃" : "") +
+               (gesture.Modifiers.HasFlag(ShortcutModifiers.Alt) ? "⌥" : "") +
                (gesture.Modifiers.HasFlag(ShortcutModifiers.Shift) ? "⇧" : "") +
-               (gesture.Modifiers.HasFlag(ShortcutModifiers.PrimaryModifier) ? "⌘" : "") + gesture.Key;
+               (gesture.Modifiers.HasFlag(ShortcutModifiers.Command) ? "⌘" : "") + gesture.Key;
     }
 }

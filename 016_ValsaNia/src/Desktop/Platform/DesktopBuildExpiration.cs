@@ -13,7 +13,7 @@ internal static class DesktopBuildExpiration
         typeof(App).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()!.InformationalVersion,
         "2026-11-20");
 
-    internal static bool IsExpired => new VersionExpirationChecker(Policy, TimeProvider.System).Check() == VersionExpirationResult.ExpiredBetaBuild;
+    internal static bool IsExpired => new VersionExpirationChecker(Policy, TimeProvider.System).Check() == VersionExpirationResult.Expired;
 
     /// <summary>
     /// Assumes the policy has an expiration date; the date is shown in local time as day, month

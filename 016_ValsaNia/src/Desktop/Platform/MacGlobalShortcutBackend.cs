@@ -49,7 +49,7 @@ internal sealed class MacGlobalShortcutBackend : IGlobalShortcutBackend, IDispos
         uint modifiers =
             ((gesture.Modifiers & ShortcutModifiers.Command) != 0 ? 1u << 8 : 0)
             | ((gesture.Modifiers & ShortcutModifiers.Shift) != 0 ? 1u << 9 : 0)
-            | ((gesture.Modifiers & ShortcutModifiers.Option) != 0 ? 1u << 11 : 0)
+            | ((gesture.Modifiers & ShortcutModifiers.Alt) != 0 ? 1u << 11 : 0)
             | ((gesture.Modifiers & ShortcutModifiers.Control) != 0 ? 1u << 12 : 0);
         // If registration fails, Check throws before anything is stored, so there is nothing to
         // undo.

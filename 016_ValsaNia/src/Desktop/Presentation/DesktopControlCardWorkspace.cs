@@ -57,7 +57,7 @@ internal sealed class DesktopControlCardWorkspace : IDisposable
         // Both roles share one builder; CanInteract is passed in so each card checks the latest
         // snapshot rather than the one at construction.
         _amplifier = new RoleCards(AudioComponentType.Amplifier, builder, settings, errors, CanInteract);
-        _player = new RoleCards(AudioComponentType.Player, builder, settings, errors, CanInteract);
+        _player = new RoleCards(AudioComponentType.MusicPlayer, builder, settings, errors, CanInteract);
     }
 
     public void Update(DeviceBrowserState state)
@@ -65,7 +65,7 @@ internal sealed class DesktopControlCardWorkspace : IDisposable
         if (_disposed) return;
         _state = state;
         _amplifier.Update(_active.FindControlledAudioComponent(AudioComponentType.Amplifier), state.Amplifier);
-        _player.Update(_active.FindControlledAudioComponent(AudioComponentType.Player), state.Player);
+        _player.Update(_active.FindControlledAudioComponent(AudioComponentType.MusicPlayer), state.Player);
         // Command states depend on CanInteract, which reads the snapshot just stored, so they are
         // requeried after both roles update.
         CommandRequery.InvalidateRequerySuggested();
@@ -187,7 +187,7 @@ internal sealed class DesktopControlCardWorkspace : IDisposable
                 // null-forgiving use of _component is only reached when ready holds, which
                 // requires the entry's component to equal _component.
                 var enabled = ready && (section.Entry.AvailableInStandby || _canInteract(_component!, _role));
-                border.SetDeviceControlsEnabled(enabled);
+                ControlCardInteraction.SetDeviceControlsEnabled(border, enabled);
                 var hasBody = border.Child is { } child && child.Classes.Contains("ControlCardSection") &&
                     child.GetLogicalDescendants().OfType<ControlCardBody>().Any();
                 // A ready section that contains a card body stays enabled as a container while its

@@ -104,12 +104,12 @@ internal sealed class DesktopFeatureViews : IDisposable
             Control icon;
             if (view.IconUri is not null)
             {
-                icon = new ThemedIcon { IconUri = view.IconUri, IconColorType = IconColorType.Navigation, DecodePixelWidth = 128,
+                icon = new ThemedIcon { IconUri = view.IconUri, IconColorType = IconColorType.White, DecodePixelWidth = 128,
                     Width = 20, Height = 20, Margin = new Thickness(0, -2, 0, -2) };
             }
             else
             {
-                icon = new Path { Data = Geometry.Parse(view.IconPathData) };
+                icon = new Avalonia.Controls.Shapes.Path { Data = Geometry.Parse(view.IconPathData) };
             }
             var button = new RadioButton { GroupName = "ApplicationMenu",
                 Content = new StackPanel { Spacing = 4, Children =

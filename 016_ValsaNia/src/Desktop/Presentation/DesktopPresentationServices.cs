@@ -16,13 +16,13 @@ internal sealed class DesktopCardCommandService(IAudioComponent component, Audio
     ICommandService commands, Func<bool> canInteract) : ICommandService
 {
     public Task<bool> ExecuteCommand<TCommand>(TCommand command) where TCommand : ICommand
-        => ExecuteCommand(command, CommandInvocationSource.Unspecified);
+        => ExecuteCommand(command, CommandInvocationSource.UserInterface);
 
     public Task<bool> ExecuteCommand<TCommand>(TCommand command, CommandInvocationSource source) where TCommand : ICommand
         => canInteract() ? commands.ExecuteCommand(command, source) : Task.FromResult(false);
 
     public Task<bool> ExecuteCommand(string commandId)
-        => ExecuteCommand(commandId, CommandInvocationSource.Unspecified);
+        => ExecuteCommand(commandId, CommandInvocationSource.UserInterface);
 
     public Task<bool> ExecuteCommand(string commandId, CommandInvocationSource source)
     {
@@ -32,10 +32,10 @@ internal sealed class DesktopCardCommandService(IAudioComponent component, Audio
             "9D612C1E-A033-4CFB-BB75-95F32BE8C28B" => AudioControlAction.VolumeDown,
             "EFBEB741-46C5-4164-AE6C-CDE244BA9B72" => AudioControlAction.VolumeUp,
             "65A2EBED-82FC-4E0B-AB0A-254A0A7364F7" => AudioControlAction.Mute,
-            "A1B2C3D4-E5F6-47A8-B9C0-D1E2F3A4B5C6" => AudioControlAction.NextTrack,
-            "B2C3D4E5-F6A7-48B9-C0D1-E2F3A4B5C6D7" => AudioControlAction.Play,
-            "D4E5F6A7-B8C9-40D1-E2F3-A4B5C6D7E8F9" => AudioControlAction.Pause,
-            "C3D4E5F6-A7B8-49C0-D1E2-F3A4B5C6D7E8" => AudioControlAction.PreviousTrack,
+            "A1B2C3D4-E5F6-47A8-B9C0-D1E2F3A4B5C6" => AudioControlAction.PlayPause,
+            "B2C3D4E5-F6A7-48B9-C0D1-E2F3A4B5C6D7" => AudioControlAction.Stop,
+            "D4E5F6A7-B8C9-40D1-E2F3-A4B5C6D7E8F9" => AudioControlAction.Previous,
+            "C3D4E5F6-A7B8-49C0-D1E2-F3A4B5C6D7E8" => AudioControlAction.Next,
             _ => (AudioControlAction?)null
         };
         if (action is { } audioAction)
@@ -46,10 +46,10 @@ internal sealed class DesktopCardCommandService(IAudioComponent component, Audio
             return commands.ExecuteCommand(new AudioComponentCommand(component, audioAction), source);
         }
 
-        // This id becomes a NowPlaying action only for KnowsWhatIsPlaying cards; for other roles
+        // This id becomes a Like action only for music player cards; for other roles
         // and unknown ids the id is forwarded unchanged.
-        return commandId == "22523037-47FC-40CC-AD5C-7E3936624379" && role == AudioComponentType.KnowsWhatIsPlaying
-            ? commands.ExecuteCommand(new AudioComponentCommand(component, AudioControlAction.NowPlaying), source)
+        return commandId == "22523037-47FC-40CC-AD5C-7E3936624379" && role == AudioComponentType.MusicPlayer
+            ? commands.ExecuteCommand(new AudioComponentCommand(component, AudioControlAction.Like), source)
             : commands.ExecuteCommand(commandId, source);
     }
 }
@@ -84,7 +84,7 @@ internal sealed class DesktopCardUtilities : IAudioComponentUtilitiesResolver<II
     private sealed class SettingsUtility(Action open) : IAudioComponentUtility<IImage>
     {
         public string Title => "Device settings";
-        public IconColorType IconColorType => IconColorType.Active;
+        public IconColorType IconColorType => IconColorType.White;
         public Action Invoke { get; } = open;
         // An equalizer, drawn as fader tracks with their handles.
         public IImage Icon { get; } = new DrawingImage(new GeometryDrawing

@@ -76,24 +76,24 @@ internal sealed class DesktopViewModel : INotifyPropertyChanged, IDisposable
         Back = new ActionCommand(Navigation.Back, () => Navigation.CanGoBack);
         Forward = new ActionCommand(Navigation.Forward, () => Navigation.CanGoForward);
         AmplifierSelector = CreateSelector(AudioComponentType.Amplifier, "Select an amplifier");
-        PlayerSelector = CreateSelector(AudioComponentType.Player, "Select a music player");
+        PlayerSelector = CreateSelector(AudioComponentType.MusicPlayer, "Select a music player");
         Navigation.Navigated += OnNavigated;
         VolumeDown = Control(AudioControlAction.VolumeDown, () => AmplifierControls.CanDecreaseVolume);
         VolumeUp = Control(AudioControlAction.VolumeUp, () => AmplifierControls.CanIncreaseVolume);
-        Mute = Control(AudioControlAction.MuteToggle, () => AmplifierControls.CanMute);
+        Mute = Control(AudioControlAction.Mute, () => AmplifierControls.CanMute);
         PlayPause = Control(AudioControlAction.PlayPause, () => PlayerControls.CanPlayPause);
-        Previous = Control(AudioControlAction.PreviousTrack, () => PlayerControls.CanNavigate);
-        Next = Control(AudioControlAction.NextTrack, () => PlayerControls.CanNavigate);
+        Previous = Control(AudioControlAction.Previous, () => PlayerControls.CanNavigate);
+        Next = Control(AudioControlAction.Next, () => PlayerControls.CanNavigate);
         SelectInput = Command(() => devices.ExecuteAsync(AudioControlAction.SelectInput, SelectedInput?.Id), () =>
             !Busy && !_license.Busy && AmplifierControls.CanSelectInput);
         VolumeCard = new ValsaNia.Presentation.ControlCards.VolumeCardViewModel(VolumeDown, VolumeUp, Mute);
         InputCard = new ValsaNia.Presentation.ControlCards.InputCardViewModel(SelectInput);
         PlaybackCard = new ValsaNia.Presentation.ControlCards.PlaybackCardViewModel(Previous, PlayPause, Next);
         InputCard.PropertyChanged += OnInputChanged;
-        // Cards are ordered by the saved rank for each definition key, falling back to the card's
-        // default order, so user-arranged order survives a restart.
+        // Cards are ordered by each definition's default order; no saved order is kept for these
+        // cards.
         AmplifierCards = new ValsaNia.Presentation.ControlCards.IControlCardViewModel[] { VolumeCard, InputCard }
-            .OrderBy(card => ValsaNia.Presentation.ControlCards.ControlCardDefinitions.GetOrderRank(card.Definition.Key, card.Definition.DefaultOrder)).ToArray();
+            .OrderBy(card => ValsaNia.Presentation.ControlCards.ControlCardDefinitions.GetOrderRank(card.Definition.Key, card.Definition.DefaultOrder, [])).ToArray();
         devices.Changed += OnDevicesChanged;
         license.Changed += OnLicenseChanged;
         // Start is called after Changed is subscribed so the first state change is not missed, and
@@ -111,7 +111,7 @@ internal sealed class DesktopViewModel : INotifyPropertyChanged, IDisposable
     public bool HasAmplifierRecovery => AmplifierRecovery is not null;
     public bool HasPlayerRecovery => PlayerRecovery is not null;
     public ValsaNia.Presentation.ConnectionManagement.ConnectionRecoveryViewModel? AmplifierRecovery=> _recovery?.Find(_devices.SelectedRoleId(AudioComponentType.Amplifier));
-    public ValsaNia.Presentation.ConnectionManagement.ConnectionRecoveryViewModel? PlayerRecovery => _recovery?.Find(_devices.SelectedRoleId(AudioComponentType.Player));
+    public ValsaNia.Presentation.ConnectionManagement.ConnectionRecoveryViewModel? PlayerRecovery => _recovery?.Find(_devices.SelectedRoleId(AudioComponentType.MusicPlayer));
     public AudioRoleCard Amplifier => _state.Amplifier;
     public AudioRoleCard Player => _state.Player;
     private DeviceControls AmplifierControls => Amplifier.Controls ?? Unavailable;
@@ -131,7 +131,7 @@ internal sealed class DesktopViewModel : INotifyPropertyChanged, IDisposable
     {
         var devices = _devices.GetSelectableDevices();
         UpdateSelector(AmplifierSelector, AudioComponentType.Amplifier, Amplifier, devices);
-        UpdateSelector(PlayerSelector, AudioComponentType.Player, Player, devices);
+        UpdateSelector(PlayerSelector, AudioComponentType.MusicPlayer, Player, devices);
     }
 
     private void UpdateSelector(DeviceSelectorModel selector, AudioComponentType role, AudioRoleCard card,
@@ -142,7 +142,7 @@ internal sealed class DesktopViewModel : INotifyPropertyChanged, IDisposable
         var active = card.Device is null ? null : SelectorItem(card.Device, card.Device.Id, card);
         selector.Update(active, choices, Busy || _license.Busy,
             active is not null && choices.Any(choice => choice.IsSelected) && card.IsConnected && card.Controls?.Power is not null,
-            card.Controls?.Power == PowerControl.PowerState.PoweredOn);
+            card.Controls?.Power == ValsaNia.Contracts.Features.AudioComponents.Capabilities.PowerControl.PowerState.On);
     }
 
     private DeviceSelectorItem SelectorItem(AudioComponentRegistration device, string? selectedId,
@@ -157,11 +157,11 @@ internal sealed class DesktopViewModel : INotifyPropertyChanged, IDisposable
         var connection = card?.Connection ?? (_state.SelectedId == device.Id ? Connection : null);
         var status = connection switch
         {
-            "Connected" when card?.Controls?.Power == PowerControl.PowerState.Standby => DeviceSelectorStatus.PoweredOff,
+            "Connected" when card?.Controls?.Power == ValsaNia.Contracts.Features.AudioComponents.Capabilities.PowerControl.PowerState.Standby => DeviceSelectorStatus.Standby,
             "Connected" => DeviceSelectorStatus.Connected,
             "Connecting" => DeviceSelectorStatus.Connecting,
             "Unavailable" or "Unavailable — retrying" => DeviceSelectorStatus.Unavailable,
-            _ => DeviceSelectorStatus.New
+            _ => DeviceSelectorStatus.Disconnected
         };
         var roles = string.Join(", ", device.ComponentTypes.Select(type => type == AudioComponentType.Amplifier ? "Amplifier" : "Music player"));
         var note = string.IsNullOrWhiteSpace(device.EcosystemLabel) ? roles : $"{device.EcosystemLabel} · {roles}";
@@ -193,8 +193,8 @@ internal sealed class DesktopViewModel : INotifyPropertyChanged, IDisposable
     /// Only the currently selected device gets a real status; any other id reports New regardless
     /// of its connection.
     /// </summary>
-    public AudioComponentStatus StatusFor(string id) => id != _state.SelectedId ? AudioComponentStatus.New :
-        _state.Connection switch { "Connected" => AudioComponentStatus.Connected, "Connecting" => AudioComponentStatus.Connecting, _ => AudioComponentStatus.New };
+    public AudioComponentStatus StatusFor(string id) => id != _state.SelectedId ? AudioComponentStatus.NotConnected :
+        _state.Connection switch { "Connected" => AudioComponentStatus.Connected, "Connecting" => AudioComponentStatus.Connecting, _ => AudioComponentStatus.NotConnected };
 
     public string TrackTitle => string.IsNullOrWhiteSpace(Player.Snapshot?.Track) ? "No track information" : Player.Snapshot!.Track!;
     public string TrackArtist => Player.Snapshot?.Artist ?? "";

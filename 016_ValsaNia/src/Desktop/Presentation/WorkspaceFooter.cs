@@ -61,14 +61,14 @@ internal sealed class WorkspaceFooter : ObservableModel, IDisposable
         {
             var current = license.GetCurrentLicense();
             if (current is null) return license.Status;
-            return current.Source == LicenseSource.Subscription
+            return current.Source == LicenseSource.LemonSqueezy
                 ? $"{license.Status} — ends {current.EndDateUtc?.ToLocalTime():d}"
                 : $"Licensed to {current.LicensedTo} ({license.Status})";
         }
     }
 
     public bool ShowUpgrade => license.GetCurrentLicense()?.Source is LicenseSource.Free
-        or LicenseSource.Subscription;
+        or LicenseSource.LemonSqueezy;
 
     public bool FeedbackVisible => prompt.IsVisible;
 

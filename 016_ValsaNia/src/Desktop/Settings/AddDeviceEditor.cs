@@ -121,7 +121,7 @@ public string CatalogHint
         catch(Exception x){if(!token.IsCancellationRequested)DiscoveryStatus="Could not search for devices. "+x.Message;}
         finally{IsDiscovering=false;}
     }
-    void AddFound(DiscoveredDeviceRow row)=>Run(()=>{var device=row.Registration;return SaveDeviceAsync(new FavoriteDevice(Guid.NewGuid().ToString(),device.Provider.ProviderId,device.DisplayName,device.ComponentTypes,device.BrandName,device.ModelName,row.ImageData,device.MacAddress,device.HostName));});
+    void AddFound(DiscoveredDeviceRow row)=>Run(()=>{var device=row.Registration;return SaveDeviceAsync(new FavoriteDevice(Guid.NewGuid().ToString(),device.Provider.ProviderId,device.DisplayName,device.ComponentTypes,device.BrandName,device.ModelName,row.ImageData,device.MacAddress,device.HostName,0));});
     async Task IdentifyAsync()
     {
         var token=lifetime.Token;
@@ -147,7 +147,7 @@ public string CatalogHint
         var picked=await pickImage(token);token.ThrowIfCancellationRequested();if(picked!=null)ImageData=picked;
     }
     bool CanSaveManual()=>CanStore&&DeviceAddress.IsValidHost(Host)&&DeviceAddress.IsValidMac(Mac)&&!string.IsNullOrWhiteSpace(Name);
-    Task SaveManualAsync()=>SaveDeviceAsync(new FavoriteDevice(Guid.NewGuid().ToString(),Ecosystem.Id,Name.Trim(),[AudioComponentType.Player,AudioComponentType.VolumeControl],Brand.Trim(),Model.Trim(),ImageData,Mac.Trim(),Host.Trim()));
+    Task SaveManualAsync()=>SaveDeviceAsync(new FavoriteDevice(Guid.NewGuid().ToString(),Ecosystem.Id,Name.Trim(),[AudioComponentType.MusicPlayer,AudioComponentType.Amplifier],Brand.Trim(),Model.Trim(),ImageData,Mac.Trim(),Host.Trim(),0));
     async Task SaveDeviceAsync(FavoriteDevice device)
     {
         var token=lifetime.Token;token.ThrowIfCancellationRequested();

@@ -2,7 +2,6 @@ using ValsaNia.Contracts.Features;
 using ValsaNia.Contracts.Features.AudioComponents;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.DeviceSettings;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.VolumeControl;
-using ValsaNia.Contracts.Features.AudioComponents.Registration;
 using ValsaNia.Contracts.Features.Entitlement;
 using ValsaNia.Contracts.Features.FavoriteDevices;
 using ValsaNia.Contracts.Features.Licensing;

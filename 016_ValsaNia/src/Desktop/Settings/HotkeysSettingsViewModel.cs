@@ -65,7 +65,7 @@ internal sealed class HotkeysSettingsViewModel : SettingsViewModel
     {
         var value = string.Empty;
         if (gesture.Modifiers.HasFlag(ShortcutModifiers.Control)) value += "⌃";
-        if (gesture.Modifiers.HasFlag(ShortcutModifiers.Option)) value += "⌥";
+        if (gesture.Modifiers.HasFlag(ShortcutModifiers.Alt)) value += "⌥";
         if (gesture.Modifiers.HasFlag(ShortcutModifiers.Shift)) value += "⇧";
         if (gesture.Modifiers.HasFlag(ShortcutModifiers.Command)) value += "⌘";
         return value + gesture.Key;
@@ -103,9 +103,9 @@ internal sealed class HotkeysSettingsViewModel : SettingsViewModel
             // With no saved gesture the editor shows F8 with Control and Option as a starting
             // suggestion; nothing is saved until Save runs.
             key = gesture?.Key ?? "F8";
-            var modifiers = gesture?.Modifiers ?? ShortcutModifiers.Control | ShortcutModifiers.Option;
+            var modifiers = gesture?.Modifiers ?? ShortcutModifiers.Control | ShortcutModifiers.Alt;
             control = modifiers.HasFlag(ShortcutModifiers.Control);
-            option = modifiers.HasFlag(ShortcutModifiers.Option);
+            option = modifiers.HasFlag(ShortcutModifiers.Alt);
             shift = modifiers.HasFlag(ShortcutModifiers.Shift);
             command = modifiers.HasFlag(ShortcutModifiers.Command);
             // Fields are written directly rather than through the setters, so one Changed call
@@ -119,7 +119,7 @@ internal sealed class HotkeysSettingsViewModel : SettingsViewModel
     public bool Option { get => option; set => Set(ref option, value); }
     public bool Shift { get => shift; set => Set(ref shift, value); }
     public bool CommandKey { get => command; set => Set(ref command, value); }
-    ShortcutModifiers Modifiers => (Control ? ShortcutModifiers.Control : 0) | (Option ? ShortcutModifiers.Option : 0) |
+    ShortcutModifiers Modifiers => (Control ? ShortcutModifiers.Control : 0) | (Option ? ShortcutModifiers.Alt : 0) |
         (Shift ? ShortcutModifiers.Shift : 0) | (CommandKey ? ShortcutModifiers.Command : 0);
     /// <summary>
     /// A read error outranks everything; otherwise a per-action registration error outranks the

@@ -28,8 +28,8 @@ internal sealed class LicenseEntryViewModel : SettingsViewModel, IDisposable
         setupOption = license.GetCurrentLicense()?.Source switch
         {
             LicenseSource.Trial => SetupOption.Trial,
-            LicenseSource.Beta => SetupOption.BetaEvaluation,
-            LicenseSource.Key => SetupOption.Key,
+            LicenseSource.BetaEvaluation => SetupOption.BetaEvaluation,
+            LicenseSource.LemonSqueezy => SetupOption.Key,
             _ => SetupOption.None
         };
         ActivateLicense = Command(async () =>
@@ -76,7 +76,7 @@ internal sealed class LicenseEntryViewModel : SettingsViewModel, IDisposable
     public string TrialDisabledReason => !LicenseBusy ? license.TrialDisabledReason : "Please wait until the licence operation has finished.";
     public bool OffersBetaEvaluation => license.OffersBetaEvaluation;
     public bool CanStartBetaEvaluation => license.CanStartBetaEvaluation && !LicenseBusy;
-    public bool CanSelectBetaEvaluation => !LicenseBusy && (license.CanStartBetaEvaluation || license.GetCurrentLicense()?.Source == LicenseSource.Beta);
+    public bool CanSelectBetaEvaluation => !LicenseBusy && (license.CanStartBetaEvaluation || license.GetCurrentLicense()?.Source == LicenseSource.BetaEvaluation);
     public string BetaEvaluationDisabledReason => OffersBetaEvaluation
         ? (!LicenseBusy ? license.BetaEvaluationDisabledReason : "Please wait until the licence operation has finished.")
         : "";
@@ -89,8 +89,8 @@ internal sealed class LicenseEntryViewModel : SettingsViewModel, IDisposable
     public bool CanContinueSetup => !LicenseBusy && (setupOption switch
     {
         SetupOption.Trial => CanStartTrial || license.GetCurrentLicense()?.Source == LicenseSource.Trial,
-        SetupOption.BetaEvaluation => CanStartBetaEvaluation || license.GetCurrentLicense()?.Source == LicenseSource.Beta,
-        SetupOption.Key => license.GetCurrentLicense()?.Source == LicenseSource.Key,
+        SetupOption.BetaEvaluation => CanStartBetaEvaluation || license.GetCurrentLicense()?.Source == LicenseSource.BetaEvaluation,
+        SetupOption.Key => license.GetCurrentLicense()?.Source == LicenseSource.LemonSqueezy,
         _ => license.GetCurrentLicense() is not null
     });
     public string ContinueDisabledReason => LicenseBusy
@@ -128,7 +128,7 @@ internal sealed class LicenseEntryViewModel : SettingsViewModel, IDisposable
             ready = setupOption switch
             {
                 SetupOption.Trial => license.GetCurrentLicense()?.Source == LicenseSource.Trial,
-                SetupOption.BetaEvaluation => license.GetCurrentLicense()?.Source == LicenseSource.Beta,
+                SetupOption.BetaEvaluation => license.GetCurrentLicense()?.Source == LicenseSource.BetaEvaluation,
                 _ => license.GetCurrentLicense() is not null
             };
             if (!ready) Message = license.Message;

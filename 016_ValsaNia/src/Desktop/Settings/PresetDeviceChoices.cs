@@ -15,10 +15,10 @@ namespace ValsaNia.Desktop.Settings;
 // for the duration of a read.
 internal sealed class PresetDeviceChoices(IAudioComponentRegistry registry, IAudioComponentManager manager, IAudioComponentCapabilitiesResolver capabilities)
 {
-    public Task<IReadOnlyList<PresetChoice>> Inputs(string id) => Read(id, async component => (await (capabilities.GetCapabilitiesFor(component).OfType<IInputSelectionCapability>().FirstOrDefault(item => item.CapabilityEnabled)
+    public Task<IReadOnlyList<PresetChoice>> Inputs(string id) => Read<IReadOnlyList<PresetChoice>>(id, async component => (await (capabilities.GetCapabilitiesFor(component).OfType<IInputSelectionCapability>().FirstOrDefault(item => item.CapabilityEnabled)
         ?? throw new InvalidOperationException("This device does not offer input selection.")).GetInputSources()).Select(item => new PresetChoice(item.Id, item.Name)).ToArray());
 
-    public Task<IReadOnlyList<PresetChoice>> Presets(string id) => Read(id, async component => (await (capabilities.GetCapabilitiesFor(component).OfType<IPresetCapability>().FirstOrDefault(item => item.CapabilityEnabled)
+    public Task<IReadOnlyList<PresetChoice>> Presets(string id) => Read<IReadOnlyList<PresetChoice>>(id, async component => (await (capabilities.GetCapabilitiesFor(component).OfType<IPresetCapability>().FirstOrDefault(item => item.CapabilityEnabled)
         ?? throw new InvalidOperationException("This device does not offer device presets.")).GetPresets()).Select(item => new PresetChoice(item.Number.ToString(System.Globalization.CultureInfo.InvariantCulture), item.Name)).ToArray());
 
     /// <summary>
@@ -33,7 +33,7 @@ internal sealed class PresetDeviceChoices(IAudioComponentRegistry registry, IAud
         _ => throw new ArgumentException("Unknown preset choice.")
     };
 
-    private Task<IReadOnlyList<PresetChoice>> PlaybackDevices(string id) => Read(id, async component => (await (capabilities.GetCapabilitiesFor(component).OfType<IPlaybackDeviceSelectionCapability>().FirstOrDefault(item => item.CapabilityEnabled)
+    private Task<IReadOnlyList<PresetChoice>> PlaybackDevices(string id) => Read<IReadOnlyList<PresetChoice>>(id, async component => (await (capabilities.GetCapabilitiesFor(component).OfType<IPlaybackDeviceSelectionCapability>().FirstOrDefault(item => item.CapabilityEnabled)
         ?? throw new InvalidOperationException("This device does not offer playback-device selection.")).GetAvailablePlaybackDevices()).Select(item => new PresetChoice(item.Id, item.Name)).ToArray());
 
     // A device's selectable sound controls, for the sound-control presets. The read
@@ -48,7 +48,7 @@ internal sealed class PresetDeviceChoices(IAudioComponentRegistry registry, IAud
         return await sound.GetSoundControls(timeout.Token);
     });
 
-    private Task<IReadOnlyList<PresetChoice>> Playlists(string id) => Read(id, async component =>
+    private Task<IReadOnlyList<PresetChoice>> Playlists(string id) => Read<IReadOnlyList<PresetChoice>>(id, async component =>
     {
         var browse = capabilities.GetCapabilitiesFor(component).OfType<IBrowseCapability>().FirstOrDefault(item => item.CapabilityEnabled)
             ?? throw new InvalidOperationException("This device does not offer playlist browsing.");

@@ -9,7 +9,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using ValsaNia.Contracts.Features.FavoriteDevices;
 using ValsaNia.Contracts.Features.Presets;
-using ValsaNia.Contracts.Features.SavedState;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.SoundControl;
 using ValsaNia.Features.Presets.StandardPresetTriggers;
 using ValsaNia.Presentation;
@@ -46,8 +45,8 @@ internal sealed class PresetsSettingsViewModel : SettingsViewModel, IDisposable
     /// </summary>
     public IReadOnlyList<PresetEditorDefinition> TriggerDefinitions { get; } =
     [
-        new("ProgramStartupPresetTrigger", "Program startup", "Runs only after application startup."),
-        new("ProgramShutdownPresetTrigger", "Program shutdown", "Runs when quitting normally; skipped for update installation."),
+        new("ProgramStartupPresetTrigger", "Program startup", "Runs only after application startup.", []),
+        new("ProgramShutdownPresetTrigger", "Program shutdown", "Runs when quitting normally; skipped for update installation.", []),
         new(
             "ScheduledTimePresetTrigger",
             "Scheduled time",
@@ -682,14 +681,14 @@ internal sealed class PresetsSettingsViewModel : SettingsViewModel, IDisposable
                 return;
             }
 
-            option.Visible = definition.Kind == SoundControlKind.Option;
+            option.Visible = definition.Kind == SoundControlKind.Choice;
             value.Visible = !option.Visible;
             if (option.Visible)
             {
                 option.SetChoices((definition.Options ?? [])
                     .Select(item => new PresetChoice(item.Id, item.Name)));
             }
-            else if (definition.Kind == SoundControlKind.OnOff)
+            else if (definition.Kind == SoundControlKind.Toggle)
             {
                 // On/off controls store "0" or "1", which passes the finite-number check in
                 // validation.
@@ -744,7 +743,7 @@ internal sealed class PresetsSettingsViewModel : SettingsViewModel, IDisposable
             // Level controls show their range, for example "Bass (-10 to 10 dB)".
             control.SetChoices(controls.Select(item => new PresetChoice(
                 item.Id,
-                item.Name + (item.Kind == SoundControlKind.Level
+                item.Name + (item.Kind == SoundControlKind.Range
                     ? $" ({item.Minimum} to {item.Maximum} {item.Unit})"
                     : ""))));
             ApplyControl();

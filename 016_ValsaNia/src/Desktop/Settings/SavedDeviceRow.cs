@@ -37,13 +37,13 @@ internal sealed class SavedDeviceRow(FavoriteDevice device, Action<string> edit,
 
     public bool Connecting => status == AudioComponentStatus.Connecting;
 
-    public bool HasStatus => status != AudioComponentStatus.Unknown;
+    public bool HasStatus => status != AudioComponentStatus.NotConnected;
 
-    public ICommand Edit { get; } = new ActionCommand(() => edit(Id));
+    public ICommand Edit => field ??= new ActionCommand(() => edit(Id));
 
-    public ICommand Remove { get; } = new ActionCommand(() => remove(Id));
+    public ICommand Remove => field ??= new ActionCommand(() => remove(Id));
 
-    public ICommand Connect { get; } = new ActionCommand(() => connect(Id));
+    public ICommand Connect => field ??= new ActionCommand(() => connect(Id));
 
     /// <summary>
     /// Swaps in the latest device data and raises a change with no property name, so every

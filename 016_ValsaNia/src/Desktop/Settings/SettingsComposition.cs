@@ -125,7 +125,7 @@ internal sealed class SettingsComposition : IDisposable
         {
             view.DataContext = model;
             workspace.Register(new(id, title, icon, order, default, iconRotation), model);
-            shell.DataTemplates.Add(new FuncDataTemplate<object>((value, _) => value == model, (_, _) => view));
+            shell.DataTemplates.Add(new FuncDataTemplate<object>(value => value == model, (_, _) => view));
         }
 
         // The order value sets the page position, not the call order here. 0 to 3 hold the main
@@ -190,7 +190,7 @@ internal sealed class SettingsComposition : IDisposable
             }, () => true)
         };
 
-        void add(string id, string name, ICommand command) => actions.Add(new(
+        void add(string id, string name, System.Windows.Input.ICommand command) => actions.Add(new(
             id,
             name,
             "Audio Control",
@@ -249,7 +249,7 @@ internal sealed class SettingsComposition : IDisposable
                 "command:" + command.Id,
                 command.DisplayName,
                 command.CategoryDisplayName,
-                async () => await commandService.ExecuteCommand(command, CommandInvocationSource.Shortcut),
+                async () => await commandService.ExecuteCommand(command, CommandInvocationSource.Hotkey),
                 () => license.GetCurrentLicense() is not null && commandRegistry.FindCommand(command.Id) is not null));
         }
         shortcuts.SetActions(actions);

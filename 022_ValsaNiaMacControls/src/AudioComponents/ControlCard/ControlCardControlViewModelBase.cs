@@ -24,10 +24,10 @@ public abstract class ControlCardControlViewModelBase : BaseViewModel,
     public IAudioComponent? AttachedAudioComponent { get; private set; }
     public string? AttachedAudioComponentId => AttachedAudioComponent?.Id;
     /// <summary>
-    /// False while detached, because a null component's status never equals Idle; the
-    /// InteractionAllowed delegate is only evaluated when the status is Idle.
+    /// False while detached, because a null component's status never equals Connected; the
+    /// InteractionAllowed delegate is only evaluated when the status is Connected.
     /// </summary>
-    protected bool CanInteract => AttachedAudioComponent?.Status == AudioComponentStatus.Idle &&
+    protected bool CanInteract => AttachedAudioComponent?.Status == AudioComponentStatus.Connected &&
                                   InteractionAllowed();
     public bool Visibility
     {
@@ -52,7 +52,7 @@ public abstract class ControlCardControlViewModelBase : BaseViewModel,
     /// visibleForStatuses must not be null; an empty array keeps the control hidden for every
     /// status.
     /// </summary>
-    protected ControlCardControlViewModelBase(INotificationService notificationService, IDispatcherService dispatcherService,AudioComponentStatus[] visibleForStatuses)
+    protected ControlCardControlViewModelBase(INotificationService notificationService, IDispatcherService dispatcherService,params AudioComponentStatus[] visibleForStatuses)
     {
         _notificationService = notificationService;
         _dispatcherService = dispatcherService;
@@ -132,7 +132,7 @@ public abstract class ControlCardControlViewModelBase : BaseViewModel,
     }
 
     /// <summary>
-    /// Extra gate for CanInteract that owners may replace; by default, only the Idle status
+    /// Extra gate for CanInteract that owners may replace; by default, only the Connected status
     /// matters.
     /// </summary>
     public Func<bool> InteractionAllowed { get; set; } = () => true;

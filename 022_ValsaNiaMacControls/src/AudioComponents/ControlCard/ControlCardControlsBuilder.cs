@@ -154,14 +154,14 @@ public sealed class ControlCardControlsBuilder : IControlCardControlsBuilder<Con
                                                                      AudioComponentType.MusicPlayer,
                                                                      () =>
                                                                      {
-                                                                         // Track indices are shown only when the registry
+                                                                         // The queue editor is offered only when the registry
                                                                          // knows the command with this id; the lookup runs
                                                                          // each time the factory is invoked, not when the
                                                                          // entry is built.
                                                                          return new MusicPlayerUpNextControlViewModel(_notificationService,
                                                                             _dispatcherService,
                                                                             _capabilitiesProvider,
-                                                                            playerCommands, _globalExceptionHandler, showIndexOfTracks: _serviceProvider.GetRequiredService<ICommandRegistry>().FindCommand("F1A2B3C4-D5E6-47F8-A9B0-C1D2E3F4A5B6") != null);
+                                                                            playerCommands, _globalExceptionHandler, queueEditorAvailable: _serviceProvider.GetRequiredService<ICommandRegistry>().FindCommand("F1A2B3C4-D5E6-47F8-A9B0-C1D2E3F4A5B6") != null);
                                                                      },
                                                                      () => new MusicPlayerUpNextControl(),410));
 

@@ -1,7 +1,6 @@
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using ValsaNia.Presentation.ViewModels;
 using Thickness = Avalonia.Thickness;
 
 namespace ValsaNia.Mac.Controls.AudioComponents.ControlCard;

@@ -28,7 +28,7 @@ internal sealed class MultiComponentPowerState(IAudioComponentCapabilitiesResolv
         component.Status is AudioComponentStatus.Connected
         && _entries.TryGetValue(component, out var entry)
         && (entry.Capability?.CapabilityEnabled != true
-            || entry.State == PowerState.Power_On);
+            || entry.State == PowerState.On);
 
     public PowerState GetState(IAudioComponent component)
     {

@@ -51,8 +51,8 @@ public class MusicCastPlugin : IPlugin
         ecosystemRegistry.Register(new EcosystemInfo(
             Id: "musiccast",
             DisplayName: "MusicCast",
-            Brands: ["yamaha"],
-            AccentColor: AccentColor.FromRgb(26, 112, 80)));
+            BrandKeywords: ["yamaha"],
+            Color: AccentColor.FromRgb(26, 112, 80)));
 
         return Task.CompletedTask;
     }

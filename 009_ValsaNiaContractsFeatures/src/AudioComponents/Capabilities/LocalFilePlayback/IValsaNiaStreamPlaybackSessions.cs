@@ -18,4 +18,9 @@ public interface IValsaNiaStreamPlaybackSessions : IValsaNiaStreamPlaybackRegist
     /// Reports the file path of the track the device asked for.
     /// </summary>
     void ReportTrackRequested(Guid sessionId, string filePath);
+    /// <summary>
+    /// A session's stream is served only while a lease for it is held; null refuses the request.
+    /// Registries that know their sessions refuse one that was cancelled or replaced.
+    /// </summary>
+    LocalFileStreamLease? AcquireLease(Guid sessionId) => new();
 }

@@ -67,7 +67,7 @@ internal static class OverviewImageExport
             // Shifting by the content origin puts the topology's top-left corner at the image
             // origin.
             using (context.PushTransform(Matrix.CreateTranslation(-contentBounds.X, -contentBounds.Y)))
-                canvas.DrawTopology(context, drawAreas: true);
+                canvas.DrawTopology(context, exporting: true);
 
             // The connection key, repeated on the export so the image stands alone.
             double y = Bounds.Height - 76;
@@ -77,7 +77,7 @@ internal static class OverviewImageExport
                 context.DrawLine(new Pen(canvas.ConnectionBrush(type), 2, lineCap: PenLineCap.Round),
                     new Point(x, y), new Point(x + 15, y));
                 canvas.Text(context, type.ToString(), new Point(x + 20, y - 8), 10,
-                    canvas.Brush("TextSecondaryBrush"), maxWidth: 70);
+                    canvas.Brush("TextSecondaryBrush"), width: 70);
                 // Each key entry takes 85 units: a 15-unit line, a gap, and text capped at 70.
                 x += 85;
             }

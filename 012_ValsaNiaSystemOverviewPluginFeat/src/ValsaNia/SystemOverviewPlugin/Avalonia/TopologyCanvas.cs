@@ -572,19 +572,19 @@ internal sealed class TopologyCanvas : Control, IDisposable
         // vertical edge are hit, and top or bottom is checked first.
         bool left = Math.Abs(point.X - rect.Left) < 8, right = Math.Abs(point.X - rect.Right) < 8;
         bool top = Math.Abs(point.Y - rect.Top) < 8, bottom = Math.Abs(point.Y - rect.Bottom) < 8;
-        if (top) return left ? ResizeEdge.TopLeft : right ? ResizeEdge.TopRight : ResizeEdge.Top;
-        if (bottom) return left ? ResizeEdge.BottomLeft : right ? ResizeEdge.BottomRight : ResizeEdge.Bottom;
-        return left ? ResizeEdge.Left : right ? ResizeEdge.Right : ResizeEdge.None;
+        if (top) return left ? ResizeEdge.NW : right ? ResizeEdge.NE : ResizeEdge.N;
+        if (bottom) return left ? ResizeEdge.SW : right ? ResizeEdge.SE : ResizeEdge.S;
+        return left ? ResizeEdge.W : right ? ResizeEdge.E : ResizeEdge.None;
     }
     private void ResizeRoom(RoomViewModel room, Vector delta)
     {
         double left = _roomStart.Left, right = _roomStart.Right, top = _roomStart.Top, bottom = _roomStart.Bottom;
         // A room never shrinks below 120 wide or 80 high. The edge being dragged stops at that
         // distance from the opposite edge, and the opposite edge stays put.
-        if (_resizeEdge is ResizeEdge.Left or ResizeEdge.TopLeft or ResizeEdge.BottomLeft) left = Math.Min(right - 120, left + delta.X);
-        if (_resizeEdge is ResizeEdge.Right or ResizeEdge.TopRight or ResizeEdge.BottomRight) right = Math.Max(left + 120, right + delta.X);
-        if (_resizeEdge is ResizeEdge.Top or ResizeEdge.TopLeft or ResizeEdge.TopRight) top = Math.Min(bottom - 80, top + delta.Y);
-        if (_resizeEdge is ResizeEdge.Bottom or ResizeEdge.BottomLeft or ResizeEdge.BottomRight) bottom = Math.Max(top + 80, bottom + delta.Y);
+        if (_resizeEdge is ResizeEdge.W or ResizeEdge.NW or ResizeEdge.SW) left = Math.Min(right - 120, left + delta.X);
+        if (_resizeEdge is ResizeEdge.E or ResizeEdge.NE or ResizeEdge.SE) right = Math.Max(left + 120, right + delta.X);
+        if (_resizeEdge is ResizeEdge.N or ResizeEdge.NW or ResizeEdge.NE) top = Math.Min(bottom - 80, top + delta.Y);
+        if (_resizeEdge is ResizeEdge.S or ResizeEdge.SW or ResizeEdge.SE) bottom = Math.Max(top + 80, bottom + delta.Y);
         (room.X, room.Y, room.Width, room.Height) = (left, top, right - left, bottom - top);
     }
     private void CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e) { ObserveItems(); InvalidateVisual(); }

@@ -99,12 +99,14 @@ internal sealed class DecreaseAmplifierBalanceCommand : AmplifierSoundControlCom
 internal sealed class ToggleAmplifierToneControlsCommand : AmplifierSoundControlCommand
 {
     public ToggleAmplifierToneControlsCommand()
-        : base("ToggleAmplifierToneControls", "Toggle tone controls", SoundControlCommonType.ToneControl,
+        : base("ToggleAmplifierToneControls", "Toggle tone controls", SoundControlCommonType.ToneControls,
             SoundControlAdjustment.Toggle)
     {
     }
 }
 
+// ValsaNia.Features builds 014 SoundControlCommandHandler; this repeat stays for the Windows program.
+#if !VALSANIA_FEATURES
 /// <summary>
 /// One handler serves every concrete amplifier command, because dispatch is by the concrete command
 /// type; a new subclass also needs its own ICommandHandler entry and Handle overload here.
@@ -139,3 +141,4 @@ internal sealed class SoundControlCommandHandler : ICommandHandler<IncreaseAmpli
         return result;
     }
 }
+#endif

@@ -161,7 +161,7 @@ internal sealed class SoundControlAdjustmentService(
                 return OperationResult.Failure($"{control.Name} returned an invalid value.");
             if (control.Kind == SoundControlKind.Toggle && mode == SoundControlAdjustment.Toggle)
                 value = change.Value % 2 == 0 ? control.Value : (control.Value == 0 ? 1 : 0);
-            else if (control.Kind == SoundControlKind.Step && mode != SoundControlAdjustment.Toggle && HasValidRange(control))
+            else if (control.Kind == SoundControlKind.Range && mode != SoundControlAdjustment.Toggle && HasValidRange(control))
             {
                 // Counts whole steps in the range. The small epsilon absorbs floating-point error:
                 // a minimum of 0, a maximum of 10 and a step of 0.5 give 20 steps even if the
@@ -229,7 +229,7 @@ internal sealed class SoundControlAdjustmentService(
     {
         if (!double.IsFinite(value)) return false;
         if (control.Kind == SoundControlKind.Toggle) return value is 0 or 1;
-        if (control.Kind != SoundControlKind.Step || !HasValidRange(control) || value < control.Minimum || value > control.Maximum) return false;
+        if (control.Kind != SoundControlKind.Range || !HasValidRange(control) || value < control.Minimum || value > control.Maximum) return false;
         var increments = (value - control.Minimum) / control.Step;
         // The value has to sit on a step within 1e-7 of a whole increment. For example, 5.5 with a
         // minimum of 0 and a step of 0.5 gives exactly 11.

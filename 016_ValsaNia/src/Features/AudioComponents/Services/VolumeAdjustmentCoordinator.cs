@@ -170,7 +170,7 @@ internal sealed class VolumeAdjustmentCoordinator : IVolumeAdjustmentCoordinator
                 else
                 {
                     result = IntentExecutionResult.Error(
-                        VolumeAdjustmentOutcome.Timeout,
+                        VolumeAdjustmentOutcome.TimedOut,
                         $"Volume operation exceeded the {_operationTimeout.TotalMilliseconds:0} ms deadline.");
                     // Callers get Timeout at the deadline. The loop still waits for the abandoned
                     // operation before taking the next intent, so writes to one device never
@@ -216,21 +216,21 @@ internal sealed class VolumeAdjustmentCoordinator : IVolumeAdjustmentCoordinator
         catch (TimeoutException exception)
         {
             return IntentExecutionResult.Error(
-                VolumeAdjustmentOutcome.Timeout,
+                VolumeAdjustmentOutcome.TimedOut,
                 exception.Message);
         }
         catch (OperationCanceledException exception)
         {
             return IntentExecutionResult.Error(
-                VolumeAdjustmentOutcome.Timeout,
+                VolumeAdjustmentOutcome.TimedOut,
                 exception.Message);
         }
         catch (Exception exception)
         {
             return IntentExecutionResult.Error(
-                intent.AudioComponent.Status == AudioComponentStatus.Online
-                    ? VolumeAdjustmentOutcome.DeviceError
-                    : VolumeAdjustmentOutcome.DeviceOffline,
+                intent.AudioComponent.Status == AudioComponentStatus.Connected
+                    ? VolumeAdjustmentOutcome.Failed
+                    : VolumeAdjustmentOutcome.Disconnected,
                 exception.Message);
         }
     }
@@ -335,8 +335,8 @@ internal sealed class VolumeAdjustmentCoordinator : IVolumeAdjustmentCoordinator
 
         return new IntentExecutionResult(
             wasClamped
-                ? VolumeAdjustmentOutcome.ClampedToMaximum
-                : VolumeAdjustmentOutcome.Success,
+                ? VolumeAdjustmentOutcome.Clamped
+                : VolumeAdjustmentOutcome.Applied,
             appliedDeltaDb,
             requestedDeltaDb,
             reason);
@@ -402,8 +402,8 @@ internal sealed class VolumeAdjustmentCoordinator : IVolumeAdjustmentCoordinator
 
         return new IntentExecutionResult(
             wasClamped
-                ? VolumeAdjustmentOutcome.ClampedToMaximum
-                : VolumeAdjustmentOutcome.Success,
+                ? VolumeAdjustmentOutcome.Clamped
+                : VolumeAdjustmentOutcome.Applied,
             appliedDeltaDb,
             requestedDeltaDb,
             wasClamped
@@ -415,11 +415,11 @@ internal sealed class VolumeAdjustmentCoordinator : IVolumeAdjustmentCoordinator
     {
         // Status is checked on every execution, because a device may go offline while requests
         // wait.
-        if (audioComponent.Status != AudioComponentStatus.Online)
+        if (audioComponent.Status != AudioComponentStatus.Connected)
         {
             return CapabilityResolution.Failed(
                 IntentExecutionResult.Error(
-                    VolumeAdjustmentOutcome.DeviceOffline,
+                    VolumeAdjustmentOutcome.Disconnected,
                     "The audio component is not connected."));
         }
 
@@ -430,7 +430,7 @@ internal sealed class VolumeAdjustmentCoordinator : IVolumeAdjustmentCoordinator
         {
             return CapabilityResolution.Failed(
                 IntentExecutionResult.Error(
-                    VolumeAdjustmentOutcome.UnsupportedCapability,
+                    VolumeAdjustmentOutcome.Rejected,
                     "The audio component does not expose volume control."));
         }
 
@@ -441,7 +441,7 @@ internal sealed class VolumeAdjustmentCoordinator : IVolumeAdjustmentCoordinator
         {
             return CapabilityResolution.Failed(
                 IntentExecutionResult.Error(
-                    VolumeAdjustmentOutcome.UnsupportedCapability,
+                    VolumeAdjustmentOutcome.Rejected,
                     $"No favorite-device settings exist for '{capability.AudioComponentId}'."));
         }
 
@@ -453,9 +453,9 @@ internal sealed class VolumeAdjustmentCoordinator : IVolumeAdjustmentCoordinator
         string reason)
     {
         return IntentExecutionResult.Error(
-            audioComponent.Status == AudioComponentStatus.Online
-                ? VolumeAdjustmentOutcome.DeviceError
-                : VolumeAdjustmentOutcome.DeviceOffline,
+            audioComponent.Status == AudioComponentStatus.Connected
+                ? VolumeAdjustmentOutcome.Failed
+                : VolumeAdjustmentOutcome.Disconnected,
             reason);
     }
 
@@ -490,10 +490,10 @@ internal sealed class VolumeAdjustmentCoordinator : IVolumeAdjustmentCoordinator
     private static bool IsSuccessful(VolumeAdjustmentOutcome outcome)
     {
         return outcome is
-            VolumeAdjustmentOutcome.Success or
-            VolumeAdjustmentOutcome.CoalescedWithPrevious or
-            VolumeAdjustmentOutcome.ClampedToMaximum or
-            VolumeAdjustmentOutcome.Noop;
+            VolumeAdjustmentOutcome.Applied or
+            VolumeAdjustmentOutcome.Coalesced or
+            VolumeAdjustmentOutcome.Clamped or
+            VolumeAdjustmentOutcome.NoOp;
     }
 
     /// <summary>
@@ -504,7 +504,7 @@ internal sealed class VolumeAdjustmentCoordinator : IVolumeAdjustmentCoordinator
     {
         return Task.FromResult(
             new VolumeAdjustmentResult(
-                VolumeAdjustmentOutcome.UnsupportedCapability,
+                VolumeAdjustmentOutcome.Rejected,
                 requestedDb,
                 null,
                 reason));
@@ -579,7 +579,7 @@ internal sealed class VolumeAdjustmentCoordinator : IVolumeAdjustmentCoordinator
             {
                 request.Completion.TrySetResult(
                     new VolumeAdjustmentResult(
-                        VolumeAdjustmentOutcome.Noop,
+                        VolumeAdjustmentOutcome.NoOp,
                         request.RequestedDb,
                         0,
                         $"Pending intent was superseded by absolute target {replacementTargetDb:0.###} dB."));
@@ -611,19 +611,19 @@ internal sealed class VolumeAdjustmentCoordinator : IVolumeAdjustmentCoordinator
         {
             // Failures and Noop pass the intent's outcome to every request unchanged.
             if (!IsSuccessful(executionResult.Outcome) ||
-                executionResult.Outcome == VolumeAdjustmentOutcome.Noop)
+                executionResult.Outcome == VolumeAdjustmentOutcome.NoOp)
             {
                 return executionResult.Outcome;
             }
 
             if (request.WasCoalesced)
             {
-                return VolumeAdjustmentOutcome.CoalescedWithPrevious;
+                return VolumeAdjustmentOutcome.Coalesced;
             }
 
             if (request.WasSafetyClamped)
             {
-                return VolumeAdjustmentOutcome.ClampedToMaximum;
+                return VolumeAdjustmentOutcome.Clamped;
             }
 
             return executionResult.Outcome;
@@ -725,7 +725,7 @@ internal sealed class VolumeAdjustmentCoordinator : IVolumeAdjustmentCoordinator
         public static IntentExecutionResult NoOp(double aggregateRequestedDeltaDb, string reason)
         {
             return new IntentExecutionResult(
-                VolumeAdjustmentOutcome.Noop,
+                VolumeAdjustmentOutcome.NoOp,
                 0,
                 aggregateRequestedDeltaDb,
                 reason);

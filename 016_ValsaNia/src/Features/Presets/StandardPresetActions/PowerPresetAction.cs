@@ -13,6 +13,7 @@ namespace ValsaNia.Features.Presets.StandardPresetActions;
 /// </summary>
 internal abstract partial class PowerPresetAction : IAudioComponentSpecificPresetAction
 {
+    public const string AudioComponentIdParameterName = PresetActionDevices.AudioComponentIdParameterName;
     private readonly IAudioComponentCapabilitiesResolver _capabilitiesResolver;
 
     protected PowerPresetAction(IAudioComponentCapabilitiesResolver capabilitiesResolver)

@@ -2,6 +2,7 @@ using System.Globalization;
 using ValsaNia.Contracts.Features.AudioComponents;
 using ValsaNia.Contracts.Features.Presets;
 using ValsaNia.Features.AudioComponents.Services;
+using ValsaNia.Features.Presets.Services;
 
 namespace ValsaNia.Features.Presets.StandardPresetActions;
 
@@ -15,6 +16,11 @@ internal abstract class SetSoundControlPresetAction(
     SoundControlAdjustmentService soundControls)
     : ISoundControlPresetAction
 {
+    public const string AudioComponentIdParameterName = PresetActionDevices.AudioComponentIdParameterName;
+    public const string ControlIdParameterName = "SoundControlId";
+    public const string OptionParameterName = "SoundControlOptionId";
+    public const string ValueParameterName = "SoundControlValue";
+
     public abstract AudioComponentType ComponentType { get; }
 
     public abstract string Id { get; }

@@ -38,9 +38,9 @@ public class AudioComponentUtilitiesControlViewModel : ControlCardControlViewMod
         : base(
             notificationService,
             dispatcherService,
-            AudioComponentStatus.Attached,
+            AudioComponentStatus.Connecting,
             AudioComponentStatus.Connected,
-            AudioComponentStatus.Disconnected)
+            AudioComponentStatus.NotConnected)
     {
         _audioComponentUtilitiesResolver = audioComponentUtilitiesResolver;
         _themeService = themeService;

@@ -127,7 +127,7 @@ public class PresetsControlViewModel : ControlCardControlViewModelBase, IControl
         IAudioComponentCapabilitiesResolver capabilitiesProvider,
         IUserSettings userSettings,
         ILogger<PresetsControlViewModel>? logger = null)
-        : base(notificationService, dispatcherService, AudioComponentStatus.PresetsFollowCurrentSource)
+        : base(notificationService, dispatcherService, AudioComponentStatus.Connected)
     {
         _dispatcherService = dispatcherService;
         _capabilitiesProvider = capabilitiesProvider;
@@ -167,7 +167,7 @@ public class PresetsControlViewModel : ControlCardControlViewModelBase, IControl
         _hiddenPresetNumbers = LoadHiddenPresetNumbers();
         _presetOrder = LoadPresetOrder();
 
-        if (audioComponent.Status == AudioComponentStatus.PresetsFollowCurrentSource)
+        if (audioComponent.Status == AudioComponentStatus.Connected)
             await LoadPresets();
     }
 
@@ -194,7 +194,7 @@ public class PresetsControlViewModel : ControlCardControlViewModelBase, IControl
     {
         await base.OnAudioComponentStatusChangedNotification(notification);
 
-        if (notification.NewStatus == AudioComponentStatus.PresetsFollowCurrentSource)
+        if (notification.NewStatus == AudioComponentStatus.Connected)
         {
             await LoadPresets();
         }
@@ -243,7 +243,7 @@ public class PresetsControlViewModel : ControlCardControlViewModelBase, IControl
         // this load's own snapshot.
         var component = AttachedAudioComponent;
         var presetCapability = _presetCapability;
-        if (presetCapability is null || component is null || component.Status != AudioComponentStatus.PresetsFollowCurrentSource)
+        if (presetCapability is null || component is null || component.Status != AudioComponentStatus.Connected)
             return;
 
         var loadVersion = Interlocked.Increment(ref _loadVersion);
@@ -331,7 +331,7 @@ public class PresetsControlViewModel : ControlCardControlViewModelBase, IControl
     private bool IsCurrentLoad(int loadVersion, IAudioComponent audioComponent)
         => loadVersion == Volatile.Read(ref _loadVersion)
            && ReferenceEquals(audioComponent, AttachedAudioComponent)
-           && audioComponent.Status == AudioComponentStatus.PresetsFollowCurrentSource;
+           && audioComponent.Status == AudioComponentStatus.Connected;
 
     /// <summary>
     /// Re-applies the hidden/ordering preferences to the list of loaded presets.

@@ -70,7 +70,7 @@ namespace ValsaNia.Mac.Controls.AudioComponents.ControlCard.AllComponentTypesCon
             ILogger<SoundControlsViewModel> logger,
             ICommandService commands,
             ISoundControlCommandFactory commandFactory,
-            IUserSettings userSettings) : base(notifications, dispatcher, new[] { AudioComponentStatus.Ready })
+            IUserSettings userSettings) : base(notifications, dispatcher, new[] { AudioComponentStatus.Connected })
         {
             _dispatcher = dispatcher;
             _resolver = resolver;
@@ -121,7 +121,7 @@ namespace ValsaNia.Mac.Controls.AudioComponents.ControlCard.AllComponentTypesCon
                 ClearControls();
                 UpdateVisibility();
             });
-            if (notification.NewStatus == AudioComponentStatus.Ready)
+            if (notification.NewStatus == AudioComponentStatus.Connected)
             {
                 await Start();
             }
@@ -129,7 +129,7 @@ namespace ValsaNia.Mac.Controls.AudioComponents.ControlCard.AllComponentTypesCon
 
         private async Task Start()
         {
-            if (_capability == null || AttachedAudioComponent?.Status != AudioComponentStatus.Ready)
+            if (_capability == null || AttachedAudioComponent?.Status != AudioComponentStatus.Connected)
             {
                 return;
             }
@@ -262,7 +262,7 @@ namespace ValsaNia.Mac.Controls.AudioComponents.ControlCard.AllComponentTypesCon
                         component, _componentType, edit.Item.Id, optionId, token)
                     : _commandFactory.CreateSetValueCommand(
                         component, _componentType, edit.Item.Id, edit.Value, token);
-                bool result = await _commands.ExecuteCommand(command, CommandInvocationSource.Interaction);
+                bool result = await _commands.ExecuteCommand(command, CommandInvocationSource.UserInterface);
                 if (!ReferenceEquals(_lifetime, lifetime) || token.IsCancellationRequested)
                 {
                     return;
@@ -492,7 +492,7 @@ namespace ValsaNia.Mac.Controls.AudioComponents.ControlCard.AllComponentTypesCon
         {
             // The card stays visible while an error exists, even if there are no controls, so the
             // notice can be seen.
-            Visibility = AttachedAudioComponent?.Status == AudioComponentStatus.Ready &&
+            Visibility = AttachedAudioComponent?.Status == AudioComponentStatus.Connected &&
                          (_allControls.Count > 0 || !string.IsNullOrEmpty(ErrorMessage));
         }
 

@@ -55,8 +55,8 @@ public class UtilityItemViewModel : BaseViewModel, IDisposable
 	{
 		var iconColorType = _utility.IconColorType;
 
-		// For None, just return the icon as-is without any color processing
-		if (iconColorType == IconColorType.None)
+		// For Color, just return the icon as-is without any color processing
+		if (iconColorType == IconColorType.Color)
 			return _utility.Icon;
 
 		// Any theme other than Light, including dark or future modes, counts as non-light here.
@@ -65,8 +65,8 @@ public class UtilityItemViewModel : BaseViewModel, IDisposable
 		// Determine if this component needs color adjustment based on its current theme
 		var needsColorAdjustment = iconColorType switch
 		{
-			IconColorType.Light => !isLightTheme,  // Light icons need invert in non-light theme
-			IconColorType.Dark => isLightTheme,     // Dark icons need invert in light theme
+			IconColorType.White => !isLightTheme,  // Light icons need invert in non-light theme
+			IconColorType.Black => isLightTheme,     // Dark icons need invert in light theme
 			_ => false
 		};
 

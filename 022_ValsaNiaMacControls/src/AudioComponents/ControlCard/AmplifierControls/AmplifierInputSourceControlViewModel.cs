@@ -68,7 +68,7 @@ public class AmplifierInputSourceControlViewModel : ControlCardControlViewModelB
         ICommandService commandService,
         IInputSourceSelectionCommandFactory commandFactory,
         IInputSourceVisibilityService visibilityService)
-        : base(notificationService, dispatcherService, AudioComponentStatus.Online)
+        : base(notificationService, dispatcherService, AudioComponentStatus.Connected)
     {
         _dispatcherService = dispatcherService;
         _capabilitiesProvider = capabilitiesProvider;
@@ -106,14 +106,14 @@ public class AmplifierInputSourceControlViewModel : ControlCardControlViewModelB
             InputSourceItems.Clear();
             SelectedInputSource = null;
             // Resets the card to an empty state without raising a now-playing change.
-            Card.Apply(InputCardState.Create([]), notifyNowPlayingChanged: false);
+            Card.Apply(InputCardState.Create([], activeId: null, canControl: false), preserveSelection: false);
         });
     }
 
     protected override async Task OnAudioComponentStatusChangedNotification(AudioComponentStatusChangedNotification notification)
     {
         await base.OnAudioComponentStatusChangedNotification(notification);
-        if (notification.NewStatus == AudioComponentStatus.Online)
+        if (notification.NewStatus == AudioComponentStatus.Connected)
         {
             await UpdateInputSources();
         }
@@ -125,7 +125,7 @@ public class AmplifierInputSourceControlViewModel : ControlCardControlViewModelB
         // offline; going online triggers another call.
         if (_inputSelectionCapability == null) return;
         if (AttachedAudioComponent == null) return;
-        if (AttachedAudioComponent.Status != AudioComponentStatus.Online) return;
+        if (AttachedAudioComponent.Status != AudioComponentStatus.Connected) return;
 
         // Both reads run off the dispatcher; only the list rebuild below is marshalled onto it.
         var sources = await _inputSelectionCapability.GetInputSources();
@@ -153,9 +153,9 @@ public class AmplifierInputSourceControlViewModel : ControlCardControlViewModelB
         Card.Apply(InputCardState.Create(
             choices,
             activeSourceId,
-            AttachedAudioComponent?.Status == AudioComponentStatus.Online,
+            AttachedAudioComponent?.Status == AudioComponentStatus.Connected,
             _sourceOrder,
-            _hiddenSourceIds));
+            _hiddenSourceIds), preserveSelection: true);
     }
 
     private void RefreshVisibleSources()

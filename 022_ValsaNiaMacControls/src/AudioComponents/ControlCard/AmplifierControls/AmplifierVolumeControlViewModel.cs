@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using ICommand = System.Windows.Input.ICommand;
 using ValsaNia.Contracts.Features.ApplicationFeatures;
 using ValsaNia.Contracts.Features.AudioComponents;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.VolumeControl;
@@ -14,6 +15,7 @@ using ValsaNia.Contracts.Infrastructure.Notifications;
 using ValsaNia.Mac.Controls.Commands;
 #pragma warning restore CS0618
 using ValsaNia.Presentation.ControlCards;
+using ValsaNia.Contracts.Features.AudioComponents.ControlCards;
 
 namespace ValsaNia.Mac.Controls.AudioComponents.ControlCard.AmplifierControls;
 
@@ -22,6 +24,7 @@ namespace ValsaNia.Mac.Controls.AudioComponents.ControlCard.AmplifierControls;
 /// </summary>
 public class AmplifierVolumeControlViewModel
     : ControlCardControlViewModelBase,
+        IControlCardControlViewModel,
         INotificationListner<VolumeChangedNotification>,
         INotificationListner<UserSettingChangedNotification>
 {
@@ -113,7 +116,7 @@ public class AmplifierVolumeControlViewModel
         IFavoriteDevicesService favoriteDevicesService,
         IDispatcherService dispatcherService,
         IAudioComponentCapabilitiesResolver capabilitiesProvider)
-        : base(notificationService, dispatcherService, AudioComponentStatus.On)
+        : base(notificationService, dispatcherService, AudioComponentStatus.Connected)
     {
         _favoriteDevicesService = favoriteDevicesService;
         _dispatcherService = dispatcherService;
@@ -147,7 +150,7 @@ public class AmplifierVolumeControlViewModel
         LoadMaxVolumeSettings(audioComponent.Id);
         // Volume is queried only while the component is on; otherwise the display falls back to
         // its empty state.
-        if (audioComponent.Status == AudioComponentStatus.On)
+        if (audioComponent.Status == AudioComponentStatus.Connected)
         {
             UpdateVolumeDisplay(await _volumeControlCapability.GetVolume());
         }
@@ -183,7 +186,7 @@ public class AmplifierVolumeControlViewModel
         await base.OnAudioComponentStatusChangedNotification(notification);
 
         // When audio component is turned on, refresh volume
-        if (notification.NewStatus == AudioComponentStatus.On && _volumeControlCapability != null)
+        if (notification.NewStatus == AudioComponentStatus.Connected && _volumeControlCapability != null)
         {
             UpdateVolumeDisplay(await _volumeControlCapability.GetVolume());
         }
@@ -207,7 +210,7 @@ public class AmplifierVolumeControlViewModel
         // Keeps the last volume so a later max-volume change can recompute the card without
         // querying the device again.
         _currentVolume = volume;
-        Card.Update(VolumeCardState.Create(volume, MinDb, MaxDb, MaxVolumeDb, AttachedAudioComponent?.Status == AudioComponentStatus.On));
+        Card.Update(VolumeCardState.Create(volume, MinDb, MaxDb, MaxVolumeDb, AttachedAudioComponent?.Status == AudioComponentStatus.Connected));
         var state = Card.State;
         VolumeDecibelText = state.VolumeDecibelText;
         // With no volume (off or detached), the slider value falls back to the minimum decibel

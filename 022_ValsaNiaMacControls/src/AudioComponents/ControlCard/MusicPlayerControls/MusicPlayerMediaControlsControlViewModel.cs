@@ -1,4 +1,5 @@
 using System.Windows.Input;
+using ICommand = System.Windows.Input.ICommand;
 using ValsaNia.Contracts.Features.AudioComponents;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.NowPlayingUpdates;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.PlaybackControl;
@@ -43,7 +44,7 @@ public class MusicPlayerMediaControlsControlViewModel
         INotificationService notificationService,
         IDispatcherService dispatcherService,
         IAudioComponentCapabilitiesResolver capabilitiesProvider)
-        : base(notificationService, dispatcherService, AudioComponentStatus.Running)
+        : base(notificationService, dispatcherService, AudioComponentStatus.Connected)
     {
         _capabilitiesProvider = capabilitiesProvider;
         // Each command is identified by its own fixed id and is enabled only while CanInteract
@@ -72,7 +73,7 @@ public class MusicPlayerMediaControlsControlViewModel
         await base.OnAudioComponentStatusChangedNotification(notification);
         // The playing state is refreshed only on the transition to Running; other statuses leave
         // the last known state in place.
-        if (notification.NewStatus == AudioComponentStatus.Running)
+        if (notification.NewStatus == AudioComponentStatus.Connected)
         {
             await UpdateControlStates();
         }
@@ -92,7 +93,7 @@ public class MusicPlayerMediaControlsControlViewModel
     {
         // No update happens while the component is not running or has no playback control;
         // IsPlaying keeps its previous value.
-        if (AttachedAudioComponent?.Status == AudioComponentStatus.Running && _playbackControlCapability is not null)
+        if (AttachedAudioComponent?.Status == AudioComponentStatus.Connected && _playbackControlCapability is not null)
         {
             // Without a position control capability the playing state cannot be queried, so the
             // card is updated with true for IsPlaying.

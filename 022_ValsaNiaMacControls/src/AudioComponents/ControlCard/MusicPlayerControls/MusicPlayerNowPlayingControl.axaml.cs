@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Markup.Xaml;
-using ValsaNia.Presentation.PresentationModels.Cards.MusicPlayer;
 
 namespace ValsaNia.Mac.Controls.AudioComponents.ControlCard.MusicPlayerControls;
 

@@ -3,6 +3,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using ICommand = System.Windows.Input.ICommand;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using ValsaNia.Contracts.Features.AudioComponents;
@@ -46,7 +47,7 @@ public class MusicPlayerNowPlayingControlViewModel : ControlCardControlViewModel
         IDispatcherService dispatcherService,
         IAudioComponentCapabilitiesResolver capabilitiesProvider) :
         base(notificationService, dispatcherService,
-            new[] { AudioComponentStatus.Online })
+            new[] { AudioComponentStatus.Connected })
     {
         _globalExceptionHandler = globalExceptionHandler;
         _dispatcherService = dispatcherService;
@@ -119,7 +120,7 @@ public class MusicPlayerNowPlayingControlViewModel : ControlCardControlViewModel
 
         await base.Attach(audioComponent);
 
-        if (audioComponent.Status == AudioComponentStatus.Online)
+        if (audioComponent.Status == AudioComponentStatus.Connected)
         {
             await UpdateNowPlaying();
         }
@@ -149,7 +150,7 @@ public class MusicPlayerNowPlayingControlViewModel : ControlCardControlViewModel
     {
         await base.OnAudioComponentStatusChangedNotification(notification);
 
-        if (notification.NewStatus == AudioComponentStatus.Online)
+        if (notification.NewStatus == AudioComponentStatus.Connected)
             await UpdateNowPlaying();
     }
 
@@ -189,7 +190,7 @@ public class MusicPlayerNowPlayingControlViewModel : ControlCardControlViewModel
             return;
         }
 
-        var isValsaNiaPlayback = track.PlaybackOrigin == PlaybackOrigin.ValsaNia;
+        var isValsaNiaPlayback = track.PlaybackOrigin == PlaybackOrigin.ValsaNiaStream;
 
         TrackName = track.TrackName;
         Artists = track.Artists;
@@ -234,7 +235,7 @@ public class MusicPlayerNowPlayingControlViewModel : ControlCardControlViewModel
         }
         catch (Exception ex)
         {
-            _globalExceptionHandler.HandleException(ex, shouldRethrow: false);
+            _globalExceptionHandler.HandleException(ex, terminateApplication: false);
         }
     }
 

@@ -48,7 +48,7 @@ namespace ValsaNia.Mac.Controls.AudioComponents.ControlCard.MusicPlayerControls
             INotificationService notificationService,
             IGlobalExceptionHandler globalExceptionHandler,
             IDispatcherService dispatcherService,
-            IAudioComponentCapabilitiesResolver capabilitiesProvider) : base(notificationService, dispatcherService, new[] { AudioComponentStatus.Started })
+            IAudioComponentCapabilitiesResolver capabilitiesProvider) : base(notificationService, dispatcherService, new[] { AudioComponentStatus.Connected })
         {
             _globalExceptionHandler = globalExceptionHandler;
             _capabilitiesProvider = capabilitiesProvider;
@@ -74,7 +74,7 @@ namespace ValsaNia.Mac.Controls.AudioComponents.ControlCard.MusicPlayerControls
             // device selection hides the panel entirely.
             UpdateVisibility();
 
-            if (_audioComponent.Status == AudioComponentStatus.Started && _playbackDeviceSelectionCapability is not null)
+            if (_audioComponent.Status == AudioComponentStatus.Connected && _playbackDeviceSelectionCapability is not null)
             {
                 await LoadPlaybackDevices();
             }
@@ -106,11 +106,11 @@ namespace ValsaNia.Mac.Controls.AudioComponents.ControlCard.MusicPlayerControls
 
             UpdateVisibility();
 
-            if (notification.NewStatus == AudioComponentStatus.Started && _playbackDeviceSelectionCapability is not null)
+            if (notification.NewStatus == AudioComponentStatus.Connected && _playbackDeviceSelectionCapability is not null)
             {
                 await LoadPlaybackDevices();
             }
-            else if (notification.NewStatus != AudioComponentStatus.Started)
+            else if (notification.NewStatus != AudioComponentStatus.Connected)
             {
                 // Outputs are only meaningful while the component is started, so the list is
                 // emptied on any other status.
@@ -179,7 +179,7 @@ namespace ValsaNia.Mac.Controls.AudioComponents.ControlCard.MusicPlayerControls
                     // The component may have been detached, replaced or stopped while the device
                     // list was awaited; applying a stale list here would show outputs of the wrong
                     // component or of one that is no longer started.
-                    if (component != _audioComponent || component.Status != AudioComponentStatus.Started)
+                    if (component != _audioComponent || component.Status != AudioComponentStatus.Connected)
                     {
                         return;
                     }
@@ -201,7 +201,7 @@ namespace ValsaNia.Mac.Controls.AudioComponents.ControlCard.MusicPlayerControls
             catch (Exception ex)
             {
                 // Failures are reported without a dialog; the list keeps its previous contents.
-                _globalExceptionHandler.HandleException(ex, showGui: false);
+                _globalExceptionHandler.HandleException(ex, terminateApplication: false);
             }
             finally
             {
@@ -243,7 +243,7 @@ namespace ValsaNia.Mac.Controls.AudioComponents.ControlCard.MusicPlayerControls
             }
             catch (Exception ex)
             {
-                _globalExceptionHandler.HandleException(ex, showGui: false);
+                _globalExceptionHandler.HandleException(ex, terminateApplication: false);
             }
             finally
             {
@@ -279,17 +279,14 @@ namespace ValsaNia.Mac.Controls.AudioComponents.ControlCard.MusicPlayerControls
         }
 
         /// <summary>
-        /// Unknown device types fall back to the same glyph as HDMI and Wireless.
+        /// Unknown device types fall back to the same glyph as TV.
         /// </summary>
         private static string GetDeviceIcon(PlaybackDeviceType type)
         {
             return type switch
             {
                 PlaybackDeviceType.Speaker => "\uE7F4",
-                PlaybackDeviceType.Headphone => "\uE8EA",
-                PlaybackDeviceType.HDMI => "\uE7F5",
-                PlaybackDeviceType.Vitural => "\uE7F4",
-                PlaybackDeviceType.Wireless => "\uE7F5",
+                PlaybackDeviceType.TV => "\uE7F5",
                 _ => "\uE7F5"
             };
         }

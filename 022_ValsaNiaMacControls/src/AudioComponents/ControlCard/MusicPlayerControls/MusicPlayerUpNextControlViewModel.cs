@@ -3,6 +3,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using ICommand = System.Windows.Input.ICommand;
 using ValsaNia.Contracts.Features.AudioComponents;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.Queue;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.LocalFilePlayback;
@@ -50,7 +51,7 @@ public class MusicPlayerUpNextControlViewModel
         ICommandService commandService,
         IGlobalExceptionHandler globalExceptionHandler,
         bool queueEditorAvailable = true)
-        : base(notificationService, dispatcherService, AudioComponentStatus.Selected)
+        : base(notificationService, dispatcherService, AudioComponentStatus.Connected)
     {
         _capabilitiesProvider = capabilitiesProvider;
         _dispatcherService = dispatcherService;
@@ -124,7 +125,7 @@ public class MusicPlayerUpNextControlViewModel
 
         // The queue is fetched only for a selected component; otherwise the fetch waits for a
         // status change to Selected.
-        if (audioComponent.Status == AudioComponentStatus.Selected && _queueCapability != null)
+        if (audioComponent.Status == AudioComponentStatus.Connected && _queueCapability != null)
         {
             await RefreshQueueState();
         }
@@ -173,7 +174,7 @@ public class MusicPlayerUpNextControlViewModel
         await base.OnAudioComponentStatusChangedNotification(notification);
         UpdateVisibility();
 
-        if (notification.NewStatus == AudioComponentStatus.Selected && _queueCapability != null)
+        if (notification.NewStatus == AudioComponentStatus.Connected && _queueCapability != null)
         {
             await RefreshQueueState();
         }

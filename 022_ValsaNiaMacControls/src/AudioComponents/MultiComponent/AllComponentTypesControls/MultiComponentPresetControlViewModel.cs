@@ -69,7 +69,7 @@ public sealed class MultiComponentPresetControlViewModel : BaseViewModel,
 	{
 		// The listener is registered before loading, so notifications can arrive while targets are
 		// still being built.
-		_notificationService.RegisterListener(this, executeAsynchronous: true);
+		_notificationService.RegisterListener(this, distpatchOnMainThread: true);
 		IsLoading = true;
 		// Devices without a preset capability are dropped and never receive notifications or
 		// presets.

@@ -117,8 +117,8 @@ public sealed class MultiComponentAmplifierVolumeControlViewModel
     public async Task Attach(IReadOnlyList<IAudioComponent> components)
     {
         // Registered before the await calls so that changes made while attaching are not lost;
-        // ownedByActiveViewOnly ties the listener to the active view.
-        _notificationService.RegisterListener(this, ownedByActiveViewOnly: true);
+        // distpatchOnMainThread delivers the notifications on the UI thread.
+        _notificationService.RegisterListener(this, distpatchOnMainThread: true);
 
         var items = new List<ComponentVolumeItem>();
         foreach (var component in components)

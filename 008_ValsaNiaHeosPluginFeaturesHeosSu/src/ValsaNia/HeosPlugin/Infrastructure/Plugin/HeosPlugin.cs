@@ -7,9 +7,12 @@ using ValsaNia.Contracts.Features.Ecosystems;
 using ValsaNia.Contracts.Features.Licensing;
 using ValsaNia.Contracts.Infrastructure.Plugins;
 using ValsaNia.HeosPlugin.Features.HeosSupport;
+#if WINDOWS
 using ValsaNia.HeosPlugin.Features.HeosSupport.Controls.Settings;
-using ValsaNia.HeosPlugin.Features.HeosSupport.Services;
 using ValsaNia.Features.Settings.Services;
+#endif
+using ValsaNia.HeosPlugin.Features.HeosSupport.Services;
+using ValsaNia.Contracts.Presentation;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -35,7 +38,9 @@ namespace ValsaNia.HeosPlugin.Infrastructure.Plugin
 
             services.AddSingleton<IHeosSignInCoordinator, HeosSignInCoordinator>();
 
+#if WINDOWS
             services.AddSingleton<HeosFavoriteDeviceAddInterceptor>();
+#endif
 
             // Transient, but HeosSupport is a singleton and receives one instance at construction,
             // which it keeps for its whole lifetime.
@@ -43,14 +48,16 @@ namespace ValsaNia.HeosPlugin.Infrastructure.Plugin
 
             // Transient, so each ActivateAsync builds a new settings card rather than reusing an
             // earlier one.
+#if WINDOWS
             services.AddTransient<HeosSettingsCard>();
+#endif
         }
 
         public void CompoundEntitlements(LicenseTypes licenseType, List<Entitlement> entitlements)
         {
-            // Only Trial licences receive the HEOS entitlement. Any other licence type adds
-            // nothing, so IsEntitled returns false for it.
-            if (licenseType == LicenseTypes.Trial)
+            // Only trial licences (009's BetaEvaluation, the evaluation trial) receive the HEOS
+            // entitlement. Any other licence type adds nothing, so IsEntitled returns false for it.
+            if (licenseType == LicenseTypes.BetaEvaluation)
             {
                 entitlements.Add(new HeosEntitlement(value: true));
             }
@@ -72,17 +79,19 @@ namespace ValsaNia.HeosPlugin.Infrastructure.Plugin
                 .GetRequiredService<IAudioComponentCapabilitiesResolver>();
             capabilitiesResolver.Register(heosFeature);
 
+#if WINDOWS
             var addDeviceInterceptor = pluginServiceProvider.GetRequiredService<HeosFavoriteDeviceAddInterceptor>();
             // The interceptor is the shared singleton, not a new copy.
             pluginServiceProvider.GetRequiredService<IFavoriteDeviceAddInterceptorRegistry>().Register(addDeviceInterceptor);
+#endif
 
             // Enables discovery and manual adding of HEOS devices.
             pluginServiceProvider.GetRequiredService<IEcosystemRegistry>().Register(
                 new EcosystemInfo(
-                    id: "heos",
-                    displayName: "HEOS",
-                    brandAliases: ["denon", "marantz"],
-                    brandColor: System.Windows.Media.Color.FromRgb(0xC0, 0x4C, 0x24))
+                    Id: "heos",
+                    DisplayName: "HEOS",
+                    BrandKeywords: ["denon", "marantz"],
+                    Color: AccentColor.FromRgb(0xC0, 0x4C, 0x24))
             );
 
             return Task.CompletedTask;

@@ -1,0 +1,10 @@
+namespace ValsaNia.Mac.Controls.Behaviors;
+
+/// <summary>
+/// Input kind used as an alternative to the primary one (Avalonia twin of the WPF enum in 015).
+/// </summary>
+public enum AlternativeInputKind
+{
+    Mouse,
+    Keyboard
+}

@@ -1,0 +1,79 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Markup.Xaml.Styling;
+using Avalonia.Platform;
+using Avalonia.Themes.Fluent;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using ValsaNia.Mac.Controls.ControlCards;
+using ValsaNia.Presentation;
+using ValsaNia.Presentation.ControlCards;
+using Xunit;
+
+namespace ValsaNia.Mac.Controls.Tests;
+
+public sealed class TestApp : Application
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<TestApp>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+
+    public override void Initialize()
+    {
+        Styles.Add(new FluentTheme());
+        // The dictionary the desktop App.axaml includes for 022's templated controls.
+        _ = typeof(ComponentControlCard).Assembly;
+        Resources.MergedDictionaries.Add(new ResourceInclude((Uri?)null) { Source = new Uri("avares://ValsaNia.Mac.Controls/Themes/Controls.axaml") });
+    }
+}
+
+public static class Headless
+{
+    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(TestApp));
+
+    public static void Run(Action action) => Session.Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
+}
+
+public class MacControlsTests
+{
+    [Fact]
+    public void ChoosingADeviceInTheCardConfirmsItThroughTheSelector()
+    {
+        Headless.Run(() =>
+        {
+            var chosen = new List<string>();
+            var selector = new DeviceSelectorModel("Choose an amplifier", id => { chosen.Add(id); return Task.CompletedTask; }, new ActionCommand(() => { }), new ActionCommand(() => { }));
+            var current = new DeviceSelectorItem("a", "Amp A", "", "", DeviceSelectorStatus.Connected, true);
+            var other = new DeviceSelectorItem("b", "Amp B", "", "", DeviceSelectorStatus.Connected, false);
+            selector.Update(current, [current, other], busy: false, hasPower: false, poweredOn: false);
+            var card = new ComponentControlCard { Header = "AMPLIFIER CONTROL", Selector = selector, Content = new TextBlock() };
+            var window = new Window { Content = card };
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+
+            var combo = card.GetVisualDescendants().OfType<ComboBox>().Single(c => c.Name == "PART_DeviceSelector");
+            Assert.Same(current, combo.SelectedItem);
+            combo.SelectedItem = other;
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.Equal(["b"], chosen);
+            window.Close();
+        });
+    }
+
+    [Fact]
+    public void SettingsPageIconsAreInTheLibrary()
+    {
+        // MainWindow and the plug-ins register settings pages with these icons; a missing one
+        // throws when the settings list is shown.
+        Headless.Run(() =>
+        {
+            foreach (var name in new[] { "settings", "keyboard", "star", "Presets", "license", "update", "info" })
+            {
+            using var stream = AssetLoader.Open(new Uri($"avares://ValsaNia.Mac.Controls/Assets/Settings/{name}.png"));
+            using var bitmap = new Avalonia.Media.Imaging.Bitmap(stream);
+            Assert.True(bitmap.PixelSize.Width > 0);
+            }
+        });
+    }
+}

@@ -1,0 +1,120 @@
+using Avalonia.Controls;
+using Avalonia.Media.Imaging;
+using Microsoft.Extensions.DependencyInjection;
+using ValsaNia.Contracts.Features;
+using ValsaNia.Contracts.Features.AudioComponents;
+using ValsaNia.Contracts.Features.Commands;
+using ValsaNia.Contracts.Infrastructure.Plugins;
+using ValsaNia.SystemOverviewPlugin.Avalonia;
+using ValsaNia.SystemOverviewPlugin.Features.SystemOverview.Models;
+using ValsaNia.SystemOverviewPlugin.Features.SystemOverview.Services.Detection;
+using ValsaNia.SystemOverviewPlugin.Features.SystemOverview.ViewModels;
+using Xunit;
+
+namespace ValsaNia.SystemOverview.Tests;
+
+public sealed class SystemOverviewTests
+{
+    private static (Window Window, SystemOverviewView View, SystemOverviewViewModel<Control> Model) Open(LoadedPlugin plugin)
+    {
+        var view = (SystemOverviewView)plugin.Views.Views.Single(v => v.Id == "system-overview").CreateView();
+        var window = new Window { Width = 1200, Height = 800, Content = view };
+        window.Show();
+        return (window, view, (SystemOverviewViewModel<Control>)view.DataContext!);
+    }
+
+    private static void Activate(LoadedPlugin plugin)
+    {
+        var feature = (IFeature)Recorder.Of(plugin.FeatureManager).Calls.Single(c => c.Method == nameof(IFeatureManager.Onboard)).Args[0]!;
+        feature.ActivateAsync().GetAwaiter().GetResult();
+    }
+
+    [Fact]
+    public void OpenCommand_ActivatesTheRegisteredOverview() => Headless.Run(() =>
+    {
+        var plugin = new LoadedPlugin();
+        Activate(plugin);
+        string? activated = null;
+        plugin.Views.ActivationRequested += id => activated = id;
+        var registration = Recorder.Of(plugin.Handlers).Calls.Single(c => c.Method == nameof(ICommandHandlerRegistrar.RegisterHandler));
+        Assert.Equal("OpenSystemOverviewSecondaryModeCommand", registration.Args[0]);
+
+        ((Func<ICommand, Task<IOperationResult>>)registration.Args[1]!)(null!).GetAwaiter().GetResult();
+
+        Assert.Equal("system-overview", activated);
+        var (window, view, model) = Open(plugin);
+        Assert.NotNull(model.SelectionPanel);
+        view.Dispose();
+        window.Close();
+    });
+
+    [Fact]
+    public void AddedNodesRoomAndConnection_AreSavedAndRestoredAtNextStart() => Headless.Run(async () =>
+    {
+        File.Delete(DataFolder.LayoutFile);
+        var plugin = new LoadedPlugin();
+        Activate(plugin);
+        var (window, view, model) = Open(plugin);
+        model.AddNodePanel.NodeTypeItems.Single(i => i.DisplayName == "Amplifier").SelectCommand.Execute(null);
+        model.AddNodePanel.NodeTypeItems.Single(i => i.DisplayName == "Speaker").SelectCommand.Execute(null);
+        var amplifier = model.Nodes.Single(n => n.NodeType is ValsaNia.SystemOverviewPlugin.Features.SystemOverview.Components.Amplifiers.AmplifierNodeType);
+        var speaker = model.Nodes.Single(n => n.NodeType is ValsaNia.SystemOverviewPlugin.Features.SystemOverview.Components.Speakers.SpeakerNodeType);
+        model.AddConnection(new ConnectionViewModel(amplifier.DeviceId, speaker.DeviceId, ConnectionType.Speaker, "out-l", "in-0"));
+        model.OpenAddRoomDialogCommand.Execute(null);
+        model.AddRoomPanel.Name = "Listening room";
+        model.AddRoomPanel.ConfirmCommand.Execute(null);
+
+        for (var i = 0; i < 50 && !(File.Exists(DataFolder.LayoutFile) && File.ReadAllText(DataFolder.LayoutFile).Contains("Listening room")); i++)
+            await Task.Delay(100);
+        view.Dispose();
+        window.Close();
+
+        var (nextWindow, nextView, restored) = Open(NextStart());
+        Assert.Contains(restored.Nodes, n => n.DeviceId == amplifier.DeviceId && n.NodeType is ValsaNia.SystemOverviewPlugin.Features.SystemOverview.Components.Amplifiers.AmplifierNodeType);
+        Assert.Contains(restored.Nodes, n => n.DeviceId == speaker.DeviceId && n.Ports.Single().CompatibleConnectionType == ConnectionType.Speaker);
+        Assert.Contains(restored.Rooms, r => r.Name == "Listening room");
+        Assert.Contains(restored.Connections, c => c.SourceDeviceId == amplifier.DeviceId && c.TargetPortId == "in-0");
+        nextView.Dispose();
+        nextWindow.Close();
+
+        static LoadedPlugin NextStart() { var next = new LoadedPlugin(); Activate(next); return next; }
+    });
+
+    [Fact]
+    public void ExportedOverview_IsAPng() => Headless.Run(() =>
+    {
+        var plugin = new LoadedPlugin();
+        Activate(plugin);
+        var (window, view, model) = Open(plugin);
+        var canvas = (TopologyCanvas)((ContentControl)view.FindControl<ContentControl>("CanvasHost")!).Content!;
+
+        using var image = OverviewImageExport.Render(canvas);
+        using var png = new MemoryStream();
+        image.Save(png);
+
+        Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png.ToArray()[..4]);
+        Assert.True(image.PixelSize.Width >= 640);
+        view.Dispose();
+        window.Close();
+    });
+
+    [Fact]
+    public async Task AutoDetect_OnThisMachine_ReportsOnlyTheLocalComputer()
+    {
+        // Linux has neither /usr/sbin/arp nor CoreAudio: the scan still finishes.
+        var plugin = new LoadedPlugin();
+        var found = new List<ManualNodeModel>();
+        await plugin.Services.GetRequiredService<IAutoDetectService>().ScanOnlyAsync(_ => { }, found.Add, CancellationToken.None);
+
+        Assert.Equal("computer-local", Assert.Single(found).Id);
+    }
+
+    [Fact]
+    public void PlatformTheEditionDoesNotSupport_IsRefusedBeforeAnyRegistration()
+    {
+        var services = new ServiceCollection();
+
+        Assert.Throws<PlatformNotSupportedException>(() => new ValsaNia.SystemOverviewPlugin.MacSystemOverviewPlugin().ConfigureServices(services, ApplicationPlatform.Windows));
+        Assert.Empty(services);
+    }
+}
