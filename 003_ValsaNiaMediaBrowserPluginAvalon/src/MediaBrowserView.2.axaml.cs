@@ -37,7 +37,8 @@ public partial class MediaBrowserView : UserControl, IDisposable
         var refreshKeyBinding = new KeyBinding { Gesture = KeyGesture.Parse("F5") };
         // F5 and the refresh link button both bind to RefreshContentCommand, so the two always run
         // the same command.
-        BindPath(refreshKeyBinding, KeyBinding.CommandProperty, "RefreshContentCommand");
+        // A key binding has no DataContext of its own, so the command is read through the view's.
+        refreshKeyBinding.Bind(KeyBinding.CommandProperty, new ReflectionBinding("DataContext.RefreshContentCommand") { Source = view });
         view.KeyBindings.Add(refreshKeyBinding);
 
         var browserFrame = new CardFrame { Name = "BrowserFrame" };

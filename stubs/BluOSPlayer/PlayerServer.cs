@@ -1,11 +1,13 @@
 // Stand-in for a BluOS player (a device): the player's HTTP API on 127.0.0.1 and the state behind it (volume, transport,
 // queue, presets, inputs, music library, grouping, settings). /Status long-polls on its etag; /Play?url=http://... makes
-// the player fetch that URL itself (loopback URLs only).
+// the player fetch that URL itself (loopback URLs only). Given an mDNS port it also answers mDNS browse queries on 127.0.0.1.
 using System.Collections.Specialized;
 using System.Globalization;
 using System.Net;
 using System.Text;
+using System.Net.Sockets;
 using System.Xml.Linq;
+using Makaretu.Dns;
 
 namespace BluOSPlayer;
 
@@ -49,7 +51,8 @@ public sealed class PlayerServer : IAsyncDisposable
     private readonly List<string> _savedPlaylists = [];
     private TaskCompletionSource _changed = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private CancellationTokenSource? _fetch;
-    private Task _loop = Task.CompletedTask;
+    private Task _loop = Task.CompletedTask, _mdnsLoop = Task.CompletedTask;
+    private UdpClient? _mdns;
     private int _etag = 1, _pid = 1, _song;
     private double _db = -40;
     private bool _mute, _shuffle;
@@ -90,18 +93,63 @@ public sealed class PlayerServer : IAsyncDisposable
     public string MacAddress { get; }
     public int Port => _port;
 
-    public static PlayerServer Start(int port, string name = "Living Room", string mac = "90:56:82:00:00:01")
+    /// <summary>Starts the player; with an mDNS port it also answers mDNS queries for _musc._tcp.local on 127.0.0.1:mdnsPort.</summary>
+    public static PlayerServer Start(int port, string name = "Living Room", string mac = "90:56:82:00:00:01", int? mdnsPort = null)
     {
         var server = new PlayerServer(port, name, mac);
         server._listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         server._listener.Start();
         server._loop = server.Listen();
+        if (mdnsPort is { } udpPort)
+        {
+            server._mdns = new UdpClient(new IPEndPoint(IPAddress.Loopback, udpPort));
+            server._mdnsLoop = server.AnswerMdns(server._mdns);
+        }
         return server;
+    }
+
+    private async Task AnswerMdns(UdpClient udp)
+    {
+        var service = new DomainName("_musc._tcp.local");
+        while (true)
+        {
+            UdpReceiveResult received;
+            try
+            {
+                received = await udp.ReceiveAsync().ConfigureAwait(false);
+            }
+            catch (Exception) when (!_listener.IsListening)
+            {
+                return;
+            }
+
+            var query = new Message();
+            try
+            {
+                query.Read(received.Buffer, 0, received.Buffer.Length);
+            }
+            catch (Exception)
+            {
+                continue;
+            }
+
+            if (!query.IsQuery || !query.Questions.Any(q => q.Name == service && q.Type is DnsType.PTR or DnsType.ANY))
+                continue;
+            var instance = DomainName.Join(new DomainName(Name.Replace('.', ' ')), service);
+            var target = new DomainName($"bluos-{_port}.local");
+            var answer = query.CreateResponse();
+            answer.Answers.Add(new PTRRecord { Name = service, DomainName = instance });
+            answer.AdditionalRecords.Add(new SRVRecord { Name = instance, Port = (ushort)_port, Target = target });
+            answer.AdditionalRecords.Add(new ARecord { Name = target, Address = IPAddress.Loopback });
+            await udp.SendAsync(answer.ToByteArray(), received.RemoteEndPoint).ConfigureAwait(false);
+        }
     }
 
     public async ValueTask DisposeAsync()
     {
         _listener.Close();
+        _mdns?.Dispose();
+        await _mdnsLoop.ConfigureAwait(false);
         _fetch?.Cancel();
         await _loop.ConfigureAwait(false);
     }
@@ -206,7 +254,8 @@ public sealed class PlayerServer : IAsyncDisposable
                     SelectInput(input);
                 }
                 else if (q["url"] is { } url) return PlayUrl(url);
-                else if (_state != "stream") Begin(_queue.Count > 0 ? "play" : "stop", _state == "pause" ? Seconds : 0);
+                else if (_state == "pause") Begin(_service == "LocalMusic" ? "play" : "stream", Seconds);
+                else if (_state == "stop" && _queue.Count > 0) return PlaySong(_song);
                 return Xml(new XElement("state", _state));
             case "/Pause":
                 if (_state is "play" or "stream") Begin("pause", Seconds);

@@ -1,4 +1,5 @@
 using Avalonia;
+using ValsaNia.Mac.Controls.Typography;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Markup.Xaml.Styling;
@@ -16,7 +17,7 @@ namespace ValsaNia.Mac.Controls.Tests;
 public sealed class TestApp : Application
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<TestApp>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+        AppBuilder.Configure<TestApp>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false }).WithValsaNiaFonts();
 
     public override void Initialize()
     {
@@ -75,5 +76,32 @@ public class MacControlsTests
             Assert.True(bitmap.PixelSize.Width > 0);
             }
         });
+    }
+
+    [Fact]
+    public void EveryViewOfTheLibraryLoadsWithTheApplicationsFonts()
+    {
+        // Built and shown under WithValsaNiaFonts and the library's own dictionary: a font that
+        // cannot be loaded or a resource the library's views look up and do not find throws here.
+        var failures = new List<string>();
+        Headless.Run(() =>
+        {
+            foreach (var type in typeof(ComponentControlCard).Assembly.GetTypes().Where(t => typeof(Control).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) is not null))
+            {
+                try
+                {
+                    var control = (Control)Activator.CreateInstance(type)!;
+                    var window = control as Window ?? new Window { Content = control };
+                    window.Show();
+                    Dispatcher.UIThread.RunJobs();
+                    window.Close();
+                }
+                catch (Exception e)
+                {
+                    failures.Add($"{type.Name}: {(e.InnerException ?? e).Message}");
+                }
+            }
+        });
+        Assert.Empty(failures);
     }
 }

@@ -65,6 +65,8 @@ public sealed class MusicCastPluginTests : IAsyncLifetime
     {
         var registration = await IdentifyAndSaveAsync();
 
+        // The desktop's start requires this feature by name.
+        Assert.Equal("ValsaNia.MusicCastPlugin.Features.MusicCastSupport.MusicCastSupport", _feature!.GetType().FullName);
         Assert.Equal(("Yamaha", "RX-A2A", "Living Room"), (registration.BrandName, registration.ModelName, registration.DisplayName));
         Assert.Matches("^AC:44:F2(:[0-9A-F]{2}){3}$", registration.MacAddress);
         var component = _feature!.CreateFrom(registration)!;

@@ -1,6 +1,8 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json;
+using System.Text.Json.Serialization;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using ValsaNia.Contracts.Features;
@@ -12,7 +14,7 @@ using ValsaNia.Contracts.Features.Settings;
 using ValsaNia.Contracts.Infrastructure.Network;
 using ValsaNia.Contracts.Infrastructure.Network.Discovery;
 using ValsaNia.Contracts.Infrastructure.Notifications;
-using ValsaNia.MusicCastPlugin.Infrastructure;
+using ValsaNia.Contracts.Infrastructure.Plugins;
 
 namespace ValsaNia.MusicCastPlugin.Tests;
 
@@ -29,12 +31,19 @@ internal sealed class TestHost : INotificationService, ICommandService, ILoggerF
     public List<IAudioComponent> Components { get; } = [];
     public IServiceProvider Services { get; private set; } = null!;
 
-    /// <summary>Loads the plug-in the way the program does: services, features, initialisation.</summary>
+    /// <summary>
+    /// Loads the plug-in the way PluginManager does for the Mac program: manifest check, services for the
+    /// platform, features, initialisation.
+    /// </summary>
     public async Task<IProvideAudioComponents> LoadPluginAsync()
     {
-        var plugin = new MusicCastPlugin.Infrastructure.MusicCastPlugin();
+        var manifest = JsonSerializer.Deserialize<PluginManifest>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "plugin.manifest.json")),
+            new JsonSerializerOptions { PropertyNameCaseInsensitive = true, Converters = { new JsonStringEnumConverter<ApplicationPlatform>() } })!;
+        IPlugin plugin = new MusicCastPlugin.Infrastructure.MusicCastPlugin();
+        if (!manifest.Enabled || !manifest.SupportedPlatforms.Contains(ApplicationPlatform.Mac) || !plugin.SupportsPlatform(ApplicationPlatform.Mac))
+            throw new InvalidOperationException("PluginManager would skip the MusicCast plug-in.");
         var services = new ServiceCollection();
-        plugin.ConfigureServices(services);
+        plugin.ConfigureServices(services, ApplicationPlatform.Mac);
         foreach (var type in GetType().GetInterfaces().Where(i => !i.IsGenericType && i != typeof(IDisposable)))
             services.AddSingleton(type, this);
         Services = services.BuildServiceProvider();

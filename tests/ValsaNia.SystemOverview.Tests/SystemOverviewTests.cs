@@ -23,23 +23,24 @@ public sealed class SystemOverviewTests
         return (window, view, (SystemOverviewViewModel<Control>)view.DataContext!);
     }
 
-    private static void Activate(LoadedPlugin plugin)
+    private static async Task<LoadedPlugin> Start()
     {
+        var plugin = new LoadedPlugin();
         var feature = (IFeature)Recorder.Of(plugin.FeatureManager).Calls.Single(c => c.Method == nameof(IFeatureManager.Onboard)).Args[0]!;
-        feature.ActivateAsync().GetAwaiter().GetResult();
+        await feature.ActivateAsync();
+        return plugin;
     }
 
     [Fact]
-    public void OpenCommand_ActivatesTheRegisteredOverview() => Headless.Run(() =>
+    public void OpenCommand_ActivatesTheRegisteredOverview() => Headless.Run(async () =>
     {
-        var plugin = new LoadedPlugin();
-        Activate(plugin);
+        var plugin = await Start();
         string? activated = null;
         plugin.Views.ActivationRequested += id => activated = id;
         var registration = Recorder.Of(plugin.Handlers).Calls.Single(c => c.Method == nameof(ICommandHandlerRegistrar.RegisterHandler));
         Assert.Equal("OpenSystemOverviewSecondaryModeCommand", registration.Args[0]);
 
-        ((Func<ICommand, Task<IOperationResult>>)registration.Args[1]!)(null!).GetAwaiter().GetResult();
+        await ((Func<ICommand, Task<IOperationResult>>)registration.Args[1]!)(null!);
 
         Assert.Equal("system-overview", activated);
         var (window, view, model) = Open(plugin);
@@ -51,14 +52,12 @@ public sealed class SystemOverviewTests
     [Fact]
     public void AddedNodesRoomAndConnection_AreSavedAndRestoredAtNextStart() => Headless.Run(async () =>
     {
-        File.Delete(DataFolder.LayoutFile);
-        var plugin = new LoadedPlugin();
-        Activate(plugin);
-        var (window, view, model) = Open(plugin);
+        if (File.Exists(DataFolder.LayoutFile)) File.Delete(DataFolder.LayoutFile);
+        var (window, view, model) = Open(await Start());
         model.AddNodePanel.NodeTypeItems.Single(i => i.DisplayName == "Amplifier").SelectCommand.Execute(null);
         model.AddNodePanel.NodeTypeItems.Single(i => i.DisplayName == "Speaker").SelectCommand.Execute(null);
-        var amplifier = model.Nodes.Single(n => n.NodeType is ValsaNia.SystemOverviewPlugin.Features.SystemOverview.Components.Amplifiers.AmplifierNodeType);
-        var speaker = model.Nodes.Single(n => n.NodeType is ValsaNia.SystemOverviewPlugin.Features.SystemOverview.Components.Speakers.SpeakerNodeType);
+        var amplifier = model.Nodes.Single(n => n.DeviceName == "Amplifier");
+        var speaker = model.Nodes.Single(n => n.DeviceName == "Speaker");
         model.AddConnection(new ConnectionViewModel(amplifier.DeviceId, speaker.DeviceId, ConnectionType.Speaker, "out-l", "in-0"));
         model.OpenAddRoomDialogCommand.Execute(null);
         model.AddRoomPanel.Name = "Listening room";
@@ -69,28 +68,24 @@ public sealed class SystemOverviewTests
         view.Dispose();
         window.Close();
 
-        var (nextWindow, nextView, restored) = Open(NextStart());
-        Assert.Contains(restored.Nodes, n => n.DeviceId == amplifier.DeviceId && n.NodeType is ValsaNia.SystemOverviewPlugin.Features.SystemOverview.Components.Amplifiers.AmplifierNodeType);
+        var (nextWindow, nextView, restored) = Open(await Start());
+        Assert.Contains(restored.Nodes, n => n.DeviceId == amplifier.DeviceId && n.DeviceName == "Amplifier" && n.Ports.Count == 6);
         Assert.Contains(restored.Nodes, n => n.DeviceId == speaker.DeviceId && n.Ports.Single().CompatibleConnectionType == ConnectionType.Speaker);
         Assert.Contains(restored.Rooms, r => r.Name == "Listening room");
         Assert.Contains(restored.Connections, c => c.SourceDeviceId == amplifier.DeviceId && c.TargetPortId == "in-0");
         nextView.Dispose();
         nextWindow.Close();
-
-        static LoadedPlugin NextStart() { var next = new LoadedPlugin(); Activate(next); return next; }
     });
 
     [Fact]
-    public void ExportedOverview_IsAPng() => Headless.Run(() =>
+    public void ExportedOverview_IsAPng() => Headless.Run(async () =>
     {
-        var plugin = new LoadedPlugin();
-        Activate(plugin);
-        var (window, view, model) = Open(plugin);
+        var (window, view, model) = Open(await Start());
         var canvas = (TopologyCanvas)((ContentControl)view.FindControl<ContentControl>("CanvasHost")!).Content!;
 
         using var image = OverviewImageExport.Render(canvas);
         using var png = new MemoryStream();
-        image.Save(png);
+        image.Save(png, PngBitmapEncoderOptions.Default);
 
         Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png.ToArray()[..4]);
         Assert.True(image.PixelSize.Width >= 640);

@@ -24,7 +24,7 @@ public static class Headless
     private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(TestApp));
 
     public static void Run(Action action) => Session.Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
-    public static void Run(Func<Task> action) => Session.Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
+    public static void Run(Func<Task> action) => Session.Dispatch(action, CancellationToken.None).Unwrap().GetAwaiter().GetResult();
 }
 
 internal static class DataFolder
@@ -36,7 +36,12 @@ internal static class DataFolder
     internal static readonly string Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "vn-systemoverview-" + Guid.NewGuid().ToString("N"));
 
     [ModuleInitializer]
-    internal static void Init() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path);
+    internal static void Init()
+    {
+        // GetFolderPath answers "" for a folder that does not exist.
+        Directory.CreateDirectory(Path);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path);
+    }
 
     internal static string LayoutFile => System.IO.Path.Combine(Path, "ValsaNia", "system-overview.json");
 }

@@ -28,7 +28,7 @@ internal sealed class TidalPresentation(
             "avares://ValsaNia.TidalPlugin/Resources/tidal-logo-white.png",
             100,
             () => new TidalSettingsView { DataContext = model },
-            IconColorType.WhiteToBlackWhenActive));
+            IconColorType.White));
     }
 
     /// <summary>
@@ -44,12 +44,12 @@ internal sealed class TidalPresentation(
             "Open Tidal",
             "Resources/tidal-logo-white.png",
             () => services.GetRequiredService<ITidalDesktopApplicationService>().StartTidal(),
-            IconColorType.WhiteToBlackWhenActive);
+            IconColorType.White);
         yield return new Utility(
             "Open website",
             "Features/Tidal/Resources/internet.png",
             () => Open("https://listen.tidal.com"),
-            IconColorType.WhiteToBlackWhenActive);
+            IconColorType.White);
     }
 
     /// <summary>

@@ -9,8 +9,6 @@ public sealed class MusicCastEvent
 {
     public required JsonElement Content { get; init; }
 
-    public string? DeviceId => Content.TryGetProperty("device_id", out var id) ? id.GetString() : null;
-
     /// <summary>Any change reported for the main zone (power, volume, mute, input, ...).</summary>
     public bool MainStatusUpdated => Content.TryGetProperty("main", out var main) && main.ValueKind == JsonValueKind.Object;
 

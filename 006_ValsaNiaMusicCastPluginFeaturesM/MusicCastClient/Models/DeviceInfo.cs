@@ -8,6 +8,4 @@ public sealed class DeviceInfo
     [JsonPropertyName("model_name")] public string? ModelName { get; set; }
     /// <summary>The device's MAC address as 12 hex digits.</summary>
     [JsonPropertyName("device_id")] public string? DeviceId { get; set; }
-    [JsonPropertyName("system_version")] public double SystemVersion { get; set; }
-    [JsonPropertyName("api_version")] public double ApiVersion { get; set; }
 }

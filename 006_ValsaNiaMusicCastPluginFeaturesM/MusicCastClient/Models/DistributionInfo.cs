@@ -6,7 +6,6 @@ namespace ValsaNia.MusicCastClient.Models;
 public sealed class DistributionInfo
 {
     [JsonPropertyName("group_id")] public string? GroupId { get; set; }
-    [JsonPropertyName("group_name")] public string? GroupName { get; set; }
     /// <summary>"server", "client" or "none".</summary>
     [JsonPropertyName("role")] public string? Role { get; set; }
     [JsonPropertyName("client_list")] public List<DistributionClient>? ClientList { get; set; }
@@ -15,5 +14,4 @@ public sealed class DistributionInfo
 public sealed class DistributionClient
 {
     [JsonPropertyName("ip_address")] public string? IpAddress { get; set; }
-    [JsonPropertyName("data_type")] public string? DataType { get; set; }
 }

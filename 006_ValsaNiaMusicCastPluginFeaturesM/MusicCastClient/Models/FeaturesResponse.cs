@@ -11,21 +11,18 @@ public sealed class FeaturesResponse
 
 public sealed class SystemFeatures
 {
-    [JsonPropertyName("func_list")] public List<string>? FuncList { get; set; }
     [JsonPropertyName("input_list")] public List<InputFeature>? InputList { get; set; }
 }
 
 public sealed class InputFeature
 {
     [JsonPropertyName("id")] public string Id { get; set; } = "";
-    [JsonPropertyName("distribution_enable")] public bool DistributionEnable { get; set; }
 }
 
 public sealed class ZoneFeatures
 {
     [JsonPropertyName("id")] public string Id { get; set; } = "";
     [JsonPropertyName("func_list")] public List<string>? FuncList { get; set; }
-    [JsonPropertyName("input_list")] public List<string>? InputList { get; set; }
     [JsonPropertyName("sound_program_list")] public List<string>? SoundProgramList { get; set; }
     [JsonPropertyName("range_step")] public List<RangeStep>? RangeStep { get; set; }
 }

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace ValsaNia.MusicCastClient.Models;
@@ -18,7 +17,6 @@ public sealed class ZoneStatus
 
 public sealed class ToneControl
 {
-    [JsonPropertyName("mode")] public string? Mode { get; set; }
     [JsonPropertyName("bass")] public int Bass { get; set; }
     [JsonPropertyName("treble")] public int Treble { get; set; }
 }

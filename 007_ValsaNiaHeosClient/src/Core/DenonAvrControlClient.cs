@@ -148,7 +148,7 @@ public sealed class DenonAvrControlClient : IDisposable
         _client?.Dispose();
     }
 
-    /// <summary>Sends a command and waits for the first line it matches; null when none comes.</summary>
+    /// <summary>Sends a command and waits for the first line it matches; null when none comes in time.</summary>
     private async Task<string?> AskAsync(string command, Func<string, bool> match, CancellationToken cancellationToken)
     {
         var waiter = (match, new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously));
@@ -164,8 +164,9 @@ public sealed class DenonAvrControlClient : IDisposable
             _logger?.LogDebug(e, "Denon/Marantz control at {Host}:{Port} did not answer {Command}", _host, _port, command.StartsWith("PW", StringComparison.Ordinal) ? command : command[..2]);
             return null;
         }
-        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+        catch (OperationCanceledException)
         {
+            // Callers check their token after the call; a cancelled request reads as no answer.
             return null;
         }
         finally

@@ -35,7 +35,7 @@ public sealed class Heos : IAsyncDisposable
     private readonly CancellationTokenSource _lifetime = new();
     private TcpClient? _client;
     private NetworkStream? _stream;
-    private (string Command, TaskCompletionSource<HeosRawResponse> Response)? _pending;
+    private volatile PendingCommand? _pending;
     private bool _disposed;
 
     public Heos(string host, HeosConnectionOptions? options = null, ILogger? logger = null)
@@ -310,7 +310,7 @@ public sealed class Heos : IAsyncDisposable
                 throw new HeosConnectionException(_host, "Not connected to the HEOS device.");
 
             var response = new TaskCompletionSource<HeosRawResponse>(TaskCreationOptions.RunContinuationsAsynchronously);
-            _pending = (name, response);
+            _pending = new PendingCommand(name, response);
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             timeout.CancelAfter(_options.CommandTimeoutMs);
             try
@@ -442,6 +442,8 @@ public sealed class Heos : IAsyncDisposable
         => response.Payload is { ValueKind: JsonValueKind.Array } payload
             ? payload.EnumerateArray().Select(map).ToArray()
             : [];
+
+    private sealed record PendingCommand(string Command, TaskCompletionSource<HeosRawResponse> Response);
 
     /// <summary>A command whose parameters are given as they are (browse with a container, play_stream of a URL).</summary>
     private sealed class Command(string group, string name, IReadOnlyList<KeyValuePair<string, string>> parameters) : HeosCommand

@@ -402,7 +402,7 @@ internal class HeosBrowseCapability : IHeosAudioComponentCapability, IBrowseCapa
         // Source type check for local media servers (dlna_server = local NAS / DLNA)
         var typeLower = source.Type.ToLowerInvariant();
         // The type check comes before the name checks, so a local server named "radio" is still
-        // tagged Local.
+        // tagged Folders.
         if (typeLower.Contains("dlna") || typeLower.Contains("server") || typeLower.Contains("usb"))
             return BrowseCategoryTag.Folders;
 

@@ -2,8 +2,6 @@ using ValsaNia.Contracts.Features;
 using ValsaNia.Contracts.Features.AudioComponents;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.DeviceLinking;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.DeviceSettings;
-
-
 using ValsaNia.HeosClient.Models;
 
 namespace ValsaNia.HeosPlugin.Features.HeosSupport.AudioComponent;

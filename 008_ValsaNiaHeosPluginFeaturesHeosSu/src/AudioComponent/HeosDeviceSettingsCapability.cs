@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.DeviceLinking;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.DeviceSettings;
-
 using ValsaNia.Diagnostics;
 using ValsaNia.HeosClient.Avr;
 using ValsaNia.HeosClient.Models;

@@ -11,5 +11,10 @@ public enum LicenseTypes
     Standard,
     Premium,
     Perpetual,
-    Essentials
+    Essentials,
+    /// <summary>
+    /// The tier the Tidal plug-in opens its entitlement for. No licence type has it, so that gate
+    /// stays closed.
+    /// </summary>
+    Pro
 }

@@ -128,14 +128,14 @@ internal class TidalAudioComponent : IAudioComponent, IDisposable, IOnlineMusicS
 		{
 			return;
 		}
-		bool flag = Status == AudioComponentStatus.Up;
+		bool flag = Status == AudioComponentStatus.Connected;
 		bool isTidalDesktopRunning = _tidalDesktopApplicationService.IsTidalDesktopRunning;
 		bool isTidalSessionAvailable = _tidalDesktopApplicationService.IsTidalSessionAvailable;
 		// The branch order matters: becoming linked wins first, then losing the link from Up, then
 		// a stopped player, then a running but unlinked player.
 		if (isTidalSessionAvailable && !flag)
 		{
-			ChangeStatus(AudioComponentStatus.Up);
+			ChangeStatus(AudioComponentStatus.Connected);
 			HideAllCards();
 		}
 		else if (!isTidalSessionAvailable && flag)
@@ -147,13 +147,13 @@ internal class TidalAudioComponent : IAudioComponent, IDisposable, IOnlineMusicS
 			}
 			else
 			{
-				ChangeStatus(AudioComponentStatus.Down);
+				ChangeStatus(AudioComponentStatus.NotConnected);
 				ShowTidalIsNotRunningCard();
 			}
 		}
 		else if (!isTidalDesktopRunning)
 		{
-			ChangeStatus(AudioComponentStatus.Down);
+			ChangeStatus(AudioComponentStatus.NotConnected);
 			ShowTidalIsNotRunningCard();
 		}
 		else if (isTidalDesktopRunning && !isTidalSessionAvailable)
@@ -254,6 +254,6 @@ internal class TidalAudioComponent : IAudioComponent, IDisposable, IOnlineMusicS
 		Disconnect();
 		// Runs last so listeners receive the final Down status only after polling and capabilities
 		// are stopped.
-		ChangeStatus(AudioComponentStatus.Down);
+		ChangeStatus(AudioComponentStatus.NotConnected);
 	}
 }

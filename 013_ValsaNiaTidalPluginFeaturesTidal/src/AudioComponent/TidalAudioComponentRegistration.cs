@@ -7,7 +7,7 @@ namespace ValsaNia.TidalPlugin.Features.Tidal.AudioComponent;
 internal class TidalAudioComponentRegistration : AudioComponentRegistration
 {
 	public TidalAudioComponentRegistration(TidalFeature tidalFeature)
-		: base("ValsaNia.TidalPlugin.Features.Tidal", tidalFeature, "Tidal", "Tidal Music Service", "Tidal", CreateIcon(), new AudioComponentType[1] { AudioComponentType.OnlineService }, "Tidal")
+		: base("ValsaNia.TidalPlugin.Features.Tidal", tidalFeature, "Tidal", "Tidal Music Service", "Tidal", CreateIcon(), new AudioComponentType[1] { AudioComponentType.MusicPlayer }, "Tidal")
 	{
 		// Marks the component as depending on locally installed software, the desktop player, as
 		// well as an online service.

@@ -30,7 +30,7 @@ internal class TidalBrowseCapability : IBrowseCapability, ITidalAudioComponentCa
 
     public string AudioComponentId => _tidalAudioComponent.Id;
 
-    public AudioComponentType ComponentType => AudioComponentType.MusicService;
+    public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
 
     public Task<IReadOnlyList<BrowseCategory>> GetRootCategoriesAsync(CancellationToken cancellationToken)
     {
@@ -38,10 +38,10 @@ internal class TidalBrowseCapability : IBrowseCapability, ITidalAudioComponentCa
         // empty result.
         IReadOnlyList<BrowseCategory> categories =
         [
-            new BrowseCategory { Id = "tidal:root:favorite-tracks", Name = "Favorite Tracks", Icon = "\uEB51", AudioComponentId = AudioComponentId, Tag = BrowseCategoryTag.Track },
-            new BrowseCategory { Id = "tidal:root:favorite-albums", Name = "Favorite Albums", Icon = "\uE93C", AudioComponentId = AudioComponentId, Tag = BrowseCategoryTag.Album },
-            new BrowseCategory { Id = "tidal:root:favorite-artists", Name = "Favorite Artists", Icon = "\uE13D", AudioComponentId = AudioComponentId, Tag = BrowseCategoryTag.Artist },
-            new BrowseCategory { Id = "tidal:root:playlists", Name = "My Playlists", Icon = "\uE90B", AudioComponentId = AudioComponentId, Tag = BrowseCategoryTag.Track }
+            new BrowseCategory { Id = "tidal:root:favorite-tracks", Name = "Favorite Tracks", Icon = "\uEB51", AudioComponentId = AudioComponentId, Tag = BrowseCategoryTag.Folders },
+            new BrowseCategory { Id = "tidal:root:favorite-albums", Name = "Favorite Albums", Icon = "\uE93C", AudioComponentId = AudioComponentId, Tag = BrowseCategoryTag.Albums },
+            new BrowseCategory { Id = "tidal:root:favorite-artists", Name = "Favorite Artists", Icon = "\uE13D", AudioComponentId = AudioComponentId, Tag = BrowseCategoryTag.Artists },
+            new BrowseCategory { Id = "tidal:root:playlists", Name = "My Playlists", Icon = "\uE90B", AudioComponentId = AudioComponentId, Tag = BrowseCategoryTag.Folders }
         ];
         return Task.FromResult(categories);
     }

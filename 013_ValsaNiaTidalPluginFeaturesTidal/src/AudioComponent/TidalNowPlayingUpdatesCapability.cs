@@ -23,7 +23,7 @@ internal class TidalNowPlayingUpdatesCapability : INowPlayingUpdatesCapability, 
     
     public string AudioComponentId => _tidalAudioComponent.Id;
 
-    public AudioComponentType ComponentType => AudioComponentType.MusicService;
+    public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
 
     /// <summary>
     /// Throws when no media session is available instead of returning null.

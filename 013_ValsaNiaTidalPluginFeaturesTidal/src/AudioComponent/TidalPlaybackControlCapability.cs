@@ -20,7 +20,7 @@ internal class TidalPlaybackControlCapability : IPlaybackControlCapability
 
     public string AudioComponentId => _tidalAudioComponent.Id;
 
-    public AudioComponentType ComponentType => AudioComponentType.MusicService;
+    public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
 
     public Task Play()
     {

@@ -19,7 +19,7 @@ internal class TidalPlaybackPositionControlCapability : IPlaybackPositionControl
 
     public string AudioComponentId => _tidalAudioComponent.Id;
 
-    public AudioComponentType ComponentType => AudioComponentType.MusicService;
+    public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
     
     /// <summary>
     /// Not guarded, so callers get the service's answer, possibly null, even when the app is not

@@ -32,7 +32,7 @@ class TidalSearchCapability : ISearchCapability, ITidalAudioComponentCapability
 
     public string AudioComponentId => tidalAudioComponent.Id;
 
-    public AudioComponentType ComponentType => AudioComponentType.InputForApplication;
+    public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
 
     public async Task<SearchResults> SearchAsync(string query, SearchResultTypeFilter filter, CancellationToken cancellationToken)
     {
@@ -55,10 +55,10 @@ class TidalSearchCapability : ISearchCapability, ITidalAudioComponentCapability
 
         // Ask the API for only the result types the filter selects.
         var types = new List<string>(4);
-        if (filter.HasFlag(SearchResultTypeFilter.Track)) types.Add("TRACKS");
-        if (filter.HasFlag(SearchResultTypeFilter.Album)) types.Add("ALBUMS");
-        if (filter.HasFlag(SearchResultTypeFilter.Artist)) types.Add("ARTISTS");
-        if (filter.HasFlag(SearchResultTypeFilter.Playlist)) types.Add("PLAYLISTS");
+        if (filter.HasFlag(SearchResultTypeFilter.Tracks)) types.Add("TRACKS");
+        if (filter.HasFlag(SearchResultTypeFilter.Albums)) types.Add("ALBUMS");
+        if (filter.HasFlag(SearchResultTypeFilter.Artists)) types.Add("ARTISTS");
+        if (filter.HasFlag(SearchResultTypeFilter.Playlists)) types.Add("PLAYLISTS");
         // The filter has bits set, but none of the four types mapped above.
         if (types.Count == 0)
         {
@@ -97,16 +97,16 @@ class TidalSearchCapability : ISearchCapability, ITidalAudioComponentCapability
         // the response contains it.
         return new SearchResults
         {
-            Tracks = filter.HasFlag(SearchResultTypeFilter.Track)
+            Tracks = filter.HasFlag(SearchResultTypeFilter.Tracks)
                 ? MapItems(json["tracks"] as JObject, t => MapTrack(t, deviceName))
                 : Array.Empty<SearchResultItem>(),
-            Albums = filter.HasFlag(SearchResultTypeFilter.Album)
+            Albums = filter.HasFlag(SearchResultTypeFilter.Albums)
                 ? MapItems(json["albums"] as JObject, a => MapAlbum(a, deviceName))
                 : Array.Empty<SearchResultItem>(),
-            Artists = filter.HasFlag(SearchResultTypeFilter.Artist)
+            Artists = filter.HasFlag(SearchResultTypeFilter.Artists)
                 ? MapItems(json["artists"] as JObject, ar => MapArtist(ar, deviceName))
                 : Array.Empty<SearchResultItem>(),
-            Playlists = filter.HasFlag(SearchResultTypeFilter.Playlist)
+            Playlists = filter.HasFlag(SearchResultTypeFilter.Playlists)
                 ? MapItems(json["playlists"] as JObject, p => MapPlaylist(p, deviceName))
                 : Array.Empty<SearchResultItem>(),
         };

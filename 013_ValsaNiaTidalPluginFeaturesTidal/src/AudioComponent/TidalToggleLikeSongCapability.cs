@@ -19,7 +19,7 @@ class TidalToggleLikeSongCapability : IToggleLikeSongCapability
     }
 
     public string AudioComponentId => tidalAudioComponent.Id;
-    public AudioComponentType ComponentType => AudioComponentType.InputForApplication;
+    public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
 
     /// <summary>
     /// If nothing is playing, nothing happens and no notification is sent.

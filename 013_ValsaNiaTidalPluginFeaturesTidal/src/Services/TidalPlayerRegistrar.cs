@@ -52,9 +52,9 @@ internal class TidalPlayerRegistrar : ITidalPlayerRegistrar
     {
         // Resolved lazily, since TidalFeature itself depends on this registrar.
         _playerRegistration ??= new TidalAudioComponentRegistration(_serviceProvider.GetRequiredService<Features.Tidal.TidalFeature>());
-        // Only the Pending status or a missing entitlement removes the player; every other status
+        // Only the NotLinked status or a missing entitlement removes the player; every other status
         // registers it.
-        if (_tidalApiService.Status == TidalAuthenticationStatus.Pending || !IsEntitled)
+        if (_tidalApiService.Status == TidalServiceStatus.NotLinked || !IsEntitled)
         {
             _audioComponentRegistry.Unregister(_playerRegistration.Id);
             return;

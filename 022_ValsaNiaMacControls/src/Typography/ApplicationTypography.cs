@@ -15,6 +15,9 @@ public static class ApplicationTypography
     public static AppBuilder WithValsaNiaFonts(this AppBuilder builder)
         => builder.With(new FontManagerOptions
         {
-            DefaultFamilyName = BodyFontFamily
+            // The system's default font closes the list, so text still renders where neither
+            // Segoe UI nor the bundled Selawik can be loaded (a missing family makes every text
+            // element throw).
+            DefaultFamilyName = BodyFontFamily + ", " + SkiaSharp.SKTypeface.Default.FamilyName
         });
 }

@@ -90,10 +90,10 @@ public abstract class TidalPluginBase : IPlugin
             .Register(tidalFeature);
         pluginServiceProvider.GetRequiredService<IEcosystemRegistry>().Register(
             new EcosystemInfo(
-                id: "tidal",
-                displayName: "Tidal",
-                audioComponentIds: ["tidal"],
-                accentColor: AccentColor.FromRgb(0, 153, 255)));
+                Id: "tidal",
+                DisplayName: "Tidal",
+                BrandKeywords: ["tidal"],
+                Color: AccentColor.FromRgb(0, 153, 255)));
         return Task.CompletedTask;
     }
 }

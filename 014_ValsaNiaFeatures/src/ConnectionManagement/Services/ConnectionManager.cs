@@ -188,7 +188,7 @@ internal sealed class ConnectionManager : IConnectionManager, INotificationListn
             {
                 StopRetry(id);
                 Show(id, string.IsNullOrWhiteSpace(favorite?.MacAddress)
-                    ? ConnectionRecoveryPhase.Unreachable : ConnectionRecoveryPhase.Searching);
+                    ? ConnectionRecoveryPhase.Failed : ConnectionRecoveryPhase.Unreachable);
             }
         }
 
@@ -254,7 +254,7 @@ internal sealed class ConnectionManager : IConnectionManager, INotificationListn
         {
             // While a retry session exists, its timer keeps trying, so the failure is not
             // reported. Otherwise it is reported as a failure from Connecting, which skips the
-            // retry path and shows Unavailable or AddressSearchRequired.
+            // retry path and shows Failed or Unreachable.
             if (!_retries.ContainsKey(id)) await ReportConnectionFailureAsync(id, exception, false);
         }
         finally { _attempts.TryRemove(id, out _); }

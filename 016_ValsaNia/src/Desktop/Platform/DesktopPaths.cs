@@ -24,7 +24,7 @@ internal sealed record DesktopPaths(string DataDirectory, string LogDirectory)
         // logs nested under it.
         if (!OperatingSystem.IsMacOS())
         {
-            var windowsData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValsaNia");
+            var windowsData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "ValsaNia");
             return new DesktopPaths(windowsData, Path.Combine(windowsData, "Logs"));
         }
         // On macOS data goes to Application Support and logs to the user's Library Logs folder,

@@ -21,7 +21,7 @@ internal sealed class SettingsTrialShadow(IUserSettings settings, string key) : 
     public void Clear() => settings.DeleteKey("", key);
 
     private static DateTime? Parse(string? value) =>
-        DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind | DateTimeStyles.AdjustToUniversal, out var parsed)
+        DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var parsed)
             ? parsed
             : null;
 }
