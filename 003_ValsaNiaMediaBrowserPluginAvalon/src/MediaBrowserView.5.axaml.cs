@@ -8,6 +8,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Styling;
+using ValsaNia.MediaBrowser.Shared;
 using System;
 
 namespace ValsaNia.MediaBrowserPlugin.Avalonia;

@@ -66,7 +66,7 @@ public abstract class DiracFeatureBase<TControl>(IServiceProvider services)
         // Music sources are matched by a "BluOS" substring in the provider type name, ignoring
         // case.
         var musicComponentIds = Services.GetRequiredService<IAudioComponentRegistry>()
-            .GetAllRegistrations(AudioComponentType.MusicSource)
+            .GetAllRegistrations(AudioComponentType.MusicPlayer)
             .Where(registration => registration.Provider.GetType().Name.Contains("BluOS", StringComparison.OrdinalIgnoreCase))
             .Select(registration => registration.Id)
             .ToArray();
@@ -129,11 +129,11 @@ public abstract class DiracFeatureBase<TControl>(IServiceProvider services)
         [
             new AudioComponentCardControlEntry<TControl>(
                 component,
-                capabilityType: "DiracPresetSelection",
-                displayArea: AudioComponentType.MusicSource,
-                modelFactory: CreateSelectorModel,
-                viewFactory: CreateSelectorView,
-                order: 250)
+                controlKey: "DiracPresetSelection",
+                componentType: AudioComponentType.MusicPlayer,
+                viewModelFactory: CreateSelectorModel,
+                controlFactory: CreateSelectorView,
+                weight: 250)
         ];
     }
 

@@ -40,7 +40,7 @@ internal class DiracPresetSelectionCapability : IDiracPresetSelectionCapability,
 
 	public string AudioComponentId => _audioComponent.Id;
 
-	public AudioComponentType ComponentType => AudioComponentType.Other;
+	public AudioComponentType ComponentType => AudioComponentType.Amplifier;
 
 	public async Task<IReadOnlyCollection<DiracPreset>> GetPresets()
 	{
@@ -57,18 +57,18 @@ internal class DiracPresetSelectionCapability : IDiracPresetSelectionCapability,
 	public async Task SelectPreset(string presetValue)
 	{
 		var hostname = _audioComponent.Hostname;
-		var url = $"http://{hostname}:11000/alsa_setting?eq-dirac={Uri.EscapeDataString(presetValue)}";
+		var url = $"http://{HostAndPort(hostname)}/alsa_setting?eq-dirac={Uri.EscapeDataString(presetValue)}";
 		try
 		{
 			var response = await HttpClient.GetAsync(url);
 			response.EnsureSuccessStatusCode();
 			// Telemetry records only whether the choice was off or a profile, never the preset
 			// value.
-			_usageTelemetry.Track("dirac", "profile-selected", presetValue == "0" ? "off" : "profile", outcome: "succeeded");
+			_usageTelemetry.Track("dirac", "profile-selected", presetValue == "0" ? "off" : "profile", result: "succeeded");
 		}
 		catch
 		{
-			_usageTelemetry.Track("dirac", "profile-selected", presetValue == "0" ? "off" : "profile", outcome: "failed");
+			_usageTelemetry.Track("dirac", "profile-selected", presetValue == "0" ? "off" : "profile", result: "failed");
 			throw;
 		}
 	}
@@ -204,13 +204,18 @@ internal class DiracPresetSelectionCapability : IDiracPresetSelectionCapability,
 	}
 
 	/// <summary>
+	/// The player's address as the user gave it ("host[:port]"); port 11000 unless one is given.
+	/// </summary>
+	private static string HostAndPort(string hostname) => hostname.Contains(':') ? hostname : $"{hostname}:11000";
+
+	/// <summary>
 	/// Reads the player's settings XML. Only the "eq-dirac" setting matters; the returned value
 	/// list never includes "0".
 	/// </summary>
 	private async Task<(List<DiracPreset> presets, string? activeValue, bool accessible)> FetchDiracSettings(bool extendedLogging = false)
 	{
 		var hostname = _audioComponent.Hostname;
-		var url = $"http://{hostname}:11000/Settings?expand=1";
+		var url = $"http://{HostAndPort(hostname)}/Settings?expand=1";
 
 		if (extendedLogging) _logger.LogTrace("Fetching Dirac settings from {Url}", url);
 		var response = await HttpClient.GetStringAsync(url);

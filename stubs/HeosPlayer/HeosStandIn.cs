@@ -404,7 +404,7 @@ public sealed class HeosStandIn : IAsyncDisposable
         if (tracks.Length == 0) return InvalidId;
 
         if (aid == 4) { player.Queue.Clear(); player.CurrentQid = 0; }
-        var insertAt = aid is 1 or 2 && player.CurrentQid > 0 ? player.CurrentQid : aid == 3 ? player.Queue.Count : player.Queue.Count;
+        var insertAt = aid is 1 or 2 && player.CurrentQid > 0 ? player.CurrentQid : player.Queue.Count;
         player.Queue.InsertRange(insertAt, tracks);
         QueueChanged(player);
         if (aid is 1 or 4) PlayQueue(player, insertAt + 1);

@@ -32,7 +32,6 @@ public class StartupTests
     [Fact]
     public async Task ANewUserStartsTheTrialOnceAndGetsALicence()
     {
-        AppDomain.CurrentDomain.FirstChanceException += (_, e) => File.AppendAllText("/tmp/desk-fce.txt", e.Exception.GetType().Name + ": " + e.Exception.Message + "\n" + e.Exception.StackTrace + "\n----\n");
         await using var services = await DesktopServices.CreateAsync(TestPaths.Create(), new InlineDispatcher());
         var license = services.GetRequiredService<DesktopLicenseProvider>();
         Assert.True(license.CanStartTrial, license.TrialDisabledReason + " | " + license.Status + " | " + license.Message);

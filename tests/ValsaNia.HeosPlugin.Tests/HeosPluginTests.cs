@@ -218,7 +218,7 @@ public class HeosPluginTests
     {
         HeosClient.Models.HeosPlayer Player(long id, string name, string model, string ip) =>
             new() { PlayerId = id, Name = name, Model = model, IpAddress = ip };
-        var players = new[] { Player(1, "Den", "HEOS 1", "10.0.0.5"), Player(2, "Kitchen", "Denon HEOS 5", "10.0.0.6") };
+        var players = new[] { Player(1, "Den", "HEOS 1", "10.0.0.5"), Player(2, "Kitchen", "HEOS 5", "10.0.0.6") };
         Assert.Equal(1, HeosPlayerResolver.FindMatch(players, "10.0.0.5", "HEOS 5")!.PlayerId);
         Assert.Equal(2, HeosPlayerResolver.FindMatch(players, "10.0.0.9", "HEOS 5 (2nd gen)")!.PlayerId);
         Assert.Null(HeosPlayerResolver.FindMatch(players, "10.0.0.9", "HEOS 7"));

@@ -4,7 +4,9 @@ using System.Xml.Linq;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.Browse;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.LocalFilePlayback;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.Search;
+using Avalonia.Media;
 using ValsaNia.Features.MediaBrowser.Services;
+using ValsaNia.Features.MediaBrowser.UI;
 using Xunit;
 
 namespace ValsaNia.MediaBrowser.Tests;
@@ -35,16 +37,18 @@ public sealed class DeviceTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task BrowsesTheSourcesOfADevice()
+    public Task BrowsesTheSourcesOfADeviceInTheNavigationTree() => MediaBrowserHost.UiAsync(async () =>
     {
-        var browse = _host.Get<CrossDeviceBrowseAggregator>();
-        var roots = await browse.GetRootCategoriesAsync(CancellationToken.None);
-        var library = roots.First(category => category.AudioComponentId == _host.Player.Id && category.Name == "Library");
+        using var model = new MediaBrowserWindowViewModel<IImage, IBrush>(_host.MediaBrowser);
+        await MediaBrowserHost.Eventually(() => model.NavTreeNodes.Any(node => node.AudioComponentId == _host.Player.Id));
+        var device = model.NavTreeNodes.Single(node => node.AudioComponentId == _host.Player.Id);
 
-        var result = await browse.BrowseAsync(_host.Player.Id, library.Id, 0, 50, CancellationToken.None);
+        await model.ExpandNavNodeAsync(device);
+        var library = device.Children.Single(node => node.DisplayName == "Library");
+        await model.ExpandNavNodeAsync(library);
 
-        Assert.Contains(result.Items, item => item.Name == "Albums");
-    }
+        Assert.Contains(library.Children, node => node.DisplayName == "Albums");
+    });
 
     [Fact]
     public async Task SearchesAcrossDevicesAndLeavesOutExcludedDevices()
@@ -68,7 +72,7 @@ public sealed class DeviceTests : IAsyncLifetime
         foreach (var action in new[] { PlaybackAction.PlayNow, PlaybackAction.PlayNext, PlaybackAction.AddToQueue })
             await browse.PlayItemAsync(track, action, CancellationToken.None);
 
-        var queue = await Http.GetStringAsync("http://127.0.0.1:11000/Playlist");
+        var queue = await Http.GetStringAsync($"http://127.0.0.1:{_host.PlayerPort}/Playlist");
         Assert.Contains("length=\"3\"", queue);
     }
 
@@ -119,7 +123,7 @@ public sealed class DeviceTests : IAsyncLifetime
         Assert.Equal(1, await playback.PlayAsync(_host.Player.Id, file, CancellationToken.None));
         // The player fetched /media/{token}/{name} over loopback, so the session knows its track.
         await MediaBrowserHost.Eventually(() => sessions.GetNowPlayingOverride(_host.Player.Id)?.TrackName == "Take Five");
-        var fileStream = XElement.Parse(await Http.GetStringAsync("http://127.0.0.1:11000/Status")).Element("streamUrl")!.Value;
+        var fileStream = XElement.Parse(await Http.GetStringAsync($"http://127.0.0.1:{_host.PlayerPort}/Status")).Element("streamUrl")!.Value;
 
         Assert.Equal(2, await playback.PlayAsync(_host.Player.Id, _folder, CancellationToken.None));
         // This time it fetched the folder's /playlist/{token}/{name}.m3u8.
@@ -127,6 +131,16 @@ public sealed class DeviceTests : IAsyncLifetime
         // The folder's session replaced the file's, so the file's link is no longer served.
         using var replaced = await Http.GetAsync(fileStream);
         Assert.Equal(HttpStatusCode.Gone, replaced.StatusCode);
+    }
+
+    [Fact]
+    public async Task PlayingAFolderWithoutSupportedFilesStartsNoSession()
+    {
+        MakeFile("notes.txt");
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _host.Get<LocalFilePlaybackService>().PlayAsync(_host.Player.Id, _folder, CancellationToken.None));
+
+        Assert.Null(_host.Get<IValsaNiaStreamPlaybackSessions>().GetQueueStateOverride(_host.Player.Id, fullQueue: true));
     }
 
     [Fact]

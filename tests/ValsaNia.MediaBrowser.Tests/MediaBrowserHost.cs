@@ -52,8 +52,11 @@ internal sealed class MediaBrowserHost : IDispatcherService, IGlobalExceptionHan
     public IServiceProvider MediaBrowser { get; private set; } = null!;
     public FeatureViewRegistry<Control> Views { get; } = new();
     public IAudioComponent Player { get; private set; } = null!;
+    public int PlayerPort { get; private set; }
 
     public static void Ui(Action action) => Session.Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
+
+    public static Task UiAsync(Func<Task> action) => Session.Dispatch(action, CancellationToken.None);
 
     public static async Task<MediaBrowserHost> StartAsync(bool withPlayer = false)
     {
@@ -70,15 +73,21 @@ internal sealed class MediaBrowserHost : IDispatcherService, IGlobalExceptionHan
         if (withPlayer)
         {
             await host.LoadAsync(new BluOSPlugin.Infrastructure.Plugin.BluOSPlugin());
-            // The stand-in answers on BluOS's own port so the player's address is a plain host name.
-            host._player = PlayerServer.Start(11000, "Living Room");
+            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            host.PlayerPort = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            host._player = PlayerServer.Start(host.PlayerPort, "Living Room");
             var discovery = (IManualAudioComponentDiscoveryService)host._features.OfType<IProvideDiscoveryServices>().Single()
                 .GetAllAudioComponentDiscoveryServices().Single();
-            var registration = (await discovery.FindByAddressAsync("127.0.0.1", CancellationToken.None))!;
+            var registration = (await discovery.FindByAddressAsync($"127.0.0.1:{host.PlayerPort}", CancellationToken.None))!;
             host.Services.GetRequiredService<IAudioComponentRegistry>().Register(registration);
             host.Player = (await host.Services.GetRequiredService<IAudioComponentManager>().AcquireAsync(registration, "test"))!;
             for (var i = 0; i < 50 && host.Player.Status != AudioComponentStatus.Connected; i++)
                 await Task.Delay(100);
+            // The player's saved address keeps the stand-in's port ("127.0.0.1:port"); the stream
+            // server resolves a bare host name, as a player on BluOS's own port 11000 has.
+            ((INetworkedAudioComponent)host.Player).Hostname = "127.0.0.1";
         }
         return host;
     }

@@ -50,31 +50,59 @@ public sealed class SystemOverviewTests
     });
 
     [Fact]
-    public void AddedNodesRoomAndConnection_AreSavedAndRestoredAtNextStart() => Headless.Run(async () =>
+    public void AddedNodesRoomAndConnection_AreSavedAndRestoredAtNextStart()
     {
         if (File.Exists(DataFolder.LayoutFile)) File.Delete(DataFolder.LayoutFile);
+        string amplifierId = "", speakerId = "";
+        Headless.Run(async () =>
+        {
+            var (window, view, model) = Open(await Start());
+            model.AddNodePanel.NodeTypeItems.Single(i => i.DisplayName == "Amplifier").SelectCommand.Execute(null);
+            model.AddNodePanel.NodeTypeItems.Single(i => i.DisplayName == "Speaker").SelectCommand.Execute(null);
+            amplifierId = model.Nodes.Single(n => n.DeviceName == "Amplifier").DeviceId;
+            speakerId = model.Nodes.Single(n => n.DeviceName == "Speaker").DeviceId;
+            model.AddConnection(new ConnectionViewModel(amplifierId, speakerId, ConnectionType.Speaker, "out-l", "in-0"));
+            model.OpenAddRoomDialogCommand.Execute(null);
+            model.AddRoomPanel.Name = "Listening room";
+            model.AddRoomPanel.ConfirmCommand.Execute(null);
+            view.Dispose();
+            window.Close();
+        });
+        // The layout is written half a second after the last change.
+        for (var i = 0; i < 50 && !(File.Exists(DataFolder.LayoutFile) && File.ReadAllText(DataFolder.LayoutFile).Contains("Listening room")); i++)
+            Thread.Sleep(100);
+
+        Headless.Run(async () =>
+        {
+            var (window, view, restored) = Open(await Start());
+            Assert.Contains(restored.Nodes, n => n.DeviceId == amplifierId && n.DeviceName == "Amplifier" && n.Ports.Count == 6);
+            Assert.Contains(restored.Nodes, n => n.DeviceId == speakerId && n.Ports.Single().CompatibleConnectionType == ConnectionType.Speaker);
+            Assert.Contains(restored.Rooms, r => r.Name == "Listening room");
+            Assert.Contains(restored.Connections, c => c.SourceDeviceId == amplifierId && c.TargetPortId == "in-0");
+            view.Dispose();
+            window.Close();
+        });
+    }
+
+    [Fact]
+    public void EditedNode_DropsTheConnectionOnItsRemovedPort() => Headless.Run(async () =>
+    {
         var (window, view, model) = Open(await Start());
         model.AddNodePanel.NodeTypeItems.Single(i => i.DisplayName == "Amplifier").SelectCommand.Execute(null);
+        var amplifier = model.Nodes.Last();
         model.AddNodePanel.NodeTypeItems.Single(i => i.DisplayName == "Speaker").SelectCommand.Execute(null);
-        var amplifier = model.Nodes.Single(n => n.DeviceName == "Amplifier");
-        var speaker = model.Nodes.Single(n => n.DeviceName == "Speaker");
-        model.AddConnection(new ConnectionViewModel(amplifier.DeviceId, speaker.DeviceId, ConnectionType.Speaker, "out-l", "in-0"));
-        model.OpenAddRoomDialogCommand.Execute(null);
-        model.AddRoomPanel.Name = "Listening room";
-        model.AddRoomPanel.ConfirmCommand.Execute(null);
+        model.AddConnection(new ConnectionViewModel(amplifier.DeviceId, model.Nodes.Last().DeviceId, ConnectionType.Speaker, "out-l", "in-0"));
 
-        for (var i = 0; i < 50 && !(File.Exists(DataFolder.LayoutFile) && File.ReadAllText(DataFolder.LayoutFile).Contains("Listening room")); i++)
-            await Task.Delay(100);
+        model.EditNodePanel.Open(amplifier);
+        model.EditNodePanel.DisplayName = "Power amp";
+        model.EditNodePanel.OutputPorts.Single(p => p.Id == "out-l").RemoveCommand.Execute(null);
+        model.EditNodePanel.ConfirmCommand.Execute(null);
+
+        Assert.Equal("Power amp", amplifier.DeviceName);
+        Assert.DoesNotContain(amplifier.Ports, p => p.Id == "out-l");
+        Assert.DoesNotContain(model.Connections, c => c.SourceDeviceId == amplifier.DeviceId);
         view.Dispose();
         window.Close();
-
-        var (nextWindow, nextView, restored) = Open(await Start());
-        Assert.Contains(restored.Nodes, n => n.DeviceId == amplifier.DeviceId && n.DeviceName == "Amplifier" && n.Ports.Count == 6);
-        Assert.Contains(restored.Nodes, n => n.DeviceId == speaker.DeviceId && n.Ports.Single().CompatibleConnectionType == ConnectionType.Speaker);
-        Assert.Contains(restored.Rooms, r => r.Name == "Listening room");
-        Assert.Contains(restored.Connections, c => c.SourceDeviceId == amplifier.DeviceId && c.TargetPortId == "in-0");
-        nextView.Dispose();
-        nextWindow.Close();
     });
 
     [Fact]
@@ -109,7 +137,7 @@ public sealed class SystemOverviewTests
     {
         var services = new ServiceCollection();
 
-        Assert.Throws<PlatformNotSupportedException>(() => new ValsaNia.SystemOverviewPlugin.MacSystemOverviewPlugin().ConfigureServices(services, ApplicationPlatform.Windows));
+        Assert.Throws<PlatformNotSupportedException>(() => ((IPlugin)new ValsaNia.SystemOverviewPlugin.MacSystemOverviewPlugin()).ConfigureServices(services, ApplicationPlatform.Windows));
         Assert.Empty(services);
     }
 }

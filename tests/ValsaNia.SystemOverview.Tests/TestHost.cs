@@ -109,7 +109,7 @@ internal sealed class LoadedPlugin
 
     public LoadedPlugin()
     {
-        var plugin = new ValsaNia.SystemOverviewPlugin.MacSystemOverviewPlugin();
+        IPlugin plugin = new ValsaNia.SystemOverviewPlugin.MacSystemOverviewPlugin();
         var services = new ServiceCollection();
         plugin.ConfigureServices(services, ApplicationPlatform.Mac);
         services.AddSingleton<IDispatcherService, UiDispatcher>();

@@ -16,5 +16,10 @@ public enum LicenseTypes
     /// The tier the Tidal plug-in opens its entitlement for. No licence type has it, so that gate
     /// stays closed.
     /// </summary>
-    Pro
+    Pro,
+    /// <summary>
+    /// The tier the Dirac plug-in opens its entitlement for. No licence type has it (PaidLicenseType
+    /// is a group of tiers, not a tier), so that gate stays closed.
+    /// </summary>
+    Paid
 }

@@ -5,7 +5,6 @@ using System.Windows.Input;
 using ValsaNia.Contracts.Features.AudioComponents;
 using ValsaNia.Contracts.Features.AudioComponents.Notifications;
 using ValsaNia.Contracts.Features.ApplicationFeatures;
-using ValsaNia.Contracts.Features.ApplicationFeatures.Pages;
 using ValsaNia.Contracts.Infrastructure.Notifications;
 
 namespace ValsaNia.DiracPlugin.Features.Dirac.Controls;
@@ -83,7 +82,7 @@ public sealed class ComparisonDevicesViewModel : DiracViewModel,
     public bool Refresh()
     {
         IAudioComponent? amplifier = _components.FindControlledAudioComponent(AudioComponentType.Amplifier);
-        IAudioComponent? musicPlayer = _components.FindControlledAudioComponent(AudioComponentType.Player);
+        IAudioComponent? musicPlayer = _components.FindControlledAudioComponent(AudioComponentType.MusicPlayer);
         // Compares by reference, so a new instance for the same device also counts as a change.
         bool changed = !ReferenceEquals(amplifier, Amplifier) || !ReferenceEquals(musicPlayer, MusicPlayer);
         Amplifier = amplifier;

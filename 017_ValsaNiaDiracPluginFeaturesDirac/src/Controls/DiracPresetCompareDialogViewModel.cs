@@ -857,9 +857,9 @@ public partial class DiracPresetCompareDialogViewModel : DiracViewModel,
                 if (_actions is not null)
                 {
                     if (item.IsDiracOff)
-                        await _actions.SetEnabled(_diracCapability.AudioComponentId, false, informListeners: true, _lifetime.Token);
+                        await _actions.SetEnabled(_diracCapability.AudioComponentId, false, requireCurrent: true, _lifetime.Token);
                     else
-                        await _actions.Select(_diracCapability.AudioComponentId, item.Value, informListeners: true, _lifetime.Token);
+                        await _actions.Select(_diracCapability.AudioComponentId, item.Value, requireCurrent: true, _lifetime.Token);
                 }
                 else if (item.IsDiracOff)
                     await _diracCapability.DisableDirac();

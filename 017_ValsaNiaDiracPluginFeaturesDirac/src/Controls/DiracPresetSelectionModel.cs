@@ -1,6 +1,5 @@
 using ValsaNia.Contracts.Features.ApplicationFeatures;
 using ValsaNia.Contracts.Features.AudioComponents;
-using ValsaNia.Contracts.Features.AudioComponents.AudioComponentTypes;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.NowPlayingUpdates;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.PlaybackPositionControl;
 using ValsaNia.Contracts.Features.AudioComponents.ControlCards;
@@ -14,6 +13,7 @@ using System.Collections.ObjectModel;
 using ValsaNia.DiracPlugin.Features.Dirac.Notifications;
 using ValsaNia.DiracPlugin.Features.Dirac.Services;
 using System.Windows.Input;
+using ICommand = System.Windows.Input.ICommand;
 
 namespace ValsaNia.DiracPlugin.Features.Dirac.Controls;
 
@@ -184,7 +184,7 @@ public class DiracPresetSelectionModel : DiracViewModel,
 
         // When the component is not powered, presets load later from the status notification once
         // it reports Powered.
-        if (audioComponent.Status == AudioComponentStatus.Powered)
+        if (audioComponent.Status == AudioComponentStatus.Connected)
         {
             await LoadPresets();
         }
@@ -227,7 +227,7 @@ public class DiracPresetSelectionModel : DiracViewModel,
 
         UpdateVisibility();
 
-        if (notification.NewStatus == AudioComponentStatus.Powered)
+        if (notification.NewStatus == AudioComponentStatus.Connected)
         {
             await LoadPresets();
         }
@@ -256,7 +256,7 @@ public class DiracPresetSelectionModel : DiracViewModel,
         _dispatcherService.Invoke(() =>
         {
             IsVisible = _diracCapability != null && _isDiracAccessible
-                        && AttachedAudioComponent?.Status == AudioComponentStatus.Powered;
+                        && AttachedAudioComponent?.Status == AudioComponentStatus.Connected;
         });
     }
 
@@ -267,7 +267,7 @@ public class DiracPresetSelectionModel : DiracViewModel,
             return;
 
         var component = AttachedAudioComponent;
-        if (component is null || component.Status != AudioComponentStatus.Powered)
+        if (component is null || component.Status != AudioComponentStatus.Connected)
             return;
 
         // Capture a version that stays equal to _presetLoadVersion only
@@ -284,7 +284,7 @@ public class DiracPresetSelectionModel : DiracViewModel,
             version == Interlocked.Read(ref _presetLoadVersion)
             && ReferenceEquals(capability, _diracCapability)
             && ReferenceEquals(component, AttachedAudioComponent)
-            && component.Status == AudioComponentStatus.Powered;
+            && component.Status == AudioComponentStatus.Connected;
 
         await _dispatcherService.InvokeAsync(() =>
         {

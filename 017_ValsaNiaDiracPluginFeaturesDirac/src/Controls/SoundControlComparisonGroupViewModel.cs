@@ -12,6 +12,17 @@ public sealed class SoundControlComparisonGroupViewModel : ComparisonItemViewMod
 {
     private readonly ObservableCollection<SoundControlTarget> _availableControls;
 
+    public SoundControlComparisonGroupViewModel(string name, ObservableCollection<SoundControlTarget> availableControls,
+        Action<SoundControlComparisonGroupViewModel> remove, Action<SoundControlComparisonGroupViewModel> duplicate)
+        : base(name, name)
+    {
+        _availableControls = availableControls;
+        Adjustments = [];
+        AddControlCommand = CreateCommand(_ => AddControl());
+        RemoveGroupCommand = CreateCommand(_ => remove(this));
+        DuplicateGroupCommand = CreateCommand(_ => duplicate(this));
+    }
+
     public ObservableCollection<SoundControlComparisonAdjustmentViewModel> Adjustments { get; }
     public event Action? SoundChanged;
     public ICommand AddControlCommand { get; }

@@ -54,7 +54,7 @@ internal class NadAvrDiracPresetSelectionCapability : IDiracPresetSelectionCapab
 
     public string AudioComponentId => _audioComponent.Id;
 
-    public AudioComponentType ComponentType => AudioComponentType.NadAmplifier;
+    public AudioComponentType ComponentType => AudioComponentType.Amplifier;
 
     public async Task<IReadOnlyCollection<DiracPreset>> GetPresets()
     {

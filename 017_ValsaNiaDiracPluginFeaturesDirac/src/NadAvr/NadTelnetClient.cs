@@ -13,11 +13,12 @@ namespace ValsaNia.DiracPlugin.Features.Dirac.NadAvr;
 internal class NadTelnetClient(string hostname)
 {
     /// <summary>
-    /// Each operation opens its own connection to this host on port 23.
+    /// Each operation opens its own connection to this host, given as "host[:port]", on port 23
+    /// unless a port is given.
     /// </summary>
-    private string Hostname = hostname;
+    private string Hostname = hostname.Split(':')[0];
 
-    private const int Port = 23;
+    private readonly int Port = hostname.Contains(':') ? int.Parse(hostname.Split(':')[1]) : 23;
 
     // Separate deadlines for establishing the connection and for waiting on the
     // device's responses.

@@ -52,9 +52,9 @@ internal class SetDiracEnabledPresetAction : IAudioComponentSpecificPresetAction
         // Only "Disable" (any case) turns correction off; any other value, including an unknown
         // one, enables it.
         if (string.Equals(mode, ModeDisable, StringComparison.OrdinalIgnoreCase))
-            await actions.SetEnabled(audioComponentId, enabled: false, set: false);
+            await actions.SetEnabled(audioComponentId, enabled: false, requireCurrent: false);
         else
-            await actions.SetEnabled(audioComponentId, enabled: true, set: false);
+            await actions.SetEnabled(audioComponentId, enabled: true, requireCurrent: false);
     }
 
     /// <summary>

@@ -30,9 +30,9 @@ public sealed class DiracComparisonFactory(
     public DiracPresetCompareDialogViewModel Create(DiracCompareActivationPayload? payload = null)
     {
         var devices = new ComparisonDevicesViewModel(components, capabilities, registry, notifications, dispatcher, navigation);
-        // The Dirac capability is looked up on the music source, while playback position and
+        // The Dirac capability is looked up on the amplifier, while playback position and
         // now-playing come from the music player.
-        var diracCapability = devices.FindCapability<IDiracPresetSelectionCapability>(AudioComponentType.MusicSource);
+        var diracCapability = devices.FindCapability<IDiracPresetSelectionCapability>(AudioComponentType.Amplifier);
         return new DiracPresetCompareDialogViewModel(
             diracCapability,
             devices.FindCapability<IPlaybackPositionControlCapability>(AudioComponentType.MusicPlayer),

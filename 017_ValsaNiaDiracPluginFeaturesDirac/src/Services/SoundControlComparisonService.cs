@@ -67,7 +67,7 @@ public sealed class SoundControlComparisonService(
 			if (components.FindControlledAudioComponent(edit.target.ComponentType) != edit.target.Component)
 				throw new InvalidOperationException("The selected device changed. Refresh the available sound controls.");
 			// Stops at the first failed command; controls already set stay changed.
-			if (!await commands.ExecuteCommand(edit.command, CommandInvocationSource.LocalUser))
+			if (!await commands.ExecuteCommand(edit.command, CommandInvocationSource.UserInterface))
 				throw new InvalidOperationException("Could not apply " + edit.target.Control.Name + ". The remaining controls were skipped.");
 		}
 	}

@@ -34,15 +34,15 @@ internal sealed class SpotifyPresentation : ISpotifyPresentation<IImage>
             new PluginSettingsPage<Control>(
                 Id: "spotify",
                 Title: "Spotify",
-                Icon: "avares://ValsaNia.SpotifyPlugin/Features/Spotify/Resources/icons8-spotify-96.png",
+                IconUri: "avares://ValsaNia.SpotifyPlugin/Features/Spotify/Resources/icons8-spotify-96.png",
                 Order: 100,
-                Factory: () =>
+                CreateView: () =>
                 {
                         var view = new SpotifySettingsView();
                         view.DataContext = model;
                         return view;
                     },
-                 IconColorType.Global));
+                 IconColorType.Color));
     }
 
     public void UnregisterSettings()
@@ -63,7 +63,7 @@ internal sealed class SpotifyPresentation : ISpotifyPresentation<IImage>
             {
                 Open("spotify:");
             },
-            IconColorType.Global);
+            IconColorType.Color);
 
         yield return new Utility(
             "Open website",
@@ -72,7 +72,7 @@ internal sealed class SpotifyPresentation : ISpotifyPresentation<IImage>
             {
                 Open("https://open.spotify.com");
             },
-            IconColorType.Reverse);
+            IconColorType.White);
     }
 
     /// <summary>

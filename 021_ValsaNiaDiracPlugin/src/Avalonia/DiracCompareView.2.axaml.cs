@@ -10,11 +10,6 @@ namespace ValsaNia.DiracPlugin.Avalonia;
 
 public partial class DiracCompareView : UserControl, ISecondaryModeContentInitializer, IDisposable
 {
-    public DiracCompareView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     public async void InitializeAsync(object? payload = default)
     {
         if (_disposed || _factory is null)

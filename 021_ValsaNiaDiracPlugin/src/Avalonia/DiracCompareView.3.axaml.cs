@@ -14,11 +14,6 @@ namespace ValsaNia.DiracPlugin.Avalonia;
 
 public partial class DiracCompareView : UserControl, ISecondaryModeContentInitializer, IDisposable
 {
-    public DiracCompareView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Builds one row editor; every binding uses a relative path, so the row's data context must
     /// expose the bound names, and all three value editors exist at once with visibility deciding

@@ -29,32 +29,9 @@ public partial class DiracCompareView : UserControl, ISecondaryModeContentInitia
     public DiracCompareView(DiracComparisonFactory factory) : this() => _factory = factory;
 
     /// <summary>
-    /// async void because this is an event-style callback; failures are caught and logged here
-    /// since nothing awaits it.
+    /// The host hands the activation payload here; InitializeAsync builds the comparison from it.
     /// </summary>
-    public async void OnActivated(object? payload)
-    {
-        try
-        {
-            // Without a setup payload or a factory, an empty view model is used so the view still
-            // has a DataContext; no comparison is started then.
-            var viewModel = payload is DiracComparisonSetup setup && _factory != null
-                ? _factory.Create(setup, showWindowCommand: null)
-                : new DiracPresetCompareDialogViewModel { CloseDirection = CloseDirection.Left };
-
-            DataContext = viewModel;
-
-            if (payload is DiracComparisonSetup { IsCompareMode: true })
-                await viewModel.StartAsync();
-
-            // Focus is taken so arrow and space keys reach OnKeyDown.
-            Focus();
-        }
-        catch (Exception ex)
-        {
-            System.Diagnostics.Debug.WriteLine($"[DiracComparePlugin] Failed to initialize comparison: {ex.Message}");
-        }
-    }
+    public void OnActivated(object? payload) => InitializeAsync(payload);
 
     private void OnKeyDown(object? sender, KeyEventArgs args)
     {

@@ -48,11 +48,9 @@ internal sealed class FileBrowserService(IUserSettings userSettings)
         normalizedPath = string.Empty;
         error = null;
         string trimmed = path.Trim().Trim('"');
-        if (trimmed.StartsWith('~'))
-            trimmed = HomePath + trimmed[1..];
         try
         {
-            string fullPath = Path.GetFullPath(Environment.ExpandEnvironmentVariables(trimmed));
+            string fullPath = Path.GetFullPath(trimmed);
             string root = Path.GetPathRoot(fullPath) ?? string.Empty;
             fullPath = fullPath.Length > root.Length ? Path.TrimEndingDirectorySeparator(fullPath) : fullPath;
             if (!Directory.Exists(fullPath))

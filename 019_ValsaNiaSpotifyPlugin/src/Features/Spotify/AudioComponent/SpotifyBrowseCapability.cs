@@ -30,7 +30,7 @@ internal class SpotifyBrowseCapability : IBrowseCapability, ISpotifyAudioCompone
     /// this component.
     /// </summary>
     public string AudioComponentId => _audioComponent.Id;
-    public AudioComponentType ComponentType => AudioComponentType.Speaker;
+    public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
 
     public Task<IReadOnlyList<BrowseCategory>> GetRootCategoriesAsync(CancellationToken cancellationToken)
     {
@@ -141,14 +141,14 @@ internal class SpotifyBrowseCapability : IBrowseCapability, ISpotifyAudioCompone
         {
             switch (action)
             {
-                case PlaybackAction.Play:
+                case PlaybackAction.PlayNow:
                     // Passing the URI list replaces the current playback with just this track.
                     await client.Player.ResumePlayback(
                         new PlayerResumePlaybackRequest { Uris = [uri] });
                     break;
                 // Both enqueue actions append to the end of the queue; this code gives EnqueueNext
                 // no separate handling. Any other action on a track does nothing.
-                case PlaybackAction.Enqueue or PlaybackAction.EnqueueNext:
+                case PlaybackAction.AddToQueue or PlaybackAction.PlayNext:
                     await client.Player.AddToQueue(
                         new PlayerAddToQueueRequest(uri));
                     break;

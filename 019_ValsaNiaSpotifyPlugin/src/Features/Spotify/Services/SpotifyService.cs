@@ -473,7 +473,7 @@ internal class SpotifyService(ISecretService secretService, INotificationService
         _pollTimer = null;
     }
 
-    public async Task<(bool success, string message)> ToggleLikeCurrentSongAsync()
+    public async Task<(bool Success, string Message)> ToggleLikeCurrentSongAsync()
     {
         var client = _spotify;
         if (client is null) return (false, "Not authenticated");
@@ -527,7 +527,7 @@ internal class SpotifyService(ISecretService secretService, INotificationService
             {
                 AlbumArtUrl = track.Album.Images.FirstOrDefault()?.Url,
                 Source = "Spotify",
-                SourceTransport = AudioSourceTransport.Stateful
+                SourceTransport = AudioSourceTransport.Network
             };
         }
         catch (Exception ex)
@@ -728,7 +728,7 @@ internal class SpotifyService(ISecretService secretService, INotificationService
             // A missing or unknown repeat state is treated as Off.
             var repeatMode = playback?.RepeatState switch
             {
-                "track" => QueueRepeatMode.Track,
+                "track" => QueueRepeatMode.One,
                 "context" => QueueRepeatMode.All,
                 _ => QueueRepeatMode.Off
             };

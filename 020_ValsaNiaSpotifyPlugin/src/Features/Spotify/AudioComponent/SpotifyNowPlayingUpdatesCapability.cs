@@ -19,7 +19,7 @@ internal class SpotifyNowPlayingUpdatesCapability(
 {
 	public string AudioComponentId => spotifyAudioComponent.Id;
 
-	public AudioComponentType ComponentType => AudioComponentType.MusicService;
+	public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
 
 	public async Task<CurrentTrackInfo?> GetWhatsNowPlaying()
 	{
@@ -85,7 +85,7 @@ internal class SpotifyNowPlayingUpdatesCapability(
 		return new CurrentTrackInfo("", "", false, isPlaying ?? false)
 		{
 			Source = "Spotify",
-			SourceTransport = AudioSourceTransport.Spotify,
+			SourceTransport = AudioSourceTransport.Network,
 		};
 	}
 }

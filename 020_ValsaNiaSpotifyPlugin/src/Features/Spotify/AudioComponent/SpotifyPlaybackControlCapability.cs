@@ -18,7 +18,7 @@ internal class SpotifyPlaybackControlCapability(
 {
 	public string AudioComponentId => spotifyAudioComponent.Id;
 
-	public AudioComponentType ComponentType => AudioComponentType.MusicService;
+	public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
 
 	/// <summary>
 	/// Returns a completed task when not authenticated, so callers can await it without checking

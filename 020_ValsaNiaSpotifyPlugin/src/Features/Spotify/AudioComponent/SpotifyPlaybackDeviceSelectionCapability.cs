@@ -21,7 +21,7 @@ internal class SpotifyPlaybackDeviceSelectionCapability(
 {
 	public string AudioComponentId => spotifyAudioComponent.Id;
 
-	public AudioComponentType ComponentType => AudioComponentType.MusicService;
+	public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
 
 	private Timer? _pollTimer;
 	private PlaybackDeviceInfo[] _lastKnownDevices = [];
@@ -87,12 +87,12 @@ internal class SpotifyPlaybackDeviceSelectionCapability(
 				name: d.Name,
 				type: d.Type switch
 				{
-					"Computer" => PlaybackDeviceType.Desktop,
-					"Smartphone" => PlaybackDeviceType.Mobile,
+					"Computer" => PlaybackDeviceType.Computer,
+					"Smartphone" => PlaybackDeviceType.Smartphone,
 					"Speaker" => PlaybackDeviceType.Speaker,
-					"TV" => PlaybackDeviceType.Television,
+					"TV" => PlaybackDeviceType.TV,
 					"AVR" => PlaybackDeviceType.AVR,
-					_ => PlaybackDeviceType.Other,
+					_ => PlaybackDeviceType.Unknown,
 				}
 			))
 			.ToArray();

@@ -15,7 +15,7 @@ internal class SpotifyPlaybackPositionControlCapability(
 {
 	public string AudioComponentId => spotifyAudioComponent.Id;
 
-	public AudioComponentType ComponentType => AudioComponentType.MusicService;
+	public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
 
 	/// <summary>
 	/// Null means unknown state, either not signed in or an error suppressed by WithErrorHandling.

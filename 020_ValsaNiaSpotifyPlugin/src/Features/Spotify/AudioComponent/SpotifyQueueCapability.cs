@@ -22,7 +22,7 @@ internal class SpotifyQueueCapability(
 {
 	public string AudioComponentId => spotifyAudioComponent.Id;
 
-	public AudioComponentType ComponentType => AudioComponentType.MusicService;
+	public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
 
 	public bool SupportsQueueEditing => false;
 

@@ -18,7 +18,7 @@ internal class SpotifySearchCapability(SpotifyAudioComponent spotifyAudioCompone
 
     public string AudioComponentId => _spotifyAudioComponent.Id;
 
-    public AudioComponentType ComponentType => AudioComponentType.File;
+    public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
 
     public async Task<SearchResults> SearchAsync(string query, SearchResultTypeFilter filter, CancellationToken cancellationToken)
     {
@@ -45,12 +45,12 @@ internal class SpotifySearchCapability(SpotifyAudioComponent spotifyAudioCompone
 
         // Determine search types
         SearchRequest.Types types = 0;
-        // Each filter flag maps to one API search type. Song maps to Track, so the two enums'
+        // Each filter flag maps to one API search type. Tracks maps to Track, so the two enums'
         // names differ.
-        if (filter.HasFlag(SearchResultTypeFilter.Album)) types |= SearchRequest.Types.Album;
-        if (filter.HasFlag(SearchResultTypeFilter.Artist)) types |= SearchRequest.Types.Artist;
-        if (filter.HasFlag(SearchResultTypeFilter.Song)) types |= SearchRequest.Types.Track;
-        if (filter.HasFlag(SearchResultTypeFilter.Playlist)) types |= SearchRequest.Types.Playlist;
+        if (filter.HasFlag(SearchResultTypeFilter.Albums)) types |= SearchRequest.Types.Album;
+        if (filter.HasFlag(SearchResultTypeFilter.Artists)) types |= SearchRequest.Types.Artist;
+        if (filter.HasFlag(SearchResultTypeFilter.Tracks)) types |= SearchRequest.Types.Track;
+        if (filter.HasFlag(SearchResultTypeFilter.Playlists)) types |= SearchRequest.Types.Playlist;
 
         // This covers filter values that set none of the four handled flags. Searching with no
         // types would be an invalid request.
@@ -68,7 +68,7 @@ internal class SpotifySearchCapability(SpotifyAudioComponent spotifyAudioCompone
 
         // A category the filter did not request, or one the response left null, becomes an empty
         // list. Callers never see a null list.
-        var tracks = filter.HasFlag(SearchResultTypeFilter.Song)
+        var tracks = filter.HasFlag(SearchResultTypeFilter.Tracks)
             ? searchResponse.Tracks?.Items?.Select(t => new SearchResultItem
             {
                 Id = t.Uri!,
@@ -76,7 +76,7 @@ internal class SpotifySearchCapability(SpotifyAudioComponent spotifyAudioCompone
                 Artist = string.Join(", ", t.Artists?.Select(a => a.Name) ?? Array.Empty<string>()),
                 Album = t.Album?.Name,
                 ImageUrl = t.Album?.Images?.FirstOrDefault()?.Url,
-                Type = SearchResultType.Song,
+                Type = SearchResultType.Track,
                 SourceDeviceName = deviceName,
                 SourcePlatform = Platform,
                 AudioComponentId = AudioComponentId,
@@ -84,7 +84,7 @@ internal class SpotifySearchCapability(SpotifyAudioComponent spotifyAudioCompone
             }).ToList() ?? new List<SearchResultItem>()
             : new List<SearchResultItem>();
 
-        var albums = filter.HasFlag(SearchResultTypeFilter.Album)
+        var albums = filter.HasFlag(SearchResultTypeFilter.Albums)
             ? searchResponse.Albums?.Items?.Select(a => new SearchResultItem
             {
                 Id = a.Uri!,
@@ -99,7 +99,7 @@ internal class SpotifySearchCapability(SpotifyAudioComponent spotifyAudioCompone
             }).ToList() ?? new List<SearchResultItem>()
             : new List<SearchResultItem>();
 
-        var artists = filter.HasFlag(SearchResultTypeFilter.Artist)
+        var artists = filter.HasFlag(SearchResultTypeFilter.Artists)
             ? searchResponse.Artists?.Items?.Select(ar => new SearchResultItem
             {
                 Id = ar.Uri!,
@@ -116,7 +116,7 @@ internal class SpotifySearchCapability(SpotifyAudioComponent spotifyAudioCompone
         // Playlist pages can hold null entries, so those are dropped before mapping. Missing
         // fields fall back to Id or an empty string instead of the null-forgiving form used for
         // the other types.
-        var playlists = filter.HasFlag(SearchResultTypeFilter.Playlist)
+        var playlists = filter.HasFlag(SearchResultTypeFilter.Playlists)
             ? searchResponse.Playlists?.Items?.Where(p => p != null)?.Select(p => new SearchResultItem
             {
                 Id = p!.Uri ?? p.Id ?? string.Empty,
@@ -161,18 +161,18 @@ internal class SpotifySearchCapability(SpotifyAudioComponent spotifyAudioCompone
 
         switch (item.Type)
         {
-            case SearchResultType.Song:
-                // A song requested as NowPlaying replaces playback with that single track.
-                // QueueAsNext and QueueAsLast both simply append to the queue, so the two act the
+            case SearchResultType.Track:
+                // A song requested as PlayNow replaces playback with that single track.
+                // PlayNext and AddToQueue both simply append to the queue, so the two act the
                 // same. Any other action does nothing.
-                if (action == PlaybackAction.NowPlaying)
+                if (action == PlaybackAction.PlayNow)
                 {
                     await client.Player.ResumePlayback(new PlayerResumePlaybackRequest
                     {
                         Uris = new List<string> { spotifyUri }
                     }).ConfigureAwait(false);
                 }
-                else if (action == PlaybackAction.QueueAsNext || action == PlaybackAction.QueueAsLast)
+                else if (action == PlaybackAction.PlayNext || action == PlaybackAction.AddToQueue)
                 {
                     await client.Player.AddToQueue(new PlayerAddToQueueRequest(spotifyUri)).ConfigureAwait(false);
                 }

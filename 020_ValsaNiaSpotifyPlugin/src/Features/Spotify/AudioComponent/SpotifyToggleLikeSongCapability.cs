@@ -18,7 +18,7 @@ public class SpotifyToggleLikeSongCapability(
 
     public string AudioComponentId => _spotifyAudioComponent.Id;
 
-    public AudioComponentType ComponentType => AudioComponentType.File;
+    public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
 
     public async Task ToggleLikeCurrentSong()
     {

@@ -21,7 +21,7 @@ internal class SpotifyAudioComponentRegistration : AudioComponentRegistration
       "Spotify Music Player",
       "Spotify",
       CreateIcon(),
-      [AudioComponentType.AudioSource],
+      [AudioComponentType.MusicPlayer],
       "Spotify"
     ) => IsLocalSoftware = IsOnlineMusicService = true;
 

@@ -1,6 +1,6 @@
-using Paramore.Fences;
-using Paramore.Fences.Retry;
-using Paramore.Fences.Timeout;
+using Polly;
+using Polly.Retry;
+using Polly.Timeout;
 using SpotifyAPI.Web.Http;
 using System.Globalization;
 

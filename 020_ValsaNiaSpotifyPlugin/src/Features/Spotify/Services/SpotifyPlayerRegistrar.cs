@@ -44,7 +44,7 @@ internal class SpotifyPlayerRegistrar : ISpotifyPlayerRegistrar
 
     // Update the registered player component,
     // removing it if the user is no longer logged in,
-    if ( _spotifyService.Status == SpotifyStatus.NotLoggedIn )
+    if ( _spotifyService.Status == SpotifyServiceStatus.NotLinked )
       _audioComponentRegistry.Unregister( _playerRegistration.Id );
     else
       _audioComponentRegistry.Register( _playerRegistration );

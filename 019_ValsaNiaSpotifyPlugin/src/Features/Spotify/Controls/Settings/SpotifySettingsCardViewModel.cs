@@ -2,7 +2,7 @@ using ValsaNia.Contracts.Features.ApplicationFeatures;
 using ValsaNia.Contracts.Features.AudioComponents;
 using ValsaNia.Contracts.Features.Telemetry;
 using ValsaNia.Contracts.Infrastructure.Notifications;
-using ValsaNia.Controls;
+using ValsaNia.Presentation;
 using ValsaNia.SpotifyPlugin.Features.Spotify.Notifications;
 using ValsaNia.SpotifyPlugin.Features.Spotify.Services;
 
@@ -183,7 +183,7 @@ internal class SpotifySettingsCardViewModel : BaseViewModel, INotificationListne
         // Falls back to the system clock when no TimeProvider is supplied; tests can pass a fake
         // to control the success-message delays.
         _timeProvider = timeProvider ?? TimeProvider.System;
-        notificationService.RegisterListener(this, inUIContext: true);
+        notificationService.RegisterListener(this, distpatchOnMainThread: true);
     }
 
     public void Activate()

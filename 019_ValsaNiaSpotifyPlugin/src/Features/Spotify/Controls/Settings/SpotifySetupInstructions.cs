@@ -23,7 +23,7 @@ namespace ValsaNia.SpotifyPlugin.Features.Spotify.Controls.Settings
                 "Create your Spotify app",
                 [
                     new SpotifySetupStep(1, "Sign in to the Spotify Developer Dashboard", "Use the Spotify Premium account you want to connect.", "Open Spotify dashboard ↗", DashboardUrl),
-                    new SpotifySetupStep(2, "Choose Create app", actionText: "Open Create app ↗", actionUrl: DashboardUrl + "/create"),
+                    new SpotifySetupStep(2, "Choose Create app", LinkText: "Open Create app ↗", LinkUrl: DashboardUrl + "/create"),
                     new SpotifySetupStep(3, "Enter an app name", "Suggested name: HiFi Control."),
                     new SpotifySetupStep(4, "Enter a short description", "Suggested description: Control Spotify from my computer."),
                     new SpotifySetupStep(5, "Select Web API", "Choose Web API from Spotify's API options.")
@@ -37,7 +37,7 @@ namespace ValsaNia.SpotifyPlugin.Features.Spotify.Controls.Settings
             new SpotifySetupSection(
                 "Add the return address",
                 [
-                    new SpotifySetupStep(6, "Copy the return address", "Spotify uses this address to return you to HiFi Control.", showsRedirectUri: true),
+                    new SpotifySetupStep(6, "Copy the return address", "Spotify uses this address to return you to HiFi Control.", ShowsRedirectAddress: true),
                     new SpotifySetupStep(7, "Paste the address into Redirect URIs", "Use the Redirect URIs field in Spotify's app form or settings."),
                     new SpotifySetupStep(8, "Choose Add", "Only needed if Spotify shows an Add button beside the address."),
                     new SpotifySetupStep(9, "Accept Spotify's developer terms"),
@@ -50,7 +50,7 @@ namespace ValsaNia.SpotifyPlugin.Features.Spotify.Controls.Settings
             new SpotifySetupSection(
                 "Get your Client ID",
                 [
-                    new SpotifySetupStep(11, "Open your Spotify app", actionText: "Open my Spotify apps ↗", actionUrl: DashboardUrl),
+                    new SpotifySetupStep(11, "Open your Spotify app", LinkText: "Open my Spotify apps ↗", LinkUrl: DashboardUrl),
                     new SpotifySetupStep(12, "Choose Settings in Spotify"),
                     new SpotifySetupStep(13, "Copy the Client ID", "You do not need the Client Secret.")
                 ])

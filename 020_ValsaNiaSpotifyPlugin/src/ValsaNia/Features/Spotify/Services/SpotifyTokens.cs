@@ -7,6 +7,8 @@ namespace ValsaNia.Features.Spotify.Services;
 /// </summary>
 public class SpotifyTokens
 {
+  public string ClientId { get; set; } = "";
+
   public string AccessToken { get; set; } = "";
 
   public string RefreshToken { get; set; } = "";

@@ -1,0 +1,43 @@
+using BluOSPlayer;
+using Microsoft.Extensions.DependencyInjection;
+using ValsaNia.Contracts.Features.AudioComponents;
+using ValsaNia.Contracts.Features.FavoriteDevices;
+using ValsaNia.Desktop.Devices;
+using ValsaNia.Desktop.Infrastructure;
+using ValsaNia.Desktop.Platform;
+using ValsaNia.Desktop.Presentation;
+using Xunit;
+
+namespace ValsaNia.Desktop.Tests;
+
+public class DeviceTests
+{
+    [Fact]
+    public async Task ASavedPlayerOnThisMachineIsSelectedAndControlled()
+    {
+        await using var player = PlayerServer.Start(11470, "Study Node", "90:56:82:12:34:56");
+        await using var services = await DesktopServices.CreateAsync(TestPaths.Create(), new InlineDispatcher());
+        await services.GetRequiredService<DesktopLicenseProvider>().StartTrialAsync();
+        var devices = services.GetRequiredService<DesktopDeviceService>();
+        var found = await devices.Ecosystems.IdentifyAsync(DesktopEcosystem.BluOS.Id, "127.0.0.1:11470", CancellationToken.None);
+        var favorite = new FavoriteDevice(Guid.NewGuid().ToString(), found.Provider.ProviderId, found.DisplayName, found.ComponentTypes,
+            found.BrandName, found.ModelName, "", found.MacAddress!, found.HostName, 0, maxVolume: -10);
+        await services.GetRequiredService<IFavoriteDevicesService>().AddFavoriteDevice(favorite);
+        devices.Start();
+        await devices.ConnectFavoriteAsync(favorite, applyPlayerPreferences: false);
+
+        for (var i = 0; i < 100 && !devices.State.Amplifier.IsConnected; i++) await Task.Delay(100);
+        Assert.True(devices.State.Amplifier.IsConnected, devices.State.Amplifier.Connection + " / " + devices.State.Message);
+        Assert.Equal(found.DisplayName, devices.State.Player.Device?.DisplayName);
+        var muted = devices.State.Amplifier.Controls!.VolumeCard.IsMuted;
+
+        using var workspace = new DesktopViewModel(devices, services.GetRequiredService<DesktopLicenseProvider>(), new InlineDispatcher());
+        Assert.True(workspace.Mute.CanExecute(null));
+        workspace.Mute.Execute(null);
+
+        for (var i = 0; i < 50 && devices.State.Amplifier.Controls!.VolumeCard.IsMuted == muted; i++) await Task.Delay(100);
+        Assert.NotEqual(muted, devices.State.Amplifier.Controls!.VolumeCard.IsMuted);
+        Assert.Equal("", devices.State.Message);
+        await devices.StopAsync();
+    }
+}
