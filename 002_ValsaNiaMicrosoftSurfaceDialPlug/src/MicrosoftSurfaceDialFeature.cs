@@ -106,7 +106,7 @@ public class MicrosoftSurfaceDialFeature : IEntitlementGatedFeature
             ? "EFBEB741-46C5-4164-AE6C-CDE244BA9B72"
             : "9D612C1E-A033-4CFB-BB75-95F32BE8C28B";
 
-        await _commandService.ExecuteCommand(commandId, CommandInvocationSource.ApiCommand);
+        await _commandService.ExecuteCommand(commandId, CommandInvocationSource.SpecialInput);
     }
 
     private void OnDialClicked(object? sender, EventArgs args)

@@ -38,6 +38,7 @@ public class DeviceTests
         for (var i = 0; i < 50 && devices.State.Amplifier.Controls!.VolumeCard.IsMuted == muted; i++) await Task.Delay(100);
         Assert.NotEqual(muted, devices.State.Amplifier.Controls!.VolumeCard.IsMuted);
         Assert.Equal("", devices.State.Message);
+        for (var i = 0; i < 50 && !workspace.Mute.CanExecute(null); i++) await Task.Delay(100);
         await devices.StopAsync();
     }
 }

@@ -23,6 +23,10 @@ public class HeosPluginTests
         var registration = (AudioComponentRegistration)Fake.Of(host.Registry).Calls.Single(c => c.Method == "Register").Args[0]!;
         Assert.Equal("127.0.0.1", registration.HostName);
 
+        var found = await ((IManualAudioComponentDiscoveryService)host.Support.GetAllAudioComponentDiscoveryServices().Single())
+            .FindByAddressAsync("127.0.0.1", CancellationToken.None);
+        Assert.Equal(("Living Room", "00:05:CD:00:00:01"), (found!.DisplayName, found.MacAddress));
+
         var component = await host.ConnectAsync();
         Assert.Equal(AudioComponentStatus.Connected, component.Status);
         Assert.Equal(1, component.PlayerId);

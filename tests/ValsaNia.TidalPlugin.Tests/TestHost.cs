@@ -32,9 +32,10 @@ public static class Headless
 {
     private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(TestApp));
     public static void Run(Action action) => Session.Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
-    public static void Run(Func<Task> action) => Session.Dispatch(action, CancellationToken.None).Unwrap().GetAwaiter().GetResult();
 
-    public static async Task Until(Func<bool> condition)
+    public static void Until(Func<bool> condition) => UntilAsync(condition).GetAwaiter().GetResult();
+
+    public static async Task UntilAsync(Func<bool> condition)
     {
         for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(50);
         Assert.True(condition());

@@ -30,15 +30,12 @@ public class TidalPluginTests
     {
         using var host = new TidalHost(Entitled);
         Assert.Equal("tidal", host.SettingsPage.Id);
-        Headless.Run(async () =>
-        {
-            var view = (TidalSettingsView)host.SettingsPage.CreateView();
-            var model = (TidalSettingsCardViewModel)view.DataContext!;
-            Assert.Equal("Connect to Tidal", model.LoginButtonText);
-            model.LoginCommand.Execute(null);
-            await Headless.Until(() => model.IsConnected);
-            Assert.Equal(("Disconnect Tidal", null), (model.LoginButtonText, model.ErrorMessage));
-        });
+        TidalSettingsCardViewModel model = null!;
+        Headless.Run(() => model = (TidalSettingsCardViewModel)host.SettingsPage.CreateView().DataContext!);
+        Assert.Equal("Connect to Tidal", model.LoginButtonText);
+        model.LoginCommand.Execute(null);
+        Headless.Until(() => model.IsConnected);
+        Assert.Equal(("Disconnect Tidal", null), (model.LoginButtonText, model.ErrorMessage));
         Assert.Contains(host.Api.Requests, r => r.StartsWith("POST /v1/oauth2/token"));
         Assert.True(Fake.Of(host.Registry).Called("Register"));
         Assert.Equal([AudioComponentType.MusicPlayer, "ValsaNia.TidalPlugin.Features.Tidal"], Fake.Of(host.Selection).Calls.Single().Args);
@@ -64,7 +61,8 @@ public class TidalPluginTests
         Assert.Equal(["Favorite Tracks", "Favorite Albums", "Favorite Artists", "My Playlists"], roots.Select(c => c.Name));
 
         var tracks = await browse.BrowseAsync(roots[0].Id, 0, 2, CancellationToken.None);
-        Assert.Equal((3, ["Sunson", "Time (You and I)"]), (tracks.TotalCount, tracks.Items.Select(i => i.Name).ToArray()));
+        Assert.Equal(3, tracks.TotalCount);
+        Assert.Equal(["Sunson", "Time (You and I)"], tracks.Items.Select(i => i.Name));
         var playlists = await browse.BrowseAsync(roots[3].Id, 0, 20, CancellationToken.None);
         Assert.Equal(["Evening Piano", "Road Trip"], playlists.Items.Select(i => i.Name));
         var items = await browse.BrowseAsync(playlists.Items[1].Id, 0, 20, CancellationToken.None);
@@ -113,7 +111,7 @@ public class TidalPluginTests
         var bridge = new PlaybackBridge();
         using var host = new TidalHost(Entitled, s => s.AddSingleton<ITidalDesktopApplicationService>(new MacTidalDesktopApplicationService(bridge)));
         var desktop = host.Services.GetRequiredService<ITidalDesktopApplicationService>();
-        await Headless.Until(() => desktop.IsTidalSessionAvailable);
+        await Headless.UntilAsync(() => desktop.IsTidalSessionAvailable);
         var player = await LinkedPlayer(host);
         Assert.Equal(AudioComponentStatus.Connected, player.Status);
         var playback = host.Feature.GetCapabilitiesFor(player).OfType<IPlaybackControlCapability>().Single();
@@ -131,11 +129,8 @@ public class TidalPluginTests
         // The browser comes back with a link of an earlier sign-in instead of this one's.
         Fake.Of(host.Browser).Handlers["OpenUrl"] = _ => TidalHost.Visit("https://127.0.0.1:5001/callback?code=old&state=earlier");
         var model = host.Services.GetRequiredService<TidalSettingsCardViewModel>();
-        Headless.Run(async () =>
-        {
-            model.LoginCommand.Execute(null);
-            await Headless.Until(() => model.ErrorMessage is not null);
-        });
+        model.LoginCommand.Execute(null);
+        Headless.Until(() => model.ErrorMessage is not null);
         Assert.Equal("Tidal sign-in failed: the browser returned an unexpected answer.", model.ErrorMessage);
         Assert.False(model.IsConnected);
         Assert.DoesNotContain(host.Api.Requests, r => r.StartsWith("POST"));
@@ -147,8 +142,10 @@ public class TidalPluginTests
         foreach (var tier in Enum.GetValues<LicenseTypes>().Where(t => t != LicenseTypes.Pro))
         {
             var entitlements = new List<Entitlement>();
+            // As the licence types do, every tier above Free runs the Free pass first.
             new MacTidalPlugin().CompoundEntitlements(LicenseTypes.Free, entitlements);
-            new MacTidalPlugin().CompoundEntitlements(tier, entitlements);
+            if (tier != LicenseTypes.Free)
+                new MacTidalPlugin().CompoundEntitlements(tier, entitlements);
             Assert.False(entitlements.OfType<ValsaNia.TidalPlugin.Features.Tidal.Entitlement.TidalEntitlement>().Single().Value);
         }
         using var host = new TidalHost([LicenseTypes.Free]);

@@ -4,7 +4,6 @@ using System.Windows.Interop;
 using ValsaNia.Contracts.Features.ApplicationFeatures;
 using ValsaNia.Contracts.Features.Commands;
 using ValsaNia.Contracts.Features.Settings;
-using ValsaNia.Contracts.Features.Theme;
 using ValsaNia.MicrosoftSurfaceDialPlugin.Services;
 using Microsoft.Extensions.Logging;
 

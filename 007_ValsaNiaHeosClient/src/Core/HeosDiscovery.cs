@@ -14,7 +14,8 @@ public class HeosDiscoveredDevice
 
 /// <summary>
 /// Reads SSDP replies to ST urn:schemas-denon-com:device:ACT-Denon:1 (the search itself is the
-/// host's ISsdpDiscoveryService) and the UPnP device description their LOCATION names.
+/// host's ISsdpDiscoveryService) and the UPnP device description their LOCATION names, or the
+/// one a player serves at an address.
 /// </summary>
 public static class HeosDiscovery
 {
@@ -30,9 +31,17 @@ public static class HeosDiscovery
         var location = responseText.Split('\n')
             .Select(line => line.Trim())
             .FirstOrDefault(line => line.StartsWith("LOCATION:", StringComparison.OrdinalIgnoreCase))?[9..].Trim();
-        if (!Uri.TryCreate(location, UriKind.Absolute, out var uri))
-            return null;
+        return Uri.TryCreate(location, UriKind.Absolute, out var uri)
+            ? await ReadDescriptionAsync(uri, ipAddress, cancellationToken).ConfigureAwait(false)
+            : null;
+    }
 
+    /// <summary>Identifies the player at an address from the description it serves on port 60006; null when none answers.</summary>
+    public static Task<HeosDiscoveredDevice?> GetDeviceAsync(string address, CancellationToken cancellationToken = default)
+        => ReadDescriptionAsync(new UriBuilder("http", address, 60006, "/upnp/desc/aios_device/aios_device.xml").Uri, address, cancellationToken);
+
+    private static async Task<HeosDiscoveredDevice?> ReadDescriptionAsync(Uri uri, string ipAddress, CancellationToken cancellationToken)
+    {
         try
         {
             var document = XDocument.Parse(await Http.GetStringAsync(uri, cancellationToken).ConfigureAwait(false));
@@ -47,7 +56,8 @@ public static class HeosDiscovery
                 FriendlyName = Element("friendlyName") ?? "",
             };
         }
-        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or System.Xml.XmlException)
+        catch (Exception e) when (e is HttpRequestException or System.Xml.XmlException
+            || e is TaskCanceledException && !cancellationToken.IsCancellationRequested)
         {
             return null;
         }

@@ -14,7 +14,7 @@ namespace ValsaNia.HeosPlugin.Features.HeosSupport.Services;
 /// Discovers players via SSDP, resolves MAC addresses, and creates AudioComponent instances.
 /// IAudioComponentDiscoveryService implementation.
 /// </summary>
-internal class HeosDiscoveryService : IAudioComponentDiscoveryService
+internal class HeosDiscoveryService : IAudioComponentDiscoveryService, IManualAudioComponentDiscoveryService
 {
     private readonly IServiceProvider _serviceProvider;
     private readonly INetworkService _networkService;
@@ -129,6 +129,27 @@ internal class HeosDiscoveryService : IAudioComponentDiscoveryService
         // Runs after success, cancellation or failure, so callers always get exactly one
         // completion callback.
         onCompleted(this);
+    }
+
+    /// <summary>
+    /// The desktop's manual add and connection check: identifies the player at an address from
+    /// its UPnP description, with the same id and MAC rules as discovery.
+    /// </summary>
+    public async Task<AudioComponentRegistration?> FindByAddressAsync(string address, CancellationToken cancellationToken)
+    {
+        var device = await HeosDiscovery.GetDeviceAsync(address, cancellationToken);
+        var macAddress = device is null ? null : await ResolveMacAddressAsync(device);
+        if (device is null || string.IsNullOrEmpty(macAddress))
+            return null;
+
+        return new HeosAudioComponentRegistration(
+            id: AudioComponentIdGenerator.Generate(device.Manufacturer, device.ModelName, macAddress),
+            provider: _serviceProvider.GetRequiredService<HeosSupport>(),
+            brandName: device.Manufacturer,
+            modelName: device.ModelName,
+            hostname: device.IpAddress,
+            macAddress: macAddress,
+            displayName: device.FriendlyName);
     }
 
     internal Task<string?> ResolveMacAddressAsync(HeosDiscoveredDevice device)

@@ -1,7 +1,9 @@
 using ValsaNia.Contracts.Features.ApplicationFeatures;
 using ValsaNia.Contracts.Features.ApplicationUpdates;
 using ValsaNia.Contracts.Features.Settings;
+#if WINDOWS
 using ValsaNia.StreamDeckPlugin.UI;
+#endif
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -18,10 +20,12 @@ internal sealed class StreamDeckUpdateNotification
     private volatile bool _active;
     private volatile bool _shown;
 
+#if WINDOWS
     /// <summary>
     /// Production path; the internal constructor lets the dialog action be replaced.
     /// </summary>
     public StreamDeckUpdateNotification(IStreamDeckWebSocketServer server, IStreamDeckPluginUpdateService updates, IStartupDialogQueue dialogs, IUserSettings userSettings, IExternalUrlService externalUrls) : this(server, updates, dialogs, userSettings, (version, result) => new StreamDeckUpdateDialog(version, result, externalUrls).ShowOwnedDialog()) { }
+#endif
 
     internal StreamDeckUpdateNotification(IStreamDeckWebSocketServer server, IStreamDeckPluginUpdateService updates, IStartupDialogQueue dialogs, IUserSettings userSettings, Action<string, StreamDeckPluginUpdateCheckResult> showDialog)
     {

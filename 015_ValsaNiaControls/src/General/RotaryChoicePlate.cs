@@ -1,3 +1,4 @@
+using ValsaNia.Presentation.General;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,3 +1,4 @@
+using ValsaNia.Presentation.General;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Automation.Peers;

@@ -1,3 +1,4 @@
+using ValsaNia.Presentation.Presets;
 using ValsaNia.Contracts.Features.Presets;
 using System.Windows.Controls;
 

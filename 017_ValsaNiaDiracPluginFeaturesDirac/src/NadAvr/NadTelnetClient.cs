@@ -84,7 +84,7 @@ internal class NadTelnetClient(string hostname)
         {
             while (pending.Count > 0)
             {
-                string? line = await reader.ReadLineAsync(responseCts.Token).ConfigureAwait(false);
+                string? line = await ReadLineAsync(reader, responseCts.Token).ConfigureAwait(false);
                 if (line == null)
                     break; // connection closed before everything came back - report what we do have
 
@@ -144,7 +144,7 @@ internal class NadTelnetClient(string hostname)
             string? line;
             do
             {
-                line = await reader.ReadLineAsync(responseCts.Token).ConfigureAwait(false);
+                line = await ReadLineAsync(reader, responseCts.Token).ConfigureAwait(false);
                 if (line == null)
                     break; // connection closed before answering - nothing more to wait for
             }
@@ -154,5 +154,22 @@ internal class NadTelnetClient(string hostname)
         {
             // The set itself was already sent; there's just no confirmation it landed.
         }
+    }
+
+    /// <summary>
+    /// Reads one line ending in '\r' (or '\n'). StreamReader.ReadLineAsync would wait after a final
+    /// '\r' for a '\n' the device never sends, so the last answer only came with the timeout.
+    /// </summary>
+    private static async Task<string?> ReadLineAsync(StreamReader reader, CancellationToken cancellationToken)
+    {
+        var line = new StringBuilder();
+        var next = new char[1];
+        while (await reader.ReadAsync(next, cancellationToken).ConfigureAwait(false) > 0)
+        {
+            if (next[0] is '\r' or '\n')
+                return line.ToString();
+            line.Append(next[0]);
+        }
+        return line.Length > 0 ? line.ToString() : null;
     }
 }

@@ -8,6 +8,8 @@ using System.Linq;
 using System.Windows.Input;
 
 using global::Avalonia.Controls.Primitives;
+using global::Avalonia.Controls.Templates;
+using global::Avalonia.Markup.Xaml;
 using global::Avalonia.Interactivity;
 using global::Avalonia.VisualTree;
 
@@ -23,6 +25,11 @@ public partial class DiracCompareView : UserControl, ISecondaryModeContentInitia
     public DiracCompareView()
     {
         this.InitializeComponent();
+        // A sound-control group is edited in the group panel (DiracCompareView.2.axaml), each of
+        // its controls in a row from BuildControlEditor.
+        DataTemplates.Insert(0, new FuncDataTemplate<SoundControlComparisonGroupViewModel>((_, _) =>
+            (Control)AvaloniaXamlLoader.Load(new Uri("avares://ValsaNia.DiracPlugin/src/Avalonia/DiracCompareView.2.axaml"))));
+        DataTemplates.Add(new FuncDataTemplate<SoundControlComparisonAdjustmentViewModel>((_, _) => BuildControlEditor()));
         KeyDown += OnKeyDown;
     }
 

@@ -26,7 +26,7 @@ internal sealed record SoundControlsState(
 
         // A stopped component or one without the capability yields an empty control list with
         // Error left unset.
-        if (component.Status != AudioComponentStatus.Running || capability is null)
+        if (component.Status != AudioComponentStatus.Connected || capability is null)
         {
             return new SoundControlsState(
                 component.Id,
@@ -64,7 +64,7 @@ internal sealed record SoundControlsState(
                     c.Maximum,
                     c.Step,
                     c.Unit,
-                    c.IsEnabled && capability.CapabilityEnabled && component.Status == AudioComponentStatus.Running)
+                    c.IsEnabled && capability.CapabilityEnabled && component.Status == AudioComponentStatus.Connected)
                 {
                     // Options and selection apply only to choice controls. A null option list
                     // becomes an empty array, so the field is never null.

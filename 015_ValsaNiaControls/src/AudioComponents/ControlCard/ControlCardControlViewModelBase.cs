@@ -37,7 +37,7 @@ namespace ValsaNia.Controls.AudioComponents.ControlCard {
         }
 
 
-        protected ControlCardControlViewModelBase(INotificationService notificationService, IDispatcherService dispatcherService, AudioComponentStatus[] visibleForStatuses ) {
+        protected ControlCardControlViewModelBase(INotificationService notificationService, IDispatcherService dispatcherService, params AudioComponentStatus[] visibleForStatuses ) {
             _notificationService = notificationService;
             _dispatcherService = dispatcherService;
             _visibleForStatuses = visibleForStatuses;

@@ -177,6 +177,8 @@ internal sealed class DesktopDeviceService :
         await reading.WaitAsync();
         try
         {
+            // Stopping may have happened while this read waited for the previous one.
+            if (stopped) return;
             var amplifier = await ReadRoleAsync(AudioComponentType.Amplifier);
             var player = await ReadRoleAsync(AudioComponentType.MusicPlayer);
             var selected = selectedId is not null && (selectedId == amplifier.Device?.Id || selectedId == player.Device?.Id)
@@ -193,7 +195,7 @@ internal sealed class DesktopDeviceService :
             };
         }
         finally { reading.Release(); }
-        Changed?.Invoke(State);
+        if (!stopped) Changed?.Invoke(State);
     }
 
     private async Task<AudioRoleCard> ReadRoleAsync(AudioComponentType role)
@@ -232,7 +234,16 @@ internal sealed class DesktopDeviceService :
         }
     }
 
-    public Task HandleNotification(AudioComponentControllerStateChangedNotification notification) => RefreshAsync();
+    public Task HandleNotification(AudioComponentControllerStateChangedNotification notification)
+    {
+        // A device chosen for both roles connects through one controller while the other waits;
+        // once it is up, a role still idle on its saved selection is restored.
+        if (notification.NewState == AudioComponentControlState.Connected)
+            foreach (var role in Roles)
+                if (Controller(role) is { State: AudioComponentControlState.NotConfigured, SelectedComponentId: { Length: > 0 } } idle)
+                    _ = idle.RestoreAsync();
+        return RefreshAsync();
+    }
     public Task HandleNotification(AudioComponentControllerSelectedComponentChangedNotification notification) => RefreshAsync();
     public Task HandleNotification(AudioComponentStatusChangedNotification notification) => RefreshAsync();
     public Task HandleNotification(AudioComponentRegistryUpdateNotification notification) => RefreshAsync();

@@ -1,3 +1,4 @@
+using ValsaNia.Presentation.General;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;

@@ -1,6 +1,6 @@
 using ValsaNia.Contracts.Features.Theming;
 using ValsaNia.Contracts.Utilities;
-using ValsaNia.Controls.Commands;
+using ValsaNia.Utilities;
 using ValsaNia.Features.Settings;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -13,11 +13,11 @@ namespace ValsaNia.Controls.AudioComponents.ControlCard.AllComponentTypesControl
     /// </summary>
     public class UtilityItemViewModel : BaseViewModel
     {
-        private readonly Contracts.Features.AudioComponents.IAudioComponentUtility _utility;
+        private readonly Contracts.Features.AudioComponents.IAudioComponentUtility<ImageSource> _utility;
         private readonly IThemeService _themeService;
         private ImageSource _icon;
 
-        public UtilityItemViewModel(Contracts.Features.AudioComponents.IAudioComponentUtility utility, IThemeService themeService)
+        public UtilityItemViewModel(Contracts.Features.AudioComponents.IAudioComponentUtility<ImageSource> utility, IThemeService themeService)
         {
             _utility = utility;
             _themeService = themeService;
@@ -46,19 +46,19 @@ namespace ValsaNia.Controls.AudioComponents.ControlCard.AllComponentTypesControl
         {
             var colorType = _utility.IconColorType;
 
-            // Original icons are shown as supplied in every theme.
-            if (colorType == IconColorType.Original)
+            // Colour icons are shown as supplied in every theme.
+            if (colorType == IconColorType.Color)
             {
                 return _utility.Icon;
             }
 
             var isDarkTheme = _themeService.CurrentTheme == ThemeMode.Dark;
-            // An icon drawn dark is inverted on the light theme and one drawn light on the dark
+            // A white-drawn icon is inverted on the light theme and a black-drawn one on the dark
             // theme; any other colour type is never inverted.
             var needsInversion = colorType switch
             {
-                IconColorType.Dark => !isDarkTheme,  // Needs inversion for light theme
-                IconColorType.Light => isDarkTheme,   // Needs inversion for dark theme
+                IconColorType.White => !isDarkTheme,  // Needs inversion for light theme
+                IconColorType.Black => isDarkTheme,   // Needs inversion for dark theme
                 _ => false
             };
 

@@ -1,3 +1,4 @@
+using ValsaNia.Mac.Controls.AudioComponents.ControlCard.AmplifierControls;
 using ValsaNia.Contracts.Features.AudioComponents;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.InputSelection;
 using ValsaNia.Contracts.Features.AudioComponents.Notifications;
@@ -5,7 +6,7 @@ using ValsaNia.Contracts.Features.ApplicationFeatures;
 using ValsaNia.Contracts.Features.Commands;
 using ValsaNia.Contracts.Features.Settings;
 using ValsaNia.Contracts.Infrastructure.Notifications;
-using ValsaNia.Controls.Commands;
+using ValsaNia.Utilities;
 using System.Collections.ObjectModel;
 using System.Text.Json;
 
@@ -54,7 +55,7 @@ public class AmplifierInputSourceControlViewModel : ControlCardControlViewModelB
         ICommandService commandService,
         IInputSourceSelectionCommandFactory commandFactory,
         IInputSourceVisibilityService visibilityService)
-        : base(notificationService, dispatcherService, AudioComponentStatus.On)
+        : base(notificationService, dispatcherService, AudioComponentStatus.Connected)
     {
         _dispatcherService = dispatcherService;
         _capabilitiesProvider = capabilitiesProvider;
@@ -106,7 +107,7 @@ public class AmplifierInputSourceControlViewModel : ControlCardControlViewModelB
     {
         await base.OnAudioComponentStatusChangedNotification(notification);
 
-        if (notification.NewStatus == AudioComponentStatus.On)
+        if (notification.NewStatus == AudioComponentStatus.Connected)
         {
             await UpdateInputSources();
         }
@@ -121,7 +122,7 @@ public class AmplifierInputSourceControlViewModel : ControlCardControlViewModelB
 
         // Sources of a component that is not on are not queried. The status handler reloads them
         // when it turns on.
-        if (AttachedAudioComponent.Status != AudioComponentStatus.On)
+        if (AttachedAudioComponent.Status != AudioComponentStatus.Connected)
         {
             return;
         }

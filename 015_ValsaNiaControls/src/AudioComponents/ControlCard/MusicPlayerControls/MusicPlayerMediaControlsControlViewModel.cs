@@ -1,7 +1,9 @@
 using System.Windows;
 using System.Windows.Input;
+using ICommand = System.Windows.Input.ICommand;
 using ValsaNia.Contracts.Features.AudioComponents;
 using ValsaNia.Controls.Commands;
+using ValsaNia.Utilities;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.PlaybackControl;
 using ValsaNia.Contracts.Features.AudioComponents.Notifications;
 using ValsaNia.Contracts.Features.Commands;
@@ -35,7 +37,7 @@ namespace ValsaNia.Controls.AudioComponents.ControlCard.MusicPlayerControls
         public ICommand PreviousTrackCommand { get; }
 
         public MusicPlayerMediaControlsControlViewModel(ICommandService commandService, IGlobalExceptionHandler globalExceptionHandler, INotificationService notificationService, IDispatcherService dispatcherService, IAudioComponentCapabilitiesResolver capabilitiesProvider)
-            : base(notificationService, dispatcherService, AudioComponentStatus.Ready)
+            : base(notificationService, dispatcherService, AudioComponentStatus.Connected)
         {
             _capabilitiesProvider = capabilitiesProvider;
 
@@ -66,7 +68,7 @@ namespace ValsaNia.Controls.AudioComponents.ControlCard.MusicPlayerControls
 
             // The playing state is only queried once the component is Ready. Other statuses leave
             // IsPlaying at its last value.
-            if (notification.NewStatus == AudioComponentStatus.Ready)
+            if (notification.NewStatus == AudioComponentStatus.Connected)
             {
                 await UpdateControlStates();
             }
@@ -87,7 +89,7 @@ namespace ValsaNia.Controls.AudioComponents.ControlCard.MusicPlayerControls
         /// </summary>
         private async Task UpdateControlStates()
         {
-            if (AttachedAudioComponent?.Status == AudioComponentStatus.Ready && _playbackControlCapability != null)
+            if (AttachedAudioComponent?.Status == AudioComponentStatus.Connected && _playbackControlCapability != null)
             {
                 var positionCapability = _capabilitiesProvider.GetCapabilitiesFor(AttachedAudioComponent).FindCapability<IPlaybackPositionControlCapability>();
                 if (positionCapability != null)

@@ -1,10 +1,13 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Input;
+using ICommand = System.Windows.Input.ICommand;
 using ValsaNia.Contracts.Features.AudioComponents;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.NowPlayingUpdates;
 using ValsaNia.Contracts.Features.AudioComponents.Notifications;
 using ValsaNia.Contracts.Features.Commands;
 using ValsaNia.Controls.Commands;
+using ValsaNia.Utilities;
 using ValsaNia.Contracts.Infrastructure.Notifications;
 using ValsaNia.Contracts.Features.ErrorHandling;
 using System.Windows.Media;
@@ -84,7 +87,7 @@ namespace ValsaNia.Controls.AudioComponents.ControlCard.MusicPlayerControls
         public ICommand LikeCommand { get; }
 
         public MusicPlayerNowPlayingControlViewModel(ICommandService commandService, IGlobalExceptionHandler globalExceptionHandler, INotificationService notificationService, IDispatcherService dispatcherService, IAudioComponentCapabilitiesResolver capabilitiesProvider)
-            : base(notificationService, dispatcherService, AudioComponentStatus.Ready)
+            : base(notificationService, dispatcherService, AudioComponentStatus.Connected)
         {
             _globalExceptionHandler = globalExceptionHandler;
             _dispatcherService = dispatcherService;
@@ -92,7 +95,7 @@ namespace ValsaNia.Controls.AudioComponents.ControlCard.MusicPlayerControls
             
             LikeCommand = new ServiceCommand(commandService, globalExceptionHandler, "22523037-47FC-40CC-AD5C-7E3936624379");
 
-			notificationService.RegisterListener(this, autoUnregister: true);
+			notificationService.RegisterListener(this, distpatchOnMainThread: true);
         }
 
         public override async Task Attach(IAudioComponent? audioComponent)
@@ -101,7 +104,7 @@ namespace ValsaNia.Controls.AudioComponents.ControlCard.MusicPlayerControls
 
             // Now-playing data is only fetched when Ready. Otherwise it waits for the
             // status-change handler to see Ready.
-            if (audioComponent.Status == AudioComponentStatus.Ready)
+            if (audioComponent.Status == AudioComponentStatus.Connected)
             {
                 await UpdateNowPlaying();
             }
@@ -129,7 +132,7 @@ namespace ValsaNia.Controls.AudioComponents.ControlCard.MusicPlayerControls
         {
             await base.OnAudioComponentStatusChangedNotification(notification);
 
-            if (notification.NewStatus == AudioComponentStatus.Ready)
+            if (notification.NewStatus == AudioComponentStatus.Connected)
             {
                 await UpdateNowPlaying();
             }
@@ -165,7 +168,7 @@ namespace ValsaNia.Controls.AudioComponents.ControlCard.MusicPlayerControls
 
             // External origin means a direct stream. The source label is shown and the like button
             // is hidden.
-            var isDirectStream = track.PlaybackOrigin == PlaybackOrigin.External;
+            var isDirectStream = track.PlaybackOrigin == PlaybackOrigin.ValsaNiaStream;
 
             TrackName = track.TrackName;
             Artists = track.Artists;
@@ -216,7 +219,7 @@ namespace ValsaNia.Controls.AudioComponents.ControlCard.MusicPlayerControls
             catch (Exception ex)
             {
                 // Undecodable data is reported, and the previous art stays on screen.
-                _globalExceptionHandler.HandleException(ex);
+                _globalExceptionHandler.HandleException(ex, false);
             }
         }
 

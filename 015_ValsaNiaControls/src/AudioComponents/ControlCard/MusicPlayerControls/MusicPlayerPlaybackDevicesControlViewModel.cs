@@ -76,7 +76,7 @@ namespace ValsaNia.Controls.AudioComponents.ControlCard.MusicPlayerControls
             IGlobalExceptionHandler globalExceptionHandler,
             IDispatcherService dispatcherService,
             IAudioComponentCapabilitiesResolver capabilitiesProvider)
-            : base(notificationService, dispatcherService, AudioComponentStatus.Ready)
+            : base(notificationService, dispatcherService, AudioComponentStatus.Connected)
         {
             _globalExceptionHandler = globalExceptionHandler;
             _capabilitiesProvider = capabilitiesProvider;
@@ -92,7 +92,7 @@ namespace ValsaNia.Controls.AudioComponents.ControlCard.MusicPlayerControls
             UpdateVisibility();
             // Devices are loaded only when Ready and selectable. Otherwise the list waits for a
             // Ready status notification.
-            if (_audioComponent.Status == AudioComponentStatus.Ready && _playbackDeviceSelectionCapability != null)
+            if (_audioComponent.Status == AudioComponentStatus.Connected && _playbackDeviceSelectionCapability != null)
             {
                 await LoadPlaybackDevices();
             }
@@ -122,11 +122,11 @@ namespace ValsaNia.Controls.AudioComponents.ControlCard.MusicPlayerControls
 
             UpdateVisibility();
 
-            if (notification.NewStatus == AudioComponentStatus.Ready && _playbackDeviceSelectionCapability != null)
+            if (notification.NewStatus == AudioComponentStatus.Connected && _playbackDeviceSelectionCapability != null)
             {
                 await LoadPlaybackDevices();
             }
-            else if (notification.NewStatus != AudioComponentStatus.Ready)
+            else if (notification.NewStatus != AudioComponentStatus.Connected)
             {
                 await _dispatcherService.InvokeAsync(() =>
                 {
@@ -196,7 +196,7 @@ namespace ValsaNia.Controls.AudioComponents.ControlCard.MusicPlayerControls
             }
             catch (Exception ex)
             {
-                _globalExceptionHandler.HandleException(ex);
+                _globalExceptionHandler.HandleException(ex, false);
             }
             finally
             {
@@ -227,7 +227,7 @@ namespace ValsaNia.Controls.AudioComponents.ControlCard.MusicPlayerControls
             }
             catch (Exception ex)
             {
-                _globalExceptionHandler.HandleException(ex);
+                _globalExceptionHandler.HandleException(ex, false);
             }
             finally
             {
@@ -267,11 +267,11 @@ namespace ValsaNia.Controls.AudioComponents.ControlCard.MusicPlayerControls
         {
             return type switch
             {
-                PlaybackDeviceType.Mobile => "\uE7F4",
+                PlaybackDeviceType.Smartphone => "\uE7F4",
                 PlaybackDeviceType.Speaker => "\uE8EA",
                 PlaybackDeviceType.Computer => "\uE7F5",
                 PlaybackDeviceType.Unknown => "\uE7F4",
-                PlaybackDeviceType.Tv => "\uE7F5",
+                PlaybackDeviceType.TV => "\uE7F5",
                 _ => "\uE7F5"
             };
         }

@@ -6,6 +6,7 @@ using ValsaNia.Contracts.Features.ApplicationFeatures;
 using ValsaNia.Contracts.Features.ErrorHandling;
 using ValsaNia.Contracts.Infrastructure.Notifications;
 using ValsaNia.Controls.Commands;
+using ValsaNia.Utilities;
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Input;
@@ -41,7 +42,7 @@ public class MusicPlayerUpNextControlViewModel : ControlCardControlViewModelBase
 		ValsaNia.Contracts.Features.AudioComponents.IAudioComponentCapabilitiesResolver capabilitiesProvider,
 		ValsaNia.Contracts.Features.Commands.ICommandService commandService,
 		ValsaNia.Contracts.Features.ErrorHandling.IGlobalExceptionHandler globalExceptionHandler)
-		: base(notificationService, dispatcherService, AudioComponentStatus.On)
+		: base(notificationService, dispatcherService, AudioComponentStatus.Connected)
 	{
 		_capabilitiesProvider = capabilitiesProvider;
 		_dispatcherService = dispatcherService;
@@ -144,7 +145,7 @@ public class MusicPlayerUpNextControlViewModel : ControlCardControlViewModelBase
 
 		// A player that is not on is not queried. The status-change handler refreshes once it
 		// turns on.
-		if (audioComponent.Status == AudioComponentStatus.On && _queueCapability is not null)
+		if (audioComponent.Status == AudioComponentStatus.Connected && _queueCapability is not null)
 		{
 			await RefreshQueueState();
 		}
@@ -180,7 +181,7 @@ public class MusicPlayerUpNextControlViewModel : ControlCardControlViewModelBase
 		await base.OnAudioComponentStatusChangedNotification(notification);
 		UpdateVisibility();
 
-		if (notification.NewStatus == AudioComponentStatus.On && _queueCapability is not null)
+		if (notification.NewStatus == AudioComponentStatus.Connected && _queueCapability is not null)
 		{
 			await RefreshQueueState();
 		}

@@ -1,3 +1,5 @@
+using ValsaNia.Contracts.Features.AudioComponents.MultiComponent;
+using ValsaNia.Mac.Controls.AudioComponents.MultiComponent;
 using ValsaNia.Contracts.Features;
 using ValsaNia.Contracts.Features.ApplicationFeatures;
 using ValsaNia.Contracts.Features.AudioComponents;
@@ -11,7 +13,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using ValsaNia.Controls.Commands;
+using ValsaNia.Utilities;
 using ValsaNia.Controls;
 using ValsaNia.Controls.AudioComponents.ControlCard;
 

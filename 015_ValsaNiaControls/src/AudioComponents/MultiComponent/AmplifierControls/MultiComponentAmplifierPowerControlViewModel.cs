@@ -1,3 +1,6 @@
+using ValsaNia.Contracts.Features.AudioComponents.MultiComponent;
+using ValsaNia.Mac.Controls.AudioComponents.MultiComponent;
+using ValsaNia.Mac.Controls.AudioComponents.MultiComponent.AmplifierControls;
 #nullable enable
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -9,7 +12,7 @@ using ValsaNia.Contracts.Features.AudioComponents;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.PowerControl;
 using ValsaNia.Contracts.Features.AudioComponents.Notifications;
 using ValsaNia.Contracts.Infrastructure.Notifications;
-using ValsaNia.Controls.Commands;
+using ValsaNia.Utilities;
 
 namespace ValsaNia.Controls.AudioComponents.MultiComponent.AmplifierControls;
 

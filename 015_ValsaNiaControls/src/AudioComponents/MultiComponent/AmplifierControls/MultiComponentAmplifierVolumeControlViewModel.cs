@@ -1,3 +1,5 @@
+using ValsaNia.Contracts.Features.AudioComponents.MultiComponent;
+using ValsaNia.Mac.Controls.AudioComponents.MultiComponent;
 #nullable enable
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -10,7 +12,7 @@ using ValsaNia.Contracts.Features.AudioComponents.Capabilities.PowerControl;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.VolumeControl;
 using ValsaNia.Contracts.Features.AudioComponents.Notifications;
 using ValsaNia.Contracts.Infrastructure.Notifications;
-using ValsaNia.Controls.Commands;
+using ValsaNia.Utilities;
 
 namespace ValsaNia.Controls.AudioComponents.MultiComponent.AmplifierControls;
 
@@ -118,7 +120,7 @@ public sealed class MultiComponentAmplifierVolumeControlViewModel :
     {
         // Broadcast notifications are requested here, unlike the power panel, so volume rows also
         // hear changes not aimed at this panel.
-        _notificationService.RegisterListener(this, broadcastNotifications: true);
+        _notificationService.RegisterListener(this, distpatchOnMainThread: true);
 
         var newItems = new List<ComponentVolumeItem>();
         foreach (var component in components)

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Windows.Input;
+using ICommand = System.Windows.Input.ICommand;
 using ValsaNia.Contracts.Features.ApplicationFeatures;
 using ValsaNia.Contracts.Features.Commands;
 using ValsaNia.Contracts.Features.Settings;
