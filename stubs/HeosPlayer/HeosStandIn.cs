@@ -58,7 +58,8 @@ public sealed class HeosStandIn : IAsyncDisposable
         // The receiver answers on 127.0.0.1; the second speaker is reached as "localhost" (same machine).
         Players.Add(new PlayerState(1, "Living Room", "Denon AVR-X2700H", "127.0.0.1"));
         Players.Add(new PlayerState(2, "Kitchen", "HEOS 1", "localhost"));
-        Stations.AddRange([("s24896", "Radio Paradise"), ("s17077", "Jazz24"), ("s25111", "BBC Radio 3")]);
+        // Station ids are not TuneIn guide ids, so the plug-in builds no TuneIn CDN image addresses for them.
+        Stations.AddRange([("station:1", "Radio Paradise"), ("station:2", "Jazz24"), ("station:3", "BBC Radio 3")]);
         Albums.Add(("album:1", "Kind of Blue", "Miles Davis", [
             new("So What", "Kind of Blue", "Miles Davis", "track:1"),
             new("Freddie Freeloader", "Kind of Blue", "Miles Davis", "track:2"),
@@ -66,7 +67,7 @@ public sealed class HeosStandIn : IAsyncDisposable
         Albums.Add(("album:2", "Blue Train", "John Coltrane", [
             new("Blue Train", "Blue Train", "John Coltrane", "track:4"),
             new("Moment's Notice", "Blue Train", "John Coltrane", "track:5")]));
-        FavoriteStations.AddRange([("s24896", "Radio Paradise"), ("s17077", "Jazz24")]);
+        FavoriteStations.AddRange([("station:1", "Radio Paradise"), ("station:2", "Jazz24")]);
     }
 
     public List<PlayerState> Players { get; } = [];

@@ -40,5 +40,6 @@ public class DeviceTests
         Assert.Equal("", devices.State.Message);
         for (var i = 0; i < 50 && !workspace.Mute.CanExecute(null); i++) await Task.Delay(100);
         await devices.StopAsync();
+        Assert.DoesNotContain(services.GetRequiredService<IAudioComponentManager>().ActiveComponents ?? [], component => component.Id == favorite.Id);
     }
 }

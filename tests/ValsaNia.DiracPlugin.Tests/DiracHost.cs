@@ -82,6 +82,7 @@ public sealed class DiracHost : IAsyncDisposable
     public List<AudioComponentRegistration> Registrations { get; } = [];
     public List<IAudioComponent> Components { get; } = [];
     public List<IFeature> Features { get; } = [];
+    public List<ValsaNia.Contracts.Features.Presets.Preset> Presets { get; } = [];
     public List<(string Method, object?[] Args)> Calls { get; } = [];
     public IAudioComponent? Amplifier { get; set; }
     public IAudioComponent? Player { get; set; }
@@ -174,6 +175,8 @@ public sealed class DiracHost : IAsyncDisposable
             case "ICommandRegistry.Unregister": Commands.Remove((ICommand)args[0]!); return null;
             case "ICommandRegistry.FindCommand": return Commands.FirstOrDefault(c => c.Id == (string)args[0]!);
             case "ICommandService.ExecuteCommand": return Task.FromResult(true);
+            case "IPresetsService.GetPresetsWithSoundControls": return Presets.ToArray();
+            case "IPresetsService.ExecuteSoundControls": return Task.FromResult(ValsaNia.Contracts.Features.Presets.PresetExecutionResult.Success);
             case "IFeatureManager.Onboard": Features.Add((IFeature)args[0]!); return ((IFeature)args[0]!).ActivateAsync();
             case "IFeatureManager.GetAllActiveFeatures": return Features.ToArray();
             case "IFeatureViewRegistry`1.Register": View = (IFeatureView<Control>)args[0]!; return null;

@@ -34,6 +34,7 @@ public class DiracPluginTests
     private static async Task<DiracPresetSelectionModel> OpenCardAsync(DiracHost host, IAudioComponent component)
     {
         var entry = Assert.Single(host.Dirac.CreateControlsForAudioComponent(component));
+        Headless.Run(() => Assert.IsType<DiracPresetSelectionView>(entry.ControlFactory()));
         var model = (DiracPresetSelectionModel)entry.ViewModelFactory();
         await model.Attach(component);
         return model;
@@ -129,6 +130,24 @@ public class DiracPluginTests
     }
 
     [Fact]
+    public async Task CompareToolAppliesSavedPresets()
+    {
+        await using var host = await EntitledAsync();
+        await host.ConnectBluOSAsync();
+        host.Presets.AddRange([new Preset("p1", "Warm", []), new Preset("p2", "Bright", [])]);
+        var compare = host.Services.GetRequiredService<DiracComparisonFactory>().Create();
+        await compare.InitializeAsync();
+        compare.IsValsaNiaPresetsSelected = true;
+
+        while (!compare.IsComparisonActive)
+            Assert.True(await compare.GoToNextStepAsync(), compare.WizardFeedback);
+        compare.NextPresetCommand.Execute(null);
+        await DiracHost.Eventually(() => compare.CurrentPresetName == "Bright");
+        Assert.Equal(["Warm", "Bright"], host.Calls.Where(c => c.Method == "ExecuteSoundControls").Select(c => ((Preset)c.Args[0]!).Name));
+        compare.Cleanup();
+    }
+
+    [Fact]
     public async Task CompareToolAppliesSoundControlGroups()
     {
         await using var host = await EntitledAsync();
@@ -150,14 +169,15 @@ public class DiracPluginTests
         // The tool's view shows each group with its panel and each of its controls in an editor row.
         Headless.Run(() =>
         {
-            var window = new Window { Width = 800, Height = 2000, Content = host.View!.CreateView() };
-            ((Control)window.Content).DataContext = compare;
+            var view = host.View!.CreateView();
+            var window = new Window { Width = 800, Height = 2000, Content = view };
+            view.DataContext = compare;
             window.Show();
             window.UpdateLayout();
             var texts = window.GetVisualDescendants().OfType<TextBox>().Select(t => t.Text).ToArray();
-            Assert.Fail(string.Join(",", window.GetVisualDescendants().OfType<ItemsControl>().Select(i => i.GetType().Name + ":" + i.IsEffectivelyVisible + ":" + i.ItemCount + ":" + i.GetRealizedContainers().Count())) + " opt=" + compare.IsOptionsStep);
             Assert.Contains("Group B", texts);
             Assert.Contains("0.5", texts);
+            view.DataContext = null;
             window.Close();
         });
 
@@ -208,5 +228,14 @@ public class DiracPluginTests
         Assert.Empty(host.Dirac.CreateControlsForAudioComponent(component));
         await Assert.ThrowsAsync<InvalidOperationException>(() => host.Handlers["ToggleDirac"](new ToggleDiracCommand()));
         Assert.Equal("0", await EqDiracAsync(player.Port));
+        foreach (var tier in Enum.GetValues<LicenseTypes>().Where(t => t != LicenseTypes.Paid))
+        {
+            // As the licence types do, every tier above Free runs the Free pass first.
+            var entitlements = new List<Entitlement>();
+            host.Plugin.CompoundEntitlements(LicenseTypes.Free, entitlements);
+            if (tier != LicenseTypes.Free)
+                host.Plugin.CompoundEntitlements(tier, entitlements);
+            Assert.False(entitlements.OfType<ValsaNia.DiracPlugin.Features.Dirac.Entitlements.DiracEntitlement>().Single().Value);
+        }
     }
 }

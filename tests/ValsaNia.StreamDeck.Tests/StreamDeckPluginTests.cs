@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Sockets;
 using Xunit;
+using ValsaNia.Contracts.Features.ApplicationFeatures;
+using ValsaNia.Contracts.Features.ApplicationUpdates;
 using ValsaNia.StreamDeckPlugin.Services;
 
 namespace ValsaNia.StreamDeck.Tests;
@@ -88,7 +90,8 @@ public sealed class StreamDeckPluginTests
             await using var host = await StreamDeckHost.StartAsync();
             var server = host.Get<IStreamDeckWebSocketServer>();
             host.SetValue(StreamDeckConstants.PortSettingKey, port.ToString());
-            await Task.Delay(200);
+            for (var i = 0; i < 50 && server.LastStartFailure is null; i++)
+                await Task.Delay(100);
 
             Assert.False(server.IsRunning);
             Assert.Equal(port, server.LastStartFailure!.Port);
@@ -98,5 +101,34 @@ public sealed class StreamDeckPluginTests
         {
             squatter.Stop();
         }
+    }
+
+    [Fact]
+    public async Task Update_notice_checks_the_connected_plugin_version_and_hides_betas_by_default()
+    {
+        await using var host = await StreamDeckHost.StartAsync();
+        var shown = new List<(string Version, StreamDeckPluginUpdateCheckResult Result)>();
+        var notification = new StreamDeckUpdateNotification(host.Get<IStreamDeckWebSocketServer>(), new Releases(),
+            new ImmediateDialogs(), host, (version, result) => shown.Add((version, result)));
+        notification.Start();
+
+        using var client = await host.ConnectAsync("1.2.0");
+        await client.ReceiveAsync();
+
+        var (version, result) = Assert.Single(shown);
+        Assert.Equal("1.2.0", version);
+        Assert.True(result.IsFinalUpdateAvailable);
+        Assert.False(result.IsBetaUpdateAvailable);
+    }
+
+    private sealed class Releases : IStreamDeckPluginUpdateService
+    {
+        public Task<StreamDeckPluginUpdateCheckResult> CheckForUpdatesAsync(string installedVersion) =>
+            Task.FromResult(new StreamDeckPluginUpdateCheckResult { IsFinalUpdateAvailable = true, IsBetaUpdateAvailable = true });
+    }
+
+    private sealed class ImmediateDialogs : IStartupDialogQueue
+    {
+        public void Enqueue(string id, Func<Task> showDialogAsync) => showDialogAsync();
     }
 }

@@ -33,7 +33,15 @@ public static class Headless
     private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(TestApp));
     public static void Run(Action action) => Session.Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
 
-    public static void Until(Func<bool> condition) => UntilAsync(condition).GetAwaiter().GetResult();
+    /// <summary>Starts work on the UI thread and runs its loop, as the program does, until the condition holds.</summary>
+    public static void RunUntil(Action start, Func<bool> condition) => Run(() =>
+    {
+        using var done = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        start();
+        global::Avalonia.Threading.DispatcherTimer.Run(() => { if (condition()) done.Cancel(); return !condition(); }, TimeSpan.FromMilliseconds(20));
+        global::Avalonia.Threading.Dispatcher.UIThread.MainLoop(done.Token);
+        Assert.True(condition());
+    });
 
     public static async Task UntilAsync(Func<bool> condition)
     {

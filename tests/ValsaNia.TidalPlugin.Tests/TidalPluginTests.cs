@@ -31,10 +31,12 @@ public class TidalPluginTests
         using var host = new TidalHost(Entitled);
         Assert.Equal("tidal", host.SettingsPage.Id);
         TidalSettingsCardViewModel model = null!;
-        Headless.Run(() => model = (TidalSettingsCardViewModel)host.SettingsPage.CreateView().DataContext!);
-        Assert.Equal("Connect to Tidal", model.LoginButtonText);
-        model.LoginCommand.Execute(null);
-        Headless.Until(() => model.IsConnected);
+        Headless.RunUntil(() =>
+        {
+            model = (TidalSettingsCardViewModel)host.SettingsPage.CreateView().DataContext!;
+            Assert.Equal("Connect to Tidal", model.LoginButtonText);
+            model.LoginCommand.Execute(null);
+        }, () => model.IsConnected);
         Assert.Equal(("Disconnect Tidal", null), (model.LoginButtonText, model.ErrorMessage));
         Assert.Contains(host.Api.Requests, r => r.StartsWith("POST /v1/oauth2/token"));
         Assert.True(Fake.Of(host.Registry).Called("Register"));
@@ -129,8 +131,7 @@ public class TidalPluginTests
         // The browser comes back with a link of an earlier sign-in instead of this one's.
         Fake.Of(host.Browser).Handlers["OpenUrl"] = _ => TidalHost.Visit("https://127.0.0.1:5001/callback?code=old&state=earlier");
         var model = host.Services.GetRequiredService<TidalSettingsCardViewModel>();
-        model.LoginCommand.Execute(null);
-        Headless.Until(() => model.ErrorMessage is not null);
+        Headless.RunUntil(() => model.LoginCommand.Execute(null), () => model.ErrorMessage is not null);
         Assert.Equal("Tidal sign-in failed: the browser returned an unexpected answer.", model.ErrorMessage);
         Assert.False(model.IsConnected);
         Assert.DoesNotContain(host.Api.Requests, r => r.StartsWith("POST"));

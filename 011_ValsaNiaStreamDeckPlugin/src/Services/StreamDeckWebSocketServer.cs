@@ -1,14 +1,17 @@
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Security.Cryptography;
 using System.Text;
+using System.Web;
 using Microsoft.Extensions.Logging;
 using ValsaNia.StreamDeckPlugin.Services.Api;
 
 namespace ValsaNia.StreamDeckPlugin.Services;
 
 /// <summary>
-/// WebSocket server on 127.0.0.1 that the Stream Deck software's plug-in connects to
+/// WebSocket server on 127.0.0.1 (a TcpListener on the loopback address only) that the Stream Deck software's plug-in connects to
 /// (ws://127.0.0.1:&lt;port&gt;/?pluginVersion=x.y.z). A new client first gets the device and
 /// preset lists; each request is answered as soon as it is handled, so replies may come out of
 /// order and carry the request's id.
@@ -21,7 +24,7 @@ internal sealed class StreamDeckWebSocketServer(
 {
     private readonly object _sync = new();
     private readonly List<StreamDeckClientConnection> _clients = [];
-    private HttpListener? _listener;
+    private TcpListener? _listener;
     private CancellationTokenSource? _stopping;
     private int _port = StreamDeckConstants.DefaultPort;
 
@@ -67,17 +70,15 @@ internal sealed class StreamDeckWebSocketServer(
             return;
         }
         var port = _port;
-        var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        var listener = new TcpListener(IPAddress.Loopback, port);
         try
         {
             listener.Start();
         }
-        catch (HttpListenerException ex)
+        catch (SocketException ex)
         {
-            listener.Close();
             var diagnostic = await portOwnerDiagnostics.DiagnoseAsync(port) ?? new StreamDeckPortConflictDiagnostic(null);
-            LastStartFailure = new StreamDeckListenerFailure(port, ex.ErrorCode, diagnostic);
+            LastStartFailure = new StreamDeckListenerFailure(port, ex.NativeErrorCode, diagnostic);
             logger.LogWarning(ex, "Stream Deck server could not listen on port {Port}", port);
             StatusChanged?.Invoke(this, EventArgs.Empty);
             return;
@@ -98,7 +99,7 @@ internal sealed class StreamDeckWebSocketServer(
             return;
         }
         _stopping?.Cancel();
-        listener.Close();
+        listener.Stop();
         foreach (var client in ConnectedClients)
         {
             try
@@ -137,38 +138,39 @@ internal sealed class StreamDeckWebSocketServer(
         await StartAsync();
     }
 
-    private async Task AcceptLoopAsync(HttpListener listener, CancellationToken stopping)
+    private async Task AcceptLoopAsync(TcpListener listener, CancellationToken stopping)
     {
         while (!stopping.IsCancellationRequested)
         {
-            HttpListenerContext context;
+            TcpClient connection;
             try
             {
-                context = await listener.GetContextAsync();
+                connection = await listener.AcceptTcpClientAsync(stopping);
             }
-            catch (Exception) when (stopping.IsCancellationRequested || !listener.IsListening)
+            catch (Exception) when (stopping.IsCancellationRequested)
             {
                 return;
             }
-            _ = ServeClientAsync(context, stopping);
+            _ = ServeClientAsync(connection, stopping);
         }
     }
 
-    private async Task ServeClientAsync(HttpListenerContext context, CancellationToken stopping)
+    private async Task ServeClientAsync(TcpClient connection, CancellationToken stopping)
     {
-        if (!context.Request.IsWebSocketRequest)
-        {
-            context.Response.StatusCode = (int)HttpStatusCode.BadRequest;
-            context.Response.Close();
-            return;
-        }
+        using var ownedConnection = connection;
         StreamDeckClientConnection client;
         try
         {
-            var webSocketContext = await context.AcceptWebSocketAsync(null);
-            client = new StreamDeckClientConnection(Guid.NewGuid().ToString("N"), context.Request.QueryString["pluginVersion"], webSocketContext.WebSocket);
+            var stream = connection.GetStream();
+            var (accepted, pluginVersion) = await AcceptUpgradeAsync(stream, stopping);
+            if (!accepted)
+            {
+                return;
+            }
+            var socket = WebSocket.CreateFromStream(stream, new WebSocketCreationOptions { IsServer = true, KeepAliveInterval = TimeSpan.FromSeconds(30) });
+            client = new StreamDeckClientConnection(Guid.NewGuid().ToString("N"), pluginVersion, socket);
         }
-        catch (Exception ex) when (ex is WebSocketException or HttpListenerException)
+        catch (Exception ex) when (ex is IOException or SocketException or OperationCanceledException)
         {
             logger.LogDebug(ex, "Stream Deck WebSocket handshake failed");
             return;
@@ -221,13 +223,46 @@ internal sealed class StreamDeckWebSocketServer(
         await client.SendLock.WaitAsync();
         try
         {
-            await client.Socket.SendAsync(Encoding.UTF8.GetBytes(message), WebSocketMessageType.Text, true, CancellationToken.None);
+            // Recorded before the send, so the history already holds a reply the client has read.
             monitor.RecordOutbound(client.Id, message);
+            await client.Socket.SendAsync(Encoding.UTF8.GetBytes(message), WebSocketMessageType.Text, true, CancellationToken.None);
         }
         finally
         {
             client.SendLock.Release();
         }
+    }
+
+    /// <summary>
+    /// Reads the HTTP upgrade request and answers 101 Switching Protocols (RFC 6455), or 400 when it
+    /// is no WebSocket request. The plug-in version comes from the request's query.
+    /// </summary>
+    private static async Task<(bool Accepted, string? PluginVersion)> AcceptUpgradeAsync(NetworkStream stream, CancellationToken stopping)
+    {
+        var request = new StringBuilder();
+        var octet = new byte[1];
+        while (!request.ToString().EndsWith("\r\n\r\n", StringComparison.Ordinal))
+        {
+            if (request.Length > 8192 || await stream.ReadAsync(octet, stopping) == 0)
+            {
+                return (false, null);
+            }
+            request.Append((char)octet[0]);
+        }
+        var lines = request.ToString().Split("\r\n");
+        var key = lines.Skip(1).Select(line => line.Split(':', 2))
+            .FirstOrDefault(header => header.Length == 2 && header[0].Trim().Equals("Sec-WebSocket-Key", StringComparison.OrdinalIgnoreCase))?[1].Trim();
+        if (key is null)
+        {
+            await stream.WriteAsync("HTTP/1.1 400 Bad Request\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8.ToArray(), stopping);
+            return (false, null);
+        }
+        var accept = Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
+        await stream.WriteAsync(Encoding.ASCII.GetBytes(
+            $"HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: {accept}\r\n\r\n"), stopping);
+        var target = lines[0].Split(' ') is { Length: >= 2 } parts ? parts[1] : "/";
+        var query = target.Contains('?') ? target[(target.IndexOf('?') + 1)..] : "";
+        return (true, HttpUtility.ParseQueryString(query)["pluginVersion"]);
     }
 
     /// <summary>Null when the client closes the connection.</summary>

@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using ValsaNia.Contracts.Features.VersionManagement;
+using ValsaNia.Features.VersionManagement;
 
 namespace ValsaNia.Controls;
 

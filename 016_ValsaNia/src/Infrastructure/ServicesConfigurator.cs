@@ -42,6 +42,7 @@ using Features.Settings.Services;
 using Features.SystemTray;
 using Features.Telemetry;
 using Windows;
+using Desktop.Platform;
 
 /// <summary>
 /// Configures the dependency injection container for the application.
@@ -80,7 +81,7 @@ internal static class ServicesConfigurator
     {
         // Built by hand because logging is needed before the container exists; this instance is
         // separate from the IUserIdentityService singleton registered later.
-        var userIdentity = new UserIdentityService(new SecretService());
+        var userIdentity = new DesktopIdentity(new SecretService());
         var loggerFactory = LoggingBootstrapper.CreateLoggerFactory(userIdentity.GeneratedUserId);
 
         // The factory instance is created eagerly so the user id is attached to every logger,
@@ -128,7 +129,7 @@ internal static class ServicesConfigurator
         services.AddSingleton<ISystemTrayFeature>(p =>
             p.GetRequiredService<IEnumerable<IFeature>>().OfType<ISystemTrayFeature>().Single());
         services.AddSingletonWithPluginForwarding<ISecretService, SecretService>();
-        services.AddSingleton<IUserIdentityService, UserIdentityService>();
+        services.AddSingleton<IUserIdentityService, DesktopIdentity>();
         services.AddSingletonWithPluginForwarding<IExternalUrlService, ExternalUrlService>();
 
         services.AddSingleton<StartupDialogQueue>();

@@ -110,7 +110,7 @@ internal sealed class HotkeysSettingsViewModel : SettingsViewModel
             command = modifiers.HasFlag(ShortcutModifiers.Command);
             // Fields are written directly rather than through the setters, so one Changed call
             // refreshes every editor property together.
-            Changed();
+            Changed(null);
             RefreshCommands();
         }
     }
@@ -155,7 +155,7 @@ internal sealed class HotkeysSettingsViewModel : SettingsViewModel
         // The list is only replaced when the row instances differ, for example when actions were
         // added or removed; otherwise the same list stays bound.
         if (!bindings.SequenceEqual(next)) bindings = next;
-        Changed();
+        Changed(null);
         RefreshCommands();
     }
 }

@@ -109,7 +109,7 @@ internal sealed class LicenseEntryViewModel : SettingsViewModel, IDisposable
         if (setupOption == next)
             return;
         setupOption = next;
-        Changed();
+        Changed(null);
     }
 
     public async Task<bool> ContinueSetupAsync()
@@ -151,7 +151,7 @@ internal sealed class LicenseEntryViewModel : SettingsViewModel, IDisposable
     {
         if (disposed)
             return;
-        Changed();
+        Changed(null);
         RefreshCommands();
     });
 

@@ -173,7 +173,7 @@ internal sealed class PresetsSettingsViewModel : SettingsViewModel, IDisposable
             baselines.Remove(removed);
             editingId = null;
             ConfirmDelete = false;
-            Changed();
+            Changed(null);
             // Listeners of Deleted receive the removed id after navigation has already left the
             // editor.
             navigate(null);
@@ -306,7 +306,7 @@ internal sealed class PresetsSettingsViewModel : SettingsViewModel, IDisposable
             Message = "This preset is no longer available.";
         }
 
-        Changed();
+        Changed(null);
         RefreshCommands();
     }
     /// <summary>
@@ -364,7 +364,7 @@ internal sealed class PresetsSettingsViewModel : SettingsViewModel, IDisposable
         baselines[preset.Id] = Fingerprint(preset);
         navigate(preset.Id);
         Message = "Saved";
-        Changed();
+        Changed(null);
     }
 
     private void ValidateParameters(PresetStepViewModel step)

@@ -52,7 +52,7 @@ internal sealed class SavedDeviceRow(FavoriteDevice device, Action<string> edit,
     public void Refresh(FavoriteDevice current)
     {
         device = current;
-        Changed();
+        Changed(null);
     }
 
     /// <summary>

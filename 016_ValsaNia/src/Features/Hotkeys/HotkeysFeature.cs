@@ -10,6 +10,7 @@ using ValsaNia.Features.Settings.Services;
 using ValsaNia.Resources;
 using ValsaNia.Utilities;
 using System;
+using HotkeyConfigurationChanged = ValsaNia.Features.Hotkeys.Notifications.HotkeyConfigurationChanged;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;

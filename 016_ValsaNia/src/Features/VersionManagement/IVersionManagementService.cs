@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using ValsaNia.Features.ApplicationUpdates.Services;
 
 namespace ValsaNia.Features.VersionManagement;
 

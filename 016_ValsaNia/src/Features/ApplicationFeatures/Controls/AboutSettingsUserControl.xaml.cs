@@ -7,7 +7,7 @@ using ValsaNia.Contracts.Features.Commands;
 using ValsaNia.Contracts.Features.ErrorHandling;
 using ValsaNia.Contracts.Features.Settings;
 using ValsaNia.Contracts.Features.Settings.Commands;
-using ValsaNia.Contracts.Features.VersionManagement;
+using ValsaNia.Features.VersionManagement;
 using ValsaNia.Features.LicenseManagement.Services;
 using Microsoft.Extensions.DependencyInjection;
 

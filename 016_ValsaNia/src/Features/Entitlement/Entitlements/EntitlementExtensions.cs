@@ -3,6 +3,8 @@ using System.Linq;
 
 namespace ValsaNia.Features.Entitlement.Entitlements;
 
+using ValsaNia.Contracts.Features.Entitlement;
+
 internal static class EntitlementExtensions
 {
     public static T GetEntitlement<T>(this IEnumerable<Entitlement> entitlements) where T : Entitlement

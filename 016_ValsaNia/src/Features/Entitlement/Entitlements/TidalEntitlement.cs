@@ -1,5 +1,7 @@
 namespace ValsaNia.Features.Entitlement.Entitlements;
 
+using ValsaNia.Contracts.Features.Entitlement;
+
 /// <summary>
 /// Tidal access; IsEntitledTo grants it only when Value is true.
 /// </summary>

@@ -3,6 +3,7 @@ using ValsaNia.Contracts.Features.Scenes;
 using ValsaNia.Contracts.Features.Settings;
 using ValsaNia.Controls.Scenes;
 using ValsaNia.Features.Entitlement.Entitlements;
+using ValsaNia.Contracts.Features.Entitlement;
 using ValsaNia.Features.Entitlement.Services;
 
 namespace ValsaNia.Features.Scenes.Services;

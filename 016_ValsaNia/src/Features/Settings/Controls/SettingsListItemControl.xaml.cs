@@ -12,7 +12,7 @@ public partial class SettingsListItemControl : UserControl
     public readonly ImageSource OriginalIconSource;
     public readonly IconColorType IconColorType;
 
-    public SettingsListItemControl(ImageSource iconSource, string displayName, string tabTag, UserControl control, IconColorType iconColorType = IconColorType.Default)
+    public SettingsListItemControl(ImageSource iconSource, string displayName, string tabTag, UserControl control, IconColorType iconColorType = IconColorType.White)
     {
         InitializeComponent();
         

@@ -129,7 +129,7 @@ public partial class SettingsPane : UserControl
     /// Items with a negative weight go after the footer separator in the order added. The others go
     /// before it, sorted by weight, with equal weights kept in the order added. A null icon throws.
     /// </summary>
-    public void AddTab(ImageSource iconSource, string displayName, string key, int weight, UserControl control, IconColorType iconColorType = IconColorType.AutoContrast)
+    public void AddTab(ImageSource iconSource, string displayName, string key, int weight, UserControl control, IconColorType iconColorType = IconColorType.White)
     {
         if (iconSource is null)
             throw new Exception("Icon source cannot be null.");

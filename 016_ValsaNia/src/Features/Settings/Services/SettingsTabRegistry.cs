@@ -18,7 +18,7 @@ internal class SettingsTabRegistry : ISettingsTabRegistry
         _serviceProvider = serviceProvider;
     }
 
-    public void RegisterTab(ImageSource iconSource, string displayName, string key, int weight, UserControl control, IconColorType iconColorType = IconColorType.Default)
+    public void RegisterTab(ImageSource iconSource, string displayName, string key, int weight, UserControl control, IconColorType iconColorType = IconColorType.White)
     {
         // GetRequiredService throws if no SettingsPane is registered, so no tab can be added
         // silently without a pane.

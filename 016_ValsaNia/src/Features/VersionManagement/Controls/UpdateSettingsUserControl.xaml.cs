@@ -1,4 +1,4 @@
-using ValsaNia.Contracts.Features.VersionManagement;
+using ValsaNia.Features.VersionManagement;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Diagnostics;

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Input;
 using ValsaNia.Contracts.Features.Scenes;
 using ValsaNia.Features.Entitlement.Entitlements;
+using ValsaNia.Contracts.Features.Entitlement;
 using ValsaNia.Features.Entitlement.Services;
 using ValsaNia.Infrastructure;
 using ValsaNia.Utilities;

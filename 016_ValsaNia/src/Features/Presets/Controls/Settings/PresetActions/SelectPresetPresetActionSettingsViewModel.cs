@@ -4,6 +4,7 @@ using ValsaNia.Contracts.Features.Presets;
 using ValsaNia.Controls.AudioComponents;
 using ValsaNia.Controls.Presets;
 using System;
+using Preset = ValsaNia.Contracts.Features.AudioComponents.Capabilities.Presets.Preset;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
