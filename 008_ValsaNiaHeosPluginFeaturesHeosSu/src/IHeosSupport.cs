@@ -1,9 +1,9 @@
 namespace ValsaNia.HeosPlugin.Features.HeosSupport
 {
     /// <summary>
-    /// Marker for the HEOS feature; HeosSupport is its only implementation.
+    /// Marker for the HEOS feature (HeosSupport); the WPF host's EntitlementService gates on it.
     /// </summary>
-    internal interface IHeosSupport
+    public interface IHeosSupport
     {
     }
 }

@@ -229,14 +229,14 @@ public class HeosPluginTests
     }
 
     [Fact]
-    public void Heos_entitlement_is_granted_only_to_the_evaluation_trial()
+    public void Heos_entitlement_is_granted_only_to_the_trial_tier()
     {
         var plugin = new ValsaNia.HeosPlugin.Infrastructure.Plugin.HeosPlugin();
         foreach (var type in Enum.GetValues<LicenseTypes>())
         {
             var entitlements = new List<Entitlement>();
             plugin.CompoundEntitlements(type, entitlements);
-            Assert.Equal(type == LicenseTypes.BetaEvaluation, entitlements.OfType<HeosEntitlement>().Any(e => e.Value));
+            Assert.Equal(type == LicenseTypes.Essentials, entitlements.OfType<HeosEntitlement>().Any(e => e.Value));
         }
     }
 }

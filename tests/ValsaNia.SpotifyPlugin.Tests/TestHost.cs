@@ -94,7 +94,7 @@ internal sealed class SpotifyHost : IDisposable
     static SpotifyHost()
     {
         var bin = Directory.CreateTempSubdirectory("spotify-browser").FullName;
-        File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$@\" >> /tmp/vnb-spotify/browser.log\ncurl -s -L -o /dev/null \"$1\" &\n");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\ncurl -s -L -o /dev/null \"$(echo \"$1\" | sed 's/ /%20/g')\" &\n");
         File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), (UnixFileMode)0b111_101_101);
         Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
     }

@@ -11,8 +11,8 @@ using ValsaNia.StreamDeckPlugin.Services.Api;
 namespace ValsaNia.StreamDeckPlugin.Services;
 
 /// <summary>
-/// WebSocket server on 127.0.0.1 (a TcpListener on the loopback address only) that the Stream Deck software's plug-in connects to
-/// (ws://127.0.0.1:&lt;port&gt;/?pluginVersion=x.y.z). A new client first gets the device and
+/// WebSocket server that the Stream Deck software's plug-in connects to
+/// (ws://127.0.0.1:&lt;port&gt;/?pluginVersion=x.y.z); it listens on the loopback address only. A new client first gets the device and
 /// preset lists; each request is answered as soon as it is handled, so replies may come out of
 /// order and carry the request's id.
 /// </summary>

@@ -1,5 +1,6 @@
 using ValsaNia.Contracts.Features.AudioComponents;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.LocalFilePlayback;
+using ValsaNia.Features.AudioComponents.Services;
 
 namespace ValsaNia.Features.MediaBrowser.Services;
 

@@ -55,9 +55,9 @@ namespace ValsaNia.HeosPlugin.Infrastructure.Plugin
 
         public void CompoundEntitlements(LicenseTypes licenseType, List<Entitlement> entitlements)
         {
-            // Only trial licences (009's BetaEvaluation, the evaluation trial) receive the HEOS
+            // Only trial licences (the tier of the 14-day trial, Essentials) receive the HEOS
             // entitlement. Any other licence type adds nothing, so IsEntitled returns false for it.
-            if (licenseType == LicenseTypes.BetaEvaluation)
+            if (licenseType == LicenseTypes.Essentials)
             {
                 entitlements.Add(new HeosEntitlement(value: true));
             }
