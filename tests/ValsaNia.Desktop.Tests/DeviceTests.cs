@@ -15,11 +15,15 @@ public class DeviceTests
     [Fact]
     public async Task ASavedPlayerOnThisMachineIsSelectedAndControlled()
     {
-        await using var player = PlayerServer.Start(11470, "Study Node", "90:56:82:12:34:56");
+        var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        await using var player = PlayerServer.Start(port, "Study Node", "90:56:82:12:34:56");
         await using var services = await DesktopServices.CreateAsync(TestPaths.Create(), new InlineDispatcher());
         await services.GetRequiredService<DesktopLicenseProvider>().StartTrialAsync();
         var devices = services.GetRequiredService<DesktopDeviceService>();
-        var found = await devices.Ecosystems.IdentifyAsync(DesktopEcosystem.BluOS.Id, "127.0.0.1:11470", CancellationToken.None);
+        var found = await devices.Ecosystems.IdentifyAsync(DesktopEcosystem.BluOS.Id, $"127.0.0.1:{port}", CancellationToken.None);
         var favorite = new FavoriteDevice(Guid.NewGuid().ToString(), found.Provider.ProviderId, found.DisplayName, found.ComponentTypes,
             found.BrandName, found.ModelName, "", found.MacAddress!, found.HostName, 0, maxVolume: -10);
         await services.GetRequiredService<IFavoriteDevicesService>().AddFavoriteDevice(favorite);

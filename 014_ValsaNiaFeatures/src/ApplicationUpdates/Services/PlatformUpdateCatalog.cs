@@ -17,7 +17,10 @@ public sealed record PlatformUpdate(
 /// </summary>
 public sealed class PlatformUpdateCatalog(HttpClient http, Func<Version, bool>? supportsMacOS = null)
 {
-    public static readonly Uri FeedUri = new("https://updates.example/releases.json");
+    /// <summary>
+    /// The setting VALSANIA_UPDATE_FEED (an environment variable) points the check at another feed, e.g. one on this machine.
+    /// </summary>
+    public static readonly Uri FeedUri = new(Environment.GetEnvironmentVariable("VALSANIA_UPDATE_FEED") ?? "https://updates.example/releases.json");
 
     public async Task<PlatformUpdate?> FindUpdateAsync(
         string runtime,

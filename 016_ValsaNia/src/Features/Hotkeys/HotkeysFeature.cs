@@ -191,7 +191,7 @@ internal partial class HotkeysFeature : IFeature,
 
     private async void OnWindowMessage(object? sender, WindowMessageEventArgs e)
     {
-        if (e.MessageId != WindowsImports.WM_HOTKEY)
+        if (e.MessageId != WindowsApiConstants.WM_HOTKEY)
         {
             return;
         }
@@ -211,7 +211,7 @@ internal partial class HotkeysFeature : IFeature,
 
         e.Handled = true;
 
-        await _commandService.ExecuteCommand(command, CommandInvocationSource.HotKey);
+        await _commandService.ExecuteCommand(command, CommandInvocationSource.Hotkey);
     }
 
     public Task ActivateAsync()
@@ -282,7 +282,7 @@ internal partial class HotkeysFeature : IFeature,
             return;
         }
 
-        await _commandService.ExecuteCommand(command, CommandInvocationSource.PhysicalDevice);
+        await _commandService.ExecuteCommand(command, CommandInvocationSource.SpecialInput);
     }
 
     public Task HandleNotification(HotkeyRecordingStateChanged notification)

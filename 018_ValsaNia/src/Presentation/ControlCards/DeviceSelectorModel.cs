@@ -143,7 +143,7 @@ public sealed class DeviceSelectorModel : ObservableModel
         HasPower = hasPower;
         PoweredOn = poweredOn;
         // One Changed call follows all assignments so observers never see a half-updated state.
-        Changed();
+        Changed(null);
     }
 
     /// <summary>

@@ -13,7 +13,7 @@ public static class ImageHelper
 {
     private static readonly HttpClient Http = new();
 
-    public static BitmapSource? CreateInvertedImage(BitmapSource? source)
+    public static BitmapSource? CreateInvertedImage(this BitmapSource? source)
     {
         if (source is null)
             return null;

@@ -61,7 +61,7 @@ public partial class HotkeyRecordingDialog
         // modifier drops it from the display immediately.
         _currentModifiers = ModifierKeys.None;
         if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
-            _currentModifiers |= ModifierKeys.Ctrl;
+            _currentModifiers |= ModifierKeys.Control;
         if (Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt))
             _currentModifiers |= ModifierKeys.Alt;
         if (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift))
@@ -94,7 +94,7 @@ public partial class HotkeyRecordingDialog
 
         _currentModifiers = ModifierKeys.None;
         if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
-            _currentModifiers |= ModifierKeys.Ctrl;
+            _currentModifiers |= ModifierKeys.Control;
         if (Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt))
             _currentModifiers |= ModifierKeys.Alt;
         if (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift))
@@ -128,7 +128,7 @@ public partial class HotkeyRecordingDialog
         }
 
         var parts = new List<string>();
-        if (_currentModifiers.HasFlag(ModifierKeys.Ctrl)) parts.Add("Ctrl");
+        if (_currentModifiers.HasFlag(ModifierKeys.Control)) parts.Add("Ctrl");
         if (_currentModifiers.HasFlag(ModifierKeys.Alt)) parts.Add("Alt");
         if (_currentModifiers.HasFlag(ModifierKeys.Shift)) parts.Add("Shift");
         RecordingCurrentKeys.Text = string.Join(" + ", parts) + " + ...";

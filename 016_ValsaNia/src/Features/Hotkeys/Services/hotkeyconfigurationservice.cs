@@ -54,7 +54,7 @@ class HotkeyConfigurationService : IHotkeyConfigurationService
 
 		if (changed)
 		{
-			_usageTelemetry.Track("hotkeys", enabled ? "enabled" : "disabled", feature: "UserInterface");
+			_usageTelemetry.Track("hotkeys", enabled ? "enabled" : "disabled", source: "UserInterface");
 		}
 	}
 

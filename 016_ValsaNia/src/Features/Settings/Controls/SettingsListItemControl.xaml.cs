@@ -28,7 +28,7 @@ public partial class SettingsListItemControl : UserControl
     {
         // Leaves the icon untouched. The constructor sets it to the original, so it stays that
         // way.
-        if (IconColorType == IconColorType.NeverRequiresInversion)
+        if (IconColorType == IconColorType.Color)
         {
             return;
         }
@@ -42,8 +42,8 @@ public partial class SettingsListItemControl : UserControl
         // Invert if needed
         var shouldInvert = IconColorType switch
         {
-            IconColorType.OnlyRequiresInversionForLightMode => !isDarkTheme,
-            IconColorType.OnlyRequiresInversionForDarkMode => isDarkTheme,
+            IconColorType.White => !isDarkTheme,
+            IconColorType.Black => isDarkTheme,
             _ => false
         };
 
