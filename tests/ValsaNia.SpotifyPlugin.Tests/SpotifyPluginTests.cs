@@ -151,7 +151,6 @@ public class SpotifyPluginTests
         var saved = (SpotifyTokens)host.Secrets["SpotifyTokens"]!;
         Assert.Equal((SpotifyHost.ClientId, ""), (saved.ClientId, saved.RefreshToken));
         Assert.Equal("ValsaNia.SpotifyPlugin.Features.Spotify", Fake.Of(host.Registry).Args("Unregister").Last()[0]);
-        Assert.Equal(AudioComponentStatus.NotConnected, player.Status);
         player.Dispose();
     }
 

@@ -243,11 +243,11 @@ internal sealed class AudioComponentCommandExecutor(
             return OperationResult.Success();
         }
 
-        // A step is only computed when a saved limit exists and the device range is finite and
-        // ordered. Devices that are not favourites cannot be stepped.
+        // A step is only computed when the device range is finite and ordered and a saved limit,
+        // if any, is finite (no limit means no ceiling). Devices that are not favourites cannot be stepped.
         if (favorite is not null &&
             double.IsFinite(volume.MinDecibel) && double.IsFinite(volume.MaxDecibel) && volume.MinDecibel <= volume.MaxDecibel &&
-            favorite.MaxVolume is { } configured && double.IsFinite(configured))
+            (favorite.MaxVolume is not { } configured || double.IsFinite(configured)))
         {
             double step = await FavoriteVolumeStep.ForControlAsync(entitlements, favorite, () => volume);
             if (access.EnforceMinimumVolumeStep)

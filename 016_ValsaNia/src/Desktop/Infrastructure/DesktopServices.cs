@@ -24,6 +24,7 @@ using Microsoft.Extensions.Logging;
 using ValsaNia.Contracts.Infrastructure.Network;
 using ValsaNia.Contracts.Infrastructure.Network.Discovery;
 using ValsaNia.Contracts.Features.Hotkeys;
+using ValsaNia.Contracts.Utilities;
 using ValsaNia.Core;
 using ValsaNia.Desktop.Devices;
 using ValsaNia.Features.AudioComponents;
@@ -56,6 +57,7 @@ internal static class DesktopServices
     internal static readonly Type[] SupportedFeatureTypes =
     [
         typeof(ValsaNia.Features.ConnectionManagement.ConnectionManagementFeature),
+        typeof(ValsaNia.Features.Commands.CommandsFeature),
 
         typeof(MultiComponentInputSelectionPanelControlsFeature),
         typeof(MultiComponentPlaybackPanelControlsFeature),
@@ -179,6 +181,14 @@ internal static class DesktopServices
         services.AddSingleton<DesktopEcosystems>();
         services.AddSingleton<DesktopDeviceService>();
         services.AddAudioComponentControls();
+        // The core hotkey commands reach the command registry through CommandsFeature; each runs through
+        // the ICommandHandler<T> of its type.
+        var features = typeof(ValsaNia.Features.AudioComponents.Commands.MuteAmpCommand).Assembly;
+        services.AddTransientTypesAssignableTo<IHotkeyCommand, ICommand>(features);
+        foreach (var type in features.GetTypes().Where(type => !type.IsAbstract))
+            foreach (var handler in type.GetInterfaces().Where(item => item.IsGenericType && item.GetGenericTypeDefinition() == typeof(ICommandHandler<>)
+                && item.GenericTypeArguments[0].IsAssignableTo(typeof(IHotkeyCommand))))
+                services.AddTransient(handler, type);
 
         services.AddSingletonWithPluginForwarding<IAudioComponentConnectionVerifier, DesktopConnectionVerifier>();
         services.AddConnectionManagement();

@@ -50,6 +50,7 @@ internal sealed class SettingsComposition : IDisposable
     private readonly PluginSettingsComposition pluginSettings;
     private readonly ICommandRegistry commandRegistry;
     private readonly ICommandService commandService;
+    private readonly ValsaNia.Contracts.Features.Entitlement.IEntitlementService entitlements;
     private readonly DesktopPresetsService presets;
     private PresetsSettingsViewModel presetSettings;
     private readonly HotkeysSettingsViewModel hotkeys;
@@ -77,6 +78,7 @@ internal sealed class SettingsComposition : IDisposable
         shortcuts = services.GetRequiredService<GlobalShortcutService>();
         commandRegistry = services.GetRequiredService<ICommandRegistry>();
         commandService = services.GetRequiredService<ICommandService>();
+        entitlements = services.GetRequiredService<ValsaNia.Contracts.Features.Entitlement.IEntitlementService>();
         // Subscribing before the first RefreshShortcuts means a change to the registry during
         // construction still queues a rebuild.
         commandRegistry.Changed += CommandsChanged;
@@ -154,7 +156,8 @@ internal sealed class SettingsComposition : IDisposable
     private void LicenseChanged() => Dispatcher.UIThread.Post(() =>
     {
         presetSettings.Refresh();
-        hotkeys.Refresh();
+        // The licence may open or close hotkey commands, so the action list is rebuilt.
+        RefreshShortcuts();
         deviceSettings.RefreshAccess();
         heos.Refresh();
     });
@@ -243,7 +246,10 @@ internal sealed class SettingsComposition : IDisposable
                 () => presets.CanExecute));
         }
 
-        foreach (var command in commandRegistry.GetAllCommands().OfType<IBindableCommand>())
+        // A hotkey command that the licence gives a switched-off hotkey entitlement is not offered.
+        foreach (var command in commandRegistry.GetAllCommands().OfType<IBindableCommand>().Where(item => item is not IHotkeyCommand hotkey
+            || entitlements.GetEntitlementsOfCurrentUser().OfType<ValsaNia.Contracts.Features.Entitlement.CommandHotkeyEntitlement>()
+                .FirstOrDefault(entitlement => entitlement.CommandKey == hotkey.Key)?.Value != false))
         {
             actions.Add(new(
                 "command:" + command.Id,

@@ -46,13 +46,13 @@ internal sealed class MultiComponentInputSelectionPanelControlsFeature(
         return
         [
             new MultiComponentPanelControlEntry(
-                key: "MultiComponentInputSelection",
+                controlKey: "MultiComponentInputSelection",
                 viewModelFactory: () => new MultiComponentInputSelectionControlViewModel(
                     notificationService,
                     dispatcherService,
                     capabilitiesResolver),
-                viewFactory: () => new MultiComponentInputSelectionControl(),
-                order: 70),
+                controlFactory: () => new MultiComponentInputSelectionControl(),
+                weight: 70),
         ];
     }
 }

@@ -68,14 +68,14 @@ internal sealed class MultiComponentPlaybackPanelControlsFeature :
     return
     [
         new MultiComponentPanelControlEntry(
-            FeatureKey: "MultiComponentPlayback",
-            CreateViewModel: () =>
+            controlKey: "MultiComponentPlayback",
+            viewModelFactory: () =>
               new MultiComponentPlaybackControlViewModel(
                   _notificationService,
                   _dispatcherService,
                   _capabilitiesResolver),
-            CreateControl: () => new MultiComponentPlaybackControl(),
-            DisplayOrder: 80)
+            controlFactory: () => new MultiComponentPlaybackControl(),
+            weight: 80)
     ];
   }
 }

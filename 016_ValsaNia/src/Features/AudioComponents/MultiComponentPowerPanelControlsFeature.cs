@@ -66,14 +66,14 @@ internal sealed class MultiComponentPowerPanelControlsFeature :
     return
     [
         new MultiComponentPanelControlEntry(
-            FeatureKey: "MultiComponentPower",
-            CreateViewModel: () =>
+            controlKey: "MultiComponentPower",
+            viewModelFactory: () =>
                 new MultiComponentAmplifierPowerControlViewModel(
                     _notificationService,
                     _dispatcherService,
                     _capabilitiesResolver),
-            CreateControl: () => new MultiComponentAmplifierPowerControl(),
-            DisplayOrder: 90)
+            controlFactory: () => new MultiComponentAmplifierPowerControl(),
+            weight: 90)
     ];
   }
 }

@@ -67,15 +67,15 @@ internal sealed class MultiComponentPresetPanelControlsFeature :
     return
     [
         new MultiComponentPanelControlEntry(
-            FeatureKey: "MultiComponentPresets",
-            CreateViewModel: () =>
+            controlKey: "MultiComponentPresets",
+            viewModelFactory: () =>
               new MultiComponentPresetControlViewModel(
                   _notificationService,
                   _dispatcherService,
                   _capabilitiesResolver),
 
-            CreateControl: () => new MultiComponentPresetControl(),
-            DisplayOrder: 75)
+            controlFactory: () => new MultiComponentPresetControl(),
+            weight: 75)
     ];
   }
 }

@@ -71,15 +71,15 @@ internal sealed class MultiComponentVolumePanelControlsFeature :
     return
     [
         new MultiComponentPanelControlEntry(
-            FeatureKey: "MultiComponentVolume",
-            CreateViewModel: () =>
+            controlKey: "MultiComponentVolume",
+            viewModelFactory: () =>
                 new MultiComponentAmplifierVolumeControlViewModel(
                     _notificationService,
                     _dispatcherService,
                     _capabilitiesResolver,
                     _safeVolumeAdjustmentService),
-            CreateControl: () => new MultiComponentAmplifierVolumeControl(),
-            DisplayOrder: 100)
+            controlFactory: () => new MultiComponentAmplifierVolumeControl(),
+            weight: 100)
     ];
   }
 }

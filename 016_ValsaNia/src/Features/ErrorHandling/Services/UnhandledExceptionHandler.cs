@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using ValsaNia.Contracts.Features.ErrorHandling;
 using ValsaNia.Features.ErrorHandling.Controls;
+using ValsaNia.Infrastructure;
 
 namespace ValsaNia.Features.ErrorHandling.Services;
 

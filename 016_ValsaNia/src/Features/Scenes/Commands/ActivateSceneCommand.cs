@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using ValsaNia.Contracts.Features;
 using ValsaNia.Contracts.Features.Commands;
 using ValsaNia.Contracts.Features.Hotkeys;
 using ValsaNia.Contracts.Features.Scenes;
@@ -43,7 +44,7 @@ internal class ActivateSceneCommandHandler : ICommandHandler<ActivateSceneComman
         _scenesService = scenesService;
     }
 
-    public async Task Handle(ActivateSceneCommand command)
+    public async Task<IOperationResult> Handle(ActivateSceneCommand command)
     {
         var scenes = _scenesService.GetScenes();
         // A scene deleted since the hotkey was bound is silently skipped.
@@ -64,5 +65,7 @@ internal class ActivateSceneCommandHandler : ICommandHandler<ActivateSceneComman
                 });
             }
         }
+
+        return OperationResult.Success();
     }
 }

@@ -194,8 +194,8 @@ internal class ScenesService : IScenesService
         {
             foreach (var id in audioComponentIds)
             {
-                var registration = _audioComponentRegistry.GetRegistrationById(id);
-                var component = await _audioComponentManager.AcquireAsync(registration);
+                var registration = _audioComponentRegistry.FindRegistrationById(id);
+                var component = await _audioComponentManager.AcquireAsync(registration, "ScenesService");
                 // Connects only components that are not already connected; each is awaited in
                 // turn, so devices connect one after another.
                 if (component.Status != AudioComponentStatus.Connected)
@@ -235,7 +235,7 @@ internal class ScenesService : IScenesService
             // Release each acquired component only once
             foreach (var component in audioComponents)
             {
-                _audioComponentManager.Release(component.Id);
+                _audioComponentManager.Release(component.Id, "ScenesService");
             }
         }
     }

@@ -2,6 +2,7 @@ using ValsaNia.Contracts.Features.Settings;
 using ValsaNia.Features.Plugins.Services;
 using ValsaNia.Features.Settings.Services;
 using ValsaNia.Infrastructure;
+using ValsaNia.Desktop.Platform;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ValsaNia.Features.Settings.Infrastructure;
@@ -15,7 +16,8 @@ public class SettingsServicesRegistrations : IServiceRegistration
     public void AddServices(ServiceCollection services)
     {
         // User settings - singleton
-        services.AddSingletonWithPluginForwarding<IUserSettings, UserSettings>();
+        services.AddSingletonWithPluginForwarding<IUserSettings>(new JsonUserSettings(Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValsaNia", "settings.json")));
 
         // Settings tab registry - singleton
         services.AddSingletonWithPluginForwarding<ISettingsTabRegistry, SettingsTabRegistry>();

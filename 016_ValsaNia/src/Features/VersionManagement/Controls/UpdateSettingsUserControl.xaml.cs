@@ -1,4 +1,5 @@
 using ValsaNia.Features.VersionManagement;
+using ValsaNia.Features.ApplicationUpdates.Services;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Diagnostics;
