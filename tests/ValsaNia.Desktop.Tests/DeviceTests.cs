@@ -25,7 +25,7 @@ public class DeviceTests
         var devices = services.GetRequiredService<DesktopDeviceService>();
         var found = await devices.Ecosystems.IdentifyAsync(DesktopEcosystem.BluOS.Id, $"127.0.0.1:{port}", CancellationToken.None);
         var favorite = new FavoriteDevice(Guid.NewGuid().ToString(), found.Provider.ProviderId, found.DisplayName, found.ComponentTypes,
-            found.BrandName, found.ModelName, "", found.MacAddress!, found.HostName, 0, maxVolume: -10);
+            found.BrandName, found.ModelName, "", found.MacAddress!, found.HostName, 0);
         await services.GetRequiredService<IFavoriteDevicesService>().AddFavoriteDevice(favorite);
         devices.Start();
         await devices.ConnectFavoriteAsync(favorite, applyPlayerPreferences: false);
@@ -43,6 +43,11 @@ public class DeviceTests
         Assert.NotEqual(muted, devices.State.Amplifier.Controls!.VolumeCard.IsMuted);
         Assert.Equal("", devices.State.Message);
         for (var i = 0; i < 50 && !workspace.Mute.CanExecute(null); i++) await Task.Delay(100);
+        // A saved device without a volume limit steps too: no limit means no ceiling.
+        var volume = devices.State.Amplifier.Controls!.VolumeDb;
+        workspace.VolumeUp.Execute(null);
+        for (var i = 0; i < 50 && devices.State.Amplifier.Controls!.VolumeDb == volume; i++) await Task.Delay(100);
+        Assert.True(devices.State.Amplifier.Controls!.VolumeDb > volume, devices.State.Message);
         await devices.StopAsync();
         Assert.DoesNotContain(services.GetRequiredService<IAudioComponentManager>().ActiveComponents ?? [], component => component.Id == favorite.Id);
     }
