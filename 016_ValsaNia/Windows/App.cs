@@ -34,6 +34,16 @@ public class App : Application
         var services = Services.Value;
         await ApplicationBootstrapper.BootstrapAsync(services);
 
+        // The first start runs the setup wizard; it ends the program when the terms or a licence are missing.
+        var setupWizard = services.GetRequiredService<Features.SetupWizard.ISetupWizardFeature>();
+        if (!setupWizard.HasCompletedWizard())
+        {
+            splash.Hide();
+            setupWizard.ShowWizardWithoutOwner();
+            if (!setupWizard.HasCompletedWizard())
+                return;
+        }
+
         var mainWindow = new MainWindow(services);
         mainWindow.Closed += (_, _) => Shutdown();
         MainWindow = mainWindow;

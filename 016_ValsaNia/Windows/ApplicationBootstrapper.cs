@@ -3,13 +3,15 @@ using Microsoft.Extensions.DependencyInjection;
 using ValsaNia.Contracts.Features;
 using ValsaNia.Contracts.Features.ApplicationFeatures;
 using ValsaNia.Contracts.Infrastructure.Plugins;
+using ValsaNia.Features.Entitlement.Services;
+using ValsaNia.Features.LicenseManagement.Services;
 using ValsaNia.Features.Plugins.Services;
 
 namespace ValsaNia.Infrastructure;
 
 /// <summary>
 /// Starts the Windows program's parts in phases (announced to the splash window): loads the plug-ins for the
-/// Windows platform from &lt;program folder&gt;/Plugins, then onboards every feature.
+/// Windows platform from &lt;program folder&gt;/Plugins (after the licence is restored), then onboards every feature.
 /// </summary>
 internal static class ApplicationBootstrapper
 {
@@ -17,10 +19,13 @@ internal static class ApplicationBootstrapper
 
     public static async Task BootstrapAsync(IServiceProvider services)
     {
+        // The licence is restored before entitlements are rebuilt and plug-ins load, so plug-in features see it.
+        OnBootstrapPhaseStarted?.Invoke("Checking licence");
+        await services.GetRequiredService<ILicenseManagementService>().RestoreAsync();
+        await services.GetRequiredService<IInternalEntitlementService>().RebuildEntitlementsListForCurrentUser();
+
         OnBootstrapPhaseStarted?.Invoke("Loading plug-ins");
-        var options = new PluginLoadOptions(Path.Combine(AppContext.BaseDirectory, "Plugins")) { Platform = ApplicationPlatform.Windows };
-        var pluginManager = new PluginManager(services, options, new DefaultPluginAssemblyLoader());
-        await pluginManager.LoadPlugins(phase =>
+        await services.GetRequiredService<IPluginManager>().LoadPlugins(phase =>
         {
             OnBootstrapPhaseStarted?.Invoke(phase);
             return Task.CompletedTask;
@@ -31,8 +36,12 @@ internal static class ApplicationBootstrapper
         foreach (var secondaryMode in services.GetServices<ISecondaryApplicationMode>())
             mainWindowStub.AddSecondaryMode(secondaryMode);
 
+        // Features a plug-in already activated are skipped, so none is onboarded twice (as on the desktop).
         var featureManager = services.GetRequiredService<IFeatureManager>();
         foreach (var feature in services.GetServices<IFeature>())
-            await featureManager.Onboard(feature);
+            if (!featureManager.GetAllActiveFeatures().Contains(feature))
+                await featureManager.Onboard(feature);
+
+        services.GetRequiredService<ILicenseManagementService>().StartMonitoring();
     }
 }

@@ -85,9 +85,6 @@ internal sealed class MediaBrowserHost : IDispatcherService, IGlobalExceptionHan
             host.Player = (await host.Services.GetRequiredService<IAudioComponentManager>().AcquireAsync(registration, "test"))!;
             for (var i = 0; i < 50 && host.Player.Status != AudioComponentStatus.Connected; i++)
                 await Task.Delay(100);
-            // The player's saved address keeps the stand-in's port ("127.0.0.1:port"); the stream
-            // server resolves a bare host name, as a player on BluOS's own port 11000 has.
-            ((INetworkedAudioComponent)host.Player).Hostname = "127.0.0.1";
         }
         return host;
     }

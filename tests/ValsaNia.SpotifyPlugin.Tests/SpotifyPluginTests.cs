@@ -9,7 +9,6 @@ using ValsaNia.Contracts.Features.AudioComponents.Capabilities.PlaybackPositionC
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.Queue;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.Search;
 using ValsaNia.Features.Spotify.Services;
-using ValsaNia.SpotifyPlugin.Avalonia;
 using ValsaNia.SpotifyPlugin.Features.Spotify.Controls.Settings;
 using ValsaNia.SpotifyPlugin.Features.Spotify.Services;
 
@@ -18,20 +17,16 @@ namespace ValsaNia.SpotifyPlugin.Tests;
 public class SpotifyPluginTests
 {
     [Fact]
-    public void Settings_page_links_the_account_with_a_client_id_through_the_local_callback()
+    public async Task Settings_page_links_the_account_with_a_client_id_through_the_local_callback()
     {
         using var host = new SpotifyHost();
         Assert.Equal("spotify", host.SettingsPage.Id);
-        Headless.Run(async () =>
-        {
-            var view = (SpotifySettingsView)host.SettingsPage.CreateView();
-            var model = (SpotifySettingsCardViewModel)view.DataContext!;
-            model.Activate();
-            Assert.False(model.CanConnect);
-            model.ClientId = SpotifyHost.ClientId;
-            await model.ConnectAsync();
-            Assert.Equal((true, "Connected to Spotify"), (model.IsConnected, model.StatusTitle));
-        });
+        var model = host.Model;
+        model.Activate();
+        Assert.False(model.CanConnect);
+        model.ClientId = SpotifyHost.ClientId;
+        await model.ConnectAsync();
+        Assert.Equal((true, "Connected to Spotify"), (model.IsConnected, model.StatusTitle));
         Assert.Contains(host.Api.Requests, r => r.StartsWith("POST /api/token"));
         Assert.Equal(SpotifyHost.ClientId, ((SpotifyTokens)host.Secrets["SpotifyTokens"]!).ClientId);
         Assert.IsType<SpotifyAudioComponentRegistration>(Fake.Of(host.Registry).Args("Register").Single()[0]);

@@ -1,8 +1,6 @@
 global using Xunit;
 using System.Reflection;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Headless;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -24,17 +22,6 @@ using ValsaNia.SpotifyPlugin.Features.Spotify.Controls.Settings;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ValsaNia.SpotifyPlugin.Tests;
-
-public sealed class TestApp : Application
-{
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApp>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions());
-}
-
-public static class Headless
-{
-    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(TestApp));
-    public static void Run(Func<Task> action) => Session.Dispatch(action, CancellationToken.None).Unwrap().GetAwaiter().GetResult();
-}
 
 /// <summary>
 /// Host service stand-in: records each call, answers from <see cref="Handlers"/> by method name,

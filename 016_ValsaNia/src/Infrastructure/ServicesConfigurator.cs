@@ -43,6 +43,9 @@ using Features.SystemTray;
 using Features.Telemetry;
 using Windows;
 using Desktop.Platform;
+using Core;
+using Features.LicenseManagement.Infrastructure;
+using Contracts.Infrastructure.Plugins;
 
 /// <summary>
 /// Configures the dependency injection container for the application.
@@ -108,11 +111,29 @@ internal static class ServicesConfigurator
     /// <param name="services">The service collection.</param>
     private static void AddGeneralServices(ServiceCollection services)
     {
-        services.AddSingletonWithPluginForwarding<INotificationService, NotificationService>();
+        // The consumer-neutral core (014): notifications, components, commands, features, entitlements,
+        // licences, connection management and the audio controls, as the desktop registers them.
+        services.AddCoreServices();
+        services.AddLicenseManagement(
+            _ => new Features.LicenseManagement.Services.LicenseManagementOptions(typeof(App).Assembly
+                .GetCustomAttributes<AssemblyInformationalVersionAttribute>().First().InformationalVersion),
+            p => new SettingsTrialShadow(p.GetRequiredService<Contracts.Features.Settings.IUserSettings>(), "Trial"),
+            p => new SettingsTrialShadow(p.GetRequiredService<Contracts.Features.Settings.IUserSettings>(), "BetaEvaluation"));
+        services.AddConnectionManagement();
+        services.AddSingletonWithPluginForwarding<Contracts.Features.ConnectionManagement.IConnectionRecoveryPresentation, ConnectionRecoveryPresentation>();
+        services.AddAudioComponentControls();
+        services.AddSingletonWithPluginForwarding<IGlobalExceptionHandler, GlobalExceptionHandler>();
+        services.AddSingletonWithPluginForwarding<IApplicationLifetimeService, ApplicationLifetimeService>();
+        services.AddSingletonWithPluginForwarding<IOperationFailureTracker, OperationFailureTracker>();
+        services.AddSingleton<IWindowsStartupService, WindowsStartupService>();
+        services.AddSingletonWithPluginForwarding<Contracts.Features.DevelopmentTools.IDevelopmentTools, Features.DevelopmentTools.Services.DevelopmentTools>();
+        // The Windows presets (PresetsFeature, the preset settings, the Stream Deck and scene actions) read this service.
+        services.AddSingletonWithPluginForwarding<Contracts.Features.Presets.IPresetsService, Features.Presets.Services.PresetsService>();
         services.AddSingletonWithPluginForwarding<INetworkService, NetworkService>();
         services.AddSingletonWithPluginForwarding<ISsdpDiscoveryService, SsdpDiscoveryService>();
-        services.AddSingletonWithPluginForwarding<IAudioComponentFactory, AudioComponentFactory>();
-        services.AddSingletonWithPluginForwarding<IAudioComponentManager, AudioComponentManager>();
+        // Plug-ins are deployed beside the program in Plugins/<name>/ and loaded for the Windows platform.
+        services.AddSingleton(new PluginLoadOptions(Path.Combine(AppContext.BaseDirectory, "Plugins")) { Platform = Contracts.Infrastructure.Plugins.ApplicationPlatform.Windows });
+        services.AddSingleton<IPluginAssemblyLoader, DefaultPluginAssemblyLoader>();
 
         // Transient, so every resolve gets a fresh instance holding no shared state.
         services.AddTransient<IHotkeyConfigurationService, HotkeyConfigurationService>();
@@ -137,16 +158,16 @@ internal static class ServicesConfigurator
         // instead of two independent instances.
         services.AddSingletonWithPluginForwarding<IStartupDialogQueue>(p =>
             p.GetRequiredService<StartupDialogQueue>());
+        // The Stream Deck plug-in's update notification checks the releases feed through the host.
+        services.AddSingletonWithPluginForwarding<Contracts.Features.ApplicationUpdates.IStreamDeckPluginUpdateService, Features.ApplicationUpdates.StreamDeckPluginUpdateService>();
 
         // Operational telemetry
         services.AddSingletonWithPluginForwarding<IUsageTelemetry, UsageTelemetry>();
         services.AddTransient<DeviceSettingsViewModel>();
-        services.AddSingletonWithPluginForwarding<IAudioComponentRegistry, AudioComponentRegistry>();
-        services.AddSingletonWithPluginForwarding<Contracts.Features.Ecosystems.IEcosystemRegistry,
-            EcosystemRegistry>();
+        // The favourites (014 FavoriteDevicesService) that the core's controls and connection manager read.
+        services.AddSingletonWithPluginForwarding<Contracts.Features.FavoriteDevices.IFavoriteDevicesService, Features.FavoriteDevices.Services.FavoriteDevicesService>();
+        services.AddSingletonWithPluginForwarding<Contracts.Features.FavoriteDevices.IFavoriteDeviceAddInterceptorRegistry, Features.FavoriteDevices.Services.FavoriteDeviceAddInterceptorRegistry>();
         services.AddSingleton<MusicPlayerNowPlayingControlViewModel>();
-        services.AddSingleton<IConnectionManager, ConnectionManager>();
-        services.AddSingleton<StartupDeviceDiscoveryService>();
         services.AddSingleton<QueueManagementService>();
         services.AddSingleton<ISecondaryApplicationMode, QueueManagementSecondaryMode>();
         services.AddSingleton<CrossDeviceSearchAggregator>();
@@ -154,10 +175,6 @@ internal static class ServicesConfigurator
         services.AddSingleton<FileBrowserService>();
         services.AddSingleton<BrowseSourceFavoritesService>();
         services.AddSingleton<WindowsShellIconService>();
-        services.AddSingleton<ValsaNiaStreamPlaybackRegistry>();
-        // Forwards to the concrete registration so both keys resolve the same registry instance.
-        services.AddSingletonWithPluginForwarding<IValsaNiaStreamPlaybackRegistry>(
-            p => p.GetRequiredService<ValsaNiaStreamPlaybackRegistry>());
         services.AddSingleton<LocalFileStreamServer>();
         services.AddSingleton<LocalFilePlaybackService>();
         services.AddSingleton<Features.ApplicationFeatures.Modes.IApplicationModeRegistry, ApplicationModeRegistry>();

@@ -374,6 +374,8 @@ internal sealed class LocalFileStreamServer : IDisposable
     private static async Task<IPAddress> ResolveLocalAddressForTargetAsync(string targetHost,
         CancellationToken cancellationToken)
     {
+        // A device saved with its port ("host:port") is resolved by its host.
+        if (Uri.TryCreate("http://" + targetHost, UriKind.Absolute, out Uri? target)) targetHost = target.IdnHost;
         IPAddress[] targetAddresses = await Dns.GetHostAddressesAsync(targetHost, cancellationToken)
             .ConfigureAwait(false);
         // IPv4 is preferred when the host resolves to both families; an empty result throws

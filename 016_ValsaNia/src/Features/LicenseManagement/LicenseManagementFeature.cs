@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using ValsaNia.Contracts.Features;
 using ValsaNia.Features.Settings.Services;
-using ValsaNia.Utility.Files;
 using ValsaNia.Features.LicenseManagement.Services;
 using ValsaNia.Features.LicenseManagement.Controls;
 using System.Windows.Controls;
@@ -48,7 +47,7 @@ internal class LicenseManagementFeature : IFeature, INotificationListner<License
 
         // Registered in the constructor, not in ActivateAsync, so license updates are tracked even
         // before the feature is activated.
-        notificationService.RegisterListener(this, listenToAllNotifications: true);
+        notificationService.RegisterListener(this, distpatchOnMainThread: true);
     }
 
     public string DisplayName => "License Management";

@@ -3,11 +3,9 @@ using ValsaNia.Contracts.Features.AudioComponents.Capabilities.InputSelection;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.SoundControl;
 using ValsaNia.Contracts.Features.Commands;
 using ValsaNia.Controls.AudioComponents.ControlCard;
-using ValsaNia.Contracts.Features.Commands.Infrastructure;
 using ValsaNia.Features.AudioComponents.Commands;
 using ValsaNia.Features.AudioComponents.Services;
 using ValsaNia.Features.Plugins.Services;
-using ValsaNia.Features.Scenes.Components;
 using ValsaNia.Infrastructure;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
@@ -46,12 +44,12 @@ public class AudioComponentsServiceRegistration : IServiceRegistration
         // One keyed, shared AudioComponentController per component type; IAudioComponentController resolves
         // to that shared instance for the same key.
         services.AddKeyedSingleton<AudioComponentController>(AudioComponentType.Amplifier);
-        services.AddKeyedSingleton<AudioComponentController>(AudioComponentType.MediaPlayer);
+        services.AddKeyedSingleton<AudioComponentController>(AudioComponentType.MusicPlayer);
         
         // Transient applies only to this forwarding lambda, which hands back the shared keyed
         // singleton. The lambda passes its own key o through, so each key here needs a matching
         // AudioComponentController registration above, or GetRequiredKeyedService throws.
-        services.AddKeyedTransient<IAudioComponentController>(AudioComponentType.MediaPlayer, (p, o) => p.GetRequiredKeyedService<AudioComponentController>(o));
+        services.AddKeyedTransient<IAudioComponentController>(AudioComponentType.MusicPlayer, (p, o) => p.GetRequiredKeyedService<AudioComponentController>(o));
         services.AddKeyedTransient<IAudioComponentController>(AudioComponentType.Amplifier, (p, o) => p.GetRequiredKeyedService<AudioComponentController>(o));
         
         services.AddSingletonWithPluginForwarding<IControlledAudioComponentSelectionService, ControlledAudioComponentSelectionService>();

@@ -36,8 +36,8 @@ internal class AudioComponentControlCardService : IAudioComponentControlCardServ
 
         _notificationService.Notify(new AudioControlCardControlsChangedNotification(
             componentId: entry.Component.Id,
-            addedEntries: [entry],
-            removedEntryControlKeys: Array.Empty<string>()));
+            newEntries: [entry],
+            removedControlKeys: Array.Empty<string>()));
     }
 
     /// <summary>
@@ -59,8 +59,8 @@ internal class AudioComponentControlCardService : IAudioComponentControlCardServ
 
         _notificationService.Notify(new AudioControlCardControlsChangedNotification(
             componentId: componentId,
-            addedEntries: [],
-            removedEntryControlKeys: [controlKey]));
+            newEntries: [],
+            removedControlKeys: [controlKey]));
     }
 
     /// <summary>

@@ -3,7 +3,6 @@ using ValsaNia.Features.LicenseManagement.Controls;
 using ValsaNia.Features.LicenseManagement.LicensesTypes;
 using ValsaNia.Features.LicenseManagement.Services;
 using ValsaNia.Features.LicenseManagement.Services.LemonSqueezy;
-using ValsaNia.Features.LicenseManagement.Settings;
 using ValsaNia.Infrastructure;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
