@@ -13,7 +13,7 @@ using ValsaNia.Contracts.Features.Theming;
 using ValsaNia.Contracts.Utilities;
 using ValsaNia.Controls;
 using ValsaNia.Features.ApplicationFeatures.Services;
-using ValsaNia.Features.Entitlement.Entitlements;
+using ValsaNia.Features.FavoriteDevices.Controls.Settings;
 using ValsaNia.Features.LicenseManagement.Services;
 using ValsaNia.Features.LicenseManagement.Services.LemonSqueezy;
 using ValsaNia.Utilities;
@@ -93,81 +93,23 @@ internal sealed class LicenseStepViewModel : WizardStepViewModel
     }
 }
 
-/// <summary>
-/// Searches the network through every active feature's discovery services and saves the chosen device as a
-/// favourite, within the number of favourite devices the licence allows.
-/// </summary>
-internal sealed class DeviceDetectionStepViewModel : WizardStepViewModel
+/// <summary>Finds devices on the network and saves the chosen one as a favourite (AddFavoriteDeviceDialogViewModel).</summary>
+internal sealed class DeviceDetectionStepViewModel(IFeatureManager featureManager, IEntitlementService entitlementService, IDispatcherService dispatcherService,
+    IFavoriteDevicesService favoriteDevicesService, IProductInformationCatalog productInformationCatalog, IExternalUrlService externalUrlService,
+    IUsageTelemetry usageTelemetry) : WizardStepViewModel
 {
-    private readonly IFeatureManager _featureManager;
-    private readonly IEntitlementService _entitlementService;
-    private readonly IDispatcherService _dispatcherService;
-    private readonly IFavoriteDevicesService _favoriteDevicesService;
-    private readonly IProductInformationCatalog _productInformationCatalog;
-    private readonly IUsageTelemetry _usageTelemetry;
-    private CancellationTokenSource? _discovery;
-    private AudioComponentRegistration? _selectedDevice;
-    private string _status = "";
-
-    public DeviceDetectionStepViewModel(IFeatureManager featureManager, IEntitlementService entitlementService, IDispatcherService dispatcherService,
-        IFavoriteDevicesService favoriteDevicesService, IProductInformationCatalog productInformationCatalog, IExternalUrlService externalUrlService,
-        IUsageTelemetry usageTelemetry)
-    {
-        _featureManager = featureManager;
-        _entitlementService = entitlementService;
-        _dispatcherService = dispatcherService;
-        _favoriteDevicesService = favoriteDevicesService;
-        _productInformationCatalog = productInformationCatalog;
-        _usageTelemetry = usageTelemetry;
-        AddDeviceCommand = new AsyncRelayCommand(AddSelectedDeviceAsync, () => SelectedDevice is not null);
-    }
-
     public override string Title => "Devices";
     public override string Description => "HiFi Control searches your network. Choose a device and add it to your devices.";
     public override string WelcomeStepDescription => "Find your devices";
-    public ObservableCollection<AudioComponentRegistration> FoundDevices { get; } = [];
-    public AudioComponentRegistration? SelectedDevice { get => _selectedDevice; set => SetField(ref _selectedDevice, value); }
-    public string Status { get => _status; private set => SetField(ref _status, value); }
-    public string SavedDevices => string.Join(", ", _favoriteDevicesService.GetFavoriteDevices().Select(device => device.DisplayName));
-    public ICommand AddDeviceCommand { get; }
+    public AddFavoriteDeviceDialogViewModel Devices { get; } =
+        new(featureManager, entitlementService, dispatcherService, favoriteDevicesService, productInformationCatalog, usageTelemetry);
 
-    public override void OnEnter()
-    {
-        _discovery = new CancellationTokenSource();
-        FoundDevices.Clear();
-        Status = "Searching...";
-        OnPropertyChanged(nameof(SavedDevices));
-        var services = _featureManager.GetAllActiveFeatures().OfType<IProvideDiscoveryServices>().SelectMany(feature => feature.GetAllAudioComponentDiscoveryServices());
-        foreach (var service in services)
-            _ = service.StartNewDiscoveryAsync(
-                (_, registration) => _dispatcherService.InvokeAsync(() => FoundDevices.Add(registration)),
-                _ => _dispatcherService.InvokeAsync(() => Status = $"{FoundDevices.Count} device(s) found."),
-                _discovery.Token);
-    }
+    public override void OnEnter() => Devices.StartDiscovery();
 
     public override Task OnLeave()
     {
-        _discovery?.Cancel();
+        Devices.StopDiscovery();
         return Task.CompletedTask;
-    }
-
-    private async Task AddSelectedDeviceAsync()
-    {
-        var device = SelectedDevice!;
-        var maximum = _entitlementService.HasEntitlement<MaxNofFavoriteDevicesEntitlement>() ? _entitlementService.GetEntitlement<MaxNofFavoriteDevicesEntitlement>().Value : 0;
-        if (_favoriteDevicesService.GetFavoriteDevices().Length >= maximum)
-        {
-            Status = $"Your license allows {maximum} device(s).";
-            return;
-        }
-
-        var imageUrl = _productInformationCatalog.FindProductInformation(device.BrandName, device.ModelName)?.ProductImageUrl;
-        var image = string.IsNullOrEmpty(imageUrl) ? null : (await ImageHelper.DownloadImageWithBase64Async(imageUrl)).Base64;
-        await _favoriteDevicesService.AddFavoriteDevice(new FavoriteDevice(Guid.NewGuid().ToString(), device.Provider.ProviderId, device.DisplayName,
-            device.ComponentTypes, device.BrandName, device.ModelName, image ?? "", device.MacAddress ?? "", device.HostName, 0));
-        _usageTelemetry.Track("setup-wizard", "device_added", device.BrandName);
-        Status = $"{device.DisplayName} added.";
-        OnPropertyChanged(nameof(SavedDevices));
     }
 }
 
@@ -218,10 +160,7 @@ internal sealed class LicenseStepControl : UserControl
 
 internal sealed class DeviceDetectionStepControl : UserControl
 {
-    public DeviceDetectionStepControl() =>
-        Content = Stack(Text("Status"),
-            Bind(Bind(new ListBox { DisplayMemberPath = "DisplayName", Height = 160 }, ItemsControl.ItemsSourceProperty, "FoundDevices"), System.Windows.Controls.Primitives.Selector.SelectedItemProperty, "SelectedDevice"),
-            Button("Add device", "AddDeviceCommand"), Text("SavedDevices"));
+    public DeviceDetectionStepControl() => Content = Bind(AddFavoriteDeviceDialog.CreatePanel(), DataContextProperty, "Devices");
 }
 
 internal sealed class WindowsStartupStepControl : UserControl

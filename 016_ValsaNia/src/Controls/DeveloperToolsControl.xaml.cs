@@ -6,7 +6,7 @@ using System.Windows.Input;
 using ValsaNia.Contracts.Features;
 using ValsaNia.Contracts.Features.ApplicationFeatures;
 using ValsaNia.Contracts.Features.DevelopmentTools;
-using ValsaNia.Features.DevelopmentTools.UI;
+using ValsaNia.Features.DevelopmentTools.Controls;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ValsaNia.Controls;

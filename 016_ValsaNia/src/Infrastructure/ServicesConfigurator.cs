@@ -126,7 +126,12 @@ internal static class ServicesConfigurator
         services.AddSingletonWithPluginForwarding<IApplicationLifetimeService, ApplicationLifetimeService>();
         services.AddSingletonWithPluginForwarding<IOperationFailureTracker, OperationFailureTracker>();
         services.AddSingleton<IWindowsStartupService, WindowsStartupService>();
-        services.AddSingletonWithPluginForwarding<Contracts.Features.DevelopmentTools.IDevelopmentTools, Features.DevelopmentTools.Services.DevelopmentTools>();
+        // Updates: the version service (both generations of its interface), the installer and the shutdown context it marks.
+        services.AddSingleton<Features.ApplicationUpdates.VersionManagementService>();
+        services.AddSingleton<Features.ApplicationUpdates.Services.IVersionManagementService>(p => p.GetRequiredService<Features.ApplicationUpdates.VersionManagementService>());
+        services.AddSingleton<Features.VersionManagement.IVersionManagementService>(p => p.GetRequiredService<Features.ApplicationUpdates.VersionManagementService>());
+        services.AddSingleton<Features.ApplicationUpdates.Services.IUpdateInstallerService, Features.ApplicationUpdates.Services.UpdateInstallerService>();
+        services.AddSingleton<ApplicationShutdownContext>();
         // The Windows presets (PresetsFeature, the preset settings, the Stream Deck and scene actions) read this service.
         services.AddSingletonWithPluginForwarding<Contracts.Features.Presets.IPresetsService, Features.Presets.Services.PresetsService>();
         services.AddSingletonWithPluginForwarding<INetworkService, NetworkService>();
@@ -164,9 +169,6 @@ internal static class ServicesConfigurator
         // Operational telemetry
         services.AddSingletonWithPluginForwarding<IUsageTelemetry, UsageTelemetry>();
         services.AddTransient<DeviceSettingsViewModel>();
-        // The favourites (014 FavoriteDevicesService) that the core's controls and connection manager read.
-        services.AddSingletonWithPluginForwarding<Contracts.Features.FavoriteDevices.IFavoriteDevicesService, Features.FavoriteDevices.Services.FavoriteDevicesService>();
-        services.AddSingletonWithPluginForwarding<Contracts.Features.FavoriteDevices.IFavoriteDeviceAddInterceptorRegistry, Features.FavoriteDevices.Services.FavoriteDeviceAddInterceptorRegistry>();
         services.AddSingleton<MusicPlayerNowPlayingControlViewModel>();
         services.AddSingleton<QueueManagementService>();
         services.AddSingleton<ISecondaryApplicationMode, QueueManagementSecondaryMode>();
@@ -182,6 +184,7 @@ internal static class ServicesConfigurator
         services.AddSingletonWithPluginForwarding<Contracts.Features.ApplicationFeatures.ISecondaryModeActivationService, SecondaryModeActivationService>();
 
         services.AddTransient<AudioControlPaneViewModel>();
+        services.AddTransient<Features.ApplicationFeatures.UI.GeneralSettingsUserControlViewModel>();
 
         services.AddSingleton<MainWindowViewModel>();
     }

@@ -7,6 +7,7 @@ using ValsaNia.Contracts.Features.AudioComponents.Capabilities.PlaybackControl;
 using ValsaNia.Contracts.Features.ErrorHandling;
 using ValsaNia.Contracts.Features.Settings;
 using ValsaNia.Contracts.Infrastructure.Notifications;
+using ValsaNia.Features.ApplicationFeatures.Controls;
 using ValsaNia.Features.ApplicationFeatures.UI;
 using ValsaNia.Features.ApplicationUpdates.Services;
 using ValsaNia.Features.AudioComponents.Notifications;
@@ -71,7 +72,7 @@ public class MainApplicationFeatures : IFeature, INotificationListner<AudioCompo
             "about",
             -1,
             new AboutSettingsUserControl(
-                _services.GetRequiredService<IVersionManagementService>(),
+                _services.GetRequiredService<VersionManagement.IVersionManagementService>(),
                 _services.GetRequiredService<IServiceProvider>(),
                 _services.GetRequiredService<IExternalUrlService>(),
                 _services.GetRequiredService<IUserIdentityService>(),
@@ -100,7 +101,7 @@ public class MainApplicationFeatures : IFeature, INotificationListner<AudioCompo
 
         // Only player switches are handled; any other component type changing leaves playback
         // untouched.
-        if (notification.Sender.ComponentType != AudioComponentType.Player)
+        if (notification.Sender.ComponentType != AudioComponentType.MusicPlayer)
             return;
 
         // Settings are stored as strings; only the exact text "True" enables the option, so "true"

@@ -77,7 +77,7 @@ internal class VersionManagementFeature : IFeature
         icon,
         "Updates",
         "updates",
-        order: -2,
+        weight: -2,
         userControl);
 
     return Task.CompletedTask;

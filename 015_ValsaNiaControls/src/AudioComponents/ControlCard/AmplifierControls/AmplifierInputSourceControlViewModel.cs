@@ -16,7 +16,7 @@ namespace ValsaNia.Controls.AudioComponents.ControlCard.AmplifierControls;
 /// Lists the amplifier's input sources in the user's saved order with hidden ones removed, and
 /// switches the active source.
 /// </summary>
-public class AmplifierInputSourceControlViewModel : ControlCardControlViewModelBase,
+public class AmplifierInputSourceControlViewModel : ControlCardControlViewModelBase, IControlCardControlViewModel,
     ValsaNia.Contracts.Infrastructure.Notifications.INotificationListner<InputSelectionChangedNotification>
 {
     private readonly ValsaNia.Contracts.Features.ApplicationFeatures.IDispatcherService _dispatcherService;

@@ -17,7 +17,7 @@ namespace ValsaNia.Controls.AudioComponents.ControlCard.MusicPlayerControls;
 /// Card for the attached player's upcoming queue. It stays collapsed whenever the component offers
 /// no queue capability.
 /// </summary>
-public class MusicPlayerUpNextControlViewModel : ControlCardControlViewModelBase,
+public class MusicPlayerUpNextControlViewModel : ControlCardControlViewModelBase, IControlCardControlViewModel,
 	ValsaNia.Contracts.Infrastructure.Notifications.INotificationListner<QueueChangedNotification>,
     ValsaNia.Contracts.Infrastructure.Notifications.INotificationListner<ValsaNiaStreamPlaybackEndedNotification>
 {

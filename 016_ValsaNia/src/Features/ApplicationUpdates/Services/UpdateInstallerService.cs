@@ -91,7 +91,7 @@ internal class UpdateInstallerService : IUpdateInstallerService
         _userSettings.SetValue("PendingUpdateInstallerPath", installerFilePath);
 
         var previousShutdownReason = _shutdownContext.Reason;
-        _shutdownContext.Reason = ApplicationShutdownReason.Restart;
+        _shutdownContext.Reason = ApplicationShutdownReason.UpdateInstallation;
 
         try
         {
@@ -105,7 +105,7 @@ internal class UpdateInstallerService : IUpdateInstallerService
         }
         catch
         {
-            if (_shutdownContext.Reason == ApplicationShutdownReason.Restart)
+            if (_shutdownContext.Reason == ApplicationShutdownReason.UpdateInstallation)
             {
                 _shutdownContext.Reason = previousShutdownReason;
             }

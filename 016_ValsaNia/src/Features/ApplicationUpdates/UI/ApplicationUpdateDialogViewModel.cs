@@ -89,7 +89,7 @@ namespace ValsaNia.Features.ApplicationUpdates.UI
             RefreshReleaseList();
             // Telemetry records whether the dialog appeared on its own at startup or was opened by
             // the user.
-            _usageTelemetry.Track("application-updates", openedAutomatically ? "notification-shown" : "opened", surface: openedAutomatically ? "Startup" : "UserInterface");
+            _usageTelemetry.Track("application-updates", openedAutomatically ? "notification-shown" : "opened", source: openedAutomatically ? "Startup" : "UserInterface");
         }
 
         public string CurrentVersionDisplay { get; }
@@ -276,7 +276,7 @@ namespace ValsaNia.Features.ApplicationUpdates.UI
             // IsDownloading is set last, after the progress state resets, so the UI never shows
             // stale percentages.
             IsDownloading = true;
-            _usageTelemetry.Track("application-updates", "download-clicked", surface: "UserInterface");
+            _usageTelemetry.Track("application-updates", "download-clicked", source: "UserInterface");
             // Tells the catch blocks whether a failure hit the download or the installer start, so
             // telemetry can name it.
             bool downloadCompleted = false;
@@ -294,11 +294,11 @@ namespace ValsaNia.Features.ApplicationUpdates.UI
                 string installerPath = await _updateInstallerService.DownloadInstallerAsync(
                     _latestDownloadUrl, progress, _downloadCts.Token);
                 downloadCompleted = true;
-                _usageTelemetry.Track("application-updates", "download-completed", outcome: "succeeded");
+                _usageTelemetry.Track("application-updates", "download-completed", result: "succeeded");
 
                 DownloadStatusText = "Starting installer...";
                 _updateInstallerService.StartInstallerAndTrackForCleanup(installerPath);
-                _usageTelemetry.Track("application-updates", "installer-started", outcome: "succeeded");
+                _usageTelemetry.Track("application-updates", "installer-started", result: "succeeded");
 
                 // After the installer starts, a further command is run by id.
                 await this._commandService.ExecuteCommand("C4BB52B3-4DAE-4347-B661-EBC05A4214B4");
@@ -309,7 +309,7 @@ namespace ValsaNia.Features.ApplicationUpdates.UI
                 _usageTelemetry.Track(
                     "application-updates",
                     downloadCompleted ? "installer-failed" : "download-canceled",
-                    outcome: "canceled");
+                    result: "canceled");
                 DownloadStatusText = string.Empty;
             }
             catch (Exception ex)
@@ -317,7 +317,7 @@ namespace ValsaNia.Features.ApplicationUpdates.UI
                 _usageTelemetry.Track(
                     "application-updates",
                     downloadCompleted ? "installer-failed" : "download-failed",
-                    outcome: "failed");
+                    result: "failed");
                 ErrorMessage = $"Failed to download update: {ex.Message}";
             }
             finally

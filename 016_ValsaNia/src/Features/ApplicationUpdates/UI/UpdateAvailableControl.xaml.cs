@@ -85,7 +85,7 @@ public partial class UpdateAvailableControl : UserControl, INotificationListner<
             _serviceProvider.GetRequiredService<ICommandService>(),
             _serviceProvider.GetRequiredService<IUsageTelemetry>(),
             _latestCheckResult,
-            isInitialUpdateCheck: false);
+            openedAutomatically: false);
 
         var dialog = new ApplicationUpdateDialog { DataContext = viewModel };
         var owner = Window.GetWindow(this);

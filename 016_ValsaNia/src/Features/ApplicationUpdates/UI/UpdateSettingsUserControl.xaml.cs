@@ -58,7 +58,7 @@ public partial class UpdateSettingsUserControl : UserControl
                 _commandService,
                 _usageTelemetry,
                 result,
-                isInitialUpdateCheck: false);
+                openedAutomatically: false);
 
             var dialog = new ApplicationUpdateDialog
             {

@@ -14,7 +14,7 @@ internal partial class DevelopmentToolsWindow : Window
 {
     private readonly DevelopmentToolsWindowViewModel _viewModel;
 
-    public DevelopmentToolsWindow(IAudioComponentControlCardService controlCardService, ILicenseManagementService licenseManagementService, IAudioComponentCapabilitiesProvider capabilitiesProvider)
+    public DevelopmentToolsWindow(IAudioComponentControlCardService controlCardService, ILicenseManagementService licenseManagementService, ValsaNia.Contracts.Features.AudioComponents.IAudioComponentCapabilitiesResolver capabilitiesProvider)
     {
         InitializeComponent();
 

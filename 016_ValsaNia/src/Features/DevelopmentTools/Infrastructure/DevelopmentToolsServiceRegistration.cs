@@ -1,7 +1,7 @@
 using ValsaNia.Infrastructure;
 using ValsaNia.Contracts.Features.DevelopmentTools;
 using ValsaNia.Features.DevelopmentTools.Services;
-using ValsaNia.Features.DevelopmentTools.UI;
+using ValsaNia.Features.DevelopmentTools.Controls;
 using ValsaNia.Features.Plugins.Services;
 using Microsoft.Extensions.DependencyInjection;
 

@@ -11,7 +11,7 @@ namespace ValsaNia.Features.DevelopmentTools.ViewModels;
 /// ViewModel for the Browse Capability Browser - a dev tool that visualizes
 /// the IBrowseCapability hierarchy of all active audio components.
 /// </summary>
-internal class BrowseCapabilityBrowserViewModel : Controls.BaseViewModel
+internal class BrowseCapabilityBrowserViewModel : ValsaNia.Controls.BaseViewModel
 {
     private readonly IAudioComponentManager _audioComponentManager;
     private readonly IAudioComponentCapabilitiesResolver _capabilitiesProvider;
@@ -127,7 +127,7 @@ internal class BrowseCapabilityBrowserViewModel : Controls.BaseViewModel
                 {
                     // ConfigureAwait(true) keeps the continuation on the UI thread, which is
                     // required because RootNodes and Children are bound ObservableCollections.
-                    var rootCategories = await browseCapability.GetRootCategoriesAsync().ConfigureAwait(true);
+                    var rootCategories = await browseCapability.GetRootCategoriesAsync(CancellationToken.None).ConfigureAwait(true);
 
                     foreach (var category in rootCategories)
                     {
@@ -211,7 +211,7 @@ internal class BrowseCapabilityBrowserViewModel : Controls.BaseViewModel
             // below. For example, a TotalCount of 950 yields 200 children plus "… and 750 more
             // (total: 950)".
             var result = await node.BrowseCapability
-                .BrowseAsync(node.ContainerId, 0, 200)
+                .BrowseAsync(node.ContainerId, 0, 200, CancellationToken.None)
                 .ConfigureAwait(true);
 
             foreach (var item in result.Items)
@@ -361,11 +361,8 @@ internal class BrowseCapabilityBrowserViewModel : Controls.BaseViewModel
         BrowseItemType.Album => "\uE77B",
         BrowseItemType.Track => "\uE8D6",
         BrowseItemType.Artist => "\uE8FD",
-        BrowseItemType.RadioStation => "\uEC4F",
-        BrowseItemType.PodcastEpisode => "\uEC05",
-        BrowseItemType.PodcastShow => "\uEC05",
+        BrowseItemType.Station => "\uEC4F",
         BrowseItemType.Folder => "\uF12B",
-        BrowseItemType.Source => "\uE728",
         _ => "\uE8D6"
     };
 }
