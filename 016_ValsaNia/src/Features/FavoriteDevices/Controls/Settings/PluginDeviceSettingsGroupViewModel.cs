@@ -54,7 +54,7 @@ internal sealed class PluginDeviceSettingsGroupViewModel
 
     public PluginDeviceSettingViewModel[] Fields { get; }
 
-    public bool CanEdit => Fields.Any(field => !field.IsReadOnly);
+    public bool CanEdit => Fields.Any(@field => !@field.IsReadOnly);
 
     public ICommand ApplyCommand { get; }
 	}

@@ -125,8 +125,8 @@ internal sealed class PluginDeviceSettingsViewModel
             _consumer = consumer;
 
             // Waits up to 100 polls of 100 ms, about 10 seconds, for the component to leave
-            // Starting; after that it reads settings anyway.
-            for (var attempt = 0; component.Status is AudioComponentStatus.Starting && attempt < 100; attempt++)
+            // Connecting; after that it reads settings anyway.
+            for (var attempt = 0; component.Status is AudioComponentStatus.Connecting && attempt < 100; attempt++)
                 {
                 await Task.Delay(100, lifetime.Token);
                 }
