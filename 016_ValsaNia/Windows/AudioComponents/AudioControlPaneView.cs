@@ -3,18 +3,18 @@ using System.Windows.Controls;
 namespace ValsaNia.Features.AudioComponents.Controls;
 
 /// <summary>
-/// Shows the controls of <see cref="AudioControlPaneViewModel"/> one below the other, scrolling when they do not fit.
+/// Shows the cards of <see cref="AudioControlPaneViewModel"/> (AudioComponentControlCard, whose controls can be
+/// reordered by dragging) one below the other, scrolling when they do not fit.
 /// </summary>
 internal sealed class AudioControlPaneView : UserControl
 {
     public AudioControlPaneView(AudioControlPaneViewModel viewModel)
     {
         DataContext = viewModel;
-        Content = new ScrollViewer
-        {
-            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-            Content = new ItemsControl { ItemsSource = viewModel.Controls },
-        };
+        var cards = new StackPanel();
+        foreach (var card in viewModel.Cards)
+            cards.Children.Add(new AudioComponentControlCard { DataContext = card });
+        Content = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = cards };
         _ = viewModel.RebuildAsync();
     }
 }
