@@ -118,7 +118,7 @@ public sealed class PlayerServer : IAsyncDisposable
             {
                 received = await udp.ReceiveAsync().ConfigureAwait(false);
             }
-            catch (Exception) when (!_listener.IsListening)
+            catch (Exception e) when (!_listener.IsListening || e is ObjectDisposedException)
             {
                 return;
             }
@@ -163,7 +163,7 @@ public sealed class PlayerServer : IAsyncDisposable
             {
                 context = await _listener.GetContextAsync().ConfigureAwait(false);
             }
-            catch (Exception) when (!_listener.IsListening)
+            catch (Exception e) when (!_listener.IsListening || e is ObjectDisposedException)
             {
                 return;
             }
