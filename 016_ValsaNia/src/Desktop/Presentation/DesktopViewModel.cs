@@ -6,7 +6,10 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Avalonia.Controls;
+using ValsaNia.Contracts.Features;
 using ValsaNia.Contracts.Features.ApplicationFeatures;
+using ValsaNia.Contracts.Features.Settings.Commands;
+using ICommandHandlerRegistrar = ValsaNia.Contracts.Features.Commands.ICommandHandlerRegistrar;
 using Microsoft.Extensions.DependencyInjection;
 using ValsaNia.Desktop.Devices;
 using ValsaNia.Contracts.Features.AudioComponents;
@@ -64,6 +67,14 @@ internal sealed class DesktopViewModel : INotifyPropertyChanged, IDisposable
             _recovery = services.GetRequiredService<DesktopConnectionRecoveryPresentation>();
             _recovery.Changed += Notify;
             _recovery.OpenSettingsRequested += OpenDeviceSettings;
+            // Components ask for their settings page (e.g. an online music service's own page)
+            // through ShowSettingsCommand.
+            services.GetRequiredService<ICommandHandlerRegistrar>().RegisterHandler(new ShowSettingsCommand().Id, async command =>
+            {
+                var show = (ShowSettingsCommand)command;
+                await _dispatcher.InvokeAsync(() => Navigation.Navigate(new NavigationLocation(show.OpenTab ?? "general", show.ContextId)));
+                return OperationResult.Success();
+            });
         }
         // _state is set before the commands and selectors are built because their CanExecute
         // lambdas and the card getters read Amplifier and Player from it.
