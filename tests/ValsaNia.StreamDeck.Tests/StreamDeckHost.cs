@@ -8,6 +8,9 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using ValsaNia.Contracts.Features;
 using ValsaNia.Contracts.Features.AudioComponents;
+using ValsaNia.Contracts.Features.AudioComponents.Capabilities.DiracPresetSelection;
+using ValsaNia.Contracts.Features.AudioComponents.Capabilities.InputSelection;
+using ValsaNia.Contracts.Features.AudioComponents.Capabilities.PlaybackControl;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.SoundControl;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.VolumeControl;
 using ValsaNia.Contracts.Features.Commands;
@@ -31,6 +34,8 @@ internal sealed class StreamDeckHost : INotificationService, ICommandService, IU
     private readonly Dictionary<string, string> _settings = [];
     private IFeature _feature = null!;
     public TestAmplifier Amplifier { get; } = new();
+    /// <summary>Commands and presets run, by id, with the source.</summary>
+    public List<string> Executed { get; } = [];
     public IServiceProvider Services { get; private set; } = null!;
     public int Port { get; } = FreePort();
 
@@ -79,7 +84,7 @@ internal sealed class StreamDeckHost : INotificationService, ICommandService, IU
     public void UnregisterListener(INotificationListner listener) { }
     public Task Notify(INotification notification) => Task.CompletedTask;
     public Task<bool> ExecuteCommand<TCommand>(TCommand command) where TCommand : ICommand => Task.FromResult(true);
-    public Task<bool> ExecuteCommand<TCommand>(TCommand command, CommandInvocationSource source) where TCommand : ICommand => Task.FromResult(true);
+    public Task<bool> ExecuteCommand<TCommand>(TCommand command, CommandInvocationSource source) where TCommand : ICommand { Executed.Add($"{command.Id} {source}"); return Task.FromResult(true); }
     public Task<bool> ExecuteCommand(string commandId) => Task.FromResult(true);
     public Task<bool> ExecuteCommand(string commandId, CommandInvocationSource source) => Task.FromResult(true);
     public event UserSettingChangedEvent? OnUserSettingChanged;
@@ -114,7 +119,7 @@ internal sealed class StreamDeckHost : INotificationService, ICommandService, IU
         var volume = (IVolumeControlCapability)audioComponent;
         return await AdjustVolumeDb(audioComponent, db - (await volume.GetVolume()).Decibel) with { RequestedDb = db };
     }
-    public ICommand CreateSetValueCommand(IAudioComponent component, AudioComponentType componentType, string controlId, double value, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+    public ICommand CreateSetValueCommand(IAudioComponent component, AudioComponentType componentType, string controlId, double value, CancellationToken cancellationToken = default) => new SoundCommand($"{component.Id}/{componentType}/{controlId}={value}");
     public ICommand CreateSetChoiceCommand(IAudioComponent component, AudioComponentType componentType, string controlId, string optionId, CancellationToken cancellationToken = default, bool requireActiveTarget = false) => throw new NotSupportedException();
     public ICommand CreateAdjustValueCommand(IAudioComponent component, AudioComponentType componentType, string controlId, int steps, bool requireActiveTarget = false) => throw new NotSupportedException();
     public ICommand CreateToggleCommand(IAudioComponent component, AudioComponentType componentType, string controlId, bool requireActiveTarget = false) => throw new NotSupportedException();
@@ -124,13 +129,33 @@ internal sealed class StreamDeckHost : INotificationService, ICommandService, IU
     public void AddPreset(Preset preset) { }
     public void UpdatePreset(Preset preset) { }
     public void RemovePreset(string id) { }
-    public Task<PresetExecutionResult> ExecutePreset(Preset preset) => Task.FromResult(PresetExecutionResult.Success);
+    public Task<PresetExecutionResult> ExecutePreset(Preset preset) { Executed.Add(preset.Id); return Task.FromResult(PresetExecutionResult.Success); }
     public Task<PresetExecutionResult> ExecuteSoundControls(Preset preset) => Task.FromResult(PresetExecutionResult.Success);
+    private sealed record SoundCommand(string Id) : ICommand { public string DisplayName => Id; }
 }
 
-/// <summary>A connected amplifier with a volume in decibels and a mute switch.</summary>
-internal sealed class TestAmplifier : IAudioComponent, IVolumeControlCapability
+/// <summary>A connected amplifier with a volume in decibels and a mute switch, a player, inputs, Dirac profiles and a bass control.</summary>
+internal sealed class TestAmplifier : IAudioComponent, IVolumeControlCapability, IPlaybackControlCapability,
+    IInputSelectionCapability, IDiracProfileCapability, ISoundControlCapability
 {
+    public List<string> Calls { get; } = [];
+    public string InputId { get; private set; } = "cd";
+    public string ActiveDirac { get; private set; } = "flat";
+    private Task Call(string name) { Calls.Add(name); return Task.CompletedTask; }
+    public Task Play() => Call("play");
+    public Task Pause() => Call("pause");
+    public Task Stop() => Call("stop");
+    public Task NextTrack() => Call("next");
+    public Task PreviousTrack() => Call("previous");
+    public Task<AmpSource[]> GetInputSources() => Task.FromResult<AmpSource[]>([new("cd", "CD", null), new("tv", "TV", null)]);
+    public Task<string> GetActiveInputSourceId() => Task.FromResult(InputId);
+    public Task<OperationResult> SetActiveInputSourceById(string inputId) { InputId = inputId; return Task.FromResult(OperationResult.Success()); }
+    public Task<IReadOnlyList<DiracProfile>> GetProfiles() =>
+        Task.FromResult<IReadOnlyList<DiracProfile>>([new("Flat", "flat", ActiveDirac == "flat"), new("Movie", "movie", ActiveDirac == "movie")]);
+    public Task<OperationResult> SelectProfile(string profileValue) { ActiveDirac = profileValue; return Task.FromResult(OperationResult.Success()); }
+    public Task<IReadOnlyList<SoundControl>> GetSoundControls(CancellationToken cancellationToken = default) =>
+        Task.FromResult<IReadOnlyList<SoundControl>>([new("bass", "Bass", SoundControlKind.Range, 2, -6, 6, CommonType: SoundControlCommonType.Bass)]);
+    public Task SetSoundControlValue(string controlId, double value, CancellationToken cancellationToken = default) => throw new NotSupportedException();
     public double Decibel { get; private set; } = -40;
     public bool IsMuted { get; private set; }
     public string Id => "amp-1";

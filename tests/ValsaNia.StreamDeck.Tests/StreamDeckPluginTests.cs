@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json;
 using Xunit;
 using ValsaNia.Contracts.Features.ApplicationFeatures;
 using ValsaNia.Contracts.Features.ApplicationUpdates;
@@ -51,6 +52,92 @@ public sealed class StreamDeckPluginTests
 
         Assert.Equal(-27.5, host.Amplifier.Decibel);
         Assert.True(host.Amplifier.IsMuted);
+    }
+
+    [Fact]
+    public async Task Transport_requests_reach_the_named_devices_player()
+    {
+        await using var host = await StreamDeckHost.StartAsync();
+        using var client = await host.ConnectAsync();
+
+        Assert.True((await client.RequestAsync("transport.play", new { deviceId = "amp-1" }, "a")).GetProperty("success").GetBoolean());
+        await client.RequestAsync("transport.next", new { deviceId = "amp-1" }, "b");
+
+        Assert.Equal(["play", "next"], host.Amplifier.Calls);
+    }
+
+    [Fact]
+    public async Task Inputs_are_listed_with_the_active_one_and_selected()
+    {
+        await using var host = await StreamDeckHost.StartAsync();
+        using var client = await host.ConnectAsync();
+
+        var inputs = (await client.RequestAsync("input.list", id: "a")).GetProperty("payload").GetProperty("inputs");
+        await client.RequestAsync("input.set", new { inputId = "tv" }, "b");
+
+        Assert.Equal("CD", inputs[0].GetProperty("name").GetString());
+        Assert.True(inputs[0].GetProperty("isActive").GetBoolean());
+        Assert.Equal("tv", host.Amplifier.InputId);
+    }
+
+    [Fact]
+    public async Task Presets_are_listed_and_executed_and_an_unknown_one_fails()
+    {
+        await using var host = await StreamDeckHost.StartAsync();
+        using var client = await host.ConnectAsync();
+
+        var list = await client.RequestAsync("presets.list", id: "a");
+        var run = await client.RequestAsync("preset.execute", new { presetId = "evening" }, "b");
+        var missing = await client.RequestAsync("preset.execute", new { presetId = "gone" }, "c");
+
+        Assert.Equal("evening", list.GetProperty("payload").GetProperty("presets")[0].GetProperty("id").GetString());
+        Assert.True(run.GetProperty("success").GetBoolean());
+        Assert.Equal("Preset not found.", missing.GetProperty("error").GetString());
+        Assert.Equal(["evening"], host.Executed);
+    }
+
+    [Fact]
+    public async Task Dirac_profiles_are_listed_and_activated()
+    {
+        await using var host = await StreamDeckHost.StartAsync();
+        using var client = await host.ConnectAsync();
+
+        var profiles = (await client.RequestAsync("dirac.profile.list", id: "a")).GetProperty("payload").GetProperty("profiles");
+        await client.RequestAsync("dirac.profile.activate", new { value = "movie" }, "b");
+
+        Assert.Equal(["flat", "movie"], profiles.EnumerateArray().Select(p => p.GetProperty("value").GetString()));
+        Assert.True(profiles[0].GetProperty("isActive").GetBoolean());
+        Assert.Equal("movie", host.Amplifier.ActiveDirac);
+    }
+
+    [Fact]
+    public async Task Sound_controls_are_listed_and_set_through_a_command_from_the_stream_deck()
+    {
+        await using var host = await StreamDeckHost.StartAsync();
+        using var client = await host.ConnectAsync();
+
+        var control = (await client.RequestAsync("sound.controls.list", id: "a")).GetProperty("payload").GetProperty("controls").EnumerateArray().Single();
+        var set = await client.RequestAsync("sound.control.set", new { controlId = "bass", value = 4 }, "b");
+        var moved = await client.RequestAsync("sound.control.set", new { controlId = "bass", value = 4, expectedDeviceId = "amp-2" }, "c");
+
+        Assert.Equal("range", control.GetProperty("kind").GetString());
+        Assert.Equal("bass", control.GetProperty("commonType").GetString());
+        Assert.True(set.GetProperty("success").GetBoolean());
+        Assert.Equal("The controlled device has changed.", moved.GetProperty("error").GetString());
+        Assert.Equal(["amp-1/Amplifier/bass=4 StreamDeck"], host.Executed);
+    }
+
+    [Fact]
+    public async Task Actions_list_names_the_devices_able_to_do_each_action()
+    {
+        await using var host = await StreamDeckHost.StartAsync();
+        using var client = await host.ConnectAsync();
+
+        var actions = (await client.RequestAsync("actions.list", id: "a")).GetProperty("payload").GetProperty("actions").EnumerateArray().ToList();
+
+        Assert.Equal("amp-1", actions.Single(a => a.GetProperty("type").GetString() == "transport.play").GetProperty("deviceIds")[0].GetString());
+        Assert.Empty(actions.Single(a => a.GetProperty("type").GetString() == "transport.toggle-like").GetProperty("deviceIds").EnumerateArray());
+        Assert.Equal(JsonValueKind.Null, actions.Single(a => a.GetProperty("type").GetString() == "presets.list").GetProperty("deviceIds").ValueKind);
     }
 
     [Fact]
