@@ -27,6 +27,9 @@ public class App : Application
     protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        // The keys the views look up; the dark theme is the start's look (ThemeService swaps it for a saved light theme).
+        Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("Themes/CommonResources.xaml", UriKind.Relative) });
+        Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("Themes/DarkTheme.xaml", UriKind.Relative) });
 
         var splash = new SplashWindow();
         splash.Show();

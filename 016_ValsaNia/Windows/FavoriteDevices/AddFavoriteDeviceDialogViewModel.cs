@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using Microsoft.Extensions.DependencyInjection;
 using ValsaNia.Contracts.Features;
 using ValsaNia.Contracts.Features.ApplicationFeatures;
 using ValsaNia.Contracts.Features.AudioComponents;
@@ -86,6 +87,10 @@ internal sealed class AddFavoriteDeviceDialogViewModel : BaseViewModel
         var image = string.IsNullOrEmpty(imageUrl) ? null : (await ImageHelper.DownloadImageWithBase64Async(imageUrl)).Base64;
         var favorite = new FavoriteDevice(Guid.NewGuid().ToString(), device.Provider.ProviderId, device.DisplayName, device.ComponentTypes,
             device.BrandName, device.ModelName, image ?? "", device.MacAddress ?? "", device.HostName, 0);
+        // The plug-ins' add interceptors run first (HEOS asks for the account); the first that declines cancels the add.
+        foreach (var interceptor in Application.Current.GetServiceProvider().GetRequiredService<IFavoriteDeviceAddInterceptorRegistry>().GetInterceptors())
+            if (!await interceptor.BeforeAddAsync(favorite, CancellationToken.None))
+                return;
         if (replaced is null)
             await _favoriteDevicesService.AddFavoriteDevice(favorite);
         else

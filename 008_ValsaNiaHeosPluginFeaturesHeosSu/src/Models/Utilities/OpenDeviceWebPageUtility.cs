@@ -1,11 +1,12 @@
 using ValsaNia.Contracts.Features.AudioComponents;
+using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
 namespace ValsaNia.HeosPlugin.Features.HeosSupport.Models.Utilities;
 
-public class OpenDeviceWebPageUtility(string hostname) : IAudioComponentUtility
+public class OpenDeviceWebPageUtility(string hostname) : IAudioComponentUtility, IAudioComponentUtility<ImageSource>
 {
-    public BitmapImage Icon
+    public ImageSource Icon
     {
         get { return new BitmapImage(new Uri("pack://application:,,,/ValsaNia.HeosPlugin;component/Features/HeosSupport/Resources/internet.png")); }
     }

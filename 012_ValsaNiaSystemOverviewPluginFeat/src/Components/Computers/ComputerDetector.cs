@@ -116,7 +116,7 @@ internal sealed class ComputerDetector : INetworkNodeDetector
 
     // --- Helpers ---
 
-    private static IEnumerable<(IPAddress IpAddress, string Mac)> ReadArpCache()
+    internal static IEnumerable<(IPAddress IpAddress, string Mac)> ReadArpCache()
     {
         uint bufferSize = 0;
         // The first call passes a null buffer only to learn the required size.

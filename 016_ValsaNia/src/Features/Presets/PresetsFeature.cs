@@ -67,7 +67,7 @@ namespace ValsaNia.Features.Presets
             var viewModel = _serviceProvider.GetRequiredService<PresetSettingsViewModel>();
             presetsSettingsCard.SetPresetSettingsViewModel(viewModel);
             var icon = new BitmapImage(new Uri("pack://application:,,,/Resources/Icons/Presets.png"));
-            _settingsTabRegistry.RegisterTab(icon, "Presets", "Presets", 3, presetsSettingsCard, IconColorType.Normal);
+            _settingsTabRegistry.RegisterTab(icon, "Presets", "Presets", 3, presetsSettingsCard, IconColorType.White);
 
             // Commands are synced before subscribing to PresetsChanged so that existing presets
             // get commands even if no change event ever fires.

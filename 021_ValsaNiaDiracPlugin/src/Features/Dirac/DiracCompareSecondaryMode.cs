@@ -14,7 +14,6 @@ using ValsaNia.Contracts.Features.AudioComponents.Capabilities.NowPlayingUpdates
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.PlaybackPositionControl;
 using ValsaNia.Contracts.Features.DevelopmentTools;
 using ValsaNia.Contracts.Features.Entitlement;
-using ValsaNia.Contracts.Features.UserControls;
 using ValsaNia.Contracts.Infrastructure.Notifications;
 using ValsaNia.DiracPlugin.Features.Dirac.Controls;
 using ValsaNia.DiracPlugin.Features.Dirac.Entitlements;
@@ -22,6 +21,7 @@ using ValsaNia.DiracPlugin.Features.Dirac.Services;
 
 namespace ValsaNia.DiracPlugin.Features.Dirac;
 
+#if DIRAC_WPF_PAYLOAD // older copy of 017's DiracCompareActivationPayload (built)
 /// <summary>
 /// The capability properties are nullable because the component may not provide them.
 /// </summary>
@@ -36,6 +36,7 @@ public sealed class DiracCompareActivationPayload
     public required IDispatcherService DispatcherService { get; init; }
     public required IDevelopmentTools DevelopmentTools { get; init; }
 }
+#endif
 
 public sealed class DiracCompareSecondaryMode : ISecondaryApplicationMode
 {

@@ -2,6 +2,7 @@ using ValsaNia.Contracts.Features.AudioComponents;
 using ValsaNia.Features.Settings;
 using System;
 using System.Diagnostics;
+using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
 namespace ValsaNia.TidalPlugin.Features.Tidal.AudioComponent
@@ -11,14 +12,14 @@ namespace ValsaNia.TidalPlugin.Features.Tidal.AudioComponent
     /// of the device.
     /// </summary>
     /// <param name="hostname">The hostname of the device.</param>
-    public class OpenDeviceWebPageUtility(string hostname) : IAudioComponentUtility
+    public class OpenDeviceWebPageUtility(string hostname) : IAudioComponentUtility, IAudioComponentUtility<ImageSource>
     {
         /// <summary>
         /// An icon that represents the device.
         /// This is typically a small image, such as a logo of the device, or a symbolic
         /// representation.
         /// </summary>
-        public BitmapImage Icon =>
+        public ImageSource Icon =>
             new BitmapImage(
                 new Uri("pack://application:,,,/ValsaNia.TidalPlugin;component/Features/Tidal/Resources/internet.png"));
 

@@ -5,21 +5,22 @@ using ValsaNia.Features.Settings;
 using ValsaNia.TidalPlugin.Features.Tidal.Services.DesktopApplication;
 using ValsaNia.TidalPlugin.Features.Tidal.Services.Api;
 using Microsoft.Extensions.DependencyInjection;
+using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
 namespace ValsaNia.TidalPlugin.Features.Tidal.AudioComponent
 {
     /// <summary>
-    /// Utility that starts the Tidal desktop application. It reuses the feature's icon and is shown
+    /// Utility that starts the Tidal desktop application. It shows the Tidal logo and is shown
     /// with the action icon colour.
     /// </summary>
-    internal class OpenTidalProgramUtility(TidalFeature feature, ITidalDesktopApplicationService tidalService) : IAudioComponentUtility
+    internal class OpenTidalProgramUtility(ITidalDesktopApplicationService tidalService) : IAudioComponentUtility, IAudioComponentUtility<ImageSource>
     {
-        public BitmapImage Icon => feature.Icon;
+        public ImageSource Icon => new BitmapImage(new Uri("pack://application:,,,/ValsaNia.TidalPlugin;component/Resources/tidal-logo-white.png"));
 
         public string Title => "Open Tidal";
 
-        public IconColorType IconColorType => ValsaNia.Features.Settings.IconColorType.Action;
+        public IconColorType IconColorType => ValsaNia.Features.Settings.IconColorType.White;
 
         public Action Invoke => () =>
         {

@@ -11,9 +11,10 @@ using Microsoft.Extensions.DependencyInjection;
 /// <summary>
 /// Diagnostic utility that provides Telnet access to network-enabled audio components.
 /// </summary>
-internal partial class TelnetDiagnosticUtility(string hostname, IServiceProvider serviceProvider) : IAudioComponentUtility
+internal partial class TelnetDiagnosticUtility(string hostname, IServiceProvider serviceProvider) : IAudioComponentUtility, IAudioComponentUtility<System.Windows.Media.ImageSource>
 {
     public System.Windows.Media.Imaging.BitmapImage Icon => TelnetIconFactory.Icon;
+    System.Windows.Media.ImageSource IAudioComponentUtility<System.Windows.Media.ImageSource>.Icon => Icon;
 
     public string Title => "Telnet";
 

@@ -8,7 +8,7 @@ namespace ValsaNia.Features.ProductInformationCatalog.Services;
 /// <summary>
 /// A utility that opens the manual of an audio component.
 /// </summary>
-class OpenManualAudioComponentUtility : IAudioComponentUtility
+class OpenManualAudioComponentUtility : IAudioComponentUtility, IAudioComponentUtility<System.Windows.Media.ImageSource>
 {
     private readonly string manualUrl;
 
@@ -21,6 +21,8 @@ class OpenManualAudioComponentUtility : IAudioComponentUtility
     /// Each read creates a new bitmap from the packed resource in this assembly.
     /// </summary>
     public BitmapImage Icon => new BitmapImage(new Uri("pack://application:,,,/ValsaNia;component/Features/ProductInformationCatalog/Resources/HelpTableOfContents.png"));
+
+    System.Windows.Media.ImageSource IAudioComponentUtility<System.Windows.Media.ImageSource>.Icon => Icon;
 
     public string Title => "Open Manual";
 

@@ -1,7 +1,7 @@
 using ValsaNia.Contracts.Features;
 using ValsaNia.Contracts.Features.Commands;
 using ValsaNia.Contracts.Features.Scenes;
-using ValsaNia.Contracts.Infrastructure;
+using ValsaNia.Infrastructure;
 using ValsaNia.Contracts.Utilities;
 using ValsaNia.Controls.Scenes;
 using ValsaNia.Features.Entitlement.Entitlements;
@@ -33,7 +33,7 @@ internal class ScenesServiceRegistration : IServiceRegistration
         // Resolves the feature from the IFeature array instead of constructing it, reusing the
         // instance the app already holds; Single throws unless exactly one exists.
         services.AddTransient<ScenesFeature>(provider => provider
-            .GetRequiredService<IFeature[]>()
+            .GetRequiredService<IEnumerable<IFeature>>()
             .OfType<ScenesFeature>()
             .Single());
         

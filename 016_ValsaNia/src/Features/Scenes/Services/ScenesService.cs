@@ -23,9 +23,11 @@ internal class ScenesService : IScenesService
     public event EventHandler? ScenesChanged;
 
     /// <summary>
-    /// Read on every use, so a licence change takes effect without recreating this singleton.
+    /// Read on every use, so a licence change takes effect without recreating this singleton. A licence
+    /// that grants no MaxNofScenesEntitlement allows no scenes.
     /// </summary>
-    private int MaxScenes => _entitlementService.GetEntitlement<MaxNofScenesEntitlement>().Value;
+    private int MaxScenes => _entitlementService.HasEntitlement<MaxNofScenesEntitlement>()
+        ? _entitlementService.GetEntitlement<MaxNofScenesEntitlement>().Value : 0;
 
     public ScenesService(
         IUserSettings userSettings,

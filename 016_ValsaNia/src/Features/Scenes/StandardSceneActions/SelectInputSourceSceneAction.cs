@@ -9,11 +9,11 @@ namespace ValsaNia.Features.Scenes.StandardSceneActions
     /// </summary>
     internal class SelectInputSourceSceneAction : IAudioComponentSpecificSceneAction
     {
-        private readonly IAudioComponentCapabilitiesProvider capabilitiesProvider;
+        private readonly IAudioComponentCapabilitiesResolver capabilitiesProvider;
         public const string AudioComponentIdParameterName = "AudioComponentId";
         public const string InputSourceIdParameterName = "InputSourceId";
 
-        public SelectInputSourceSceneAction(IAudioComponentCapabilitiesProvider capabilitiesProvider)
+        public SelectInputSourceSceneAction(IAudioComponentCapabilitiesResolver capabilitiesProvider)
         {
             this.capabilitiesProvider = capabilitiesProvider;
         }

@@ -10,11 +10,11 @@ namespace ValsaNia.Features.Scenes.StandardSceneActions
     /// </summary>
     internal class SelectMusicPlayerPresetSceneAction : IAudioComponentSpecificSceneAction
     {
-        private readonly IAudioComponentCapabilitiesProvider capabilitiesProvider;
+        private readonly IAudioComponentCapabilitiesResolver capabilitiesProvider;
         public const string AudioComponentIdParameterName = "AudioComponentId";
         public const string PresetNumberParameterName = "PresetNumber";
 
-        public SelectMusicPlayerPresetSceneAction(IAudioComponentCapabilitiesProvider capabilitiesProvider)
+        public SelectMusicPlayerPresetSceneAction(IAudioComponentCapabilitiesResolver capabilitiesProvider)
         {
             this.capabilitiesProvider = capabilitiesProvider;
         }

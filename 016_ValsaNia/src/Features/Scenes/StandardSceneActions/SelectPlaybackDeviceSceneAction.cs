@@ -10,11 +10,11 @@ namespace ValsaNia.Features.Scenes.StandardSceneActions
     /// </summary>
     internal class SelectPlaybackDeviceSceneAction : IAudioComponentSpecificSceneAction
     {
-        private readonly IAudioComponentCapabilitiesProvider capabilitiesProvider;
+        private readonly IAudioComponentCapabilitiesResolver capabilitiesProvider;
         public const string AudioComponentIdParameterName = "AudioComponentId";
         public const string PlaybackDeviceIdParameterName = "PlaybackDeviceId";
 
-        public SelectPlaybackDeviceSceneAction(IAudioComponentCapabilitiesProvider capabilitiesProvider)
+        public SelectPlaybackDeviceSceneAction(IAudioComponentCapabilitiesResolver capabilitiesProvider)
         {
             this.capabilitiesProvider = capabilitiesProvider;
         }

@@ -10,11 +10,11 @@ namespace ValsaNia.Features.Scenes.StandardSceneActions
     /// </summary>
     internal class SelectPresetSceneAction : IAudioComponentSpecificSceneAction
     {
-        private readonly IAudioComponentCapabilitiesProvider capabilitiesProvider;
+        private readonly IAudioComponentCapabilitiesResolver capabilitiesProvider;
         public const string AudioComponentIdParameterName = "AudioComponentId";
         public const string PresetNumberParameterName = "PresetNumber";
 
-        public SelectPresetSceneAction(IAudioComponentCapabilitiesProvider capabilitiesProvider)
+        public SelectPresetSceneAction(IAudioComponentCapabilitiesResolver capabilitiesProvider)
         {
             this.capabilitiesProvider = capabilitiesProvider;
         }

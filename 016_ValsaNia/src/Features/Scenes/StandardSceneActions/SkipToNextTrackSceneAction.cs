@@ -10,10 +10,10 @@ namespace ValsaNia.Features.Scenes.StandardSceneActions
     /// </summary>
     internal class SkipToNextTrackSceneAction : IAudioComponentSpecificSceneAction
     {
-        private readonly IAudioComponentCapabilitiesProvider capabilitiesProvider;
+        private readonly IAudioComponentCapabilitiesResolver capabilitiesProvider;
         public const string AudioComponentIdParameterName = "AudioComponentId";
 
-        public SkipToNextTrackSceneAction(IAudioComponentCapabilitiesProvider capabilitiesProvider)
+        public SkipToNextTrackSceneAction(IAudioComponentCapabilitiesResolver capabilitiesProvider)
         {
             this.capabilitiesProvider = capabilitiesProvider;
         }

@@ -10,10 +10,10 @@ namespace ValsaNia.Features.Scenes.StandardSceneActions
     /// </summary>
     internal class SkipToPreviousTrackSceneAction : IAudioComponentSpecificSceneAction
     {
-        private readonly IAudioComponentCapabilitiesProvider capabilitiesProvider;
+        private readonly IAudioComponentCapabilitiesResolver capabilitiesProvider;
         public const string AudioComponentIdParameterName = "AudioComponentId";
 
-        public SkipToPreviousTrackSceneAction(IAudioComponentCapabilitiesProvider capabilitiesProvider)
+        public SkipToPreviousTrackSceneAction(IAudioComponentCapabilitiesResolver capabilitiesProvider)
         {
             this.capabilitiesProvider = capabilitiesProvider;
         }

@@ -10,10 +10,10 @@ namespace ValsaNia.Features.Scenes.StandardSceneActions
     /// </summary>
     internal class StartPlaybackSceneAction : IAudioComponentSpecificSceneAction
     {
-        private readonly IAudioComponentCapabilitiesProvider capabilitiesProvider;
+        private readonly IAudioComponentCapabilitiesResolver capabilitiesProvider;
         public const string AudioComponentIdParameterName = "AudioComponentId";
 
-        public StartPlaybackSceneAction(IAudioComponentCapabilitiesProvider capabilitiesProvider)
+        public StartPlaybackSceneAction(IAudioComponentCapabilitiesResolver capabilitiesProvider)
         {
             this.capabilitiesProvider = capabilitiesProvider;
         }

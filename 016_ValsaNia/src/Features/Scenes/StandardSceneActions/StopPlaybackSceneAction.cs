@@ -10,10 +10,10 @@ namespace ValsaNia.Features.Scenes.StandardSceneActions
     /// </summary>
     internal class StopPlaybackSceneAction : IAudioComponentSpecificSceneAction
     {
-        private readonly IAudioComponentCapabilitiesProvider capabilitiesProvider;
+        private readonly IAudioComponentCapabilitiesResolver capabilitiesProvider;
         public const string AudioComponentIdParameterName = "AudioComponentId";
 
-        public StopPlaybackSceneAction(IAudioComponentCapabilitiesProvider capabilitiesProvider)
+        public StopPlaybackSceneAction(IAudioComponentCapabilitiesResolver capabilitiesProvider)
         {
             this.capabilitiesProvider = capabilitiesProvider;
         }

@@ -10,10 +10,10 @@ namespace ValsaNia.Features.Scenes.StandardSceneActions
     /// </summary>
     internal class ToggleMuteSceneAction : IAudioComponentSpecificSceneAction
     {
-        private readonly IAudioComponentCapabilitiesProvider capabilitiesProvider;
+        private readonly IAudioComponentCapabilitiesResolver capabilitiesProvider;
         public const string AudioComponentIdParameterName = "AudioComponentId";
 
-        public ToggleMuteSceneAction(IAudioComponentCapabilitiesProvider capabilitiesProvider)
+        public ToggleMuteSceneAction(IAudioComponentCapabilitiesResolver capabilitiesProvider)
         {
             this.capabilitiesProvider = capabilitiesProvider;
         }

@@ -1,11 +1,12 @@
 using ValsaNia.Contracts.Features.AudioComponents;
 using System;
+using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Diagnostics;
 
 namespace ValsaNia.SpotifyPlugin.Features.Spotify.Services;
 
-public class OpenDeviceWebPageUtility : IAudioComponentUtility
+public class OpenDeviceWebPageUtility : IAudioComponentUtility, IAudioComponentUtility<ImageSource>
 {
     private string hostname;
 
@@ -14,7 +15,7 @@ public class OpenDeviceWebPageUtility : IAudioComponentUtility
         this.hostname = hostname;
     }
 
-    public BitmapImage Icon => new BitmapImage(new Uri("pack://application:,,,/ValsaNia.SpotifyPlugin;component/Features/Spotify/Resources/internet.png"));
+    public ImageSource Icon => new BitmapImage(new Uri("pack://application:,,,/ValsaNia.SpotifyPlugin;component/Features/Spotify/Resources/internet.png"));
 
     /// <summary>
     /// A null hostname shows as an empty title.

@@ -3,21 +3,22 @@ using ValsaNia.Features.Settings;
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
 namespace ValsaNia.SpotifyPlugin.Features.Spotify.Services;
 
-public class OpenSpotifyProgramUtility : IAudioComponentUtility
+public class OpenSpotifyProgramUtility : IAudioComponentUtility, IAudioComponentUtility<ImageSource>
 {
     public OpenSpotifyProgramUtility()
     {
     }
 
-    public BitmapImage Icon => new BitmapImage(new Uri("pack://application:,,,/ValsaNia.SpotifyPlugin;component/Features/Spotify/Resources/icons8-spotify-96.png"));
+    public ImageSource Icon => new BitmapImage(new Uri("pack://application:,,,/ValsaNia.SpotifyPlugin;component/Features/Spotify/Resources/icons8-spotify-96.png"));
 
     public string Title => "Open Spotify";
 
-    public IconColorType IconColorType => IconColorType.Draw;
+    public IconColorType IconColorType => IconColorType.Color;
 
     public Action Invoke => () =>
     {

@@ -25,7 +25,7 @@ namespace ValsaNia.TidalPlugin.Features.Tidal.Controls.ControlCards
     }
 
     /// <summary>
-    /// View model for the card shown while the component is Idle. It offers starting Tidal when
+    /// View model for the card shown while the component is NotConnected (TIDAL not running). It offers starting Tidal when
     /// installed, and the download page otherwise.
     /// </summary>
     internal class TidalIsNotRunningCardViewModel : IControlCardControlViewModel, INotifyPropertyChanged
@@ -117,12 +117,12 @@ namespace ValsaNia.TidalPlugin.Features.Tidal.Controls.ControlCards
             OnPropertyChanged(propertyName);
             return true;
         }
-        public AudioComponentType VisibleForType => AudioComponentType.OnlineMusicService;
+        public AudioComponentType VisibleForType => AudioComponentType.MusicPlayer;
         /// <summary>
-        /// Shown only while the component status is Idle.
+        /// Shown only while the component status is NotConnected.
         /// </summary>
         public AudioComponentStatus[] VisibleForStatuses =>
-            [AudioComponentStatus.Idle];
+            [AudioComponentStatus.NotConnected];
 
         /// <summary>
         /// The card keeps no per-component state, so attaching and detaching do nothing.

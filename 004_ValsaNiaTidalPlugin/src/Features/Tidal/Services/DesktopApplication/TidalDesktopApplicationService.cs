@@ -304,17 +304,17 @@ internal class TidalDesktopApplicationService : ITidalDesktopApplicationService
             albumArtData = await ReadAlbumArtAsync(mediaProperties.Thumbnail);
         }
 
-        // isPlaying is always true and isInTransition always false here, whatever the session
+        // isPlaying is always true and isLiked always false here, whatever the session
         // reports; IsPlaying gives the actual state.
         return new CurrentTrackInfo(
-            title: mediaProperties.Title,
-            artist: mediaProperties.Artist,
-            isInTransition: false,
+            trackName: mediaProperties.Title,
+            artists: mediaProperties.Artist,
+            isLiked: false,
             isPlaying: true)
         {
             AlbumArtData = albumArtData,
             Source = TidalProcessName,
-            SourceTransport = AudioSourceTransport.EXCLUSIVE
+            SourceTransport = AudioSourceTransport.Network
         };
     }
 

@@ -245,7 +245,7 @@ internal class AddPresetActionDialogViewModel
 	{
 		// Devices are ordered by display name, so the device groups appear alphabetically.
 		var allDevices = audioComponentRegistry
-			.GetAllRegistrations(AudioComponentType.Display, AudioComponentType.Input)
+			.GetAllRegistrations(AudioComponentType.Amplifier, AudioComponentType.MusicPlayer)
 			.OrderBy(r => r.DisplayName)
 			.ToArray();
 
@@ -257,8 +257,8 @@ internal class AddPresetActionDialogViewModel
 
 			// Category-specific actions this device's types qualify for
 			var categoryRegs = categoryRegistrations.Where(r =>
-				(r.PresetAction.Category == "Amplifier" && registration.ComponentTypes.Contains(AudioComponentType.Display)) ||
-				(r.PresetAction.Category == "Music Player" && registration.ComponentTypes.Contains(AudioComponentType.Input)));
+				(r.PresetAction.Category == "Amplifier" && registration.ComponentTypes.Contains(AudioComponentType.Amplifier)) ||
+				(r.PresetAction.Category == "Music Player" && registration.ComponentTypes.Contains(AudioComponentType.MusicPlayer)));
 
 			var applicableCategoryActions = categoryRegs.Select(r => r.PresetAction).ToList();
 			applicablePresetActions.AddRange(applicableCategoryActions);
@@ -285,10 +285,10 @@ internal class AddPresetActionDialogViewModel
 
 			var deviceGroup = new PresetActionGroup(
 				registration.DisplayName,
-				registration.ComponentTypes.Contains(AudioComponentType.Display) ? "\uE7F5" : "\uE8D6")
+				registration.ComponentTypes.Contains(AudioComponentType.Amplifier) ? "\uE7F5" : "\uE8D6")
 			{
 				IsDeviceGroup = true,
-				DeviceIcon = registration.Icon,
+				DeviceIcon = compactItem.Icon as System.Windows.Media.Imaging.BitmapImage,
 				AudioComponentId = registration.Id,
 				StatusIcon = compactItem.StatusIcon,
 				StatusBrush = compactItem.StatusBrush,

@@ -247,7 +247,7 @@ internal class AddPresetTriggerDialogViewModel : BaseViewModel
             var deviceGroup = new PresetTriggerGroup(registration.DisplayName, categoryIcon)
             {
                 IsDeviceGroup = true,
-                DeviceIcon = registration.Icon,
+                DeviceIcon = audioComponent.Icon as System.Windows.Media.Imaging.BitmapImage,
                 AudioComponentId = registration.Id,
                 StatusIcon = audioComponent.StatusIcon,
                 StatusBrush = audioComponent.StatusBrush,

@@ -264,7 +264,7 @@ internal class AddSceneActionDialogViewModel : BaseViewModel
             var categoryGroup = new SceneActionGroup(registration.DisplayName, groupIcon)
             {
                 IsDeviceGroup = true,
-                DeviceIcon = registration.Icon,
+                DeviceIcon = item.Icon as System.Windows.Media.Imaging.BitmapImage,
                 AudioComponentId = registration.Id,
                 StatusIcon = item.StatusIcon,
                 StatusBrush = item.StatusBrush,

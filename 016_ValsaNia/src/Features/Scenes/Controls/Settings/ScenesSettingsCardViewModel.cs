@@ -73,7 +73,7 @@ internal class ScenesSettingsCardViewModel : INotifyPropertyChanged
 
     private void ExecuteAddScene()
     {
-        var maxNofScenes = _entitlementService.GetEntitlement<MaxNofScenesEntitlement>().Value;
+        var maxNofScenes = _entitlementService.HasEntitlement<MaxNofScenesEntitlement>() ? _entitlementService.GetEntitlement<MaxNofScenesEntitlement>().Value : 0;
         // Counts the service's scenes, not the bound collection. With a cap of 3 and 3 stored
         // scenes, the dialog shows and nothing is created.
         if (_scenesService.GetScenes().Length >= maxNofScenes)
@@ -117,7 +117,7 @@ internal class ScenesSettingsCardViewModel : INotifyPropertyChanged
     {
         if (scene is null) return;
 
-        var maxNofScenes = _entitlementService.GetEntitlement<MaxNofScenesEntitlement>().Value;
+        var maxNofScenes = _entitlementService.HasEntitlement<MaxNofScenesEntitlement>() ? _entitlementService.GetEntitlement<MaxNofScenesEntitlement>().Value : 0;
         if (_scenesService.GetScenes().Length >= maxNofScenes)
         {
             var result = MessageBox.Show(

@@ -225,7 +225,7 @@ namespace ValsaNia.Features.Scenes.Controls.Settings
             try
             {
                 var componentId = audioAction.GetAudioComponentId(settings);
-                var registration = _audioComponentRegistry.GetRegistrationById(componentId);
+                var registration = _audioComponentRegistry.FindRegistrationById(componentId);
                 var actionItem = new CompactAudioComponentItem(registration);
 
                 // Sync with current component status

@@ -31,7 +31,7 @@ internal sealed class DeviceGroupPresetActionSettingsViewModel : PresetActionSet
             var primaryCapability = primary is null ? null : resolver.GetCapabilitiesFor(primary).FindCapability<IDeviceLinkCapability>();
 
             // Only online devices other than the primary are offered as peers.
-            foreach (var candidate in manager.ActiveComponents.Where(device => device.Id != componentId && device.Status == AudioComponentStatus.Online))
+            foreach (var candidate in manager.ActiveComponents.Where(device => device.Id != componentId && device.Status == AudioComponentStatus.Connected))
             {
                 var candidateCapability = resolver.GetCapabilitiesFor(candidate).FindCapability<IDeviceLinkCapability>();
                 if (!DeviceGroupPresetAction.AreCompatible(primaryCapability, candidateCapability))

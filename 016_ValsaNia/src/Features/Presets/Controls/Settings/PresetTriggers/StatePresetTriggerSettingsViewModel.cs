@@ -61,7 +61,7 @@ internal sealed class StatePresetTriggerSettingsViewModel : PresetTriggerSetting
         // The empty id always sits at index 0 and stands for any device of the role.
         Devices.Add(new TriggerDeviceOption("", "Any device for this role"));
         // Every event other than Amplifier lists media players.
-        var type = SelectedEvent?.Value == "Amplifier" ? AudioComponentType.Amplifier : AudioComponentType.MediaPlayer;
+        var type = SelectedEvent?.Value == "Amplifier" ? AudioComponentType.Amplifier : AudioComponentType.MusicPlayer;
         foreach (var device in _registry.GetAllRegistrations([type]).OrderBy(device => device.DisplayName))
             Devices.Add(new TriggerDeviceOption(device.Id, device.DisplayName));
         // Assigning the field directly skips Save here; callers save afterwards.

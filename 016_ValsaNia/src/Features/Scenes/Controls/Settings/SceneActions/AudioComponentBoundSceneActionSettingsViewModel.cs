@@ -42,7 +42,7 @@ internal class AudioComponentBoundSceneActionSettingsViewModel : SceneActionSett
         // Any failure during lookup is swallowed and AudioComponent stays null.
         try
         {
-            var registration = audioComponentRegistry.GetRegistrationById(componentId);
+            var registration = audioComponentRegistry.FindRegistrationById(componentId);
             var item = new CompactAudioComponentItem(registration);
 
             // Restore current status if the component is active

@@ -47,8 +47,8 @@ internal class SelectAudioComponentSceneActionSettingsViewModel : SceneActionSet
         _audioComponentManager = audioComponentManager;
         _audioComponentType = audioComponentType;
 
-        // Every type other than MediaPlayer is labelled "Amplifier".
-        Label = audioComponentType == AudioComponentType.MediaPlayer
+        // Every type other than MusicPlayer is labelled "Amplifier".
+        Label = audioComponentType == AudioComponentType.MusicPlayer
             ? "Music Player"
             : "Amplifier";
 

@@ -19,7 +19,7 @@ internal class SelectInputSourceSceneActionSettingsViewModel : SceneActionSettin
     private const string InputSourceIdParameterName = "InputSourceId";
 
     private readonly IAudioComponentManager _audioComponentManager;
-    private readonly IAudioComponentCapabilitiesProvider _capabilitiesProvider;
+    private readonly IAudioComponentCapabilitiesResolver _capabilitiesProvider;
 
     private CompactAudioComponentItem? _audioComponent;
     private InputSourceItem? _selectedInputSource;
@@ -63,7 +63,7 @@ internal class SelectInputSourceSceneActionSettingsViewModel : SceneActionSettin
         SceneActionSettings settings,
         IAudioComponentRegistry audioComponentRegistry,
         IAudioComponentManager audioComponentManager,
-        IAudioComponentCapabilitiesProvider capabilitiesProvider)
+        IAudioComponentCapabilitiesResolver capabilitiesProvider)
         : base(sceneAction, settings)
     {
         _audioComponentManager = audioComponentManager;
@@ -84,7 +84,7 @@ internal class SelectInputSourceSceneActionSettingsViewModel : SceneActionSettin
 
         try
         {
-            var registration = audioComponentRegistry.GetRegistrationById(componentId);
+            var registration = audioComponentRegistry.FindRegistrationById(componentId);
             var item = new CompactAudioComponentItem(registration);
 
             // Restore current status if the component is active
@@ -112,8 +112,8 @@ internal class SelectInputSourceSceneActionSettingsViewModel : SceneActionSettin
             .FirstOrDefault(c => c.Id == componentId);
 
         // Sources are queried only from a component that is in the active list and whose status is
-        // Active.
-        if (activeComponent is null || activeComponent.Status != AudioComponentStatus.Active)
+        // Connected.
+        if (activeComponent is null || activeComponent.Status != AudioComponentStatus.Connected)
         {
             NoInputSourcesAvailable = true;
             return;

@@ -23,7 +23,7 @@ internal class SelectPlaybackDeviceSceneActionSettingsViewModel : SceneActionSet
     private const string PlaybackDeviceIdParameterName = "PlaybackDeviceId";
 
     private readonly IAudioComponentManager _audioComponentManager;
-    private readonly IAudioComponentCapabilitiesProvider _capabilitiesProvider;
+    private readonly IAudioComponentCapabilitiesResolver _capabilitiesProvider;
 
     private CompactAudioComponentItem? _audioComponent;
     private PlaybackDeviceItem? _selectedPlaybackDevice;
@@ -37,7 +37,7 @@ internal class SelectPlaybackDeviceSceneActionSettingsViewModel : SceneActionSet
         SceneActionSettings settings,
         IAudioComponentRegistry audioComponentRegistry,
         IAudioComponentManager audioComponentManager,
-        IAudioComponentCapabilitiesProvider capabilitiesProvider)
+        IAudioComponentCapabilitiesResolver capabilitiesProvider)
         : base(sceneAction, settings)
     {
         _audioComponentManager = audioComponentManager;
@@ -92,7 +92,7 @@ internal class SelectPlaybackDeviceSceneActionSettingsViewModel : SceneActionSet
         // whole panel.
         try
         {
-            var registration = audioComponentRegistry.GetRegistrationById(componentId);
+            var registration = audioComponentRegistry.FindRegistrationById(componentId);
             var compactItem = new CompactAudioComponentItem(registration);
 
             // Update with current status

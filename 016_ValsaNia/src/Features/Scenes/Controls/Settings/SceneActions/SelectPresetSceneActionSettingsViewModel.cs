@@ -19,7 +19,7 @@ internal class SelectPresetSceneActionSettingsViewModel : SceneActionSettingsVie
     private const string PresetNumberParameterName = "PresetNumber";
 
     private readonly IAudioComponentManager _audioComponentManager;
-    private readonly IAudioComponentCapabilitiesProvider _capabilitiesProvider;
+    private readonly IAudioComponentCapabilitiesResolver _capabilitiesProvider;
 
     private CompactAudioComponentItem? _audioComponent;
     private PresetItem? _selectedPreset;
@@ -33,7 +33,7 @@ internal class SelectPresetSceneActionSettingsViewModel : SceneActionSettingsVie
         SceneActionSettings settings,
         IAudioComponentRegistry audioComponentRegistry,
         IAudioComponentManager audioComponentManager,
-        IAudioComponentCapabilitiesProvider capabilitiesProvider)
+        IAudioComponentCapabilitiesResolver capabilitiesProvider)
         : base(sceneAction, settings)
     {
         _audioComponentManager = audioComponentManager;
@@ -83,7 +83,7 @@ internal class SelectPresetSceneActionSettingsViewModel : SceneActionSettingsVie
 
         try
         {
-            var registration = audioComponentRegistry.GetRegistrationById(componentId);
+            var registration = audioComponentRegistry.FindRegistrationById(componentId);
             var compactItem = new CompactAudioComponentItem(registration);
 
             // Update with current status

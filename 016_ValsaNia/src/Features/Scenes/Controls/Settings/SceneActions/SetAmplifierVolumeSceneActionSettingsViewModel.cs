@@ -18,7 +18,7 @@ internal class SetAmplifierVolumeSceneActionSettingsViewModel : SceneActionSetti
     private const string VolumeDbParameterName = "VolumeDb";
 
     private readonly IAudioComponentManager _audioComponentManager;
-    private readonly IAudioComponentCapabilitiesProvider _capabilitiesProvider;
+    private readonly IAudioComponentCapabilitiesResolver _capabilitiesProvider;
 
     private CompactAudioComponentItem? _audioComponent;
     /// <summary>
@@ -31,7 +31,7 @@ internal class SetAmplifierVolumeSceneActionSettingsViewModel : SceneActionSetti
         SceneActionSettings settings,
         IAudioComponentRegistry audioComponentRegistry,
         IAudioComponentManager audioComponentManager,
-        IAudioComponentCapabilitiesProvider capabilitiesProvider)
+        IAudioComponentCapabilitiesResolver capabilitiesProvider)
         : base(sceneAction, settings)
     {
         _audioComponentManager = audioComponentManager;
@@ -86,7 +86,7 @@ internal class SetAmplifierVolumeSceneActionSettingsViewModel : SceneActionSetti
 
         try
         {
-            var registration = audioComponentRegistry.GetRegistrationById(componentId);
+            var registration = audioComponentRegistry.FindRegistrationById(componentId);
             var compactItem = new CompactAudioComponentItem(registration);
 
             // Update with current status
