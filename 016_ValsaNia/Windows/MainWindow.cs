@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Extensions.DependencyInjection;
+using ValsaNia.Contracts.Features.ApplicationFeatures;
 using ValsaNia.Features.ApplicationFeatures.Modes;
 
 namespace ValsaNia;
@@ -67,7 +68,10 @@ public class MainWindow : Window
 
         tab.Content = content;
         _tabs.SelectedItem = tab;
-        (content as IModeContentInitializer)?.OnActivated(payload);
+        if (content is IModeContentInitializer initializer)
+            initializer.OnActivated(payload);
+        else if (content is ISecondaryModeContentInitializer secondary)
+            secondary.OnActivated(payload!);
     }
 
     private void FillFooter()

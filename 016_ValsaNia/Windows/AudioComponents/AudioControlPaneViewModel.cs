@@ -9,9 +9,11 @@ namespace ValsaNia.Features.AudioComponents.Controls;
 
 /// <summary>
 /// The main mode's pane: a control card (volume, input, now playing, ...) for the controlled amplifier and one for
-/// the controlled music player, rebuilt whenever the controlled component of either type changes.
+/// the controlled music player, rebuilt whenever the controlled component of either type changes or a feature adds or
+/// removes card controls at run time.
 /// </summary>
-internal sealed class AudioControlPaneViewModel : INotificationListner<AudioComponentControllerSelectedComponentChangedNotification>
+internal sealed class AudioControlPaneViewModel : INotificationListner<AudioComponentControllerSelectedComponentChangedNotification>,
+    INotificationListner<AudioControlCardControlsChangedNotification>
 {
     private readonly IDispatcherService _dispatcher;
 
@@ -31,6 +33,9 @@ internal sealed class AudioControlPaneViewModel : INotificationListner<AudioComp
     public IReadOnlyList<AudioComponentControlCardViewModel> Cards { get; }
 
     public Task HandleNotification(AudioComponentControllerSelectedComponentChangedNotification notification) =>
+        _dispatcher.InvokeAsync(RebuildAsync);
+
+    public Task HandleNotification(AudioControlCardControlsChangedNotification notification) =>
         _dispatcher.InvokeAsync(RebuildAsync);
 
     public async Task RebuildAsync()

@@ -106,12 +106,16 @@ internal sealed class WpfMediaBrowserUiServices(WindowsShellIconService shellIco
 
 /// <summary>
 /// The component utilities the Media Browser's context menu offers: those of the non-generic resolver that carry a
-/// WPF icon (IAudioComponentUtility&lt;ImageSource&gt;).
+/// WPF icon (IAudioComponentUtility&lt;ImageSource&gt;), and those of the active features that offer WPF utilities
+/// (the plug-ins' shared cores closed over ImageSource).
 /// </summary>
-internal sealed class WpfAudioComponentUtilitiesResolver(IAudioComponentUtilitiesResolver utilities) : IAudioComponentUtilitiesResolver<ImageSource>
+internal sealed class WpfAudioComponentUtilitiesResolver(IAudioComponentUtilitiesResolver utilities, IFeatureManager features) : IAudioComponentUtilitiesResolver<ImageSource>
 {
     public IEnumerable<IAudioComponentUtility<ImageSource>> GetUtilitiesFor(IAudioComponent audioComponent) =>
-        utilities.GetUtilitiesFor(audioComponent).OfType<IAudioComponentUtility<ImageSource>>();
+        utilities.GetUtilitiesFor(audioComponent).OfType<IAudioComponentUtility<ImageSource>>()
+            .Concat(features.GetAllActiveFeatures().OfType<IProvideAudioComponentUtilities<ImageSource>>()
+                .SelectMany(provider => provider.GetUtilitiesFor(audioComponent)))
+            .ToArray();
 }
 
 /// <summary>
