@@ -6,8 +6,10 @@ namespace ValsaNia.Controls.AudioComponents.MultiComponent;
 /// <summary>
 /// Marker interface for features that provide multi-component panel controls.
 /// Implement this interface in your feature class to provide controls for the multi-component panel.
+/// It is the Contracts' provider closed over UserControl, the type System Overview's selection panel asks the features for.
 /// </summary>
-public interface IProvideMultiComponentPanelControls : IFeature
+public interface IProvideMultiComponentPanelControls : IFeature,
+    Contracts.Features.AudioComponents.MultiComponent.IProvideMultiComponentPanelControls<System.Windows.Controls.UserControl>
 {
     /// <summary>
     /// Creates multi-component panel controls for the specified audio components.
