@@ -18,6 +18,14 @@ public class App : Application
     [STAThread]
     public static void Main()
     {
+        // The jump list's Quit starts the program with --quit: it signals the running instance (SystemTrayFeature) and ends.
+        if (Environment.GetCommandLineArgs().Contains("--quit"))
+        {
+            if (EventWaitHandle.TryOpenExisting("ValsaNia_QuitEvent", out var quitEvent))
+                quitEvent.Set();
+            return;
+        }
+
         if (!SingleInstanceGuard.TryAcquire())
             return;
 
@@ -35,23 +43,31 @@ public class App : Application
         splash.Show();
 
         var services = Services.Value;
-        await ApplicationBootstrapper.BootstrapAsync(services);
+        await ApplicationBootstrapper.BootstrapAsync(services, splash.UpdateLicenseStatus);
 
-        // The first start runs the setup wizard; it ends the program when the terms or a licence are missing.
+        // The first start, and a start without a licence (trial over, licence released), runs the setup wizard; it ends
+        // the program when the terms or a licence are missing.
         var setupWizard = services.GetRequiredService<Features.SetupWizard.ISetupWizardFeature>();
-        if (!setupWizard.HasCompletedWizard())
+        var licences = services.GetRequiredService<Features.LicenseManagement.Services.ILicenseManagementService>();
+        var wizardShown = !setupWizard.HasCompletedWizard() || licences.GetCurrentLicense() is null;
+        if (wizardShown)
         {
             splash.Hide();
             setupWizard.ShowWizardWithoutOwner();
-            if (!setupWizard.HasCompletedWizard())
+            if (!setupWizard.HasCompletedWizard() || licences.GetCurrentLicense() is null)
                 return;
         }
 
         var mainWindow = new MainWindow(services);
         mainWindow.Closed += (_, _) => Shutdown();
         MainWindow = mainWindow;
+        // "Start minimized" (general settings) is honoured when the setup wizard was not shown, as on the desktop.
+        if (!wizardShown && services.GetRequiredService<Contracts.Features.Settings.IUserSettings>().GetValue("StartMinimized") == "True")
+            mainWindow.WindowState = WindowState.Minimized;
         mainWindow.Show();
         splash.Close();
         ((MainWindowStub)services.GetRequiredService<IMainWindowStub>()).TriggerLoadedEvent(mainWindow);
+        // A second start signals this instance (SingleInstanceGuard), which brings its window back.
+        SingleInstanceGuard.StartListening(services.GetRequiredService<IMainWindowStub>().Show);
     }
 }

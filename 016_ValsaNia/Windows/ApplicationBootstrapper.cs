@@ -17,12 +17,13 @@ internal static class ApplicationBootstrapper
 {
     public static event Action<string>? OnBootstrapPhaseStarted;
 
-    public static async Task BootstrapAsync(IServiceProvider services)
+    public static async Task BootstrapAsync(IServiceProvider services, Action<string>? showLicenseStatus = null)
     {
         // The licence is restored before entitlements are rebuilt and plug-ins load, so plug-in features see it.
         OnBootstrapPhaseStarted?.Invoke("Checking licence");
         await services.GetRequiredService<ILicenseManagementService>().RestoreAsync();
         await services.GetRequiredService<IInternalEntitlementService>().RebuildEntitlementsListForCurrentUser();
+        showLicenseStatus?.Invoke(services.GetRequiredService<ILicenseManagementService>().GetLicenseStatusText());
 
         OnBootstrapPhaseStarted?.Invoke("Loading plug-ins");
         await services.GetRequiredService<IPluginManager>().LoadPlugins(phase =>

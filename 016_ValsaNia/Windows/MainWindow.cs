@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using Microsoft.Extensions.DependencyInjection;
 using ValsaNia.Contracts.Features.ApplicationFeatures;
 using ValsaNia.Features.ApplicationFeatures.Modes;
+using ValsaNia.Utilities;
 
 namespace ValsaNia;
 
@@ -25,10 +26,26 @@ public class MainWindow : Window
         Title = "HiFi Control";
         Width = 480;
         Height = 760;
+        // The title bar follows the theme, as the dialogs' do (ThemeService updates it when the theme is switched).
+        SourceInitialized += (_, _) => this.SetTitleBarDarkMode(TryFindResource("UseDarkTitleBar") is true);
+        // The window and its mode tabs take the theme's background and text colours (they follow a theme switch).
+        SetResourceReference(BackgroundProperty, "Brush.Background.Primary");
+        SetResourceReference(ForegroundProperty, "Brush.Text.Primary");
+        _tabs.SetResourceReference(BackgroundProperty, "Brush.Background.Primary");
 
         var root = new DockPanel();
         DockPanel.SetDock(_footer, Dock.Bottom);
         root.Children.Add(_footer);
+        // The header: the issues button (opens the operation-failures window while failures are unseen) and the
+        // developer tools hint (shown only in a development environment). Placed once: the issues button's view
+        // model lets go of the tracker when the button is unloaded.
+        var developerTools = new Controls.DeveloperToolsControl();
+        var header = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+        header.Children.Add(new Features.ErrorHandling.Controls.OperationFailuresControl());
+        header.Children.Add(developerTools);
+        _ = developerTools.Initialize();
+        DockPanel.SetDock(header, Dock.Top);
+        root.Children.Add(header);
         root.Children.Add(_tabs);
         Content = root;
 

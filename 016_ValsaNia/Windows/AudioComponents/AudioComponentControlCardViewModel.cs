@@ -13,7 +13,7 @@ namespace ValsaNia.Features.AudioComponents.Controls;
 /// <summary>
 /// One control card (AudioComponentControlCard) for the controlled component of one type: its controls in the saved
 /// order (setting "&lt;type&gt;_ControlCardOrder", as the desktop stores it), each attached to the component. After the
-/// card moves a control by drag and drop, MoveControl stores the new order.
+/// card moves a control by its section header's grip, MoveControl stores the new order.
 /// </summary>
 internal sealed class AudioComponentControlCardViewModel(AudioComponentType componentType, IControlledAudioComponentResolver controlledComponents,
     IAudioComponentControlCardService cardService, IUserSettings userSettings) : BaseViewModel
@@ -37,8 +37,12 @@ internal sealed class AudioComponentControlCardViewModel(AudioComponentType comp
                      .OrderBy(entry => ControlCardDefinitions.GetOrderRank(entry.ControlKey, entry.Weight, savedOrder)))
         {
             var model = entry.ViewModelFactory();
-            var control = entry.ControlFactory();
-            control.DataContext = model;
+            var view = entry.ControlFactory();
+            view.DataContext = model;
+            // Each control shows under a section header, whose grip starts the card's drag (CardDragStartedEvent).
+            var title = new[] { ControlCardDefinitions.Volume, ControlCardDefinitions.Input, ControlCardDefinitions.NowPlaying, ControlCardDefinitions.Playback }
+                .FirstOrDefault(definition => definition.Key == entry.ControlKey)?.SectionTitle ?? entry.ControlKey.ToUpperInvariant();
+            var control = new UserControl { Content = new StackPanel { Children = { new SectionHeader { Title = title }, view } } };
             await model.Attach(component);
             _sections.Add((control, entry.ControlKey, model));
             DynamicControls.Add(control);

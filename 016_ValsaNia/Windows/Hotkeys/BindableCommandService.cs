@@ -13,18 +13,20 @@ internal sealed class BindableCommandService(ICommandRegistry commandRegistry, I
     public IReadOnlyList<IBindableCommand> GetBindableCommands() =>
         commandRegistry.GetAllCommands().OfType<IBindableCommand>().ToArray();
 
+    // The callers (Surface Dial, Dirac presets) name a command by its Id; its binding is stored under its Key.
     public string? GetSpecialInputBinding(uint virtualKeyCode) =>
-        hotkeys.GetBindings().FirstOrDefault(b => b.Key == virtualKeyCode)?.Command.Key;
+        hotkeys.GetBindings().FirstOrDefault(b => b.Key == virtualKeyCode)?.Command.Id;
 
     public void SetSpecialInputBinding(uint virtualKeyCode, string commandId)
     {
-        // One command per device code: the code is taken from whichever command held it before.
-        foreach (var previous in hotkeys.GetBindings().Where(b => b.Key == virtualKeyCode && b.Command.Key != commandId))
+        // One command per device code: the code is taken from whichever command held it before ("" binds none).
+        foreach (var previous in hotkeys.GetBindings().Where(b => b.Key == virtualKeyCode && b.Command.Id != commandId))
             hotkeys.ClearBinding(previous.Command.Key);
 
-        hotkeys.UpdateBinding(commandId, ModifierKeys.None, virtualKeyCode);
+        if (hotkeys.GetBindings().FirstOrDefault(b => b.Command.Id == commandId) is { } binding)
+            hotkeys.UpdateBinding(binding.Command.Key, ModifierKeys.None, virtualKeyCode);
     }
 
     public string GetHotkeyDisplayString(string commandId) =>
-        hotkeys.GetBindings().FirstOrDefault(b => b.Command.Key == commandId)?.DisplayString ?? string.Empty;
+        hotkeys.GetBindings().FirstOrDefault(b => b.Command.Id == commandId)?.DisplayString ?? string.Empty;
 }

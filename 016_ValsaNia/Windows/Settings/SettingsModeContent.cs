@@ -21,10 +21,11 @@ internal sealed class SettingsModeContent : ContentControl, IModeContentInitiali
             if (e.NewMode?.Id == "settings" && e.PreviousMode?.Id != "settings")
                 _previousMode = e.PreviousMode;
         };
+        // Settings opened for the first time activated before this content existed: back then goes to the first mode.
         pane.BackRequested += (_, _) =>
         {
-            if (_previousMode is not null)
-                modeRegistry.Activate(_previousMode);
+            if ((_previousMode ?? modeRegistry.Modes.FirstOrDefault(mode => mode.Id != "settings")) is { } previous)
+                modeRegistry.Activate(previous);
         };
     }
 

@@ -20,6 +20,7 @@ internal class VersionManagementFeature : IFeature
 {
   private readonly IServiceProvider _serviceProvider;
   private readonly ISettingsTabRegistry _settingsTabRegistry;
+  private UpdateAvailableControl? _updateAvailableControl;
 
   public VersionManagementFeature(
       IServiceProvider serviceProvider,
@@ -80,6 +81,11 @@ internal class VersionManagementFeature : IFeature
         weight: -2,
         userControl);
 
+    // The "new version available" hint in the main window's footer; it checks the releases feed when initialised.
+    _updateAvailableControl = new UpdateAvailableControl();
+    _serviceProvider.GetRequiredService<IMainWindowStub>().AddFooterComponent(_updateAvailableControl, 0);
+    _ = _updateAvailableControl.Initialize(versionManagementService, _serviceProvider);
+
     return Task.CompletedTask;
   }
 
@@ -87,6 +93,8 @@ internal class VersionManagementFeature : IFeature
   {
     // Removes the tab by the same key used at registration.
     _settingsTabRegistry.UnregisterTab("updates");
+    if (_updateAvailableControl != null)
+      _serviceProvider.GetRequiredService<IMainWindowStub>().RemoveFooterComponent(_updateAvailableControl);
 
     return Task.CompletedTask;
   }

@@ -25,6 +25,8 @@ namespace ValsaNia.Features.QueueManagement.Controls
 
         public void OnActivated(object? payload)
         {
+            // The content is kept between activations, so each opening reloads the controlled player's queue.
+            _ = (DataContext as QueueManagementWindowViewModel)?.RefreshAsync();
         }
 
         private void TrackRow_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
