@@ -69,5 +69,8 @@ public class App : Application
         ((MainWindowStub)services.GetRequiredService<IMainWindowStub>()).TriggerLoadedEvent(mainWindow);
         // A second start signals this instance (SingleInstanceGuard), which brings its window back.
         SingleInstanceGuard.StartListening(services.GetRequiredService<IMainWindowStub>().Show);
+        // Queued startup dialogs (the Stream Deck plug-in's update notice) wait for this; the program's own update is
+        // offered by the footer's update hint, so the queue's first step shows nothing.
+        await services.GetRequiredService<StartupDialogQueue>().StartAsync(() => Task.CompletedTask);
     }
 }

@@ -2,6 +2,7 @@ using ValsaNia.Contracts.Features.AudioComponents;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.InputSelection;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.SoundControl;
 using ValsaNia.Contracts.Features.Commands;
+using ValsaNia.Contracts.Features.Hotkeys;
 using ValsaNia.Controls.AudioComponents.ControlCard;
 using ValsaNia.Features.AudioComponents.Commands;
 using ValsaNia.Features.AudioComponents.Services;
@@ -61,5 +62,22 @@ public class AudioComponentsServiceRegistration : IServiceRegistration
         services.AddTransient<ICommandHandler<SelectInputSourceCommand>, SelectInputSourceCommandHandler>();
         services.AddSingletonWithPluginForwarding<IInputSourceSelectionCommandFactory, InputSourceSelectionCommandFactory>();
         services.AddSingletonWithPluginForwarding<IInputSourceVisibilityService, InputSourceVisibilityService>();
+
+        // The hotkey commands (014's, as the desktop registers them, and this program's SelectPrevious*) reach the
+        // command registry through CommandsFeature; each runs through the ICommandHandler<T> of its type.
+        foreach (var type in typeof(MuteAmpCommand).Assembly.GetTypes().Where(type => !type.IsAbstract))
+        {
+            if (type.IsAssignableTo(typeof(IHotkeyCommand)))
+                services.AddTransient(typeof(ICommand), type);
+            foreach (var handler in type.GetInterfaces().Where(item => item.IsGenericType && item.GetGenericTypeDefinition() == typeof(ICommandHandler<>)
+                && item.GenericTypeArguments[0].IsAssignableTo(typeof(IHotkeyCommand))))
+                services.AddTransient(handler, type);
+        }
+        services.AddTransient<ICommand, SelectPreviousAmplifierCommand>();
+        services.AddTransient<ICommandHandler<SelectPreviousAmplifierCommand>, SelectPreviousAmplifierCommandHandler>();
+        services.AddTransient<ICommand, SelectPreviousInputSourceCommand>();
+        services.AddTransient<ICommandHandler<SelectPreviousInputSourceCommand>, SelectPreviousInputSourceCommandHandler>();
+        services.AddTransient<ICommand, SelectPreviousMusicPlayerCommand>();
+        services.AddTransient<ICommandHandler<SelectPreviousMusicPlayerCommand>, SelectPreviousMusicPlayerCommandHandler>();
     }
 }
