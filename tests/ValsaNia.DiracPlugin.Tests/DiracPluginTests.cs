@@ -142,8 +142,9 @@ public class DiracPluginTests
         while (!compare.IsComparisonActive)
             Assert.True(await compare.GoToNextStepAsync(), compare.WizardFeedback);
         compare.NextPresetCommand.Execute(null);
-        await DiracHost.Eventually(() => compare.CurrentPresetName == "Bright");
-        Assert.Equal(["Warm", "Bright"], host.Calls.Where(c => c.Method == "ExecuteSoundControls").Select(c => ((Preset)c.Args[0]!).Name));
+        // The presets run on another thread, which records its calls while the test waits: read a copy.
+        await DiracHost.Eventually(() => compare.CurrentPresetName == "Bright" && host.Calls.ToArray().Count(c => c.Method == "ExecuteSoundControls") == 2);
+        Assert.Equal(["Warm", "Bright"], host.Calls.ToArray().Where(c => c.Method == "ExecuteSoundControls").Select(c => ((Preset)c.Args[0]!).Name));
         compare.Cleanup();
     }
 
