@@ -184,8 +184,8 @@ public class DiracPluginTests
 
         while (!compare.IsComparisonActive)
             Assert.True(await compare.GoToNextStepAsync(), compare.WizardFeedback);
-        Assert.Contains(host.Calls, c => c.Method == "CreateSetValueCommand" && (double)c.Args[3]! == -0.5);
-        Assert.Contains(host.Calls, c => c.Method == "ExecuteCommand" && Equals(c.Args[1], CommandInvocationSource.UserInterface));
+        Assert.Contains(host.Calls.ToArray(), c => c.Method == "CreateSetValueCommand" && (double)c.Args[3]! == -0.5);
+        Assert.Contains(host.Calls.ToArray(), c => c.Method == "ExecuteCommand" && Equals(c.Args[1], CommandInvocationSource.UserInterface));
         compare.Cleanup();
     }
 
