@@ -10,6 +10,7 @@ using ValsaNia.Contracts.Features.AudioComponents.Capabilities.InputSelection;
 using ValsaNia.Contracts.Infrastructure.Notifications;
 using ValsaNia.Controls.AudioComponents.MultiComponent;
 using ValsaNia.Controls.AudioComponents.MultiComponent.AmplifierControls;
+using ValsaNia.Mac.Controls.AudioComponents.MultiComponent.AmplifierControls;
 
 /// <summary>
 /// Contributes the Multi-Component input selection panel strip.

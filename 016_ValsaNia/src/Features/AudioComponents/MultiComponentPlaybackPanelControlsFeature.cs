@@ -5,6 +5,7 @@ using ValsaNia.Contracts.Features.AudioComponents.Capabilities.PlaybackControl;
 using ValsaNia.Contracts.Infrastructure.Notifications;
 using ValsaNia.Controls.AudioComponents.MultiComponent;
 using ValsaNia.Controls.AudioComponents.MultiComponent.MusicPlayerControls;
+using ValsaNia.Mac.Controls.AudioComponents.MultiComponent.MusicPlayerControls;
 
 namespace ValsaNia.Features.AudioComponents;
 
