@@ -15,7 +15,7 @@ using ValsaNia.StreamDeckPlugin.Services.Messages;
 namespace ValsaNia.StreamDeckPlugin;
 
 /// <summary>
-/// Runs the Stream Deck server while the StreamDeck_Enabled setting is "True", on the
+/// Runs the Stream Deck server unless the StreamDeck_Enabled setting is "False", on the
 /// StreamDeck_Port setting (the default port when unset or not a port number), and pushes device,
 /// preset and sound-control changes to the connected clients.
 /// </summary>
@@ -113,7 +113,7 @@ internal sealed class StreamDeckFeature(
         }
     }
 
-    private bool IsEnabled() => userSettings.GetValue(StreamDeckConstants.EnabledSettingKey) == bool.TrueString;
+    private bool IsEnabled() => userSettings.GetValue(StreamDeckConstants.EnabledSettingKey) != bool.FalseString;
 
     private int ReadPort() =>
         int.TryParse(userSettings.GetValue(StreamDeckConstants.PortSettingKey), out var port) && port is > 0 and <= 65535

@@ -39,10 +39,11 @@ internal sealed class StreamDeckHost : INotificationService, ICommandService, IU
     public IServiceProvider Services { get; private set; } = null!;
     public int Port { get; } = FreePort();
 
-    public static async Task<StreamDeckHost> StartAsync()
+    public static async Task<StreamDeckHost> StartAsync(string? enabledSetting = null)
     {
         var host = new StreamDeckHost();
-        host._settings[StreamDeckConstants.EnabledSettingKey] = bool.TrueString;
+        if (enabledSetting is not null)
+            host._settings[StreamDeckConstants.EnabledSettingKey] = enabledSetting;
         host._settings[StreamDeckConstants.PortSettingKey] = host.Port.ToString();
         IPlugin plugin = new StreamDeckPlugin.Infrastructure.StreamDeckPlugin();
         var services = new ServiceCollection();

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Text.Json;
 using Xunit;
 using ValsaNia.Contracts.Features.ApplicationFeatures;
@@ -188,6 +189,19 @@ public sealed class StreamDeckPluginTests
         {
             squatter.Stop();
         }
+    }
+
+    [Fact]
+    public async Task Server_stays_closed_while_disabled_and_starts_when_enabled()
+    {
+        await using var host = await StreamDeckHost.StartAsync(bool.FalseString);
+        await Assert.ThrowsAnyAsync<WebSocketException>(() => host.ConnectAsync());
+
+        host.SetValue(StreamDeckConstants.EnabledSettingKey, bool.TrueString);
+        for (var i = 0; i < 50 && !host.Get<IStreamDeckWebSocketServer>().IsRunning; i++)
+            await Task.Delay(100);
+        using var client = await host.ConnectAsync();
+        Assert.Equal(WebSocketState.Open, client.Socket.State);
     }
 
     [Fact]
