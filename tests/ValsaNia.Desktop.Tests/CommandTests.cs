@@ -13,7 +13,7 @@ namespace ValsaNia.Desktop.Tests;
 
 public class CommandTests
 {
-    private static void InWorkspace(Action<IServiceProvider, ContentControl> test) => Headless.Run(() =>
+    internal static void InWorkspace(Action<IServiceProvider, ContentControl> test) => Headless.Run(() =>
     {
         var services = DesktopServices.CreateAsync(TestPaths.Create(), new InlineDispatcher()).GetAwaiter().GetResult();
         var license = services.GetRequiredService<DesktopLicenseProvider>();

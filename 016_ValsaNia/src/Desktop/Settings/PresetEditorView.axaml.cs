@@ -18,7 +18,12 @@ internal sealed record PresetEditorDefinition(string Id, string Name, string Des
 {
     public override string ToString() => Name;
 }
-internal sealed record PresetChoice(string Id, string Name);
+internal sealed record PresetChoice(string Id, string Name)
+{
+    // Matched by Id, so a ComboBox keeps its selection when the list of choices is replaced.
+    public bool Equals(PresetChoice? other) => other?.Id == Id;
+    public override int GetHashCode() => Id.GetHashCode();
+}
 internal sealed class PresetParameterViewModel : ObservableModel
 {
     private PresetParameterDefinition definition;
@@ -37,9 +42,10 @@ internal sealed class PresetParameterViewModel : ObservableModel
     public bool IsChoice { get; private set; }
     public IReadOnlyList<PresetChoice> Choices => choices;
     /// <summary>
-    /// Null becomes empty text, so Value is never null.
+    /// Null is ignored, so Value is never null: a ComboBox writes null back while its choices are
+    /// replaced or its row is built, and that would wipe the value and its dependent choice.
     /// </summary>
-    public string Value { get => text; set => Set(ref text, value ?? ""); }
+    public string Value { get => text; set { if (value is not null) Set(ref text, value); } }
     public void SetChoices(IEnumerable<PresetChoice> available)
     {
         var items = available.ToList();
