@@ -66,7 +66,10 @@ public partial class MediaBrowserView : UserControl, IDisposable
     private void ShowSearch(object? sender, RoutedEventArgs e) =>
         Dispatcher.UIThread.Post(() => SearchBox.Focus());
 
-    private void CloseFavorites(object? sender, RoutedEventArgs e) => FavoritesButton.Flyout?.Hide();
+    // Posted: a link's Click is raised before its Command runs, and hiding the flyout at once
+    // would detach the link and clear its bound command.
+    private void CloseFavorites(object? sender, RoutedEventArgs e) =>
+        Dispatcher.UIThread.Post(() => FavoritesButton.Flyout?.Hide());
 
     private void ContentKeyDown(object? sender, KeyEventArgs e)
     {

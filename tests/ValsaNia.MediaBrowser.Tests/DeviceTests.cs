@@ -4,7 +4,12 @@ using System.Xml.Linq;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.Browse;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.LocalFilePlayback;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.Search;
+using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
+using Avalonia.Controls;
 using Avalonia.Media;
+using Avalonia.VisualTree;
+using ValsaNia.MediaBrowserPlugin.Avalonia;
 using ValsaNia.Features.MediaBrowser.Services;
 using ValsaNia.Features.MediaBrowser.UI;
 using Xunit;
@@ -77,7 +82,7 @@ public sealed class DeviceTests : IAsyncLifetime
     }
 
     [Fact]
-    public void FavouritesAddAndRemoveASourceContainerAndAFolder()
+    public Task FavouritesAddAndRemoveASourceContainerAndAFolder() => MediaBrowserHost.UiAsync(async () =>
     {
         var sources = _host.Get<BrowseSourceFavoritesService>();
         var folders = _host.Get<FileBrowserService>();
@@ -88,11 +93,21 @@ public sealed class DeviceTests : IAsyncLifetime
         Assert.True(sources.IsFavorite(_host.Player.Id, album.ContainerId));
         Assert.True(Assert.Single(folders.GetFavoriteEntries()).IsFavoriteShortcut);
 
+        // The album's link in the view's ☆ Favorites flyout closes the flyout and opens the album.
+        using var view = new MediaBrowserView(_host.MediaBrowser);
+        new Window { Content = view }.Show();
+        var favorites = view.FindControl<Button>("FavoritesButton")!;
+        favorites.Flyout!.ShowAt(favorites);
+        var link = ((Control)((Flyout)favorites.Flyout).Content!).GetVisualDescendants().OfType<Button>().Single(button => button.Content is "Time Out");
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(link)).Invoke();
+        var model = (MediaBrowserWindowViewModel<IImage, IBrush>)view.DataContext!;
+        await MediaBrowserHost.Eventually(() => !favorites.Flyout.IsOpen && model.BrowseResults.Any(item => item.Name == "Take Five"));
+
         Assert.True(sources.RemoveFavorite(_host.Player.Id, album.ContainerId));
         folders.RemoveFavoriteFolder(_folder);
         Assert.Empty(sources.GetFavorites());
         Assert.False(folders.IsFavoriteFolder(_folder));
-    }
+    });
 
     [Fact]
     public void FileBrowserListsFoldersThenPlayableFiles()

@@ -56,7 +56,7 @@ internal sealed class MediaBrowserHost : IDispatcherService, IGlobalExceptionHan
 
     public static void Ui(Action action) => Session.Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
 
-    public static Task UiAsync(Func<Task> action) => Session.Dispatch(action, CancellationToken.None);
+    public static Task UiAsync(Func<Task> action) => Session.Dispatch(async () => { await action(); return 0; }, CancellationToken.None);
 
     public static async Task<MediaBrowserHost> StartAsync(bool withPlayer = false)
     {
