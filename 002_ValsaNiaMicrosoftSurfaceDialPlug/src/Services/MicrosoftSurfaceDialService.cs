@@ -79,7 +79,7 @@ internal class MicrosoftSurfaceDialService : IMicrosoftSurfaceDialService
     /// <summary>
     /// Explicit offsets: the hid member sits at byte 8, after cbSize and dwType.
     /// </summary>
-    [StructLayout(LayoutKind.Explicit)]
+    [StructLayout(LayoutKind.Explicit, Size = 32)]
     private struct RID_DEVICE_INFO
     {
         [FieldOffset(0)] public uint cbSize;
