@@ -51,7 +51,16 @@ internal class SmoothDialVolumeController : IDisposable
         _flushTimer.AutoReset = false;
         // Fires on a thread-pool thread, so FlushAsync can run at the same time as OnRotation;
         // shared state stays under _lock.
-        _flushTimer.Elapsed += async (s, e) => await FlushAsync();
+        _flushTimer.Elapsed += async (s, e) =>
+        {
+            try
+            {
+                await FlushAsync();
+            }
+            catch (Exception)
+            {
+            }
+        };
     }
 
     /// <summary>
@@ -108,7 +117,14 @@ internal class SmoothDialVolumeController : IDisposable
             _flushTimer.Start();
         }
 
-        currentVolume = GetCurrentVolume != null ? await GetCurrentVolume() : null;
+        try
+        {
+            currentVolume = GetCurrentVolume != null ? await GetCurrentVolume() : null;
+        }
+        catch (Exception)
+        {
+            return;
+        }
         if (!currentVolume.HasValue)
             return;
 
