@@ -159,6 +159,11 @@ namespace ValsaNia.TidalPlugin.Features.Tidal.Controls.Settings
             {
                 await _execute();
             }
+            catch (Exception ex)
+            {
+                // An async void method has no caller to receive the exception, so it ends here.
+                System.Diagnostics.Debug.WriteLine(ex);
+            }
             finally
             {
                 // Runs in finally so the command re-enables even when the delegate throws.
