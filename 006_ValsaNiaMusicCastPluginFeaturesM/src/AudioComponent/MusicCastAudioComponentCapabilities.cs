@@ -411,9 +411,21 @@ public class MusicCastVolumeControlCapability
                 var volume = await GetVolume().ConfigureAwait(false);
                 if (volume != null)
                 {
-                    await ds.Notify(
-                            new ValsaNia.Contracts.Features.AudioComponents.Capabilities.VolumeControl.
-                                VolumeChangedNotification(dr, volume, _cachedIsMuted));
+                    try
+                    {
+                        await ds.Notify(
+                                new ValsaNia.Contracts.Features.AudioComponents.Capabilities.VolumeControl.
+                                    VolumeChangedNotification(dr, volume, _cachedIsMuted));
+                    }
+                    catch (Exception e)
+                    {
+                        dr.Failures.Report(
+                            "StatusChanged",
+                            e,
+                            LogLevel.Error,
+                            "Failed to publish volume change for MusicCast device {Id}.",
+                            dr.Id);
+                    }
                 }
             });
     }
