@@ -147,8 +147,9 @@ internal sealed partial class MusicCastDeviceLinkCapability(MusicCastAudioCompon
             var info = await client.GetDistributionInfoAsync(cancellationToken).ConfigureAwait(false);
             var groupId = info?.GroupId;
 
-            // With no group id there is nothing to leave, so this counts as success.
-            if (string.IsNullOrEmpty(groupId))
+            // With no group id, or the all-zero id of a device in no group, there is nothing to
+            // leave, so this counts as success.
+            if (string.IsNullOrEmpty(groupId) || groupId == EmptyGroupId)
             {
                 return OperationResult.Success();
             }
@@ -173,9 +174,9 @@ internal sealed partial class MusicCastDeviceLinkCapability(MusicCastAudioCompon
 
             return OperationResult.Success();
         }
-        catch
+        catch (Exception exception)
         {
-            return OperationResult.Success();
+            return OperationResult.Failure(exception.Message);
         }
     }
 
