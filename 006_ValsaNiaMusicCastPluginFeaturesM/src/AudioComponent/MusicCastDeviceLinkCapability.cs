@@ -150,8 +150,9 @@ internal sealed class MusicCastDeviceLinkCapability(MusicCastAudioComponent comp
         {
             // SetServerInfo "remove" needs the live group id; read it from the server.
             var info = await client.GetDistributionInfoAsync(cancellationToken).ConfigureAwait(false);
-            // No group id means nothing to leave, so this counts as success.
-            if (info?.GroupId is not { Length: > 0 } groupId)
+            // No group id, or the all-zero id of a device in no group, means nothing to leave, so
+            // this counts as success.
+            if (info?.GroupId is not { Length: > 0 } groupId || groupId == EmptyGroupId)
                 return OperationResult.Success();
 
             await client.SetServerInfoAsync(groupId, "remove", [peer.Hostname], cancellationToken: cancellationToken).ConfigureAwait(false);
@@ -168,10 +169,10 @@ internal sealed class MusicCastDeviceLinkCapability(MusicCastAudioComponent comp
 
             return OperationResult.Success();
         }
-        catch
+        catch (Exception ex)
         {
-            // Idempotent: a no-longer-grouped device is already "unlinked".
-            return OperationResult.Success();
+            // Any device error becomes a failure result carrying the exception message.
+            return OperationResult.Failure(ex.Message);
         }
     }
 
