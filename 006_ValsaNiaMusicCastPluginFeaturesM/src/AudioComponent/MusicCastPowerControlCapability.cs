@@ -113,12 +113,19 @@ public class MusicCastPowerControlCapability(
             .Where(e => e.MainStatusUpdated)
             .Subscribe(async _ =>
             {
-                PowerState previous = _cachedPowerState;
-                PowerState current = await GetPowerState().ConfigureAwait(false);
-                // Unknown is never announced, so failed or disabled reads do not report a change.
-                if (current != PowerState.Unknown && current != previous)
+                try
                 {
-                    await _notificationService.Notify(new PowerStateChangedNotification(_musicCastAudioComponent, current));
+                    PowerState previous = _cachedPowerState;
+                    PowerState current = await GetPowerState().ConfigureAwait(false);
+                    // Unknown is never announced, so failed or disabled reads do not report a change.
+                    if (current != PowerState.Unknown && current != previous)
+                    {
+                        await _notificationService.Notify(new PowerStateChangedNotification(_musicCastAudioComponent, current));
+                    }
+                }
+                catch (Exception)
+                {
+                    // A failed read or notification is skipped; the next status event tries again.
                 }
             });
     }
