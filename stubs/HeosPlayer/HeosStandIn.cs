@@ -168,7 +168,7 @@ public sealed class HeosStandIn : IAsyncDisposable
         PlayerState? player = a.TryGetValue("pid", out var pidText) && long.TryParse(pidText, out var pid)
             ? Players.FirstOrDefault(p => p.Pid == pid) : null;
         var needsPlayer = command.StartsWith("player/", StringComparison.Ordinal) && command != "player/get_players"
-            || command is "browse/play_stream" or "browse/play_input" or "browse/add_to_queue" or "browse/save_queue";
+            || command is "browse/play_stream" or "browse/play_input" or "browse/add_to_queue";
         if (needsPlayer && player is null) return InvalidId;
         var echo = string.Join("&", a.Where(kv => kv.Key != "pw").Select(kv => $"{kv.Key}={Escape(kv.Value)}"));
 
@@ -320,7 +320,7 @@ public sealed class HeosStandIn : IAsyncDisposable
                 return new(true, echo);
             case "browse/add_to_queue":
                 return AddToQueue(player!, a, echo);
-            case "browse/save_queue":
+            case "player/save_queue":
                 if (a.GetValueOrDefault("name") is not { Length: > 0 } name || player!.Queue.Count == 0) return InvalidArgs;
                 SavedPlaylists.Add((name, player.Queue.ToArray()));
                 return new(true, echo);

@@ -13,7 +13,7 @@ public class SaveQueueCommand : HeosCommand
 	private readonly string _name;
 	
 	/// <inheritdoc />
-	public override string CommandGroup => "browse";
+	public override string CommandGroup => "player";
 	/// <inheritdoc />
 	public override string CommandName => "save_queue";
 
