@@ -151,7 +151,7 @@ internal class HeosBrowseCapability : IHeosAudioComponentCapability, IBrowseCapa
             {
                 Items = filteredItems,
                 // Estimated count: a full page signals that more items may follow
-                TotalCount = filteredItems.Count < pageSize
+                TotalCount = items.Count < pageSize
                     ? start + filteredItems.Count
                     : start + pageSize + 1
             };
