@@ -126,6 +126,7 @@ public sealed class HeosSoundControlCapability : ISoundControlCapability, IHeosA
             // Clearing the published snapshot makes the next successful read notify again, even if
             // its values are unchanged.
             connection.PublishedControls = null;
+            Interlocked.CompareExchange(ref _availableConnection, null, connection);
             // A device that has never shown controls is treated as having none, so direct reads on
             // such a device return empty instead of failing.
             if (!publish && !connection.HasSupportedControls)
