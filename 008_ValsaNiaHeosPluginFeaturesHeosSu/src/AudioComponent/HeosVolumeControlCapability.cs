@@ -560,6 +560,7 @@ public class HeosVolumeControlCapability : IVolumeControlCapability, IHeosAudioC
 
         // Subscribe to HEOS volume/mute changes (event-driven, no polling).
         // While AVR master-volume control is available these events are ignored.
+        _volumeChangedSubscription?.Dispose();
         _volumeChangedSubscription = _heosAudioComponent.HeosClient.Events
             .OfType<PlayerVolumeChangedEvent>()
             .Where(e => e.PlayerId == _heosAudioComponent.PlayerId)
