@@ -23,10 +23,13 @@ public partial class HeosCredentialsPromptWindow : Window
     /// </summary>
     public Func<string, string, CancellationToken, Task<(bool Accepted, string? ErrorMessage)>>? Validator { get; set; }
 
+    private bool _isClosed;
+
     public HeosCredentialsPromptWindow()
     {
         InitializeComponent();
         Loaded += (_, _) => EmailTextBox.Focus();
+        Closed += (_, _) => _isClosed = true;
     }
 
     /// <summary>
@@ -73,6 +76,11 @@ public partial class HeosCredentialsPromptWindow : Window
                 SaveButton.IsEnabled = true;
                 SkipButton.IsEnabled = true;
             }
+        }
+
+        if (_isClosed)
+        {
+            return;
         }
 
         Email = email;
