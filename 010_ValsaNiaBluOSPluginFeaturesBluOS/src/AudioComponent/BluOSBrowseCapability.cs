@@ -188,7 +188,7 @@ internal class BluOSBrowseCapability : IBrowseCapability, IBluOSAudioComponentCa
             Name = entry.Name ?? string.Empty,
             Type = InferItemType(entry),
             ImageUrl = entry.ImageUri?.ToString(),
-            IsPlayable = hasPlayUrl,
+            IsPlayable = hasPlayUrl || (!isContainer && !string.IsNullOrEmpty(entry.AutoplayURL)),
             IsContainer = isContainer,
             Ecosystem = Ecosystem,
             SourceDeviceName = deviceName,
