@@ -138,9 +138,9 @@ namespace ValsaNia.BluOSPlugin.Features.BluOSSupport.AudioComponent
                 return OperationResult.Failure("Couldn't find the peer device.");
             }
 
-            // Removal failures are ignored, so this always reports success once both players
-            // resolve.
-            try { await host.RemoveSlave(peer).ConfigureAwait(false); } catch { /* best effort */ }
+            // Removal failures are reported back as a failed result.
+            try { await host.RemoveSlave(peer).ConfigureAwait(false); }
+            catch (Exception ex) { return OperationResult.Failure(ex.Message); }
             return OperationResult.Success();
         }
 
