@@ -22,6 +22,7 @@ internal class BlueOSDiscoveryService : IAudioComponentDiscoveryService
     {
         var tcs = new TaskCompletionSource<bool>();
         var resolvedHostNames = new List<string>();
+        var pendingConnections = new List<Task>();
         var bluOSSupport = serviceProvider.GetRequiredService<BluOSSupport>();
 
         // Discovery runs for five seconds. Its completion or error is relayed through tcs so the
@@ -38,6 +39,9 @@ internal class BlueOSDiscoveryService : IAudioComponentDiscoveryService
                     }
 
                     resolvedHostNames.Add(uri.Host);
+
+                    var connectionDone = new TaskCompletionSource<bool>();
+                    pendingConnections.Add(connectionDone.Task);
 
                     try
                     {
@@ -71,6 +75,10 @@ internal class BlueOSDiscoveryService : IAudioComponentDiscoveryService
                     catch
                     {
                     }
+                    finally
+                    {
+                        connectionDone.SetResult(true);
+                    }
                 },
                 ex => { tcs.SetException(ex); },
                 () => { tcs.SetResult(true); }
@@ -79,6 +87,8 @@ internal class BlueOSDiscoveryService : IAudioComponentDiscoveryService
         // Returns only when discovery completes. An error from discovery is rethrown here, so
         // onCompleted is then not called.
         await tcs.Task;
+
+        await Task.WhenAll(pendingConnections);
 
         onCompleted(this);
     }
