@@ -12,7 +12,9 @@ public class ServiceRegistration : IServiceRegistration
     public void AddServices(ServiceCollection services)
     {
         services.AddSingleton<IFeature, BluOSSupport>();
-        services.AddTransient<IProvideAudioComponentCapabilities, BluOSSupport>();
+        services.AddTransient<IProvideAudioComponentCapabilities>(
+            provider => provider.GetRequiredService<BluOSSupport>()
+        );
         // Resolves the concrete BluOSSupport through the IFeature array, so callers get the same
         // singleton instance registered as a feature rather than a new one.
         services.AddTransient(
