@@ -104,7 +104,7 @@ internal static class MacAudioEndpoint
         // decide the result.
         var values = terminals.Append(transport).ToArray();
         if (values.Any(value => value is 0x64707274 or 0x68646d69)) return DigitalOutputKind.Digital; // 'dprt' DisplayPort, 'hdmi' HDMI
-        if (values.Contains(0x73706466u)) return DigitalOutputKind.Analogue; // 'spdf' S/PDIF
+        if (values.Contains(0x73706466u)) return DigitalOutputKind.Digital; // 'spdf' S/PDIF
         return DigitalOutputKind.Unknown;
     }
 
