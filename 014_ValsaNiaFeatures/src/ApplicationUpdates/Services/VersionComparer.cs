@@ -28,9 +28,9 @@ public static class VersionComparer
 		string[] currentParts = cleanedCurrent.Split(['.', '-']);
 
 		// A three-part latest version counts as newer than a current version that begins with it
-		// and has extra parts. For example, 1.2.0 is newer than 1.2.0-beta1. The prefix test uses
-		// the raw strings, before metadata removal and lowercasing.
-		if (latestParts.Length == 3 && currentParts.Length > 3 && currentVersion.StartsWith(latestVersion))
+		// and has extra parts. For example, 1.2.0 is newer than 1.2.0-beta1. The prefix test compares
+		// the first three cleaned parts.
+		if (latestParts.Length == 3 && currentParts.Length > 3 && string.Join('.', currentParts[..3]) == string.Join('.', latestParts))
 		{
 			return true;
 		}
