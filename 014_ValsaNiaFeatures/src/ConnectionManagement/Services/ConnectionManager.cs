@@ -182,7 +182,7 @@ internal sealed class ConnectionManager : IConnectionManager, INotificationListn
             // be mistaken for network loss — only a SocketException / HttpRequestException
             // in the failure chain counts.
             if ((_retries.ContainsKey(id) || notification.OldState == AudioComponentControlState.Connected) &&
-                (notification.Error is null || IsNetworkError(notification.Error)))
+                (notification.Error is not null && IsNetworkError(notification.Error)))
                 StartRetry(id);
             else if (notification.Error is not OperationCanceledException)
             {
