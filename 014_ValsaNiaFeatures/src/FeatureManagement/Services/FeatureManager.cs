@@ -57,6 +57,11 @@ internal class FeatureManager : IFeatureManager
         // The Features list itself serves as the lock for both it and _activeFeatures.
         lock (this.Features)
         {
+            if (this._activeFeatures.Contains(feature))
+            {
+                return;
+            }
+
             if (!this.Features.Contains(feature))
             {
                 this.Features.Add(feature);
