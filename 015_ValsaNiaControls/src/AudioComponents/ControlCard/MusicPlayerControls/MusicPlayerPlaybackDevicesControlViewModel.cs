@@ -224,6 +224,10 @@ namespace ValsaNia.Controls.AudioComponents.ControlCard.MusicPlayerControls
                     _selectedPlaybackDevice = deviceItem;
                     OnPropertyChanged(nameof(SelectedPlaybackDevice));
                 }
+                else
+                {
+                    await LoadPlaybackDevices();
+                }
             }
             catch (Exception ex)
             {
