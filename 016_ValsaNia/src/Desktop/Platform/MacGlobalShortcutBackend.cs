@@ -138,7 +138,7 @@ internal sealed class MacGlobalShortcutBackend : IGlobalShortcutBackend, IDispos
                         // into the next.
                         uint dead = 0;
                         var buffer = new ushort[4];
-                        if (UCKeyTranslate(bytes, virtualKey, 3, 0, LMGetKbdType(), 1, ref dead, (uint)buffer.Length,
+                        if (UCKeyTranslate(bytes, virtualKey, 3, 0, LMGetKbdType(), 1, ref dead, (nuint)buffer.Length,
                             out var length, buffer) == 0
                             && length == 1
                             && char.ToUpperInvariant((char)buffer[0]) == char.ToUpperInvariant(name[0]))
@@ -199,7 +199,7 @@ internal sealed class MacGlobalShortcutBackend : IGlobalShortcutBackend, IDispos
     [DllImport(Carbon)] private static extern byte LMGetKbdType();
     [DllImport(Carbon)]
     private static extern int UCKeyTranslate(nint layout, ushort key, ushort action, uint modifiers,
-        uint keyboardType, uint options, ref uint deadKey, uint maximum, out uint actual, [Out] ushort[] characters);
+        uint keyboardType, uint options, ref uint deadKey, nuint maximum, out nuint actual, [Out] ushort[] characters);
     [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation")] private static extern nint CFDataGetBytePtr(nint data);
     [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation")] private static extern void CFRelease(nint value);
 
