@@ -18,9 +18,21 @@ internal sealed class MacNetworkService : INetworkService
 
         // One 3-second budget covers name resolution, reading output and waiting for exit.
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(3));
-        var address = (await Dns.GetHostAddressesAsync(hostNameOrIpAddress,
-                AddressFamily.InterNetwork, timeout.Token))
-            .FirstOrDefault(ip => !IPAddress.IsLoopback(ip));
+        IPAddress? address;
+        try
+        {
+            address = (await Dns.GetHostAddressesAsync(hostNameOrIpAddress,
+                    AddressFamily.InterNetwork, timeout.Token))
+                .FirstOrDefault(ip => !IPAddress.IsLoopback(ip));
+        }
+        catch (SocketException)
+        {
+            return null;
+        }
+        catch (OperationCanceledException) when (timeout.IsCancellationRequested)
+        {
+            return null;
+        }
         if (address is null) return null;
 
         var start = new ProcessStartInfo("/usr/sbin/arp")
