@@ -106,7 +106,7 @@ public string CatalogHint
             {
                 if(token.IsCancellationRequested)return;
                 var row=new DiscoveredDeviceRow(device,AddFound);
-                row.SetAlreadySaved(favorites.GetFavoriteDevices().Any(saved=>SameDevice(saved,device.Provider.ProviderId,device.MacAddress)));
+                row.SetAlreadySaved(favorites.GetFavoriteDevices().Any(saved=>saved.Id!=previousId&&SameDevice(saved,device.Provider.ProviderId,device.MacAddress)));
                 Candidates.Add(row);
                 // The summary hides as soon as the first candidate appears, so it is raised only
                 // on the 0-to-1 change and not for every later row.
@@ -156,7 +156,7 @@ public string CatalogHint
         if(!CanStore||!DeviceAddress.IsValidHost(device.HostName)||!DeviceAddress.IsValidMac(device.MacAddress)||string.IsNullOrWhiteSpace(device.DisplayName))throw new InvalidOperationException("Check the device identity and available licence slots.");
         // Identity is the provider together with the normalised MAC, so one MAC under two
         // providers counts as two devices.
-        if(favorites.GetFavoriteDevices().Any(saved=>SameDevice(saved,device.Provider,device.MacAddress)))throw new InvalidOperationException("This device is already saved.");
+        if(favorites.GetFavoriteDevices().Any(saved=>saved.Id!=previousId&&SameDevice(saved,device.Provider,device.MacAddress)))throw new InvalidOperationException("This device is already saved.");
         if(previousId==null)await favorites.AddFavoriteDevice(device);else await favorites.ReplaceFavoriteDevice(previousId,device);
         // If the editor was disposed during the save, the device is stored but the callback and
         // the connect are skipped, so a closed view never receives a callback.
@@ -168,7 +168,7 @@ public string CatalogHint
     /// If the current ecosystem is no longer available, this falls back to BluOS, and saved-state
     /// flags are recomputed because the favourites may have changed.
     /// </summary>
-    public void RefreshAccess(){var current=browser.Ecosystems.Available;if(!Ecosystems.SequenceEqual(current))Ecosystems=current;if(!Ecosystems.Contains(Ecosystem))Ecosystem=DesktopEcosystem.BluOS;Changed(nameof(Ecosystems));Changed(nameof(CanStore));Changed(nameof(AccessHint));var saved=favorites.GetFavoriteDevices();foreach(var row in Candidates)row.SetAlreadySaved(saved.Any(device=>SameDevice(device,row.Registration.Provider.ProviderId,row.Registration.MacAddress)));RefreshCommands();}
+    public void RefreshAccess(){var current=browser.Ecosystems.Available;if(!Ecosystems.SequenceEqual(current))Ecosystems=current;if(!Ecosystems.Contains(Ecosystem))Ecosystem=DesktopEcosystem.BluOS;Changed(nameof(Ecosystems));Changed(nameof(CanStore));Changed(nameof(AccessHint));var saved=favorites.GetFavoriteDevices();foreach(var row in Candidates)row.SetAlreadySaved(saved.Any(device=>device.Id!=previousId&&SameDevice(device,row.Registration.Provider.ProviderId,row.Registration.MacAddress)));RefreshCommands();}
     /// <summary>
     /// Cancelling the lifetime token stops discovery, identification, previews, image picking and
     /// pending saves together.
