@@ -15,8 +15,8 @@ public static class VersionComparer
         // When the current version is a build (which is normal for all releases), but the
         // latest version is not, then assume that the current version is newer (ie. installed over the downloaded version)
         if (latestParts.Length == 3 && currentParts.Length > 3 &&
-            currentVersion.StartsWith(latestVersion))
-            return true;
+            currentVersion.StartsWith(latestVersion) && int.TryParse(currentParts[3], out _))
+            return false;
 
         for (var i = 0; i < Math.Min(latestParts.Length, currentParts.Length); i++)
         {
@@ -48,6 +48,10 @@ public static class VersionComparer
                 if (latestAlphaNum < currentAlphaNum) return false;
             }
         }
+
+        if (currentParts.Length > latestParts.Length &&
+            (currentParts[latestParts.Length].StartsWith("alpha") || currentParts[latestParts.Length].StartsWith("beta")))
+            return true;
 
         return false;
     }
