@@ -287,6 +287,11 @@ internal sealed class VolumeAdjustmentCoordinator : IVolumeAdjustmentCoordinator
         var appliedDeltaDb = requestedDeltaDb;
         var hadSafetyClampedRequest = intent.Requests.Any(request => request.WasSafetyClamped);
         var wasClamped = hadSafetyClampedRequest;
+        if (appliedDeltaDb > MaximumSafePositiveRequestDb)
+        {
+            appliedDeltaDb = MaximumSafePositiveRequestDb;
+            wasClamped = true;
+        }
 
         // Current volume is read only when a maximum exists and the step goes up. Example: maximum
         // -10, current -11, delta +2 gives an applied +1 and ClampedToMaximum.
@@ -325,8 +330,8 @@ internal sealed class VolumeAdjustmentCoordinator : IVolumeAdjustmentCoordinator
                 "The device did not confirm the volume adjustment.");
         }
 
-        // The reason tells apart a clamp to the device maximum and clamps made earlier on single
-        // requests.
+        // The reason tells apart a clamp of the merged step (to the safety cap or the device
+        // maximum) and clamps made earlier on single requests.
         var reason = appliedDeltaDb != requestedDeltaDb
             ? $"Aggregate relative delta {requestedDeltaDb:0.###} dB was clamped to {appliedDeltaDb:0.###} dB."
             : hadSafetyClampedRequest
