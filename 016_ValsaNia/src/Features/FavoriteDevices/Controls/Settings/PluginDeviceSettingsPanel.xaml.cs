@@ -45,7 +45,8 @@ public partial class PluginDeviceSettingsPanel : UserControl
     {
         if (sender is PasswordBox passwordBox
             && passwordBox.DataContext is PluginDeviceSettingViewModel setting
-            && setting.IsSecret)
+            && setting.IsSecret
+            && _passwords.ContainsKey(setting))
         {
             setting.Value = passwordBox.Password;
         }
