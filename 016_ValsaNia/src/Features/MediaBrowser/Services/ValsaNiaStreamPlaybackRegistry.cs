@@ -146,9 +146,9 @@ internal sealed class ValsaNiaStreamPlaybackRegistry(INotificationService notifi
             int observedIndex = FindTrackIndex(session, observation);
             bool observedPlaylist = MatchesPlaylist(session, observation.ResourceIdentifiers);
             bool inObservedTransitionGrace = observation.IsUrlStream
-                // A URL stream counts as evidence once the session has been
-                // detected, or while a new session is still within its grace period.
-                && (session.IsDetected || DateTimeOffset.UtcNow - session.StartedAt < DeviceTransitionGracePeriod);
+                // A URL stream counts as evidence only while a new session
+                // is still within its grace period.
+                && DateTimeOffset.UtcNow - session.StartedAt < DeviceTransitionGracePeriod;
             // The session counts as observed when a track identifier matches, the playlist URI
             // matches, or a URL stream is reported that the grace rule accepts.
             bool observedSession = observedIndex >= 0 || observedPlaylist || inObservedTransitionGrace;
