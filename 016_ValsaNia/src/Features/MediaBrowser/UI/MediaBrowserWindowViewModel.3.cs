@@ -576,6 +576,8 @@ internal partial class MediaBrowserWindowViewModel : BaseViewModel,
             return;
         }
 
+        _browseCts?.Cancel();
+        IsLoading = false;
         _navigationStack.Push(CaptureBrowseNavigationState());
         RestoreBrowseNavigationState(_navigationForwardStack.Pop());
         CommandManager.InvalidateRequerySuggested();
@@ -634,6 +636,8 @@ internal partial class MediaBrowserWindowViewModel : BaseViewModel,
             return;
         }
 
+        _browseCts?.Cancel();
+        IsLoading = false;
         // The current view is pushed to the forward stack before the back state is restored, so
         // Forward can undo the Back.
         _navigationForwardStack.Push(CaptureBrowseNavigationState());
