@@ -284,6 +284,11 @@ internal partial class MediaBrowserWindowViewModel : BaseViewModel, IDisposable,
     private static string GetImmediateChildPath(string parentPath, string targetPath)
     {
         var relative = Path.GetRelativePath(parentPath, targetPath);
+        if (Path.IsPathRooted(relative))
+        {
+            return Path.GetPathRoot(targetPath) ?? targetPath;
+        }
+
         var separator = relative.IndexOfAny([Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar]);
         var childName = separator < 0 ? relative : relative[..separator];
         return Path.Combine(parentPath, childName);
@@ -716,7 +721,12 @@ internal partial class MediaBrowserWindowViewModel : BaseViewModel, IDisposable,
             AddFileBrowserBreadcrumb("Network", "shell:Network");
             var computerPath = GetUncComputerPath(currentPath);
             AddFileBrowserBreadcrumb(GetFileBrowserDisplayName(computerPath), computerPath);
-            AddFileSystemBreadcrumbSegments(computerPath, currentPath);
+            if (!FileBrowserService.IsNetworkComputerPath(currentPath))
+            {
+                var sharePath = Path.GetPathRoot(currentPath) ?? currentPath;
+                AddFileBrowserBreadcrumb(GetFileBrowserDisplayName(sharePath), sharePath);
+                AddFileSystemBreadcrumbSegments(sharePath, currentPath);
+            }
             MarkLastBreadcrumb();
             return;
         }
