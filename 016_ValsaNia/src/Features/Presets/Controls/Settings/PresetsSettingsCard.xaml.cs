@@ -41,9 +41,11 @@ namespace ValsaNia.Features.Presets.Controls.Settings
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
             // Handlers are attached only if the DataContext is already the card view model when
-            // Loaded fires. Loaded can fire more than once, and each time adds the handlers again.
+            // Loaded fires. Loaded can fire more than once, so handlers are removed before being added.
             if (DataContext is PresetsSettingsCardViewModel viewModel)
             {
+                viewModel.EditPresetRequested -= OnEditPresetRequested;
+                viewModel.PresetDuplicated -= OnPresetDuplicated;
                 viewModel.EditPresetRequested += OnEditPresetRequested;
                 viewModel.PresetDuplicated += OnPresetDuplicated;
             }
