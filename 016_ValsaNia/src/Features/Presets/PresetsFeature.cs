@@ -143,6 +143,7 @@ namespace ValsaNia.Features.Presets
                     var command = new ActivatePresetCommand(session.Id, session.Name);
                     CommandRegistry.Register(command);
                     _registeredPresetCommands.Add(command);
+                    registeredById[session.Id] = command;
                     changed = true;
                 }
             }
