@@ -51,13 +51,14 @@ public partial class SceneSettingsPanel : UserControl
     private void HotkeyRecordingCapture_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         // Handled in the preview stage so the TextBox never types the key or moves focus on Tab.
+        HotkeyRecordingCapture_KeyDown(sender, e);
         e.Handled = true;
     }
 
     private void HotkeyRecordingCapture_KeyDown(object sender, KeyEventArgs e)
     {
-        // The KeyDown event is still raised for handled keys here only because the handler is
-        // attached in XAML to the same element.
+        // Called from the preview handler, because a key handled in the preview stage does not
+        // reach this handler through the KeyDown event.
         e.Handled = true;
         
         if (DataContext is not SceneSettingsViewModel viewModel)
