@@ -28,15 +28,17 @@ namespace ValsaNia.Features.Scenes.Controls.Settings
         }
 
         /// <summary>
-        /// The view model events are subscribed again on every Loaded, so if the card is loaded
-        /// more than once, each handler runs once per load.
+        /// The view model events are subscribed again on every Loaded after removing any earlier
+        /// subscription, so each handler runs once however often the card is loaded.
         /// </summary>
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
             // Wire up navigation events from the view model
             if (DataContext is ScenesSettingsCardViewModel viewModel)
             {
+                viewModel.EditSceneRequested -= OnEditSceneRequested;
                 viewModel.EditSceneRequested += OnEditSceneRequested;
+                viewModel.SceneDuplicated -= OnSceneDuplicated;
                 viewModel.SceneDuplicated += OnSceneDuplicated;
             }
         }
