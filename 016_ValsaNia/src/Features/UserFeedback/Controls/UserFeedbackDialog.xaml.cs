@@ -51,10 +51,10 @@ internal partial class UserFeedbackDialog : Window
     /// </summary>
     private void BrandComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        // Read from Text, not SelectedItem: in an editable ComboBox the text reflects what the
-        // user typed or picked, and a blank or whitespace-only brand yields an empty model list
-        // instead of a catalog lookup.
-        string selectedBrand = BrandComboBox.Text?.Trim() ?? string.Empty;
+        // Prefer the newly selected item, since Text still holds the previous value while
+        // SelectionChanged runs; fall back to Text for typed input. A blank or whitespace-only
+        // brand yields an empty model list instead of a catalog lookup.
+        string selectedBrand = (BrandComboBox.SelectedItem as string ?? BrandComboBox.Text)?.Trim() ?? string.Empty;
 
         // Preserve current model text before changing ItemsSource
         string currentModel = ModelComboBox.Text;
