@@ -81,8 +81,16 @@ internal class DiracPresetSelectionCapability : IDiracPresetSelectionCapability,
 
 	public async Task<bool> IsDiracAccessible()
 	{
-		var (_, _, accessible) = await FetchDiracSettings(extendedLogging: true);
-		return accessible;
+		try
+		{
+			var (_, _, accessible) = await FetchDiracSettings(extendedLogging: true);
+			return accessible;
+		}
+		catch (Exception ex)
+		{
+			_logger.LogDebug(ex, "Dirac settings could not be read");
+			return false;
+		}
 	}
 
 	public async Task EnableDirac()
