@@ -154,7 +154,7 @@ internal class SpotifyBrowseCapability : IBrowseCapability, ISpotifyAudioCompone
                     break;
             }
         }
-        else if (item is { Type: BrowseItemType.Album or BrowseItemType.Playlist } && item.NativeReference is string contextUri)
+        else if (action == PlaybackAction.PlayNow && item is { Type: BrowseItemType.Album or BrowseItemType.Playlist } && item.NativeReference is string contextUri)
         {
             await client.Player.ResumePlayback(
                 new PlayerResumePlaybackRequest { ContextUri = contextUri });
