@@ -46,9 +46,13 @@ public class SpotifyLikeCurrentSongCapability : ILikeCurrentSongCapability
     /// <inheritdoc />
     public async Task LikeCurrentSong()
     {
-        // The returned success flag and track name are discarded, so the refresh below runs even
-        // when the like call reports failure.
-        await _spotifyService.LikeCurrentSongAsync();
+        // The returned track name is discarded; the refresh below runs only when the like call
+        // reports success.
+        var (success, _) = await _spotifyService.LikeCurrentSongAsync();
+        if (!success)
+        {
+            return;
+        }
         
         // Update track info and notify UI
         var trackInfo = await _spotifyService.GetCurrentTrackAsync();
