@@ -28,7 +28,8 @@ class SpotifyServiceRegistration : IServiceRegistration
         services.AddSingleton<IFeature, SpotifyFeature>();
 
         // Delivers audio component capabilities
-        services.AddTransient<IProvideAudioComponentCapabilities, SpotifyFeature>(); 
+        services.AddSingleton<IProvideAudioComponentCapabilities>(provider =>
+            provider.GetRequiredService<SpotifyFeature>());
 
         // Concrete type for typed access
         services.AddSingleton<SpotifyFeature>(provider => 
