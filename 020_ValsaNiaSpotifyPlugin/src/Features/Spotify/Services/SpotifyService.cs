@@ -850,8 +850,13 @@ internal class SpotifyService : ISpotifyService, IDisposable
     private async Task OnErrorReceived(object? sender, string error, string? state)
     {
         await _server!.Stop();
+        lock (_sessionLock)
+        {
+            // An already connected session stays in place when a new sign-in attempt fails.
+            if (_spotify != null) return;
+            StopPolling();
+        }
         AuthenticationChanged?.Invoke(this, false);
-        StopPolling();
     }
 
     private void StartPolling()
