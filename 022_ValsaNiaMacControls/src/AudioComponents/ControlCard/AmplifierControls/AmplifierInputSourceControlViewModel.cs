@@ -128,11 +128,16 @@ public class AmplifierInputSourceControlViewModel : ControlCardControlViewModelB
         if (AttachedAudioComponent.Status != AudioComponentStatus.Connected) return;
 
         // Both reads run off the dispatcher; only the list rebuild below is marshalled onto it.
-        var sources = await _inputSelectionCapability.GetInputSources();
-        var activeSourceId = await _inputSelectionCapability.GetActiveInputSourceId();
+        var capability = _inputSelectionCapability;
+        var component = AttachedAudioComponent;
+        var sources = await capability.GetInputSources();
+        var activeSourceId = await capability.GetActiveInputSourceId();
 
         await _dispatcherService.InvokeAsync(() =>
         {
+            // A detach or a switch during the reads leaves these sources belonging to the old device.
+            if (!ReferenceEquals(component, AttachedAudioComponent) ||
+                !ReferenceEquals(capability, _inputSelectionCapability)) return;
             _allSources.Clear();
             foreach (var source in sources)
             {
