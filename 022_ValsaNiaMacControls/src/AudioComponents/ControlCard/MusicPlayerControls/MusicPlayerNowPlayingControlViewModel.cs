@@ -186,6 +186,7 @@ public class MusicPlayerNowPlayingControlViewModel : ControlCardControlViewModel
             PlaybackSourceText = string.Empty;
             PlaybackSourceVisibility = false;
             LikeButtonVisibility = false;
+            _loadedAlbumArtUrl = null;
             AlbumArtSource = null;
             return;
         }
