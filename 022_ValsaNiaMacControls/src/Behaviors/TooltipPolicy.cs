@@ -25,6 +25,7 @@ public static class TooltipPolicy
             static (control, args) =>
             {
                 // Opening is also cancelled in case a control enabled tooltips again after Loaded.
+                args.Cancel = true;
                 args.Handled = true;
                 control.SetCurrentValue(ToolTip.ServiceEnabledProperty, false);
                 control.SetCurrentValue(ToolTip.IsOpenProperty, false);
