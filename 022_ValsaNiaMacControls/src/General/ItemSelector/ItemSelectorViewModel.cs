@@ -119,6 +119,7 @@ public abstract class ItemSelectorViewModel : BaseViewModel, IDisposable
 			List<SelectorItem> list = await LoadItemsAsync(_cts.Token);
 			_allItems.Clear();
 			_allItems.AddRange(list);
+			IsLoading = false;
 			ApplyFilter();
 			RestoreInitialSelection();
 			// Fire and forget: the list shows at once while pictures arrive later; a cancellation
