@@ -7,6 +7,7 @@ using Avalonia.Platform;
 using ValsaNia.Presentation.Setup;
 using System;
 using System.CodeDom.Compiler;
+using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading;
 using System.Threading.Tasks;
@@ -73,6 +74,7 @@ public partial class SetupWizardWindow : Window
         Closed += (_, _) => result.TrySetResult(flow.CompletedChangesFile);
         SetupWizardView wizardView = new SetupWizardView();
         int pageNumber = 0;
+        List<SetupWizardPageKind> visitedPages = new List<SetupWizardPageKind>();
         StepCard.Child = wizardView;
 
         WeakReference<SetupWizardView?> viewReference = new WeakReference<SetupWizardView?>(wizardView);
@@ -115,7 +117,12 @@ public partial class SetupWizardWindow : Window
                 return;
             }
 
-            int newPageNumber = checked(pageNumber + 1);
+            if (!visitedPages.Contains(flow.CurrentPage))
+            {
+                visitedPages.Add(flow.CurrentPage);
+            }
+
+            int newPageNumber = checked(visitedPages.IndexOf(flow.CurrentPage) + 1);
 
             if (wizardViewControl!.DataContext != flow
                 || !wizardViewControl.ApplyPageState(flow.CurrentPage))
@@ -317,6 +324,8 @@ public partial class SetupWizardWindow : Window
 
         ShowCurrentPage();
 
+        Task dialogTask = ShowDialog(owner);
+
         // Resume persisted in-progress preflight when possible.
         if (flow.CurrentState == SetupCoreStateId.Orchestrator.DoublingPreflight.Invoke
             || flow.CurrentState == SetupCoreStateId.Orchestrator.DoublingPreflight.Timeout)
@@ -324,7 +333,7 @@ public partial class SetupWizardWindow : Window
             await BeginPreflightAsync(flow);
         }
 
-        await ShowDialog(owner);
+        await dialogTask;
         return await result.Task;
     }
 
