@@ -459,6 +459,12 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
         // Only the first segment of the relative path is kept. For example, a parent of C:\A and a
         // target of C:\A\B\C give C:\A\B.
         var relativePath = Path.GetRelativePath(parentPath, targetPath);
+        // A rooted result means the paths are on different roots, for example a network computer
+        // and a share on it, so the next step is the target's own root.
+        if (Path.IsPathRooted(relativePath))
+        {
+            return Path.GetPathRoot(targetPath) ?? targetPath;
+        }
         var separatorIndex = relativePath.IndexOfAny([Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar]);
         var childName = separatorIndex < 0 ? relativePath : relativePath[..separatorIndex];
         return Path.Combine(parentPath, childName);
