@@ -243,7 +243,7 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
         {
             // If no This PC entry contains the path, the path's own root is used instead. When it
             // has no root, the whole path becomes a single crumb.
-            string path = Path.GetPathRoot(location.Path) ?? location.Path;
+            string path = Path.GetPathRoot(location.Path) is { Length: > 0 } root ? root : location.Path;
             AddFileBrowserBreadcrumb(GetFileBrowserDisplayName(path), path);
             AddFileSystemBreadcrumbSegments(path, location.Path);
         }
