@@ -88,8 +88,16 @@ internal class DiracPresetSelectionCapability(
     /// <inheritdoc />
     public async Task<bool> IsDiracAccessible()
     {
-        var (_, _, isAccessible) = await FetchDiracSettings(true);
-        return isAccessible;
+        try
+        {
+            var (_, _, isAccessible) = await FetchDiracSettings(true);
+            return isAccessible;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogDebug(ex, "Dirac settings could not be read");
+            return false;
+        }
     }
 
     /// <inheritdoc />
