@@ -177,11 +177,13 @@ internal class SpotifySearchCapability(SpotifyAudioComponent spotifyAudioCompone
                     await client.Player.AddToQueue(new PlayerAddToQueueRequest(spotifyUri)).ConfigureAwait(false);
                 }
                 break;
-            // Albums, artists and playlists always start playing as a context, whatever the
-            // requested action. Queueing them is not possible here.
+            // Albums, artists and playlists start playing as a context only for PlayNow.
+            // Queueing them is not possible here, so the queue actions do nothing.
             case SearchResultType.Album:
             case SearchResultType.Artist:
             case SearchResultType.Playlist:
+                if (action != PlaybackAction.PlayNow)
+                    break;
                 await client.Player.ResumePlayback(new PlayerResumePlaybackRequest
                 {
                     ContextUri = spotifyUri
