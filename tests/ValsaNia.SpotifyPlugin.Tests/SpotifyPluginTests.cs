@@ -101,6 +101,18 @@ public class SpotifyPluginTests
     }
 
     [Fact]
+    public async Task Adding_an_album_to_the_queue_keeps_the_current_playback()
+    {
+        using var host = new SpotifyHost();
+        var player = await host.LinkAsync();
+        var browse = host.Capability<IBrowseCapability>(player);
+        var albums = await browse.BrowseAsync("spotify:root:saved-albums", 0, 50, CancellationToken.None);
+        await browse.PlayItemAsync(albums.Items.Single(i => i.Name == "Esja"), PlaybackAction.AddToQueue, CancellationToken.None);
+        Assert.Equal("Sunson", (await host.Capability<INowPlayingUpdatesCapability>(player).GetWhatsNowPlaying())!.TrackName);
+        player.Dispose();
+    }
+
+    [Fact]
     public async Task Browses_the_library_and_playlist_album_and_artist_pages()
     {
         using var host = new SpotifyHost();
