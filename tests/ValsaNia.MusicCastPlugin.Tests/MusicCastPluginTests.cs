@@ -164,6 +164,19 @@ public sealed class MusicCastPluginTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ReportsAnUnlinkThatTheLeaderCannotCarryOut()
+    {
+        var leader = await ConnectAsync();
+        var member = await ConnectAsync();
+        var link = Capability<IDeviceLinkCapability>(leader);
+
+        // A leader in no group has nothing to leave; an unreachable one fails.
+        Assert.True((await link.UnlinkFromAsync(member.Id)).IsSuccess);
+        _receivers[0].Dispose();
+        Assert.False((await link.UnlinkFromAsync(member.Id)).IsSuccess);
+    }
+
+    [Fact]
     public async Task ChangesSoundControls()
     {
         var component = await ConnectAsync();
