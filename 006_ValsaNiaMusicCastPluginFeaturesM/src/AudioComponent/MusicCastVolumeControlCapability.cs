@@ -279,7 +279,14 @@ public class
 
                 if (volume != null)
                 {
-                    await notificationService.Notify(new VolumeChangedNotification(musicCastAudioComponent, volume, _cachedIsMuted));
+                    try
+                    {
+                        await notificationService.Notify(new VolumeChangedNotification(musicCastAudioComponent, volume, _cachedIsMuted));
+                    }
+                    catch (Exception ex)
+                    {
+                        musicCastAudioComponent.Logger.LogError(ex, "Failed to publish volume change for MusicCast device {Id}.", musicCastAudioComponent.Id);
+                    }
                 }
             });
     }
