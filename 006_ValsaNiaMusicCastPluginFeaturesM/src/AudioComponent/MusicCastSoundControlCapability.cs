@@ -125,6 +125,7 @@ public sealed class MusicCastSoundControlCapability : ISoundControlCapability, I
             // Clearing the cached list makes the next successful read publish again, even if its
             // values are unchanged.
             connection.PublishedControls = null;
+            Interlocked.CompareExchange(ref _availableConnection, null, connection);
             // A plain read that fails before this connection ever found controls is taken to mean
             // the device has none, so it returns empty; once controls have been seen, errors are
             // thrown.
