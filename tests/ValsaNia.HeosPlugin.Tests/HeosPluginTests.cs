@@ -155,6 +155,16 @@ public class HeosPluginTests
     }
 
     [Fact]
+    public async Task Queue_is_saved_as_a_playlist()
+    {
+        await using var host = new HeosHost();
+        var component = await host.ConnectAsync("localhost", "HEOS 1");
+        await PlayAlbumAsync(component, "Blue Train", PlaybackAction.AddToQueue);
+        await Cap<HeosQueueCapability>(component).SaveQueueAsPlaylistAsync("Evening");
+        Assert.Equal("Evening", host.Device.SavedPlaylists.Single().Name);
+    }
+
+    [Fact]
     public async Task Grouping_links_and_unlinks_two_players()
     {
         await using var host = new HeosHost();
