@@ -292,13 +292,14 @@ internal class HeosQueueCapability : IQueueCapability, IHeosAudioComponentCapabi
 
    /// <summary>
    /// Does nothing when there is no client yet, so calling Connect again once a client exists is
-   /// what creates the subscriptions. Calling it twice without Disconnect replaces the stored
-   /// handles without disposing the earlier subscriptions.
+   /// what creates the subscriptions. Calling it twice without Disconnect disposes the earlier
+   /// subscriptions first.
    /// </summary>
    public void Connect()
    {
       if (_component.HeosClient == null) return;
 
+      _playModeChangedSubscription?.Dispose();
       _playModeChangedSubscription = _component.HeosClient.Events
                                                .OfType<PlayerPlayModeChangedEvent>()
                                                .Where(e => e.PlayerId == _component.PlayerId)
@@ -310,6 +311,7 @@ internal class HeosQueueCapability : IQueueCapability, IHeosAudioComponentCapabi
                                                   _ = Task.Run(async () => { await NotifyQueueChanged(); });
                                                });
 
+      _queueChangedSubscription?.Dispose();
       _queueChangedSubscription = _component.HeosClient.Events
                                             .OfType<PlayerQueueChangedEvent>()
                                             .Where(e => e.PlayerId == _component.PlayerId)
@@ -318,6 +320,7 @@ internal class HeosQueueCapability : IQueueCapability, IHeosAudioComponentCapabi
                                                _ = Task.Run(async () => { await NotifyQueueChanged(); });
                                             });
 
+      _nowPlayingChangedSubscription?.Dispose();
       _nowPlayingChangedSubscription = _component.HeosClient.Events
                                                  .OfType<PlayerNowPlayingChangedEvent>()
                                                  .Where(e => e.PlayerId == _component.PlayerId)
