@@ -133,6 +133,7 @@ public class HeosNowPlayingUpdatesCapability : INowPlayingUpdatesCapability, IHe
         if (_heosAudioComponent.HeosClient == null) return;
 
         // Only events for this player pass; other players on the same connection are ignored.
+        _nowPlayingChangedSubscription?.Dispose();
         _nowPlayingChangedSubscription = _heosAudioComponent.HeosClient.Events
             .OfType<PlayerNowPlayingChangedEvent>()
             .Where(e => e.PlayerId == _heosAudioComponent.PlayerId)
