@@ -491,8 +491,9 @@ public class HeosInputSelectionCapability : IInputSelectionCapability, IHeosAudi
 
         if (_heosAudioComponent.HeosClient is not null)
         {
-            // Only this player's now-playing events are handled. A second Connect overwrites this
-            // subscription without disposing the previous one.
+            // Only this player's now-playing events are handled. A second Connect disposes the
+            // previous subscription first.
+            _nowPlayingChangedSubscription?.Dispose();
             _nowPlayingChangedSubscription = _heosAudioComponent.HeosClient
                 .Events
                 .OfType<PlayerNowPlayingChangedEvent>()
