@@ -1,14 +1,20 @@
+using System.Net.Sockets;
 using Microsoft.Extensions.DependencyInjection;
 using ValsaNia.Contracts.Features;
 using ValsaNia.Contracts.Features.AudioComponents;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.SoundControl;
 using ValsaNia.Contracts.Features.Commands;
+using ValsaNia.Contracts.Features.ConnectionManagement;
 using ValsaNia.Contracts.Features.Entitlement;
+using ValsaNia.Contracts.Features.FavoriteDevices;
 using ValsaNia.Contracts.Features.Licensing;
 using ValsaNia.Contracts.Features.Presets;
 using ValsaNia.Contracts.Infrastructure.Plugins;
 using ValsaNia.Features.ApplicationFeatures.Services;
+using ValsaNia.Core;
+using ValsaNia.Features.AudioComponents.Notifications;
 using ValsaNia.Features.AudioComponents.Services;
+using ValsaNia.Features.ConnectionManagement.Services;
 using ValsaNia.Features.LicenseManagement.Services;
 using ValsaNia.Features.Plugins.Services;
 using ValsaNia.Features.Presets.Services;
@@ -138,6 +144,30 @@ public class CoreTests
             new VersionExpirationChecker(new VersionExpirationService("1.4.0", "2026-04-01"), clock).Check());
     }
 
+    [Fact]
+    public async Task OnlyANetworkLossMakesTheConnectionManagerRetry()
+    {
+        using var host = new TestHost(services =>
+        {
+            services.AddConnectionManagement();
+            services.AddSingleton<IConnectionRecoveryPresentation, SilentRecoveryPresentation>();
+        });
+        var licences = host.Get<ILicenseManagementService>();
+        await licences.RestoreAsync();
+        await licences.StartTrialAsync();
+        await host.Get<IFavoriteDevicesService>().AddFavoriteDevice(new FavoriteDevice("amp", "test", "Amp",
+            [AudioComponentType.Amplifier], "Test", "Device", "", "00:11:22:33:44:55", "192.168.1.20", 1));
+        var connections = host.Get<ConnectionManager>();
+
+        // Switched off on purpose, so no error comes with the disconnect and no retry starts.
+        await connections.HandleNotification(new AudioComponentControllerStateChangedNotification("amp",
+            AudioComponentControlState.Connected, AudioComponentControlState.Disconnected, null));
+        Assert.NotEqual(ConnectionRecoveryPhase.Reconnecting, connections.GetState("amp")?.Phase);
+        await connections.HandleNotification(new AudioComponentControllerStateChangedNotification("amp",
+            AudioComponentControlState.Connected, AudioComponentControlState.Disconnected, new SocketException()));
+        Assert.Equal(ConnectionRecoveryPhase.Reconnecting, connections.GetState("amp")?.Phase);
+    }
+
     private static PresetActionSettings Step(string type, int order, params (string Key, string Value)[] parameters)
     {
         var step = new PresetActionSettings($"{type}-{order}", type, order);
@@ -167,4 +197,11 @@ public sealed class TestPlugin : IPlugin
         Interlocked.Increment(ref Initialized);
         return Task.CompletedTask;
     }
+}
+
+internal sealed class SilentRecoveryPresentation : IConnectionRecoveryPresentation
+{
+    public void ShowRecovery(IAudioComponent component, ConnectionRecoveryState state) { }
+    public void ClearRecovery(string componentId) { }
+    public Task ShowAddressChangesAsync(IReadOnlyCollection<DeviceIpAddressChange> changes) => Task.CompletedTask;
 }
