@@ -132,8 +132,6 @@ internal class PresetsFeature : IFeature, IProvidePresetActions, IProvidePresetT
         // Add commands for new presets, update names for existing ones
         foreach (var preset in presets)
         {
-            // Preset ids are expected to be unique within GetPresets. A repeated id would register
-            // a second command here, and the next sync would throw at ToDictionary.
             if (existingByPresetId.TryGetValue(preset.Id, out var existing))
             {
                 // A rename changes the existing command in place instead of unregistering and
@@ -149,6 +147,7 @@ internal class PresetsFeature : IFeature, IProvidePresetActions, IProvidePresetT
                 var command = new ActivatePresetCommand(preset.Id, preset.Name);
                 CommandRegistry.Register(command);
                 _registeredPresetCommands.Add(command);
+                existingByPresetId[preset.Id] = command;
                 anyChanged = true;
             }
         }
