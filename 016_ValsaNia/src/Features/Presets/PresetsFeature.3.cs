@@ -123,11 +123,10 @@ class PresetsFeature(
             }
             else
             {
-                // If GetPresets returns two presets with the same id, both get a command here, and
-                // the next sync's ToDictionary will throw.
                 var command = new ActivatePresetCommand(preset.Id, preset.Name);
                 CommandRegistry.Register(command);
                 _registeredPresetCommands.Add(command);
+                existingById[preset.Id] = command;
                 anyChanged = true;
             }
         }
