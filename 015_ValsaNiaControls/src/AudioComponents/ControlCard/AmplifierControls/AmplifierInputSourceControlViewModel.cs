@@ -129,11 +129,20 @@ public class AmplifierInputSourceControlViewModel : ControlCardControlViewModelB
 
         // Device calls finish before the dispatcher hop, so the UI thread never waits on them.
         // Their exceptions reach the caller.
-        var sources = await _inputSelectionCapability.GetInputSources();
-        var activeSourceId = await _inputSelectionCapability.GetActiveInputSourceId();
+        var capability = _inputSelectionCapability;
+        var component = AttachedAudioComponent;
+        var sources = await capability.GetInputSources();
+        var activeSourceId = await capability.GetActiveInputSourceId();
 
         await _dispatcherService.InvokeAsync(() =>
         {
+            // A detach or a switch during the reads leaves these sources belonging to the old device.
+            if (!ReferenceEquals(component, AttachedAudioComponent) ||
+                !ReferenceEquals(capability, _inputSelectionCapability))
+            {
+                return;
+            }
+
             _allSources.Clear();
             foreach (var source in sources)
             {
