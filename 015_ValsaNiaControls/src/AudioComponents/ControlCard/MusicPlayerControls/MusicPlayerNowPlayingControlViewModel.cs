@@ -162,6 +162,7 @@ namespace ValsaNia.Controls.AudioComponents.ControlCard.MusicPlayerControls
                 PlaybackSourceVisibility = Visibility.Collapsed;
                 LikeButtonVisibility = Visibility.Visible;
 
+                _loadedAlbumArtUrl = null;
                 AlbumArtSource = null;
                 return;
             }
