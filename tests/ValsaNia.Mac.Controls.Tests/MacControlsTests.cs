@@ -8,6 +8,7 @@ using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using ValsaNia.Mac.Controls.ControlCards;
+using ValsaNia.Mac.Controls.General.ItemSelector;
 using ValsaNia.Presentation;
 using ValsaNia.Presentation.ControlCards;
 using Xunit;
@@ -103,5 +104,23 @@ public class MacControlsTests
             }
         });
         Assert.Empty(failures);
+    }
+
+    [Fact]
+    public void ALoadWithNoItemsShowsTheEmptyMessage()
+    {
+        Headless.Run(() =>
+        {
+            var selector = new EmptySelector();
+            selector.Load().GetAwaiter().GetResult();
+            Assert.True(selector.NoItemsAvailable);
+        });
+    }
+
+    private sealed class EmptySelector : ItemSelectorViewModel
+    {
+        public Task Load() => StartLoadingAsync();
+
+        protected override Task<List<SelectorItem>> LoadItemsAsync(CancellationToken cancellationToken) => Task.FromResult(new List<SelectorItem>());
     }
 }
