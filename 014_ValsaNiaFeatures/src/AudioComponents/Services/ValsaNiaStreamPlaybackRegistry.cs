@@ -161,13 +161,12 @@ internal sealed class ValsaNiaStreamPlaybackRegistry(INotificationService notifi
                 session,
                 observation.ResourceIdentifiers);
             // URL-stream observations that match neither a track nor the playlist are still
-            // treated as this session while the session is detected or within the first 10
-            // seconds, because the renderer may report transient identifiers before the track URL.
+            // treated as this session within the first 10 seconds, because the renderer may
+            // report transient identifiers before the track URL.
             var arePreTrackUrlIdsTransient =
                 observation.IsUrlStream
-                && (session.IsDetected
-                    || DateTimeOffset.UtcNow - session.StartedAt
-                    < DeviceTransitionGracePeriod);
+                && DateTimeOffset.UtcNow - session.StartedAt
+                < DeviceTransitionGracePeriod;
 
             if (observedIndex >= 0
                 || matchesPlaylist
