@@ -149,6 +149,21 @@ public sealed class DeviceTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AnotherUrlStreamOnTheDeviceEndsTheLocalFileSession()
+    {
+        var sessions = _host.Get<IValsaNiaStreamPlaybackSessions>();
+        await _host.Get<LocalFilePlaybackService>().PlayAsync(_host.Player.Id, MakeFile("Take Five.mp3"), CancellationToken.None);
+        await MediaBrowserHost.Eventually(() => sessions.GetNowPlayingOverride(_host.Player.Id) is not null);
+        // Past the session's 10-second start-up grace, an unmatched URL stream is something else.
+        await Task.Delay(TimeSpan.FromSeconds(10));
+
+        var radio = $"http://127.0.0.1:{_host.PlayerPort}/Artwork?service=TuneIn&id=s24";
+        await Http.GetStringAsync($"http://127.0.0.1:{_host.PlayerPort}/Play?url={Uri.EscapeDataString(radio)}");
+
+        await MediaBrowserHost.Eventually(() => sessions.GetNowPlayingOverride(_host.Player.Id) is null);
+    }
+
+    [Fact]
     public async Task PlayingAFolderWithoutSupportedFilesStartsNoSession()
     {
         MakeFile("notes.txt");
