@@ -597,6 +597,8 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
         if (_navigationForwardStack.Count == 0)
             return;
 
+        _browseCts?.Cancel();
+        IsLoading = false;
         // The current view goes onto the back stack before the forward entry is restored, so
         // stepping Back and then Forward is symmetric.
         _navigationStack.Push(CaptureBrowseNavigationState());
@@ -656,6 +658,8 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
         if (_navigationStack.Count == 0)
             return;
 
+        _browseCts?.Cancel();
+        IsLoading = false;
         _navigationForwardStack.Push(CaptureBrowseNavigationState());
         RestoreBrowseNavigationState(_navigationStack.Pop());
         _ui.InvalidateCommands();
