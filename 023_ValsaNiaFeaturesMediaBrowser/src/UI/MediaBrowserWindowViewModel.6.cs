@@ -208,14 +208,19 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
             return;
         }
 
-        // UNC paths get a Network crumb, then a crumb for the computer, then one crumb per folder
-        // below the computer path.
+        // UNC paths get a Network crumb, then a crumb for the computer and one for the share, then
+        // one crumb per folder below the share.
         if (location.Path.StartsWith(@"\\", StringComparison.Ordinal))
         {
             AddFileBrowserBreadcrumb("Network", "shell:Network");
             string uncComputerPath = GetUncComputerPath(location.Path);
             AddFileBrowserBreadcrumb(GetFileBrowserDisplayName(uncComputerPath), uncComputerPath);
-            AddFileSystemBreadcrumbSegments(uncComputerPath, location.Path);
+            if (!FileBrowserService.IsNetworkComputerPath(location.Path))
+            {
+                string sharePath = Path.GetPathRoot(location.Path) is { Length: > 0 } shareRoot ? shareRoot : location.Path;
+                AddFileBrowserBreadcrumb(GetFileBrowserDisplayName(sharePath), sharePath);
+                AddFileSystemBreadcrumbSegments(sharePath, location.Path);
+            }
             MarkLastBreadcrumb();
             return;
         }
