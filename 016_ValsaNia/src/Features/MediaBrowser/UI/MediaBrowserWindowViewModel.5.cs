@@ -753,7 +753,7 @@ internal partial class MediaBrowserWindowViewModel : BaseViewModel, IDisposable,
         }
         else
         {
-            var root = Path.GetPathRoot(currentPath) ?? currentPath;
+            var root = Path.GetPathRoot(currentPath) is { Length: > 0 } pathRoot ? pathRoot : currentPath;
             AddFileBrowserBreadcrumb(GetFileBrowserDisplayName(root), root);
             AddFileSystemBreadcrumbSegments(root, currentPath);
         }
