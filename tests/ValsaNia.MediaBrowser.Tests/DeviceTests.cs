@@ -56,6 +56,27 @@ public sealed class DeviceTests : IAsyncLifetime
     });
 
     [Fact]
+    public Task BackWhileAContainerLoadsKeepsTheRestoredListing() => MediaBrowserHost.UiAsync(async () =>
+    {
+        using var model = new MediaBrowserWindowViewModel<IImage, IBrush>(_host.MediaBrowser);
+        await MediaBrowserHost.Eventually(() => model.NavTreeNodes.Any(node => node.AudioComponentId == _host.Player.Id));
+        var device = model.NavTreeNodes.Single(node => node.AudioComponentId == _host.Player.Id);
+        await model.ExpandNavNodeAsync(device);
+        var library = device.Children.Single(node => node.DisplayName == "Library");
+        await model.ExpandNavNodeAsync(library);
+        await model.OnNavNodeSelectedAsync(library.Children.Single(node => node.DisplayName == "Albums"));
+        await MediaBrowserHost.Eventually(() => model.BrowseResults.Any(item => item.Name == "Time Out"));
+
+        model.ActivateContentItemCommand.Execute(model.BrowseResults.Single(item => item.Name == "Time Out"));
+        model.GoBackCommand.Execute(null);
+        await Task.Delay(1000);
+
+        Assert.Contains(model.BrowseResults, item => item.Name == "Time Out");
+        Assert.DoesNotContain(model.BrowseResults, item => item.Name == "Take Five");
+        Assert.False(model.IsLoading);
+    });
+
+    [Fact]
     public async Task SearchesAcrossDevicesAndLeavesOutExcludedDevices()
     {
         var search = _host.Get<CrossDeviceSearchAggregator>();
