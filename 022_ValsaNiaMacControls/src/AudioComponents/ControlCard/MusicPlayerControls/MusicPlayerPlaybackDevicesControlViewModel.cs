@@ -234,11 +234,16 @@ namespace ValsaNia.Mac.Controls.AudioComponents.ControlCard.MusicPlayerControls
                 var result = await playbackDeviceCapability.SetActivePlaybackDevice(deviceItem.Id);
 
                 // The selection only moves after the component accepts the switch, and only if the
-                // same component is still attached; on failure the previous selection stays shown.
+                // same component is still attached; on failure the list is reloaded, so the active
+                // device is shown again.
                 if (result.IsSuccess && component == _audioComponent)
                 {
                     _selectedPlaybackDevice = deviceItem;
                     OnPropertyChanged(nameof(SelectedPlaybackDevice));
+                }
+                else if (!result.IsSuccess)
+                {
+                    await LoadPlaybackDevices();
                 }
             }
             catch (Exception ex)
