@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using ValsaNia.Contracts.Features;
 using ValsaNia.Contracts.Features.AudioComponents;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.SoundControl;
+using ValsaNia.Contracts.Features.AudioComponents.Capabilities.VolumeControl;
 using ValsaNia.Contracts.Features.Commands;
 using ValsaNia.Contracts.Features.ConnectionManagement;
 using ValsaNia.Contracts.Features.Entitlement;
@@ -156,7 +157,7 @@ public class CoreTests
         await licences.RestoreAsync();
         await licences.StartTrialAsync();
         await host.Get<IFavoriteDevicesService>().AddFavoriteDevice(new FavoriteDevice("amp", "test", "Amp",
-            [AudioComponentType.Amplifier], "Test", "Device", "", "00:11:22:33:44:55", "192.168.1.20", 1));
+            [AudioComponentType.Amplifier], "Test", "Device", "", "00:11:22:33:44:55", "127.0.0.1", 1));
         var connections = host.Get<ConnectionManager>();
 
         // Switched off on purpose, so no error comes with the disconnect and no retry starts.
@@ -166,6 +167,31 @@ public class CoreTests
         await connections.HandleNotification(new AudioComponentControllerStateChangedNotification("amp",
             AudioComponentControlState.Connected, AudioComponentControlState.Disconnected, new SocketException()));
         Assert.Equal(ConnectionRecoveryPhase.Reconnecting, connections.GetState("amp")?.Phase);
+    }
+
+    [Fact]
+    public async Task UpwardStepsMergedWhileTheAmplifierIsBusyAreSentAsOneSafeStep()
+    {
+        using var host = new TestHost();
+        var licences = host.Get<ILicenseManagementService>();
+        await licences.RestoreAsync();
+        await licences.StartTrialAsync();
+        var ecosystem = new TestEcosystem();
+        ecosystem.Add("amp", AudioComponentType.Amplifier);
+        var amp = ecosystem.Devices["amp"];
+        await amp.StartConnecting(CancellationToken.None);
+        var volume = new HeldVolume("amp");
+        host.Get<IAudioComponentCapabilitiesResolver>().Register(volume);
+        await host.Get<IFavoriteDevicesService>().AddFavoriteDevice(new FavoriteDevice("amp", "test", "Amp",
+            [AudioComponentType.Amplifier], "Test", "Device", "", "90:56:82:00:00:01", "127.0.0.1", 2));
+        var coordinator = host.Get<IVolumeAdjustmentCoordinator>();
+
+        // The first step holds the amplifier; the next two wait and are merged into one.
+        var steps = new[] { coordinator.AdjustVolumeDb(amp, 2), coordinator.AdjustVolumeDb(amp, 2), coordinator.AdjustVolumeDb(amp, 2) };
+        volume.Release.SetResult();
+        await Task.WhenAll(steps);
+
+        Assert.Equal([2.0, 2.0], volume.Steps);
     }
 
     private static PresetActionSettings Step(string type, int order, params (string Key, string Value)[] parameters)
@@ -204,4 +230,25 @@ internal sealed class SilentRecoveryPresentation : IConnectionRecoveryPresentati
     public void ShowRecovery(IAudioComponent component, ConnectionRecoveryState state) { }
     public void ClearRecovery(string componentId) { }
     public Task ShowAddressChangesAsync(IReadOnlyCollection<DeviceIpAddressChange> changes) => Task.CompletedTask;
+}
+
+/// <summary>An amplifier volume that records each step and holds it until released.</summary>
+internal sealed class HeldVolume(string id) : IVolumeControlCapability, IProvideAudioComponentCapabilities
+{
+    public TaskCompletionSource Release { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    public List<double> Steps { get; } = [];
+    public string AudioComponentId => id;
+    public AudioComponentType ComponentType => AudioComponentType.Amplifier;
+    public double MinDecibel => -80;
+    public double MaxDecibel => 0;
+    public Task<double> GetMinimumVolumeStepDb() => Task.FromResult(0.5);
+    public Task<Volume> GetVolume() => Task.FromResult(new Volume(-40, false));
+    public async Task<int?> AdjustVolumeDb(double deltaDb, double? maximumVolumeDb)
+    {
+        lock (Steps) Steps.Add(deltaDb);
+        await Release.Task;
+        return -40;
+    }
+    public Task ToggleMute() => Task.CompletedTask;
+    public ICapability[]? GetCapabilitiesFor(IAudioComponent audioComponent) => audioComponent.Id == id ? [this] : null;
 }
