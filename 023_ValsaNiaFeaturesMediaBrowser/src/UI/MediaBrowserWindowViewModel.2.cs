@@ -61,7 +61,7 @@ where TBrush : class
 
     public ObservableCollection<BreadcrumbItemViewModel<TImage, TBrush>> BreadcrumbItems { get; } = new();
 
-    private string _contentTitle = "Welcome";
+    private string _welcomeContentTitle = "Welcome";
 
     public ObservableCollection<BrowseItemViewModel<TImage, TBrush>> BrowseResults { get; } = new();
 

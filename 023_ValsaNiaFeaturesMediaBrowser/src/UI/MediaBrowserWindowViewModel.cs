@@ -76,13 +76,11 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
     /// </summary>
     private const string SearchFilterSettingsPath = "MediaBrowser/SearchFilter";
     private bool _isBrowsePanelVisible;
-    private string fi = string.Empty;
-    private string fn = string.Empty;
-    private string fp = string.Empty;
-    private string fr = string.Empty;
-    private bool fs;
-    private string fw = string.Empty;
-    private string gb = string.Empty;
+    private string _localPlaybackStatusText = string.Empty;
+    private string _fileBrowserStatusText = string.Empty;
+    private string _navigateToPath = string.Empty;
+    private string _contentTitle = string.Empty;
+    private bool _isGridView;
     private const string SourceInclusionSettingsPath = "MediaBrowser/SourceInclusion";
 
     public bool HasSessionDevices
@@ -122,8 +120,8 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
 
     public string LocalPlaybackStatusText
     {
-        get => fi;
-        set { if (SetField(ref fi, value)) { OnPropertyChanged(nameof(SelectedContentStatusText)); } }
+        get => _localPlaybackStatusText;
+        set { if (SetField(ref _localPlaybackStatusText, value)) { OnPropertyChanged(nameof(SelectedContentStatusText)); } }
     }
 
     public bool HasFavorites => FavoriteEntries.Count > 0;
@@ -198,10 +196,10 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
 
     public string FileBrowserStatusText
     {
-        get => fn;
+        get => _fileBrowserStatusText;
         set
         {
-            if (SetField(ref fn, value))
+            if (SetField(ref _fileBrowserStatusText, value))
             {
                 OnPropertyChanged(nameof(ContentStatusText));
                 OnPropertyChanged(nameof(ContentEmptyDetailText));
@@ -226,8 +224,8 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
 
     public string NavigateToPath
     {
-        get => fp;
-        set => SetField(ref fp, value);
+        get => _navigateToPath;
+        set => SetField(ref _navigateToPath, value);
     }
 
     /// <summary>
@@ -252,14 +250,14 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
 
     public string ContentTitle
     {
-        get => fr;
-        set => SetField(ref fr, value);
+        get => _contentTitle;
+        set => SetField(ref _contentTitle, value);
     }
 
     public bool IsGridView
     {
-        get => fs;
-        set => SetField(ref fs, value);
+        get => _isGridView;
+        set => SetField(ref _isGridView, value);
     }
 
     public bool IsListView => !IsGridView;
@@ -284,10 +282,10 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
 
     public string BrowseStatusText
     {
-        get => fw;
+        get => _browseStatusText;
         set
         {
-            if (SetField(ref fw, value))
+            if (SetField(ref _browseStatusText, value))
             {
                 OnPropertyChanged(nameof(ContentStatusText));
                 OnPropertyChanged(nameof(ContentEmptyText));
@@ -464,8 +462,8 @@ internal partial class MediaBrowserWindowViewModel<TImage, TBrush> : BaseViewMod
 
     public string SearchStatusText
     {
-        get => gb;
-        set => SetField(ref gb, value);
+        get => _searchStatusText;
+        set => SetField(ref _searchStatusText, value);
     }
 
     public bool IncludeTracks

@@ -106,10 +106,10 @@ internal partial class MediaBrowserWindowViewModel : BaseViewModel,
 
     public string? LocalPlaybackStatusText
     {
-        get => ajg;
+        get => _localPlaybackStatusText;
         // The combined status text reads this value in file browser mode, so it is refreshed with
         // it.
-        set { if (SetField(ref ajg, value)) OnPropertyChanged(nameof(SelectedContentStatusText)); }
+        set { if (SetField(ref _localPlaybackStatusText, value)) OnPropertyChanged(nameof(SelectedContentStatusText)); }
     }
 
     public bool HasFavorites => FavoriteEntries.Count > 0;
@@ -178,12 +178,12 @@ internal partial class MediaBrowserWindowViewModel : BaseViewModel,
 
     public string? FileBrowserStatusText
     {
-        get => ajl;
+        get => _fileBrowserStatusText;
         set
         {
             // All three content texts can change with the file browser status, since detail text
             // shows it on error.
-            if (SetField(ref ajl, value))
+            if (SetField(ref _fileBrowserStatusText, value))
             {
                 OnPropertyChanged(nameof(ContentStatusText));
                 OnPropertyChanged(nameof(ContentEmptyDetailText));
@@ -208,8 +208,8 @@ internal partial class MediaBrowserWindowViewModel : BaseViewModel,
 
     public string? NavigateToPath
     {
-        get => ajn;
-        set => SetField(ref ajn, value);
+        get => _navigateToPath;
+        set => SetField(ref _navigateToPath, value);
     }
 
     /// <summary>
@@ -240,9 +240,9 @@ internal partial class MediaBrowserWindowViewModel : BaseViewModel,
 
     public bool HasBreadcrumbs { get => field; set => SetField(ref field, value); }
 
-    public string? ContentTitle { get => ajp; set => SetField(ref ajp, value); }
+    public string? ContentTitle { get => _contentTitle; set => SetField(ref _contentTitle, value); }
 
-    public bool IsGridView { get => ajq; set => SetField(ref ajq, value); }
+    public bool IsGridView { get => _isGridView; set => SetField(ref _isGridView, value); }
     /// <summary>
     /// The complement of IsGridView, with no backing field. Bindings to it are only refreshed when
     /// IsListView is raised explicitly.
@@ -262,11 +262,11 @@ internal partial class MediaBrowserWindowViewModel : BaseViewModel,
 
     public string? BrowseStatusText
     {
-        get => aju;
+        get => _browseStatusText;
         set
         {
             // Browse status feeds both the combined status text and the empty-state text.
-            if (SetField(ref aju, value))
+            if (SetField(ref _browseStatusText, value))
             {
                 OnPropertyChanged(nameof(ContentStatusText));
                 OnPropertyChanged(nameof(ContentEmptyText));
@@ -400,7 +400,7 @@ internal partial class MediaBrowserWindowViewModel : BaseViewModel,
     public bool IsSearchEmpty { get => field; set => SetField(ref field, value); }
     public bool HasSearchResults { get => field; set => SetField(ref field, value); }
     public bool HasSearched { get => field; set => SetField(ref field, value); }
-    public string? SearchStatusText { get => ajz; set => SetField(ref ajz, value); }
+    public string? SearchStatusText { get => _searchStatusText; set => SetField(ref _searchStatusText, value); }
 
     /// <summary>
     /// The settings path under which each search filter flag is stored by property name.
