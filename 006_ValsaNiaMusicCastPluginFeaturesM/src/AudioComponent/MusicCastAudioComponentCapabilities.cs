@@ -91,8 +91,8 @@ public class MusicCastVolumeControlCapability
     : ValsaNia.Contracts.Features.AudioComponents.Capabilities.VolumeControl.IVolumeControlCapability,
         IMusicCastAudioComponentCapability
 {
-    private MusicCastAudioComponent dr = musicCastAudioComponent;
-    private INotificationService ds = notificationService;
+    private MusicCastAudioComponent _musicCastAudioComponent = musicCastAudioComponent;
+    private INotificationService _notificationService = notificationService;
 
     /// <summary>
     /// Null until a status read succeeds; AdjustVolumeDb does nothing without it.
@@ -109,7 +109,7 @@ public class MusicCastVolumeControlCapability
     private bool _cachedIsMuted;
     private IDisposable? _statusChangedSubscription;
 
-    public string AudioComponentId => dr.Id;
+    public string AudioComponentId => _musicCastAudioComponent.Id;
 
     public AudioComponentType ComponentType => AudioComponentType.Amplifier;
 
@@ -156,14 +156,14 @@ public class MusicCastVolumeControlCapability
     /// </summary>
     private async Task EnsureVolumeRangeLoadedAsync()
     {
-        if (_rangeLoaded || dr.MusicCastClient == null)
+        if (_rangeLoaded || _musicCastAudioComponent.MusicCastClient == null)
         {
             return;
         }
 
         try
         {
-            var features = await dr.MusicCastClient.GetFeaturesAsync().ConfigureAwait(false);
+            var features = await _musicCastAudioComponent.MusicCastClient.GetFeaturesAsync().ConfigureAwait(false);
             var volumeRange = features?.Zone?.FirstOrDefault(z => z.Id == "main")?.RangeStep?
                 .FirstOrDefault(r => r.Id == "volume");
             if (volumeRange != null && volumeRange.Max > volumeRange.Min)
@@ -178,16 +178,16 @@ public class MusicCastVolumeControlCapability
 
             // This reset also runs when no volume range was found, because the call itself
             // succeeded.
-            dr.Failures.Reset("EnsureVolumeRangeLoadedAsync");
+            _musicCastAudioComponent.Failures.Reset("EnsureVolumeRangeLoadedAsync");
         }
         catch (Exception e)
         {
-            dr.Failures.Report(
+            _musicCastAudioComponent.Failures.Report(
                 "EnsureVolumeRangeLoadedAsync",
                 e,
                 LogLevel.Warning,
                 "Failed to read MusicCast volume range from getFeatures for {Id}; falling back to getStatus.",
-                dr.Id);
+                _musicCastAudioComponent.Id);
         }
     }
 
@@ -209,7 +209,7 @@ public class MusicCastVolumeControlCapability
     public async Task<ValsaNia.Contracts.Features.AudioComponents.Capabilities.VolumeControl.Volume?>
         GetVolume()
     {
-        if (dr.MusicCastClient == null)
+        if (_musicCastAudioComponent.MusicCastClient == null)
         {
             return null;
         }
@@ -218,7 +218,7 @@ public class MusicCastVolumeControlCapability
         {
             await EnsureVolumeRangeLoadedAsync().ConfigureAwait(false);
             // Read again after the await, because the property is checked for null a second time.
-            var client = dr.MusicCastClient;
+            var client = _musicCastAudioComponent.MusicCastClient;
             if (client == null)
             {
                 return null;
@@ -226,7 +226,7 @@ public class MusicCastVolumeControlCapability
 
             // A failed status call gives null here and is logged only at trace level, so nothing
             // is reported and the method returns null.
-            var status = await client.GetZoneStatusAsync().WithErrorHandling(dr).ConfigureAwait(false);
+            var status = await client.GetZoneStatusAsync().WithErrorHandling(_musicCastAudioComponent).ConfigureAwait(false);
             if (status != null)
             {
                 _cachedRawVolume = status.Volume;
@@ -241,14 +241,14 @@ public class MusicCastVolumeControlCapability
                 var volume = new ValsaNia.Contracts.Features.AudioComponents.Capabilities.VolumeControl.
                     Volume(RawVolumeToDecibel(status.Volume), _cachedIsMuted, $"{status.Volume}/{_maxVolume}");
 
-                dr.Failures.Reset("GetVolume");
+                _musicCastAudioComponent.Failures.Reset("GetVolume");
 
                 return volume;
             }
         }
         catch (Exception e)
         {
-            dr.Failures.Report("GetVolume", e, LogLevel.Error, "Failed to read volume for MusicCast device {Id}.", dr.Id);
+            _musicCastAudioComponent.Failures.Report("GetVolume", e, LogLevel.Error, "Failed to read volume for MusicCast device {Id}.", _musicCastAudioComponent.Id);
         }
 
         return null;
@@ -256,7 +256,7 @@ public class MusicCastVolumeControlCapability
 
     public async Task<int?> AdjustVolumeDb(double deltaDb, double? maximumVolumeDb)
     {
-        if (dr.MusicCastClient == null)
+        if (_musicCastAudioComponent.MusicCastClient == null)
         {
             return null;
         }
@@ -320,7 +320,7 @@ public class MusicCastVolumeControlCapability
             }
 
             // Only notify and reset once the speaker has accepted the command.
-            if (!await dr.MusicCastClient.SetVolumeAsync(newVolume).WithErrorHandling(dr)
+            if (!await _musicCastAudioComponent.MusicCastClient.SetVolumeAsync(newVolume).WithErrorHandling(_musicCastAudioComponent)
                     .ConfigureAwait(false))
             {
                 return null;
@@ -332,22 +332,22 @@ public class MusicCastVolumeControlCapability
             var volume = new ValsaNia.Contracts.Features.AudioComponents.Capabilities.VolumeControl.
                 Volume(RawVolumeToDecibel(_cachedRawVolume.Value), _cachedIsMuted, $"{_cachedRawVolume.Value}/{_maxVolume}");
 
-            await ds.Notify(new ValsaNia.Contracts.Features.AudioComponents.Capabilities.VolumeControl.VolumeChangedNotification(
-                dr, volume, _cachedIsMuted));
+            await _notificationService.Notify(new ValsaNia.Contracts.Features.AudioComponents.Capabilities.VolumeControl.VolumeChangedNotification(
+                _musicCastAudioComponent, volume, _cachedIsMuted));
 
-            dr.Failures.Reset("AdjustVolumeDb");
+            _musicCastAudioComponent.Failures.Reset("AdjustVolumeDb");
 
             // Returned as a percentage of the raw range; for a range of 0..160, raw 40 gives 25.
             return (int)Math.Round((_cachedRawVolume.Value - _minVolume) * 100.0 / (_maxVolume.Value - _minVolume));
         }
         catch (Exception e)
         {
-            dr.Failures.Report(
+            _musicCastAudioComponent.Failures.Report(
                 "AdjustVolumeDb",
                 e,
                 LogLevel.Error,
                 "Failed to adjust volume for MusicCast device {Id}.",
-                dr.Id);
+                _musicCastAudioComponent.Id);
 
             return null;
         }
@@ -355,7 +355,7 @@ public class MusicCastVolumeControlCapability
 
     public async Task ToggleMute()
     {
-        if (dr.MusicCastClient == null)
+        if (_musicCastAudioComponent.MusicCastClient == null)
         {
             return;
         }
@@ -365,7 +365,7 @@ public class MusicCastVolumeControlCapability
             // The toggle starts from the cached state, which is only as fresh as the last status
             // read or toggle.
             var newMuteState = !_cachedIsMuted;
-            if (!await dr.MusicCastClient.SetMuteAsync(newMuteState).WithErrorHandling(dr)
+            if (!await _musicCastAudioComponent.MusicCastClient.SetMuteAsync(newMuteState).WithErrorHandling(_musicCastAudioComponent)
                     .ConfigureAwait(false))
             {
                 return;
@@ -378,33 +378,33 @@ public class MusicCastVolumeControlCapability
                     Volume(RawVolumeToDecibel(_cachedRawVolume.Value), _cachedIsMuted, $"{_cachedRawVolume.Value}/{_maxVolume}")
                 : null;
 
-            await ds.Notify(
+            await _notificationService.Notify(
                       new ValsaNia.Contracts.Features.AudioComponents.Capabilities.VolumeControl.
-                          VolumeChangedNotification(dr, volume, _cachedIsMuted));
+                          VolumeChangedNotification(_musicCastAudioComponent, volume, _cachedIsMuted));
 
-            dr.Failures.Reset("ToggleMute");
+            _musicCastAudioComponent.Failures.Reset("ToggleMute");
         }
         catch (Exception e)
         {
-            dr.Failures.Report(
+            _musicCastAudioComponent.Failures.Report(
                 "ToggleMute",
                 e,
                 LogLevel.Error,
                 "Failed to toggle mute for MusicCast device {Id}.",
-                dr.Id);
+                _musicCastAudioComponent.Id);
         }
     }
 
     public void Connect()
     {
-        if (dr.MusicCastClient == null)
+        if (_musicCastAudioComponent.MusicCastClient == null)
         {
             return;
         }
 
         // Each main-status event triggers a full status re-read instead of using the event's
         // contents.
-        _statusChangedSubscription = dr.MusicCastClient.Events
+        _statusChangedSubscription = _musicCastAudioComponent.MusicCastClient.Events
             .Where(e => e.MainStatusUpdated)
             .Subscribe(async _ =>
             {
@@ -413,18 +413,18 @@ public class MusicCastVolumeControlCapability
                 {
                     try
                     {
-                        await ds.Notify(
+                        await _notificationService.Notify(
                                 new ValsaNia.Contracts.Features.AudioComponents.Capabilities.VolumeControl.
-                                    VolumeChangedNotification(dr, volume, _cachedIsMuted));
+                                    VolumeChangedNotification(_musicCastAudioComponent, volume, _cachedIsMuted));
                     }
                     catch (Exception e)
                     {
-                        dr.Failures.Report(
+                        _musicCastAudioComponent.Failures.Report(
                             "StatusChanged",
                             e,
                             LogLevel.Error,
                             "Failed to publish volume change for MusicCast device {Id}.",
-                            dr.Id);
+                            _musicCastAudioComponent.Id);
                     }
                 }
             });

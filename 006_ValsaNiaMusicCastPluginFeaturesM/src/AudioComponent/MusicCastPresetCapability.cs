@@ -11,25 +11,25 @@ namespace ValsaNia.MusicCastPlugin.Features.MusicCastSupport.AudioComponent;
 /// </summary>
 internal class MusicCastPresetCapability : IPresetCapability
 {
-    private readonly MusicCastAudioComponent dm;
+    private readonly MusicCastAudioComponent _musicCastAudioComponent;
 
     public MusicCastPresetCapability(MusicCastAudioComponent musicCastAudioComponent)
     {
-        dm = musicCastAudioComponent;
+        _musicCastAudioComponent = musicCastAudioComponent;
         ComponentType = AudioComponentType.MusicPlayer;
     }
 
-    public string AudioComponentId => dm.Id;
+    public string AudioComponentId => _musicCastAudioComponent.Id;
     public AudioComponentType ComponentType { get; init; }
 
     public async Task<IReadOnlyCollection<Preset>> GetPresets()
     {
-        if (dm.MusicCastClient == null)
+        if (_musicCastAudioComponent.MusicCastClient == null)
         {
             return [];
         }
 
-        var items = await dm.MusicCastClient.GetPresetInfoAsync().WithErrorHandling(dm).ConfigureAwait(false);
+        var items = await _musicCastAudioComponent.MusicCastClient.GetPresetInfoAsync().WithErrorHandling(_musicCastAudioComponent).ConfigureAwait(false);
         if (items == null)
         {
             return [];
@@ -49,7 +49,7 @@ internal class MusicCastPresetCapability : IPresetCapability
             {
                 var url = item.AlbumArtUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase)
                     ? item.AlbumArtUrl
-                    : $"http://{dm.Hostname}{item.AlbumArtUrl}";
+                    : $"http://{_musicCastAudioComponent.Hostname}{item.AlbumArtUrl}";
                 Uri.TryCreate(url, UriKind.Absolute, out albumArtUri);
             }
 
@@ -62,14 +62,14 @@ internal class MusicCastPresetCapability : IPresetCapability
 
     public async Task<OperationResult> StartPreset(int presetNumber)
     {
-        if (dm.MusicCastClient == null)
+        if (_musicCastAudioComponent.MusicCastClient == null)
         {
             return OperationResult.Failure("Not connected to the device.");
         }
 
         // Presets are always recalled on the "main" zone.
-        var success = await dm.MusicCastClient.RecallPresetAsync(presetNumber, "main")
-            .WithErrorHandling(dm).ConfigureAwait(false);
+        var success = await _musicCastAudioComponent.MusicCastClient.RecallPresetAsync(presetNumber, "main")
+            .WithErrorHandling(_musicCastAudioComponent).ConfigureAwait(false);
         return success
             ? OperationResult.Success()
             : OperationResult.Failure($"The device rejected preset {presetNumber}.");

@@ -17,7 +17,7 @@ internal class HeosBrowseCapability : IHeosAudioComponentCapability, IBrowseCapa
     /// Owning component. The client, player ID, brand and model are read from it on each call, so a
     /// reconnect is picked up without rebuilding this capability.
     /// </summary>
-    HeosAudioComponent gm;
+    HeosAudioComponent _heosAudioComponent;
     private const string Ecosystem = "HEOS";
 
     // Known HEOS source IDs for Tags inference
@@ -31,16 +31,16 @@ internal class HeosBrowseCapability : IHeosAudioComponentCapability, IBrowseCapa
 
     public HeosBrowseCapability(HeosAudioComponent heosAudioComponent)
     {
-        gm = heosAudioComponent;
+        _heosAudioComponent = heosAudioComponent;
         _rootContainerIdsBySource = new Dictionary<long, HashSet<string>>();
     }
 
-    public string AudioComponentId => gm.Id;
+    public string AudioComponentId => _heosAudioComponent.Id;
     public AudioComponentType ComponentType => AudioComponentType.MusicPlayer;
 
     public async Task<IReadOnlyList<BrowseCategory>> GetRootCategoriesAsync(CancellationToken cancellationToken)
     {
-        var heos = gm.HeosClient;
+        var heos = _heosAudioComponent.HeosClient;
         if (heos == null)
         {
             return Array.Empty<BrowseCategory>();
@@ -84,7 +84,7 @@ internal class HeosBrowseCapability : IHeosAudioComponentCapability, IBrowseCapa
     public async Task<BrowseResult> BrowseAsync(
         string? containerId, int page, int pageSize, CancellationToken cancellationToken)
     {
-        var heos = gm.HeosClient;
+        var heos = _heosAudioComponent.HeosClient;
         if (heos == null)
         {
             return new BrowseResult();
@@ -106,7 +106,7 @@ internal class HeosBrowseCapability : IHeosAudioComponentCapability, IBrowseCapa
         var start = page * pageSize;
 
         // Build the device source name: "Brand Model" for display in UI
-        var deviceName = (gm.Brand + " " + gm.Model).Trim();
+        var deviceName = (_heosAudioComponent.Brand + " " + _heosAudioComponent.Model).Trim();
 
         try
         {
@@ -164,7 +164,7 @@ internal class HeosBrowseCapability : IHeosAudioComponentCapability, IBrowseCapa
 
     public async Task PlayItemAsync(BrowseItem item, PlaybackAction action, CancellationToken cancellationToken)
     {
-        var heos = gm.HeosClient;
+        var heos = _heosAudioComponent.HeosClient;
         // Unlike browsing, which returns empty results, playback throws when the client is
         // missing, so the caller sees the failure.
         if (heos == null)
@@ -174,7 +174,7 @@ internal class HeosBrowseCapability : IHeosAudioComponentCapability, IBrowseCapa
         if (item.NativeReference is not HeosBrowsePlatformData nativeData)
             return;
 
-        var pid = gm.PlayerId;
+        var pid = _heosAudioComponent.PlayerId;
 
         // Type checks use substrings without regard to case, so any type that contains "station"
         // counts as a station. A station check comes before the song check in every branch.

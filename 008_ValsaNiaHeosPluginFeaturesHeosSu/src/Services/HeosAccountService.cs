@@ -10,12 +10,12 @@ namespace ValsaNia.HeosPlugin.Features.HeosSupport.Services
     /// </summary>
     public class HeosAccountService
     {
-        private ISecretService fs;
+        private ISecretService _secretService;
         private const string SecretName = "HeosAccount";
 
         public HeosAccountService(ISecretService secretService)
         {
-            fs = secretService;
+            _secretService = secretService;
         }
 
         public event EventHandler? CredentialsChanged;
@@ -25,7 +25,7 @@ namespace ValsaNia.HeosPlugin.Features.HeosSupport.Services
         /// </summary>
         public HeosCredentials? GetCredentials()
         {
-            return fs.Get<HeosCredentials>(SecretName);
+            return _secretService.Get<HeosCredentials>(SecretName);
         }
 
         /// <summary>
@@ -44,7 +44,7 @@ namespace ValsaNia.HeosPlugin.Features.HeosSupport.Services
         /// </summary>
         public void SaveCredentials(string username, string password)
         {
-            fs.Set<HeosCredentials>(SecretName, new HeosCredentials
+            _secretService.Set<HeosCredentials>(SecretName, new HeosCredentials
             {
                 Username = username,
                 Password = password
@@ -62,7 +62,7 @@ namespace ValsaNia.HeosPlugin.Features.HeosSupport.Services
         {
             // Writes null under the same name and raises CredentialsChanged even when nothing was
             // stored before.
-            fs.Set<HeosCredentials>(SecretName, null);
+            _secretService.Set<HeosCredentials>(SecretName, null);
 
             this.CredentialsChanged?.Invoke(this, EventArgs.Empty);
         }

@@ -10,7 +10,7 @@ namespace ValsaNia.BluOSPlugin.Features.BluOSSupport.AudioComponent
 {
     internal sealed class BluOSDeviceSettingsCapability : IDeviceSettingsCapability
     {
-        private readonly BluOSAudioComponent eq;
+        private readonly BluOSAudioComponent _bluOSAudioComponent;
         /// <summary>
         /// Shared by every instance with redirects off and a 5-second timeout; the 5 seconds covers
         /// each request through this client.
@@ -21,14 +21,14 @@ namespace ValsaNia.BluOSPlugin.Features.BluOSSupport.AudioComponent
         };
         private readonly SemaphoreSlim _gate;
 
-        public string AudioComponentId => eq.Id;
+        public string AudioComponentId => _bluOSAudioComponent.Id;
         public AudioComponentType ComponentType => default;
 
-        public bool CapabilityEnabled => eq.Status == AudioComponentStatus.Connected;
+        public bool CapabilityEnabled => _bluOSAudioComponent.Status == AudioComponentStatus.Connected;
 
         public BluOSDeviceSettingsCapability(BluOSAudioComponent owner)
         {
-            eq = owner;
+            _bluOSAudioComponent = owner;
             // One permit per device, so reads and applies on the same device never overlap.
             _gate = new SemaphoreSlim(1, 1);
         }
@@ -40,7 +40,7 @@ namespace ValsaNia.BluOSPlugin.Features.BluOSSupport.AudioComponent
         /// </summary>
         private BluOSDeviceSettingsClient Client()
         {
-            if (!CapabilityEnabled || !eq.TryGetBluPlayer(out var player))
+            if (!CapabilityEnabled || !_bluOSAudioComponent.TryGetBluPlayer(out var player))
             {
                 throw new InvalidOperationException("The device is offline.");
             }
