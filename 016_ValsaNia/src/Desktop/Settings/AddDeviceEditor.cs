@@ -28,7 +28,7 @@ sealed class AddDeviceEditor : SettingsViewModel,IDisposable
     readonly DeviceArtworkService artwork;
     readonly CancellationTokenSource lifetime=new();
     string host="",mac="",name="",brand="",model="",image="",discoveryStatus="";
-    bool pt;
+    bool isDiscovering;
     DesktopEcosystem ecosystem=DesktopEcosystem.BluOS;
     public ObservableCollection<DiscoveredDeviceRow> Candidates{get;}=[];
     /// <summary>
@@ -65,7 +65,7 @@ sealed class AddDeviceEditor : SettingsViewModel,IDisposable
     public bool Manual{get;}
     public string Title=>Manual?SaveLabel+" manually":SaveLabel;
     public bool ShowDiscoverySummary=>!Manual && Candidates.Count==0;
-    public bool IsDiscovering{get=>pt;private set=>Set(ref pt,value);}
+    public bool IsDiscovering{get=>isDiscovering;private set=>Set(ref isDiscovering,value);}
     public string DiscoveryStatus{get=>discoveryStatus;private set=>Set(ref discoveryStatus,value);}
     /// <summary>
     /// A replacement frees its own slot, so it needs only one controllable device; a new device
