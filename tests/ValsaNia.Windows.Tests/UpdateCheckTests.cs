@@ -12,7 +12,7 @@ namespace ValsaNia.Windows.Tests;
 /// dialog use): it reads the releases feed VALSANIA_UPDATE_FEED names (here one on 127.0.0.1) and offers a beta only
 /// once the update settings' beta choice is stored.
 /// </summary>
-public class WindowsJobsATests
+public class UpdateCheckTests
 {
     [Fact]
     public async Task UpdateCheckReadsTheConfiguredFeedAndOffersBetasOnlyWhenChosen()

@@ -23,12 +23,12 @@ namespace ValsaNia.Windows.Tests;
 /// bindings by command id (BindableCommandService over HotkeyConfigurationService) and the failures tracker behind
 /// the issues badge and window.
 /// </summary>
-public class WindowsJobsBTests : ISecondaryModeActivationService, INotificationService, IEntitlementService, IUsageTelemetry
+public class QueueHotkeysAndFailuresTests : ISecondaryModeActivationService, INotificationService, IEntitlementService, IUsageTelemetry
 {
     private readonly List<string> _activated = [];
     private readonly ServiceProvider _services;
 
-    public WindowsJobsBTests()
+    public QueueHotkeysAndFailuresTests()
     {
         var services = new ServiceCollection();
         services.AddSingleton(typeof(ILogger<>), typeof(NullLogger<>));
