@@ -17,7 +17,7 @@ using ValsaNia.MusicCastPlugin.Features.MusicCastSupport.AudioComponent;
 
 namespace ValsaNia.MusicCastPlugin.Tests;
 
-/// <summary>The jobs, each against the receiver stand-in on 127.0.0.1.</summary>
+/// <summary>The MusicCast plug-in's jobs, each against the receiver stand-in on 127.0.0.1.</summary>
 public sealed class MusicCastPluginTests : IAsyncLifetime
 {
     private readonly TestHost _host = new();
