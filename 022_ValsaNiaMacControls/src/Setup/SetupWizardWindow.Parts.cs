@@ -7,7 +7,7 @@ using ValsaNia.Presentation.Setup;
 
 namespace ValsaNia.Mac.Controls.Setup
 {
-    // The pieces of the code-built wizard (SetupWizardWindow.2) that its other parts call and no
+    // The pieces of the code-built wizard (SetupWizardWindow.Layout.cs) that its other parts call and no
     // file holds: the named page scroller, the logo glow brush and the welcome page's step rows.
     public partial class SetupWizardWindow
     {
