@@ -201,7 +201,6 @@ internal sealed class PresetsSettingsViewModel : SettingsViewModel, IDisposable
             return presets.Actions
                 .Select(DefinitionFor)
                 .Where(item => item is not null)
-                .Cast<PresetEditorDefinition>()
                 .Concat(presets.PluginActions.Select(item => new PresetEditorDefinition(
                     item.Registration.PresetAction.Id,
                     item.Registration.PresetAction.DisplayName,
