@@ -361,7 +361,7 @@ public class RotaryChoiceSelector : Control
         public bool IsReadOnly
         {
             get =>
-                !((RotaryChoiceSelector)Owner).IsEnabled ||
+                !Owner.IsEnabled ||
                 ((RotaryChoiceSelector)Owner).Options is not { Count: > 0 };
         }
 
@@ -369,7 +369,7 @@ public class RotaryChoiceSelector : Control
 
         public void SetValue(string value)
         {
-            if (!((RotaryChoiceSelector)Owner).IsEnabled)
+            if (!Owner.IsEnabled)
                 throw new ElementNotEnabledException();
 
             var matches = (((RotaryChoiceSelector)Owner).Options ?? [])
