@@ -56,7 +56,7 @@ internal class BluOSQueueCapability : IQueueCapability, IBluOSAudioComponentCapa
         var repeatMode = await player.GetRepeatMode().WithErrorHandlingSafe(_audioComponent, Blu4Net.RepeatMode.All);
 
         // Get play queue info to know total length
-        var queueInfo = await player.PlayQueue.GetInfo().WithErrorHandlingSafe(_audioComponent, (PlayQueueInfo?)null);
+        var queueInfo = await player.PlayQueue.GetInfo().WithErrorHandlingSafe(_audioComponent, null);
         var totalCount = queueInfo?.Length ?? 0;
 
         var tracks = new List<QueueTrackInfo>();
@@ -141,7 +141,7 @@ internal class BluOSQueueCapability : IQueueCapability, IBluOSAudioComponentCapa
         var repeatMode = await player.GetRepeatMode().WithErrorHandlingSafe(_audioComponent, Blu4Net.RepeatMode.All);
 
         // Get play queue info to know total length
-        var queueInfo = await player.PlayQueue.GetInfo().WithErrorHandlingSafe(_audioComponent, (PlayQueueInfo?)null);
+        var queueInfo = await player.PlayQueue.GetInfo().WithErrorHandlingSafe(_audioComponent, null);
         var totalCount = queueInfo?.Length ?? 0;
 
         // Load all tracks to provide a full queue state
