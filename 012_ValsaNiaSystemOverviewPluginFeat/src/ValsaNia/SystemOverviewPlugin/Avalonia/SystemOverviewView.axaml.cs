@@ -39,7 +39,7 @@ public partial class SystemOverviewView : UserControl, IDisposable
         _links = services.GetRequiredService<IExternalUrlService>();
         _telemetry = services.GetRequiredService<IUsageTelemetry>();
         // The callback sets each control's DataContext to the model it is paired with.
-        _model = SystemOverviewViewModel<Control>.Create(services, (control, model) => ((StyledElement)control).DataContext = model);
+        _model = SystemOverviewViewModel<Control>.Create(services, (control, model) => control.DataContext = model);
         DataContext = _model;
         _canvas = new TopologyCanvas(_model);
         CanvasHost.Content = _canvas;
