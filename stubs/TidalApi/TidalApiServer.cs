@@ -214,7 +214,7 @@ public sealed class TidalApiServer : IDisposable
         return new JsonObject
         {
             ["limit"] = limit, ["offset"] = offset, ["totalNumberOfItems"] = all.Count,
-            ["items"] = new JsonArray(all.Skip(offset).Take(limit).Select(item => (JsonNode)item.DeepClone()).ToArray()),
+            ["items"] = new JsonArray(all.Skip(offset).Take(limit).Select(item => item.DeepClone()).ToArray()),
         };
     }
 
