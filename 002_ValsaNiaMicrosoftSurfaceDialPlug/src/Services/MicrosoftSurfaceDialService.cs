@@ -266,13 +266,8 @@ internal class MicrosoftSurfaceDialService : IMicrosoftSurfaceDialService
 
         if (!result)
         {
-            int error = Marshal.GetLastWin32Error();
             // Retry with the Generic Desktop format only
-            if (!RegisterRawInputDevices(new[] { devices[0] }, 1, (uint)Marshal.SizeOf<RAWINPUTDEVICE>()))
-            {
-                int error2 = Marshal.GetLastWin32Error();
-            }
-            else
+            if (RegisterRawInputDevices(new[] { devices[0] }, 1, (uint)Marshal.SizeOf<RAWINPUTDEVICE>()))
             {
                 _isRegistered = true;
             }
@@ -399,8 +394,7 @@ internal class MicrosoftSurfaceDialService : IMicrosoftSurfaceDialService
         bool buttonPressed = (hidData[buttonByteIndex] & 0x01) != 0;
 
         // Parse rotation as little-endian 16-bit signed integer
-        short rotationRaw = (short)(hidData[rotationByteIndex] | (hidData[rotationByteIndex + 1] << 8));
-        int rotationDelta = rotationRaw;
+        int rotationDelta = (short)(hidData[rotationByteIndex] | (hidData[rotationByteIndex + 1] << 8));
 
         HandleButtonState(buttonPressed);
         HandleRotation(rotationDelta);
