@@ -75,7 +75,7 @@ public class MusicCastNowPlayingUpdatesCapability(
 
             // When the device doesn't populate the Track field, show the input source instead.
             string NowPlayingInfo = string.IsNullOrWhiteSpace(playInfo.Track) ? playInfo.Input : playInfo.Track;
-            CurrentTrackInfo trackInfo = new(
+            return new CurrentTrackInfo(
                 NowPlayingInfo,
                 playInfo.Artist,
                 false,
@@ -85,8 +85,6 @@ public class MusicCastNowPlayingUpdatesCapability(
                 Source = ResolveSourceName(playInfo.Input),
                 SourceTransport = MusicCastInputSelectionCapability.GetSourceTransport(playInfo.Input),
             };
-
-            return trackInfo;
         }
         catch
         {
