@@ -290,7 +290,7 @@ internal class HeosBrowseCapability : IHeosAudioComponentCapability, IBrowseCapa
             encodedId = EncodeContainerId(sourceId, null);
         }
 
-        var browseItem = new BrowseItem
+        return new BrowseItem
         {
             Id = encodedId ?? $"heos:{sourceId}:{item.MediaId ?? item.ContainerId ?? Guid.NewGuid().ToString("N")}",
             Name = item.Name,
@@ -314,8 +314,6 @@ internal class HeosBrowseCapability : IHeosAudioComponentCapability, IBrowseCapa
                 ItemType = item.Type,
             }
         };
-
-        return browseItem;
     }
 
     // Source types that represent browseable music sources from /sources (not BrowseMusicSources)
