@@ -182,7 +182,7 @@ internal class BluOSBrowseCapability : IBrowseCapability, IBluOSAudioComponentCa
         // playURL.
         var isContainer = entry.IsResolvable;
 
-        var item = new BrowseItem
+        return new BrowseItem
         {
             Id = itemId ?? entry.PlayURL ?? $"bluos:entry:{Guid.NewGuid():N}",
             Name = entry.Name ?? string.Empty,
@@ -201,8 +201,6 @@ internal class BluOSBrowseCapability : IBrowseCapability, IBluOSAudioComponentCa
                 AutoplayURL = entry.AutoplayURL
             }
         };
-
-        return item;
     }
 
     private static BrowseItemType InferItemType(global::Blu4Net.MusicContentEntry entry)

@@ -135,15 +135,13 @@ public class BluOSNowPlayingUpdatesCapability : INowPlayingUpdatesCapability, IB
     private static string NormalizeQuality(string quality)
     {
         var upper = quality.ToUpperInvariant();
-        var normalized = upper switch
+        return upper switch
         {
             "CD" => "FLAC",
             "HD" => "FLAC",
             "MHD" => "MQA",
             _ => upper
         };
-
-        return normalized;
     }
 
     /// <summary>

@@ -99,7 +99,7 @@ internal class BluOSQueueCapability : IQueueCapability, IBluOSAudioComponentCapa
         // currentSongIndex is never changed from 0, so the preview is the three tracks after the
         // first queue entry, renumbered from 1. SourceName is not copied here, so preview tracks
         // leave it unset.
-        var result = new QueueState
+        return new QueueState
         {
             // Next three tracks after the current one
             Tracks = tracks
@@ -121,8 +121,6 @@ internal class BluOSQueueCapability : IQueueCapability, IBluOSAudioComponentCapa
             RepeatMode = ConvertRepeatMode(repeatMode),
             CurrentTrackIndex = currentSongIndex
         };
-
-        return result;
     }
 
     public async Task<QueueState?> GetFullQueueStateAsync()

@@ -82,8 +82,7 @@ public class BluOSVolumeControlCapability : IVolumeControlCapability, IBluOSAudi
             }
         }
 
-        var newLevel = await client.AdjustVolumeDb(deltaDb).WithErrorHandling(_bluOSAudioComponent);
-        return newLevel;
+        return await client.AdjustVolumeDb(deltaDb).WithErrorHandling(_bluOSAudioComponent);
     }
 
     public async Task ToggleMute()
