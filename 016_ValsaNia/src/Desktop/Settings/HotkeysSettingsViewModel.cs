@@ -145,11 +145,9 @@ internal sealed class HotkeysSettingsViewModel : SettingsViewModel
         var existing = bindings.ToDictionary(row => row.Id);
         var loaded = shortcuts.GetBindings().ToDictionary(binding => binding.ActionId, binding => binding.Gesture);
         var next = Actions.Select(action =>
-        {
-            var row = existing.GetValueOrDefault(action.Id) ??
-            new(action.Id, action.Name, new ActionCommand(() => SelectedAction = Actions.FirstOrDefault(item => item.Id == action.Id)));
-            return row;
-        }).ToArray();
+            existing.GetValueOrDefault(action.Id) ??
+            new(action.Id, action.Name, new ActionCommand(() => SelectedAction = Actions.FirstOrDefault(item => item.Id == action.Id))))
+            .ToArray();
         foreach (var row in next)
             row.Shortcut = loaded.TryGetValue(row.Id, out var gesture) ? FormatGesture(gesture) : "Not assigned";
         // The list is only replaced when the row instances differ, for example when actions were

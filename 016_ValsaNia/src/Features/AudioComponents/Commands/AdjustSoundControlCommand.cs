@@ -34,7 +34,6 @@ internal sealed class AdjustSoundControlCommandHandler : ICommandHandler<AdjustS
     {
         // The result from the service is passed back as is; this handler adds no checks of its own
         // on Steps, Toggle or the target.
-        IOperationResult result = await _adjustments.AdjustValue(command.Component, command.ComponentType, command.ControlId, command.Steps, command.Toggle, command.RequireActiveTarget);
-        return result;
+        return await _adjustments.AdjustValue(command.Component, command.ComponentType, command.ControlId, command.Steps, command.Toggle, command.RequireActiveTarget);
     }
 }

@@ -39,7 +39,6 @@ internal sealed class SetSoundControlChoiceCommandHandler : ICommandHandler<SetS
     {
         // The token from the record is handed to the service unchanged, so cancelling it is left
         // to SetChoice.
-        IOperationResult result = await _adjustments.SetChoice(command.Component, command.ComponentType, command.ControlId, command.OptionId, command.CancellationToken, command.RequireActiveTarget);
-        return result;
+        return await _adjustments.SetChoice(command.Component, command.ComponentType, command.ControlId, command.OptionId, command.CancellationToken, command.RequireActiveTarget);
     }
 }
