@@ -20,7 +20,7 @@ internal class SelectDiracPresetCommandHandler(
         if (amplifier is null)
             return null;
 
-        if (capabilitiesProvider.GetCapabilitiesFor(amplifier).FindCapability<IDiracPresetSelectionCapability>() is not { } capability)
+        if (capabilitiesProvider.GetCapabilitiesFor(amplifier).FindCapability<IDiracPresetSelectionCapability>() is null)
             return null;
 
         await actions.Select(amplifier.Id, command.PresetValue);

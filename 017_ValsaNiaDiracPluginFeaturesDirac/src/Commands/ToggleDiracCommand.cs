@@ -40,7 +40,7 @@ public class ToggleDiracCommandHandler(
         if (amplifier is null)
             return null;
 
-        if (capabilitiesProvider.GetCapabilitiesFor(amplifier).FindCapability<IDiracPresetSelectionCapability>() is not { } capability)
+        if (capabilitiesProvider.GetCapabilitiesFor(amplifier).FindCapability<IDiracPresetSelectionCapability>() is null)
             return null;
 
         // The flip is left to actions; this handler never reads the current state.
