@@ -130,15 +130,13 @@ internal class SpotifySearchCapability(SpotifyAudioComponent spotifyAudioCompone
             }).ToList() ?? new List<SearchResultItem>()
             : new List<SearchResultItem>();
 
-        var result = new SearchResults
+        return new SearchResults
         {
             Tracks = tracks,
             Albums = albums,
             Artists = artists,
             Playlists = playlists
         };
-
-        return result;
     }
 
     public async Task PlayItemAsync(SearchResultItem item, PlaybackAction action, CancellationToken cancellationToken)
