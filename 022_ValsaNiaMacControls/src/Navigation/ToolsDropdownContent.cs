@@ -41,7 +41,7 @@ public sealed class ToolsDropdownContent : UserControl
 			// The name sits in the star column so long names take the remaining width.
 			Grid.SetColumn(nameBlock, 1);
 
-			Control? iconElement = null;
+			Control iconElement;
 			if (item.IconUri != null)
 			{
 				iconElement = new ThemedIcon
@@ -78,14 +78,12 @@ public sealed class ToolsDropdownContent : UserControl
 			list.Children.Add(button);
 		}
 
-		Border surface = new Border
+		Content = new Border
 		{
 			Classes = { "menuDropdownSurface" },
 			MinWidth = 220,
 			MaxWidth = 340,
 			Child = list,
 		};
-
-		Content = surface;
 	}
 }

@@ -134,8 +134,7 @@ namespace ValsaNia.Mac.Controls.AudioComponents.ControlCard.AllComponentTypesCon
                 return;
             }
             var cts = new CancellationTokenSource();
-            var lifetime = new Lifetime(cts, cts.Token);
-            _lifetime = lifetime;
+            _lifetime = new Lifetime(cts, cts.Token);
             await Refresh();
         }
 

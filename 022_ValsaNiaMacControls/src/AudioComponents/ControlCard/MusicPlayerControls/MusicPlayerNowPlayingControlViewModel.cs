@@ -231,8 +231,7 @@ public class MusicPlayerNowPlayingControlViewModel : ControlCardControlViewModel
             // Read-only stream over the caller's array; a decode failure is reported and the
             // previous art stays.
             using var stream = new MemoryStream(albumArtData, writable: false);
-            var bitmap = new Bitmap(stream);
-            AlbumArtSource = bitmap;
+            AlbumArtSource = new Bitmap(stream);
         }
         catch (Exception ex)
         {
