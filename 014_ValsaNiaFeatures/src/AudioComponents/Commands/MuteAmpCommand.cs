@@ -15,7 +15,7 @@ internal class MuteAmpCommand : IHotkeyCommand
     public string Id => "65A2EBED-82FC-4E0B-AB0A-254A0A7364F7";
     public string Key => "MuteAmpCommandHotKey";
     public string DisplayName => "Mute/Unmute";
-    public Hotkey DefaultHotkey => new(ModifierKeys.Control | ModifierKeys.Alt | ModifierKeys.Windows, 0x6E);
+    public Hotkey DefaultHotkey => new(ModifierKeys.Control | ModifierKeys.Alt | ModifierKeys.Windows, DefaultHotkeyKeys.Decimal);
     public string CategoryDisplayName => "Amplifier controls";
 }
 

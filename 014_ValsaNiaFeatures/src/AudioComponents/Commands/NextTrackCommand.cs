@@ -15,7 +15,7 @@ internal class NextTrackCommand : IHotkeyCommand
     public string Id => "C3D4E5F6-A7B8-49C0-D1E2-F3A4B5C6D7E8";
     public string DisplayName => "Next Track";
     public string Key => "NextTrackHotKey";
-    public Hotkey DefaultHotkey => new(ModifierKeys.Control | ModifierKeys.Alt | ModifierKeys.Windows, 0x27);
+    public Hotkey DefaultHotkey => new(ModifierKeys.Control | ModifierKeys.Alt | ModifierKeys.Windows, DefaultHotkeyKeys.Right);
     public string CategoryDisplayName => "Player controls";
 }
 

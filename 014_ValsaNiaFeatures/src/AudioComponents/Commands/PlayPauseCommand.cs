@@ -15,7 +15,7 @@ internal class PlayPauseCommand : IHotkeyCommand
     public string Id => "A1B2C3D4-E5F6-47A8-B9C0-D1E2F3A4B5C6";
     public string DisplayName => "Play/Pause";
     public string Key => "PlayPauseHotKey";
-    public Hotkey DefaultHotkey => new(ModifierKeys.Control | ModifierKeys.Alt | ModifierKeys.Windows, 0x20);
+    public Hotkey DefaultHotkey => new(ModifierKeys.Control | ModifierKeys.Alt | ModifierKeys.Windows, DefaultHotkeyKeys.Space);
     public string CategoryDisplayName => "Player controls";
 }
 

@@ -15,7 +15,7 @@ internal class PreviousTrackCommand : IHotkeyCommand
     public string Id => "D4E5F6A7-B8C9-40D1-E2F3-A4B5C6D7E8F9";
     public string DisplayName => "Previous Track";
     public string Key => "PreviousTrackHotKey";
-    public Hotkey DefaultHotkey => new(ModifierKeys.Control | ModifierKeys.Alt | ModifierKeys.Windows, 0x25);
+    public Hotkey DefaultHotkey => new(ModifierKeys.Control | ModifierKeys.Alt | ModifierKeys.Windows, DefaultHotkeyKeys.Left);
     public string CategoryDisplayName => "Player controls";
 }
 

@@ -16,7 +16,7 @@ internal class TurnAmpVolumeDownCommand : IHotkeyCommand
     /// </summary>
     public Hotkey? DefaultHotkey => new(
         ModifierKeys.Windows | ModifierKeys.Alt | ModifierKeys.Control,
-        189
+        DefaultHotkeyKeys.Minus
     );
     public string CategoryDisplayName => "Amplifier controls";
 }

@@ -16,7 +16,7 @@ internal class TurnAmpVolumeUpCommand : IHotkeyCommand
     /// </summary>
     public Hotkey? DefaultHotkey => new(
         ModifierKeys.Windows | ModifierKeys.Alt | ModifierKeys.Control,
-        187
+        DefaultHotkeyKeys.Plus
     );
     public string CategoryDisplayName => "Amplifier controls";
 }
