@@ -140,19 +140,19 @@ internal partial class HotkeysFeature : IFeature,
 
         // Register numpad equivalents automatically so users can use either key
         // VK_OEM_PLUS (187) -> VK_ADD (107)
-        if (primaryKey == 187)
+        if (primaryKey == WindowsApiConstants.VK_OEM_PLUS)
         {
             var numpadId = _nextHotkeyId++;
-            if (WindowsImports.RegisterHotKey(_hwnd, numpadId, modifierFlags, 107))
+            if (WindowsImports.RegisterHotKey(_hwnd, numpadId, modifierFlags, WindowsApiConstants.VK_ADD))
             {
                 _registeredHotkeys[numpadId] = binding.Command;
             }
         }
         // VK_OEM_MINUS (189) -> VK_SUBTRACT (109)
-        else if (primaryKey == 189)
+        else if (primaryKey == WindowsApiConstants.VK_OEM_MINUS)
         {
             var numpadId = _nextHotkeyId++;
-            if (WindowsImports.RegisterHotKey(_hwnd, numpadId, modifierFlags, 109))
+            if (WindowsImports.RegisterHotKey(_hwnd, numpadId, modifierFlags, WindowsApiConstants.VK_SUBTRACT))
             {
                 _registeredHotkeys[numpadId] = binding.Command;
             }

@@ -180,7 +180,7 @@ internal class SystemTrayFeature : ISystemTrayFeature
             return;
         }
         
-        if (e.MessageId == wmSysCommand && ((int)e.WParam & 0xFFF0) == 0xF020) // SC_MINIMIZE
+        if (e.MessageId == wmSysCommand && ((int)e.WParam & 0xFFF0) == WindowsApiConstants.SC_MINIMIZE)
         {
             // Minimizing hides to the tray unless the setting is exactly "False"; a missing value
             // also hides.
