@@ -17,7 +17,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace ValsaNia.TidalPlugin;
 
 /// <summary>
-/// The Windows (WPF) edition of the Tidal plug-in: the shared core with 004's WPF settings card, control cards,
+/// The Windows (WPF) edition of the Tidal plug-in: the shared core with ValsaNia.TidalPlugin's WPF settings card, control cards,
 /// utilities and the Windows media-session desktop service.
 /// </summary>
 public sealed class WindowsTidalPlugin : TidalPluginBase

@@ -23,7 +23,7 @@ public sealed class TestApp : Application
     public override void Initialize()
     {
         Styles.Add(new FluentTheme());
-        // The dictionary the desktop App.axaml includes for 022's templated controls.
+        // The dictionary the desktop App.axaml includes for ValsaNia.Mac.Controls's templated controls.
         _ = typeof(ComponentControlCard).Assembly;
         Resources.MergedDictionaries.Add(new ResourceInclude((Uri?)null) { Source = new Uri("avares://ValsaNia.Mac.Controls/Themes/Controls.axaml") });
     }

@@ -34,7 +34,7 @@ public sealed class TestApp : Application
 }
 
 /// <summary>
-/// The desktop's side of a plug-in load: 014's core services plus the few host services the
+/// The desktop's side of a plug-in load: ValsaNia.Features's core services plus the few host services the
 /// program itself supplies, each plug-in loaded the way PluginManager.LoadPlugin does it (its own
 /// provider with the host's singletons forwarded), and a BluOS stand-in player on 127.0.0.1.
 /// </summary>

@@ -6,7 +6,7 @@ using Xunit;
 namespace ValsaNia.Windows.Tests;
 
 /// <summary>
-/// The Windows preset trigger settings against the trigger monitor's rules (014 PresetTriggerOptions): what the user
+/// The Windows preset trigger settings against the trigger monitor's rules (ValsaNia.Features PresetTriggerOptions): what the user
 /// picks in the settings control is what the monitor fires on. Not here: PresetsFeature, the ActivatePreset handler
 /// and the settings controls (they name WPF types, which cannot load here).
 /// </summary>

@@ -19,7 +19,7 @@ namespace ValsaNia.Windows.Tests;
 
 /// <summary>
 /// Neutral logic of the Windows program's queue, hotkeys and operation-failures jobs: the Open Queue command as the
-/// program registers it (QueueManagementServiceRegistration, CommandsFeature, 014's command service), special-input
+/// program registers it (QueueManagementServiceRegistration, CommandsFeature, ValsaNia.Features's command service), special-input
 /// bindings by command id (BindableCommandService over HotkeyConfigurationService) and the failures tracker behind
 /// the issues badge and window.
 /// </summary>

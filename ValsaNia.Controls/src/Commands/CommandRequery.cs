@@ -4,7 +4,7 @@ using System.Windows.Input;
 namespace ValsaNia.Mac.Controls.Commands;
 
 /// <summary>
-/// The WPF side of the Mac controls' CommandRequery, for the 022 view models this library compiles: each RelayCommand
+/// The WPF side of the Mac controls' CommandRequery, for the ValsaNia.Mac.Controls view models this library compiles: each RelayCommand
 /// re-raises CanExecuteChanged on WPF's CommandManager.RequerySuggested (a weak event, so the handler lives as long
 /// as its command).
 /// </summary>

@@ -18,7 +18,7 @@ using CardEntry = ValsaNia.Controls.AudioComponents.ControlCard.AudioComponentCa
 namespace ValsaNia.DiracPlugin
 {
     /// <summary>
-    /// The Windows (WPF) edition of the Dirac plug-in: the shared core with 021's WPF preset action editors, the Dirac
+    /// The Windows (WPF) edition of the Dirac plug-in: the shared core with ValsaNia.DiracPlugin's WPF preset action editors, the Dirac
     /// section of the music player card and the Sound A/B Test secondary mode (DiracCompareSecondaryMode).
     /// </summary>
     public sealed class WindowsDiracPlugin : DiracPluginBase<UserControl>

@@ -1,7 +1,7 @@
 namespace ValsaNia.Mac.Controls.Behaviors;
 
 /// <summary>
-/// Input kind used as an alternative to the primary one (Avalonia twin of the WPF enum in 015).
+/// Input kind used as an alternative to the primary one (Avalonia twin of the WPF enum in ValsaNia.Controls).
 /// </summary>
 public enum AlternativeInputKind
 {

@@ -13,7 +13,7 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 namespace ValsaNia.SpotifyPlugin;
 
 /// <summary>
-/// The Windows (WPF) edition of the Spotify plug-in: the shared core with 019's WPF settings card and utilities.
+/// The Windows (WPF) edition of the Spotify plug-in: the shared core with ValsaNia.SpotifyPlugin/Shell's WPF settings card and utilities.
 /// </summary>
 public sealed class WindowsSpotifyPlugin : SpotifyPluginBase
 {

@@ -11,7 +11,7 @@ using ValsaNia.SystemOverviewPlugin.Features.SystemOverview.ViewModels;
 namespace ValsaNia.SystemOverviewPlugin.Windows;
 
 /// <summary>
-/// The overview's WPF view over 001's SystemOverviewViewModel (closed over UserControl, the type of the selection
+/// The overview's WPF view over ValsaNia.SystemOverview.Shared's SystemOverviewViewModel (closed over UserControl, the type of the selection
 /// panel's control cards). The main window keeps it once created, so the model is activated each time it is shown.
 /// </summary>
 public partial class SystemOverviewView : UserControl

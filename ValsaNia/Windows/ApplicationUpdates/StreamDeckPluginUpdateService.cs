@@ -5,7 +5,7 @@ using ValsaNia.Features.ApplicationUpdates.Services;
 namespace ValsaNia.Features.ApplicationUpdates;
 
 /// <summary>
-/// The Stream Deck plug-in's update check: reads the "streamDeck" block of the releases feed (014 ReleasesJsonModel)
+/// The Stream Deck plug-in's update check: reads the "streamDeck" block of the releases feed (ValsaNia.Features ReleasesJsonModel)
 /// and compares each channel's latest version with the installed one.
 /// </summary>
 internal sealed class StreamDeckPluginUpdateService : IStreamDeckPluginUpdateService

@@ -7,7 +7,7 @@ namespace ValsaNia.Features.ApplicationUpdates;
 
 /// <summary>
 /// The Windows program's version service (both generations of IVersionManagementService): the installed version is
-/// the program's informational version; updates come from the releases feed (014 PlatformUpdateCatalog.FeedUri),
+/// the program's informational version; updates come from the releases feed (ValsaNia.Features PlatformUpdateCatalog.FeedUri),
 /// filtered by the alpha/beta choices the update settings store.
 /// </summary>
 internal sealed class VersionManagementService(IUserSettings userSettings)

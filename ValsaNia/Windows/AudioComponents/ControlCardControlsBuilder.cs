@@ -24,7 +24,7 @@ namespace ValsaNia.Features.AudioComponents.Services;
 
 /// <summary>
 /// Builds the WPF control entries of one component's card (AudioComponentControlCardService): the controls active
-/// features offer, then one per capability the component has and 015 holds a view model for (volume, input source, sound
+/// features offer, then one per capability the component has and ValsaNia.Controls holds a view model for (volume, input source, sound
 /// controls per component type, now playing, playback, playback devices, up next), in the desktop builder's keys and order.
 /// </summary>
 internal sealed class ControlCardControlsBuilder(IServiceProvider services, ICommandService commands, INotificationService notifications,

@@ -7,7 +7,7 @@ using ValsaNia.Features.ConnectionManagement.Services;
 namespace ValsaNia.Infrastructure;
 
 /// <summary>
-/// The Windows program's side of connection recovery (014 ConnectionManager): keeps the latest recovery state per
+/// The Windows program's side of connection recovery (ValsaNia.Features ConnectionManager): keeps the latest recovery state per
 /// component for the views, and tells the user which favourite devices moved to a new address.
 /// </summary>
 internal sealed class ConnectionRecoveryPresentation(IDispatcherService dispatcher) : IConnectionRecoveryPresentation

@@ -7,7 +7,7 @@ using ValsaNia.Utilities;
 namespace ValsaNia.Features.LicenseManagement.Controls;
 
 /// <summary>
-/// The licence settings tab (LicenseSettingsControl): shows the licence state of the 014 licence service and releases
+/// The licence settings tab (LicenseSettingsControl): shows the licence state of the ValsaNia.Features licence service and releases
 /// the licence after the control's confirmation, then restarts the program.
 /// </summary>
 internal class LicenseSettingsControlViewModel : BaseViewModel

@@ -1,4 +1,4 @@
-// The WPF view code-behinds name the Media Browser view models without type arguments: 023's generic ones over WPF types.
+// The WPF view code-behinds name the Media Browser view models without type arguments: ValsaNia.MediaBrowser.Shared's generic ones over WPF types.
 global using MediaBrowserWindowViewModel = ValsaNia.Features.MediaBrowser.UI.MediaBrowserWindowViewModel<System.Windows.Media.ImageSource, System.Windows.Media.Brush>;
 global using MediaBrowserNavNodeViewModel = ValsaNia.Features.MediaBrowser.UI.MediaBrowserNavNodeViewModel<System.Windows.Media.ImageSource, System.Windows.Media.Brush>;
 global using MediaBrowserContentItemViewModel = ValsaNia.Features.MediaBrowser.UI.MediaBrowserContentItemViewModel<System.Windows.Media.ImageSource, System.Windows.Media.Brush>;
@@ -24,7 +24,7 @@ using ValsaNia.Utilities;
 namespace ValsaNia.Features.MediaBrowser;
 
 /// <summary>
-/// WPF images, brushes, commands and timers for the generic Media Browser view models (023): shell icons for files,
+/// WPF images, brushes, commands and timers for the generic Media Browser view models (ValsaNia.MediaBrowser.Shared): shell icons for files,
 /// the WPF RelayCommand and CommandManager, a DispatcherTimer.
 /// </summary>
 internal sealed class WpfMediaBrowserUiServices(WindowsShellIconService shellIcons) : MediaBrowserUiServices<ImageSource, Brush>

@@ -2,7 +2,7 @@ using ValsaNia.Contracts.Features.Presets;
 
 namespace ValsaNia.Features.Presets.StandardPresetTriggers;
 
-// The trigger of 016 StandardPresetTriggers/DeviceStatePresetTrigger.cs that 014's DeviceStatePresetTriggers.cs (the
+// The trigger of ValsaNia/src/Features/Presets/StandardPresetTriggers/DeviceStatePresetTrigger.cs that ValsaNia.Features's DeviceStatePresetTriggers.cs (the
 // copy ValsaNia.Features builds) lacks: only the Windows preset settings offer it (the trigger monitor runs it).
 
 /// <summary>Raised when the current preamp/player changes, not when initial selection occurs.</summary>

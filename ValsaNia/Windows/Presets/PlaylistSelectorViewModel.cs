@@ -5,7 +5,7 @@ using ValsaNia.Controls.General.ItemSelector;
 namespace ValsaNia.Controls.General.ItemSelector
 {
     /// <summary>
-    /// One entry of a selector list (the WPF form of 022's SelectorItem, without the picture).
+    /// One entry of a selector list (the WPF form of ValsaNia.Mac.Controls's SelectorItem, without the picture).
     /// </summary>
     public class SelectorItem
     {
@@ -20,7 +20,7 @@ namespace ValsaNia.Controls.General.ItemSelector
 namespace ValsaNia.Controls.AudioComponents.PlaylistSelector
 {
     /// <summary>
-    /// The playlists of a component's browse capability to pick one from (the WPF form of 022's
+    /// The playlists of a component's browse capability to pick one from (the WPF form of ValsaNia.Mac.Controls's
     /// PlaylistSelectorViewModel: every playlist category, at most 500 playlists each, merged by id and sorted by name).
     /// </summary>
     public class PlaylistSelectorViewModel : BaseViewModel

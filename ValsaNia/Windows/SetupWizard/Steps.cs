@@ -60,7 +60,7 @@ internal sealed class ThemeSelectionStepViewModel(IThemeService themeService) : 
     }
 }
 
-/// <summary>Starts the trial or activates a licence key through the 014 licence service.</summary>
+/// <summary>Starts the trial or activates a licence key through the ValsaNia.Features licence service.</summary>
 internal sealed class LicenseStepViewModel : WizardStepViewModel
 {
     private readonly ILicenseManagementService _licenses;

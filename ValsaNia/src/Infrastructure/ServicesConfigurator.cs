@@ -111,7 +111,7 @@ internal static class ServicesConfigurator
     /// <param name="services">The service collection.</param>
     private static void AddGeneralServices(ServiceCollection services)
     {
-        // The consumer-neutral core (014): notifications, components, commands, features, entitlements,
+        // The consumer-neutral core (ValsaNia.Features): notifications, components, commands, features, entitlements,
         // licences, connection management and the audio controls, as the desktop registers them.
         services.AddCoreServices();
         services.AddLicenseManagement(

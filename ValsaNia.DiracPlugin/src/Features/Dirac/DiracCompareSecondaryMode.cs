@@ -21,7 +21,7 @@ using ValsaNia.DiracPlugin.Features.Dirac.Services;
 
 namespace ValsaNia.DiracPlugin.Features.Dirac;
 
-#if DIRAC_WPF_PAYLOAD // older copy of 017's DiracCompareActivationPayload (built)
+#if DIRAC_WPF_PAYLOAD // older copy of ValsaNia.DiracPlugin/Core's DiracCompareActivationPayload (built)
 /// <summary>
 /// The capability properties are nullable because the component may not provide them.
 /// </summary>

@@ -10,7 +10,7 @@ using Avalonia.Media;
 namespace ValsaNia.Mac.Controls.AudioComponents.ControlCard;
 
 /// <summary>
-/// Avalonia twin of the WPF SectionHeader (015): a card section's title, a grip whose press starts
+/// Avalonia twin of the WPF SectionHeader (ValsaNia.Controls): a card section's title, a grip whose press starts
 /// a card drag (CardDragStartedEvent, handled by CardReorderController) and a settings button shown
 /// when SettingsCommand is set.
 /// </summary>

@@ -48,7 +48,7 @@ public class AmplifierVolumeControlViewModel : ControlCardControlViewModelBase, 
     {
         _capabilitiesProvider = capabilitiesProvider;
         _dispatcherService = dispatcherService;
-        // The same command ids as the desktop's card and the volume hotkeys (014 TurnAmpVolumeUp/Down, MuteAmp).
+        // The same command ids as the desktop's card and the volume hotkeys (ValsaNia.Features TurnAmpVolumeUp/Down, MuteAmp).
         VolumeUpCommand = new ServiceCommand(commandService, globalExceptionHandler, "EFBEB741-46C5-4164-AE6C-CDE244BA9B72", IsConnected);
         VolumeDownCommand = new ServiceCommand(commandService, globalExceptionHandler, "9D612C1E-A033-4CFB-BB75-95F32BE8C28B", IsConnected);
         ToggleMuteCommand = new ServiceCommand(commandService, globalExceptionHandler, "65A2EBED-82FC-4E0B-AB0A-254A0A7364F7", IsConnected);
@@ -85,7 +85,7 @@ public class AmplifierVolumeControlViewModel : ControlCardControlViewModelBase, 
 
     private bool IsConnected() => AttachedAudioComponent?.Status == AudioComponentStatus.Connected;
 
-    /// <summary>The text and mute state follow the shared card rule (018 VolumeCardState): no or a non-finite volume shows "--".</summary>
+    /// <summary>The text and mute state follow the shared card rule (ValsaNia.Presentation VolumeCardState): no or a non-finite volume shows "--".</summary>
     private void ShowVolume(Volume? volume)
     {
         var capability = _volumeControlCapability;

@@ -17,7 +17,7 @@ public partial class SoundControlComparisonGroupControl
     }
 }
 
-#if DIRAC_WPF_VIEW_MODELS // older copies of 017's SoundControlTarget and SoundControlComparisonGroupViewModel (built)
+#if DIRAC_WPF_VIEW_MODELS // older copies of ValsaNia.DiracPlugin/Core's SoundControlTarget and SoundControlComparisonGroupViewModel (built)
 /// <summary>
 /// One control on one component; Key identifies it by component id, component type and control id.
 /// </summary>

@@ -105,7 +105,7 @@ internal sealed class ToggleAmplifierToneControlsCommand : AmplifierSoundControl
     }
 }
 
-// ValsaNia.Features builds 014 SoundControlCommandHandler; this repeat is compiled by neither program.
+// ValsaNia.Features builds its own SoundControlCommandHandler; this repeat is compiled by neither program.
 #if !VALSANIA_FEATURES
 /// <summary>
 /// One handler serves every concrete amplifier command, because dispatch is by the concrete command

@@ -63,7 +63,7 @@ public class AudioComponentsServiceRegistration : IServiceRegistration
         services.AddSingletonWithPluginForwarding<IInputSourceSelectionCommandFactory, InputSourceSelectionCommandFactory>();
         services.AddSingletonWithPluginForwarding<IInputSourceVisibilityService, InputSourceVisibilityService>();
 
-        // The hotkey commands (014's, as the desktop registers them, and this program's SelectPrevious*) reach the
+        // The hotkey commands (ValsaNia.Features's, as the desktop registers them, and this program's SelectPrevious*) reach the
         // command registry through CommandsFeature; each runs through the ICommandHandler<T> of its type.
         foreach (var type in typeof(MuteAmpCommand).Assembly.GetTypes().Where(type => !type.IsAbstract))
         {

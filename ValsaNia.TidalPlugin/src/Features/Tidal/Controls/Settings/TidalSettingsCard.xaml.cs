@@ -21,7 +21,7 @@ namespace ValsaNia.TidalPlugin.Features.Tidal.Controls.Settings
         }
     }
 
-#if TIDAL_WPF_VIEW_MODEL // older copy of 013's TidalSettingsCardViewModel (built) and its command; the card binds 013's.
+#if TIDAL_WPF_VIEW_MODEL // older copy of ValsaNia.TidalPlugin/Core's TidalSettingsCardViewModel (built) and its command; the card binds ValsaNia.TidalPlugin/Core's.
     /// <summary>
     /// View model for the settings card. It toggles the Tidal account link, and after a login
     /// started here it selects Tidal as the online music service.
