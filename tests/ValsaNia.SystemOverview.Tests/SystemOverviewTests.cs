@@ -133,6 +133,17 @@ public sealed class SystemOverviewTests
     }
 
     [Fact]
+    public async Task AutoDetect_ReportsADiscoveredPlayerThatIsAlreadyRegistered()
+    {
+        var host = new RegisteredPlayerHost();
+        var plugin = new LoadedPlugin(services => services.AddSingleton<IFeatureManager>(host).AddSingleton<IAudioComponentRegistry>(host));
+        var found = new List<AudioComponentRegistration>();
+        await plugin.Services.GetRequiredService<IAutoDetectService>().ScanOnlyAsync(found.Add, _ => { }, CancellationToken.None);
+
+        Assert.Same(host.Player, Assert.Single(found));
+    }
+
+    [Fact]
     public void PlatformTheEditionDoesNotSupport_IsRefusedBeforeAnyRegistration()
     {
         var services = new ServiceCollection();

@@ -8,8 +8,10 @@ using Microsoft.Extensions.DependencyInjection;
 using ValsaNia.Contracts;
 using ValsaNia.Contracts.Features;
 using ValsaNia.Contracts.Features.ApplicationFeatures;
+using ValsaNia.Contracts.Features.AudioComponents;
 using ValsaNia.Contracts.Features.Commands;
 using ValsaNia.Contracts.Infrastructure.Plugins;
+using ValsaNia.Contracts.Presentation;
 
 namespace ValsaNia.SystemOverview.Tests;
 
@@ -107,7 +109,7 @@ internal sealed class LoadedPlugin
     public ICommandHandlerRegistrar Handlers { get; } = Recorder.Create<ICommandHandlerRegistrar>();
     public IServiceProvider Services { get; }
 
-    public LoadedPlugin()
+    public LoadedPlugin(Action<IServiceCollection>? hostServices = null)
     {
         IPlugin plugin = new ValsaNia.SystemOverviewPlugin.MacSystemOverviewPlugin();
         var services = new ServiceCollection();
@@ -127,8 +129,42 @@ internal sealed class LoadedPlugin
             typeof(ValsaNia.Contracts.Features.Telemetry.IUsageTelemetry)
         })
             services.AddSingleton(host, typeof(Recorder).GetMethod(nameof(Recorder.Create))!.MakeGenericMethod(host).Invoke(null, null)!);
+        hostServices?.Invoke(services);
         Services = services.BuildServiceProvider();
         plugin.RegisterFeatures(Services, FeatureManager).GetAwaiter().GetResult();
         plugin.InitializeAsync(Services).GetAwaiter().GetResult();
     }
+}
+
+/// <summary>
+/// One active feature whose discovery service finds one music player that the registry already holds.
+/// </summary>
+internal sealed class RegisteredPlayerHost : IFeatureManager, IProvideDiscoveryServices, IAudioComponentDiscoveryService, IAudioComponentRegistry
+{
+    private sealed class Registration() : AudioComponentRegistration("player-1", null!, "Test", "Player", "Player",
+        new ImageData(""), [AudioComponentType.MusicPlayer]);
+
+    public AudioComponentRegistration Player { get; } = new Registration();
+    public string DisplayName => "Player feature";
+    public Task ActivateAsync() => Task.CompletedTask;
+    public Task DeactivateAsync() => Task.CompletedTask;
+    public Task Onboard(IFeature feature) => Task.CompletedTask;
+    public Task Remove(IFeature feature) => Task.CompletedTask;
+    public IFeature[] GetAllActiveFeatures() => [this];
+    public IAudioComponentDiscoveryService[] GetAllAudioComponentDiscoveryServices() => [this];
+
+    public Task StartNewDiscoveryAsync(Action<IAudioComponentDiscoveryService, AudioComponentRegistration> onComponentFound,
+        Action<IAudioComponentDiscoveryService> onCompleted, CancellationToken ct)
+    {
+        onComponentFound(this, Player);
+        onCompleted(this);
+        return Task.CompletedTask;
+    }
+
+    public void Initialize() { }
+    public void Register(AudioComponentRegistration registration) { }
+    public void Unregister(string registrationId) { }
+    public AudioComponentRegistration[] GetAllRegistrations(params AudioComponentType[] componentTypes) =>
+        componentTypes.Any(Player.ComponentTypes.Contains) ? [Player] : [];
+    public AudioComponentRegistration? FindRegistrationById(string registrationId) => registrationId == Player.Id ? Player : null;
 }

@@ -56,10 +56,10 @@ internal sealed class MusicPlayerDetector : INodeDetector
                     // Only components declaring the Source type are reported; other types are
                     // dropped before touching the seen set.
                     if (!reg.ComponentTypes.Contains(AudioComponentType.MusicPlayer)) return;
-                    if (!seen.Add(reg.Id)) return;
                     // Live results that already have a stored registration are skipped here; the
                     // registry pass below reports them instead.
                     if (_registry.FindRegistrationById(reg.Id) is not null) return;
+                    if (!seen.Add(reg.Id)) return;
                     onFound(reg);
                 },
                 _ => { },
