@@ -194,6 +194,20 @@ public class CoreTests
         Assert.Equal([2.0, 2.0], volume.Steps);
     }
 
+    [Fact]
+    public async Task AFavouriteSavedWithNoComponentTypesReadsBack()
+    {
+        using var host = new TestHost();
+        var licences = host.Get<ILicenseManagementService>();
+        await licences.RestoreAsync();
+        await licences.StartTrialAsync();
+        var favorites = host.Get<IFavoriteDevicesService>();
+        await favorites.AddFavoriteDevice(new FavoriteDevice("amp", "test", "Amp",
+            [], "Test", "Device", "", "00:11:22:33:44:55", "127.0.0.1", 1));
+
+        Assert.Empty(Assert.Single(favorites.GetFavoriteDevices()).ComponentTypes);
+    }
+
     private static PresetActionSettings Step(string type, int order, params (string Key, string Value)[] parameters)
     {
         var step = new PresetActionSettings($"{type}-{order}", type, order);

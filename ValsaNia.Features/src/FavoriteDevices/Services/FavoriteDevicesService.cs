@@ -56,7 +56,7 @@ internal class FavoriteDevicesService : IFavoriteDevicesService, INotificationLi
             id: id,
             provider: GetFavUserSetting(id, "Provider"),
             displayName: GetFavUserSetting(id, "DisplayName"),
-            componentTypes: [.. GetFavUserSetting(id, "DeviceCapabilities").Split(',').Select(Enum.Parse<AudioComponentType>)],
+            componentTypes: [.. GetFavUserSetting(id, "DeviceCapabilities").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(Enum.Parse<AudioComponentType>)],
             brand: GetFavUserSetting(id, "Brand"),
             productName: GetFavUserSetting(id, "Model"),
             productImageData: GetFavUserSetting(id, "ProductImageData"),

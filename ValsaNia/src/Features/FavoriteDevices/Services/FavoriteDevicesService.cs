@@ -48,7 +48,7 @@ internal class FavoriteDevicesService : IFavoriteDevicesService, INotificationLi
             id,
             GetFavUserSetting(id, "Provider"),
             GetFavUserSetting(id, "DisplayName"),
-            GetFavUserSetting(id, "DeviceCapabilities").Split(',').Select(Enum.Parse<AudioComponentType>).ToArray(),
+            GetFavUserSetting(id, "DeviceCapabilities").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(Enum.Parse<AudioComponentType>).ToArray(),
             GetFavUserSetting(id, "Brand"),
             GetFavUserSetting(id, "Model"),
             GetFavUserSetting(id, "ProductImageData"),
