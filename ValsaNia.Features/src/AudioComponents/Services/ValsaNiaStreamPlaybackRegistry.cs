@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using ValsaNia.Contracts.Features.AudioComponents;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.Queue;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.LocalFilePlayback;
@@ -266,7 +265,6 @@ internal sealed class ValsaNiaStreamPlaybackRegistry(INotificationService notifi
     public bool TryGetNavigationTarget(
         string audioComponentId,
         ValsaNiaStreamNavigationDirection direction,
-        [NotNullWhen(true)]
         out ValsaNiaStreamNavigationTarget? target)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(audioComponentId);

@@ -18,7 +18,8 @@ public interface IValsaNiaStreamPlaybackRegistry
     /// </summary>
     QueueState? GetQueueStateOverride(string audioComponentId, bool fullQueue = false);
     /// <summary>
-    /// False when there is no track in that direction; target is then not usable.
+    /// False when no stream session covers the component; true with a null target when there is no
+    /// track in that direction (the step is handled and nothing is played).
     /// </summary>
     bool TryGetNavigationTarget(string audioComponentId, ValsaNiaStreamNavigationDirection direction, out ValsaNiaStreamNavigationTarget target);
 }
