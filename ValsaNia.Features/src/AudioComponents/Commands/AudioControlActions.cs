@@ -1,6 +1,7 @@
 using ValsaNia.Contracts.Features;
 using ValsaNia.Contracts.Features.AudioComponents;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.InputSelection;
+using ValsaNia.Contracts.Features.AudioComponents.Capabilities.LikeCurrentSong;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.PlaybackControl;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.PlaybackPositionControl;
 using ValsaNia.Contracts.Features.AudioComponents.Capabilities.VolumeControl;
@@ -55,6 +56,15 @@ internal static class AudioControlActions
             return null;
         }
 
+        // Like is handled before the playback lookup as well, so a music service without playback
+        // control can still like the current song.
+        if (action is AudioControlAction.Like)
+        {
+            var like = capabilities.FindCapability<IToggleLikeSongCapability>();
+            if (like is not null) await like.ToggleLikeCurrentSong();
+            return null;
+        }
+
         if (action is AudioControlAction.SelectInput)
         {
             var inputSelection = capabilities.FindCapability<IInputSelectionCapability>();
@@ -97,8 +107,6 @@ internal static class AudioControlActions
             case AudioControlAction.Next:
                 await player.NextTrack();
                 break;
-            // Like reaches this point and throws, even though TargetRole maps it to the music
-            // server.
             default: throw new ArgumentOutOfRangeException(nameof(action));
         }
 
