@@ -96,7 +96,8 @@ public sealed class BluPlayer
         var status = await Status().ConfigureAwait(false);
         var length = BluChannel.Text(status, "totlen");
         return new PlayPosition(TimeSpan.FromSeconds(Number(BluChannel.Text(status, "secs"))),
-            length.Length > 0 ? TimeSpan.FromSeconds(Number(length)) : null);
+            length.Length > 0 ? TimeSpan.FromSeconds(Number(length)) : null,
+            int.TryParse(BluChannel.Text(status, "song"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var song) ? song : null);
     }
 
     public Task Seek(TimeSpan position) => _channel.Get($"/Play?seek={(int)position.TotalSeconds}");

@@ -11,7 +11,8 @@ public enum GroupingRole { None, Master, Slave }
 
 public sealed record Volume(int Percentage, double Decibel, bool IsMuted);
 
-public sealed record PlayPosition(TimeSpan Elapsed, TimeSpan? Length);
+/// <summary>Song is the queue index of the song now playing (the status's song), null when the status gives none.</summary>
+public sealed record PlayPosition(TimeSpan Elapsed, TimeSpan? Length, int? Song);
 
 /// <summary>The fields of one /Status reply that describe the player's state.</summary>
 public sealed record PlayerStatus(string? State, string InputId, string Title1, string Title2);

@@ -165,6 +165,21 @@ public class BluOSPluginTests
     }
 
     [Fact]
+    public async Task QueuePreview_ListsTheTracksAfterTheOnePlaying()
+    {
+        await using var host = await PluginHost.LoadAsync();
+        var component = await host.ConnectAsync(host.StartPlayer());
+        var queue = host.Capability<IQueueCapability>(component);
+        await host.Capability<IPresetCapability>(component).StartPreset(2);
+
+        await queue.PlayTrackAtPositionAsync("1");
+        var state = await queue.GetQueueStateAsync();
+
+        Assert.Equal(["Blue in Green"], state!.Tracks.Select(t => t.Title));
+        Assert.Equal((1, 1), (state.TotalCount, state.CurrentTrackIndex));
+    }
+
+    [Fact]
     public async Task BrowseAndSearch_FindAndPlayLibraryMusic()
     {
         await using var host = await PluginHost.LoadAsync();

@@ -65,15 +65,16 @@ internal class BluOSQueueCapability : IQueueCapability, IBluOSAudioComponentCapa
         try
         {
             // Failures here are swallowed so that reading the position never prevents the queue
-            // state from being returned.
-            await player.GetPosition().WithErrorHandlingSafe(_audioComponent);
+            // state from being returned; the preview then starts after the first entry.
+            var position = await player.GetPosition().WithErrorHandlingSafe(_audioComponent);
+            currentSongIndex = position?.Song ?? 0;
         }
         catch
         {
             // Ignore
         }
 
-        // Only the first page is needed for the upcoming tracks
+        // Pages are read until they reach the three tracks after the current one
         await foreach (var songPage in player.PlayQueue.GetSongs(50))
         {
             foreach (var song in songPage)
@@ -91,14 +92,12 @@ internal class BluOSQueueCapability : IQueueCapability, IBluOSAudioComponentCapa
                 });
             }
 
-            // Stops after the first page of 50, so the preview never lists tracks beyond the 50th
-            // even when TotalCount is larger.
-            break;
+            if (tracks.Count > currentSongIndex + 3)
+                break;
         }
 
-        // currentSongIndex is never changed from 0, so the preview is the three tracks after the
-        // first queue entry, renumbered from 1. SourceName is not copied here, so preview tracks
-        // leave it unset.
+        // The preview is the three tracks after the one playing, renumbered from 1. SourceName is
+        // not copied here, so preview tracks leave it unset.
         return new QueueState
         {
             // Next three tracks after the current one
