@@ -219,11 +219,9 @@ namespace ValsaNia.BluOSPlugin.Features.BluOSSupport.AudioComponent
                     var ok = await bp.Ping(HealthCheckTimeout, cancellationToken).ConfigureAwait(false);
                     if (!ok)
                     {
-                        // Unlike HandleConnectionError, this path does not take _connectionGate.
-                        Disconnect();
-                        ChangeStatus(
-                            AudioComponentStatus.NotConnected,
-                            new AudioComponentConnectionLostException("Device is no longer reachable."));
+                        // Like a capability's connection error, this tears down under _connectionGate
+                        // and only while Connected, so it cannot race Dispose or report twice.
+                        HandleConnectionError(new AudioComponentConnectionLostException("Device is no longer reachable."));
                         return;
                     }
                 }
