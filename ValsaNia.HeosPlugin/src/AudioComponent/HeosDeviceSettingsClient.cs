@@ -531,7 +531,6 @@ internal sealed class HeosDeviceSettingsClient : HeosUpnpClient
             .FirstOrDefault()
             ?? throw new HeosUpnpClient.SoapFaultException(
                 "The device did not expose its settings service.");
-        _service = new Service(found.Type, found.Control);
         var serviceDocument = await ReadXml(found.Description, token).ConfigureAwait(false)!;
         foreach (var action in serviceDocument.Descendants().Where(e => e.Name.LocalName == "action"))
         {
@@ -541,6 +540,7 @@ internal sealed class HeosDeviceSettingsClient : HeosUpnpClient
         {
             _states[Value(state, "name")] = state;
         }
+        _service = new Service(found.Type, found.Control);
         return true;
     }
 
