@@ -25,6 +25,7 @@ public class ProductInformationEditorViewModel : BaseViewModel
     private ProductViewModel? _selectedProduct;
     private string _statusMessage = string.Empty;
     private string _jsonFilePath = string.Empty;
+    private JsonNode? _metadata;
 
     public ProductInformationEditorViewModel()
     {
@@ -187,12 +188,12 @@ public class ProductInformationEditorViewModel : BaseViewModel
             // The list is cleared only after the file is read and parsed, so a missing file or bad
             // JSON leaves the previously loaded data in place.
             Vendors.Clear();
+            _metadata = root["_metadata"]?.DeepClone();
 
             foreach (var vendorProperty in root)
             {
                 var vendorName = vendorProperty.Key;
-                // The metadata entry is skipped here and is not written back by save, so saving
-                // drops it from the file.
+                // The metadata entry is no vendor: it is kept aside above and written back by save.
                 if (vendorName == "_metadata")
                 {
                     continue;
@@ -268,9 +269,13 @@ public class ProductInformationEditorViewModel : BaseViewModel
 
         try
         {
-            // The file is rebuilt from the view models in collection order, so key order follows
-            // load order and any non-object entries skipped on load are lost.
+            // The file is rebuilt from the kept metadata entry and the view models in collection
+            // order, so key order follows load order and any non-object entries skipped on load are lost.
             var root = new JsonObject();
+            if (_metadata != null)
+            {
+                root["_metadata"] = _metadata.DeepClone();
+            }
 
             foreach (var vendor in Vendors)
             {
