@@ -347,10 +347,9 @@ public class ProductInformationEditorViewModel : BaseViewModel
 
     private async Task DownloadAllImagesAsync()
     {
-        // Fixed output folder; it is created before the loop, and a failure there escapes the
-        // method since it sits outside the try.
+        // Fixed output folder; it is created inside the try, so a missing drive or denied write
+        // there shows in the status message.
         const string downloadDirectory = @"D:\Temp\product-images";
-        Directory.CreateDirectory(downloadDirectory);
 
         IsLoading = true;
         var allProducts = Vendors.SelectMany(v => v.Products).ToList();
@@ -361,6 +360,7 @@ public class ProductInformationEditorViewModel : BaseViewModel
 
         try
         {
+            Directory.CreateDirectory(downloadDirectory);
             for (int i = 0; i < allProducts.Count; i++)
             {
                 var product = allProducts[i];
