@@ -198,16 +198,15 @@ internal class ScenesService : IScenesService
             {
                 var registration = _audioComponentRegistry.FindRegistrationById(id);
                 var component = await _audioComponentManager.AcquireAsync(registration, "ScenesService");
+                // Added before connecting, so the finally block still releases it if
+                // StartConnecting throws.
+                audioComponents.Add(component);
                 // Connects only components that are not already connected; each is awaited in
                 // turn, so devices connect one after another.
                 if (component.Status != AudioComponentStatus.Connected)
                 {
                     await component.StartConnecting(CancellationToken.None);
                 }
-
-                // Added only after a successful acquire and connect, so the finally block releases
-                // just what was acquired; a failed connect after acquire is not in the list.
-                audioComponents.Add(component);
             }
 
             var context = new SceneExecutionContext(scene, audioComponents);
