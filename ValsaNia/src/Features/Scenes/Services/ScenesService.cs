@@ -197,6 +197,13 @@ internal class ScenesService : IScenesService
             foreach (var id in audioComponentIds)
             {
                 var registration = _audioComponentRegistry.FindRegistrationById(id);
+                // Ids with no registration (a removed device) are skipped; their actions run
+                // without that component in the context.
+                if (registration == null)
+                {
+                    continue;
+                }
+
                 var component = await _audioComponentManager.AcquireAsync(registration, "ScenesService");
                 // Added before connecting, so the finally block still releases it if
                 // StartConnecting throws.
