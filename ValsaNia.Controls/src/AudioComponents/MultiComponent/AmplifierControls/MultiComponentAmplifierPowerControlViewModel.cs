@@ -187,6 +187,9 @@ public sealed class MultiComponentAmplifierPowerControlViewModel :
     private void UpdateCanControl()
     {
         CanControl = _componentItems.Any(IsLiveConnected);
+        // Forces WPF to requery CanExecute so the buttons follow CanControl without waiting for
+        // user input.
+        CommandManager.InvalidateRequerySuggested();
     }
 
     private void PowerOnAll()
