@@ -48,7 +48,7 @@ internal class TidalPlayerRegistrar : ITidalPlayerRegistrar
         }
         // Being signed out or not entitled hides the player. This method runs on load, on activate
         // and deactivate, and on auth changes, so the same Register or Unregister can repeat.
-        if (_tidalApiService.Status == TidalApiAuthenticationStatus.None || !IsEntitled)
+        if (_tidalApiService.Status == TidalServiceStatus.NotLinked || !IsEntitled)
         {
             _audioComponentRegistry.Unregister(_playerRegistration.Id);
             return;
