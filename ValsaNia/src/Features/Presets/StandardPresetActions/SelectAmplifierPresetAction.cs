@@ -23,6 +23,8 @@ namespace ValsaNia.Features.Presets.StandardPresetActions
       _amplifierController = amplifierController;
     }
 
+    public const string AudioComponentIdParameterName = "AudioComponentId";
+
     public string Id => "SelectAmplifierPresetAction";
 
     public string DisplayName => "Select Amplifier";

@@ -16,6 +16,9 @@ namespace ValsaNia.Features.Presets.StandardPresetActions
       _capabilitiesProvider = capabilitiesProvider;
     }
 
+    public const string AudioComponentIdParameterName = "AudioComponentId";
+    public const string InputSourceIdParameterName = "InputSourceId";
+
     public string Id => "SelectInputSourcePresetAction";
 
     public string DisplayName => "Select Input Source";

@@ -23,6 +23,8 @@ namespace ValsaNia.Features.Presets.StandardPresetActions
       _musicPlayerController = musicPlayerController;
     }
 
+    public const string AudioComponentIdParameterName = "AudioComponentId";
+
     public string Id => "SelectMusicPlayerPresetAction";
 
     public string DisplayName => "Select Music Player";

@@ -16,6 +16,9 @@ namespace ValsaNia.Features.Presets.StandardPresetActions
       _capabilitiesProvider = capabilitiesProvider;
     }
 
+    public const string AudioComponentIdParameterName = "AudioComponentId";
+    public const string PlaybackDeviceIdParameterName = "PlaybackDeviceId";
+
     public string Id => "SelectPlaybackDevicePresetAction";
 
     public string DisplayName => "Select Playback Device";

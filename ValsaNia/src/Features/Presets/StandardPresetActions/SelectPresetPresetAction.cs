@@ -17,6 +17,9 @@ namespace ValsaNia.Features.Presets.StandardPresetActions
       _capabilitiesProvider = capabilitiesProvider;
     }
 
+    public const string AudioComponentIdParameterName = "AudioComponentId";
+    public const string PresetNumberParameterName = "PresetNumber";
+
     public string Id => "SelectPresetPresetAction";
 
     public string DisplayName => "Select Preset";

@@ -17,6 +17,9 @@ namespace ValsaNia.Features.Presets.StandardPresetActions
       _safeVolumeAdjustmentService = safeVolumeAdjustmentService;
     }
 
+    public const string AudioComponentIdParameterName = "AudioComponentId";
+    public const string VolumeDbParameterName = "VolumeDb";
+
     public string Id => "SetAmplifierVolumePresetAction";
 
     public string DisplayName => "Set Amplifier Volume";

@@ -10,6 +10,8 @@ namespace ValsaNia.Features.Presets.StandardPresetActions;
 internal class SkipToNextTrackPresetAction(IAudioComponentCapabilitiesResolver capabilitiesProvider)
     : IAudioComponentSpecificPresetAction
 {
+    public const string AudioComponentIdParameterName = "AudioComponentId";
+
     public string Id => "SkipToNextTrackPresetAction";
     public string DisplayName => "Skip to Next Track";
     public string Description => "Skip to the next track on the music player when the Preset is activated";

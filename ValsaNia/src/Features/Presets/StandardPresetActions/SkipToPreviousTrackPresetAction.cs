@@ -10,6 +10,8 @@ namespace ValsaNia.Features.Presets.StandardPresetActions;
 internal class SkipToPreviousTrackPresetAction(IAudioComponentCapabilitiesResolver capabilitiesProvider)
     : IAudioComponentSpecificPresetAction
 {
+    public const string AudioComponentIdParameterName = "AudioComponentId";
+
     public string Id => "SkipToPreviousTrackPresetAction";
     public string DisplayName => "Skip to Previous Track";
     public string Description => "Skip to the previous track on the music player when the Preset is activated";

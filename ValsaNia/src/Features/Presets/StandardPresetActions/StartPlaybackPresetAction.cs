@@ -15,6 +15,8 @@ internal partial class StartPlaybackPresetAction : IAudioComponentSpecificPreset
         _capabilitiesProvider = capabilitiesProvider;
     }
     
+    public const string AudioComponentIdParameterName = "AudioComponentId";
+
     public string Id => "StartPlaybackPresetAction";
     
     public string DisplayName => "Start Playback";

@@ -18,6 +18,9 @@ internal partial class StartPlaylistPresetAction : IAudioComponentSpecificPreset
         _capabilitiesProvider = capabilitiesProvider;
     }
 
+    public const string AudioComponentIdParameterName = "AudioComponentId";
+    public const string PlaylistIdParameterName = "PlaylistId";
+
     public string Id => "StartPlaylistPresetAction";
 
     public string DisplayName => "Start Playlist";

@@ -15,6 +15,8 @@ internal partial class StopPlaybackPresetAction : IAudioComponentSpecificPresetA
         _capabilitiesProvider = capabilitiesProvider;
     }
     
+    public const string AudioComponentIdParameterName = "AudioComponentId";
+
     public string Id => "StopPlaybackPresetAction";
     
     public string DisplayName => "Stop Playback";

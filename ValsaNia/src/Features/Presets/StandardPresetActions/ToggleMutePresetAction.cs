@@ -13,6 +13,8 @@ internal partial class ToggleMutePresetAction : IAudioComponentSpecificPresetAct
         _capabilitiesProvider = capabilitiesProvider;
     }
 
+    public const string AudioComponentIdParameterName = "AudioComponentId";
+
     public string Id => "ToggleMutePresetAction";
 
     public string DisplayName => "Toggle Mute";
