@@ -3,6 +3,7 @@ using ValsaNia.Contracts.Features;
 using ValsaNia.Contracts.Features.ApplicationFeatures;
 using ValsaNia.Contracts.Features.Commands;
 using ValsaNia.Contracts.Features.Settings;
+using ValsaNia.Contracts.Features.Telemetry;
 using ValsaNia.Contracts.Infrastructure.Notifications;
 using ValsaNia.Features.ApplicationUpdates.Services;
 using ValsaNia.Features.ApplicationUpdates.UI;
@@ -35,7 +36,8 @@ class VersionManagementFeature : IFeature
             _services.GetRequiredService<IUserSettings>(),
             _services.GetRequiredService<IExternalUrlService>(),
             _services.GetRequiredService<IUpdateInstallerService>(),
-            _services.GetRequiredService<ICommandService>()
+            _services.GetRequiredService<ICommandService>(),
+            _services.GetRequiredService<IUsageTelemetry>()
         );
 
         var updateSettingsViewModel = new UpdateSettingsViewModel(
