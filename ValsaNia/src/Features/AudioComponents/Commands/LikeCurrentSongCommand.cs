@@ -37,10 +37,10 @@ internal class LikeCurrentSongCommandHandler : ICommandHandler<LikeCurrentSongCo
         _capabilitiesProvider = capabilitiesProvider;
     }
 
-    public Task Handle(LikeCurrentSongCommand command)
+    public async Task<IOperationResult?> Handle(LikeCurrentSongCommand command)
     {
-        // Only the controlled component of type Source is asked to like the song.
-        var controlAudioComponent = _controlledAudioComponentResolver.FindControlledAudioComponent(AudioComponentType.Source);
+        // Only the controlled music player is asked to like the song.
+        var controlAudioComponent = _controlledAudioComponentResolver.FindControlledAudioComponent(AudioComponentType.MusicPlayer);
 
         var likeCurrentSongCapability = controlAudioComponent != null
             ? _capabilitiesProvider.GetCapabilitiesFor(controlAudioComponent).FindCapability<Contracts.Features.AudioComponents.Capabilities.LikeCurrentSong.ILikeCurrentSongCapability>()
@@ -50,9 +50,10 @@ internal class LikeCurrentSongCommandHandler : ICommandHandler<LikeCurrentSongCo
         // failing.
         if (likeCurrentSongCapability == null)
         {
-            return Task.CompletedTask;
+            return OperationResult.Success();
         }
 
-        return likeCurrentSongCapability.LikeCurrentSong();
+        await likeCurrentSongCapability.LikeCurrentSong();
+        return OperationResult.Success();
     }
 }
