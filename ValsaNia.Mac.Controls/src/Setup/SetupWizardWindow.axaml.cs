@@ -167,7 +167,7 @@ public partial class SetupWizardWindow : Window
             wizardViewControl.FocusPrimaryControl();
         }
 
-        flow.PageChanged += (_, _) =>
+        flow.PageChanged += () =>
         {
             ShowCurrentPage();
         };
